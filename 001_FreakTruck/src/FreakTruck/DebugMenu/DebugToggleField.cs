@@ -1,0 +1,9 @@
+using UnityEngine.UI;
+
+namespace FreakTruck.DebugMenu
+{
+    public class DebugToggleField : DebugMenuField
+    {
+        public Toggle toggleField;
+    }
+}

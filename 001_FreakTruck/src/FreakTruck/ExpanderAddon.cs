@@ -1,0 +1,84 @@
+using System.Collections;
+using Alnolix.Unity.Core;
+using UnityEngine;
+
+namespace FreakTruck {
+    /// <summary>
+    /// An add-on that plays an open animation forward or backward. Once it is fully open, it can
+    /// switch to a looping skill animation.
+    /// </summary>
+    public class ExpanderAddon : CustomAddon
+    {
+        public  AnimationController expanderAnim;
+        public  string              openAnimName;
+        public  string              skillAnimName;
+        public  float               animSpeed      = 2;
+        public  float               skillAnimSpeed = 1;
+        public  AudioSource         expandAudio;
+        public  AudioClip           expandSound;
+        
+        /// <summary>
+        /// Stops playback and snaps the open animation to its closed start, without sound or a
+        /// completion callback.
+        /// </summary>
+        internal void ForceDisbaleExpander() {
+            expanderAnim.IsPlaying = false;
+            expanderAnim.SetNormalizedTime(openAnimName, 0);
+        }
+        
+        /// <summary>
+        /// The coroutine ends once the open animation is no longer playing, or once playback has
+        /// switched to another animation such as the skill loop.
+        /// </summary>
+        internal IEnumerator SetExpandEnable(bool enable) {
+            // Clears any pending callback so a reverse played after an open cannot trigger the
+            // skill loop.
+            expanderAnim.AnimationCompleted = null;
+
+            if (enable) {
+                if (expandSound != null)
+                    GameManager.Current.PlaySoundEffect(expandAudio, expandSound);
+
+                if (!string.IsNullOrEmpty(openAnimName)) {
+                    // Reversing mid-close continues from the mirrored point, so 0.3 into the
+                    // reverse restarts at 0.7 and there is no jump.
+                    if (expanderAnim.IsPlaying && expanderAnim.AnimationName == openAnimName && expanderAnim.Speed < 0)
+                        expanderAnim.SetNormalizedTime(openAnimName, 1 - expanderAnim.NormalizedTime);
+                    else
+                        expanderAnim.SetNormalizedTime(openAnimName, 0);
+
+                    expanderAnim.Speed = animSpeed;
+                    expanderAnim.IsLoop = false;
+                    expanderAnim.IsPlaying = true;
+
+                    // This runs when the forward open completes and switches to the looping skill
+                    // animation, if one is set.
+                    expanderAnim.AnimationCompleted = (anim) => {
+                        if (!string.IsNullOrEmpty(skillAnimName)) {
+                            expanderAnim.AnimationCompleted = null;
+                            expanderAnim.SetNormalizedTime(skillAnimName, 0);
+                            expanderAnim.Speed = skillAnimSpeed;
+                            expanderAnim.IsLoop = true;
+                            expanderAnim.IsPlaying = true;
+                        }
+                    };
+                }
+            } else if (!string.IsNullOrEmpty(openAnimName)) {
+                // Mirrors the open case: reversing mid-open starts from 1 minus the current time.
+                // Otherwise it starts fully open.
+                if (expanderAnim.IsPlaying && expanderAnim.AnimationName == openAnimName && expanderAnim.Speed > 0)
+                    expanderAnim.SetNormalizedTime(openAnimName, 1 - expanderAnim.NormalizedTime);
+                else
+                    expanderAnim.SetNormalizedTime(openAnimName, 1);
+
+                // Negative speed plays the open animation backward toward its closed start.
+                expanderAnim.Speed = -animSpeed;
+                expanderAnim.IsLoop = false;
+                expanderAnim.IsPlaying = true;
+            }
+
+            while (expanderAnim.IsPlaying && expanderAnim.AnimationName == openAnimName)
+                yield return null;
+        }
+    }
+}
