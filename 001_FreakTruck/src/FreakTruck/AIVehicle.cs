@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using FreakTruck.Base;
 using Alnolix.Unity.Core;
-using SkinnedAmbient;
+using static FreakTruck.SkinnedAmbient;
 using VacuumShaders.CurvedWorld;
 
 namespace FreakTruck {

@@ -1276,7 +1276,7 @@ namespace FreakTruck
 
        
 
-        public string GetNumberString(ulong value, string letter)
+        public string GetNumberString(ulong value, string letter = "")
         {
             if (value >= 1000000000000UL)
             {
@@ -4381,7 +4381,7 @@ namespace FreakTruck
             return result;
         }
 
-        internal GameSound PlaySoundEffect(GameObject target, AudioClip clip, float volumeOffset, float pitch)
+        internal GameSound PlaySoundEffect(GameObject target, AudioClip clip, float volumeOffset = 1, float pitch = 1)
         {
             var result = GameSound.Play(target, clip, effectsVolume * volumeOffset, pitch * globalSoundSpeed, 0);
 

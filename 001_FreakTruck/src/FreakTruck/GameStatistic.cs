@@ -501,7 +501,7 @@ namespace FreakTruck
       get { return new Dictionary<GameTag, ulong>(destroyedObjects); }
     }
 
-    internal static void AddDestroyedObject(GameTag gameTag, ulong value)
+    internal static void AddDestroyedObject(GameTag gameTag, ulong value = 1)
     {
       destroyedObjects[gameTag] += value;
       writeActions.Add(WriteDestroyedObjects);
@@ -552,7 +552,7 @@ namespace FreakTruck
     /// Kit boxes are never seeded in usedBonuses, so passing SimpleKitBox or MetalKitBox throws
     /// KeyNotFoundException. The same applies to AddCancelBonus.
     /// </summary>
-    internal static void AddUsedBonus(BonusType bonusType, ulong value)
+    internal static void AddUsedBonus(BonusType bonusType, ulong value = 1)
     {
       usedBonuses[bonusType] += value;
       writeActions.Add(WriteUsedBonuses);
@@ -580,7 +580,7 @@ namespace FreakTruck
       get { return new Dictionary<BonusType, ulong>(cancelBonuses); }
     }
 
-    internal static void AddCancelBonus(BonusType bonusType, ulong value)
+    internal static void AddCancelBonus(BonusType bonusType, ulong value = 1)
     {
       cancelBonuses[bonusType] += value;
       writeActions.Add(WriteCancelBonuses);

@@ -4,7 +4,6 @@ using FreakTruck.Base;
 using FreakTruck.MainScene;
 using System.Collections;
 using System.Collections.Generic;
-using UI.Static;
 using UnityEngine;
 
 namespace FreakTruck

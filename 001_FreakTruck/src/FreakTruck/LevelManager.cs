@@ -607,7 +607,7 @@ namespace FreakTruck
       }
     }
 
-    internal void AddPlayerScores(float scores, Color color, Vector3 position, bool onlyEffect)
+    internal void AddPlayerScores(float scores, Color color, Vector3 position, bool onlyEffect = false)
     {
       scores = CalculateScores(scores, false);
       if (!onlyEffect)
@@ -667,7 +667,7 @@ namespace FreakTruck
       crateIconAnim.IsPlaying = true;
     }
 
-    internal void AddScoreObject(GameObject go, float scores, bool fromCombo)
+    internal void AddScoreObject(GameObject go, float scores, bool fromCombo = true)
     {
       // Zero-score hits are ignored and count toward neither scores nor combo.
       if (scores == 0) return;

@@ -1313,7 +1313,7 @@ namespace FreakTruck
         /// Смена полос /// change lanes
         /// </summary>
         /// <param name="side">-1 - left; 1 - right</param>
-        internal void Turn(int side, bool fromHeavyCar)
+        internal void Turn(int side, bool fromHeavyCar = false)
         {
             var lastLane = lane;
 
@@ -1571,7 +1571,7 @@ namespace FreakTruck
             animController.IsPlaying = true;
         }
 
-        internal void StopGameOverAnim(AnimationController anim)
+        internal void StopGameOverAnim(AnimationController anim = null)
         {
             animController.SetNormalizedTime(defaultAnim, 0);
             animController.Speed = currentAnimSpeed = defaultAnimSpeed;

@@ -47,6 +47,7 @@ namespace FreakTruck.Base
     [System.Flags]
     public enum Availability
     {
+      None = 0,
       ForMoney = 1 << 1,
       ForSpanners = 1 << 2,
       ForParts = 1 << 3,

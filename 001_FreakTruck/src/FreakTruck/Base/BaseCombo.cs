@@ -33,6 +33,7 @@ namespace FreakTruck.Base
         /// </summary>
         internal static Dictionary<GameTag, string> tagToString = new Dictionary<GameTag, string>()
         {
+            { GameTag.None, "none"},
             { GameTag.Human, "h"},
             { GameTag.Woman, "hw"},
             { GameTag.Man, "hm"},

@@ -300,7 +300,7 @@ namespace FreakTruck.Base
 			: base()
 		{}
 
-		public static MetalBonusKit GenerateKit(bool open)
+		public static MetalBonusKit GenerateKit(bool open = false)
 		{
 			var kit = new MetalBonusKit();
 			kit.isOpened = open;

@@ -25,7 +25,7 @@ namespace FreakTruck.Base
             get
             {
                 string res = string.Format(Alnolix.Utils.Variables.GetTextVar("main", "daily10"), needObjects);
-                if (objectType != GameTag.Untyped)
+                if (objectType != GameTag.None)
                 {
                     res += GameManager.Current.GetTagNameForMission(objectType, GameTag.Human | GameTag.Man | GameTag.Woman | GameTag.Vehicle | GameTag.LightCar | GameTag.HeavyCar | GameTag.Obstacle, "({0})");
                 }
@@ -63,7 +63,7 @@ namespace FreakTruck.Base
             if (!CheckSkill(LevelManager.Current.currentSkill)) return;
             // Only the first contact with an object counts, so repeated contacts with the same
             // object do not add up.
-            if (!first || objectType != GameTag.Untyped && (objectType & car.GameTags) == 0) return;
+            if (!first || objectType != GameTag.None && (objectType & car.GameTags) == 0) return;
             collisions++;
 
             // Collisions are still counted after completion; completion fires only once.
@@ -78,7 +78,7 @@ namespace FreakTruck.Base
         public override void OnPlayerCollisionHuman(AIHuman human, bool first)
         {
             if (!CheckSkill(LevelManager.Current.currentSkill)) return;
-            if (!first || objectType != GameTag.Untyped && (objectType & human.GameTags) == 0) return;
+            if (!first || objectType != GameTag.None && (objectType & human.GameTags) == 0) return;
             collisions++;
 
             if (isComplete) return;

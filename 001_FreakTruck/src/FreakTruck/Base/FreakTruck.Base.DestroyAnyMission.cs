@@ -23,7 +23,7 @@ namespace FreakTruck.Base
             {
                 // The localized template takes the target count as its first argument.
                 string res = string.Format(Alnolix.Utils.Variables.GetTextVar("main", "daily10"), needObjects);
-                if (objectType != GameTag.Untyped)
+                if (objectType != GameTag.None)
                 {
                     res += GameManager.Current.GetTagNameForMission(objectType, GameTag.Human | GameTag.Man | GameTag.Woman | GameTag.Vehicle | GameTag.LightCar | GameTag.HeavyCar | GameTag.Obstacle, "({0})");
                 }
@@ -50,7 +50,7 @@ namespace FreakTruck.Base
         {
             // Untyped means any object counts; otherwise the object must share at least one tag
             // bit with objectType.
-            if (objectType != GameTag.Untyped && (objectType & car.GameTags) == 0) return;
+            if (objectType != GameTag.None && (objectType & car.GameTags) == 0) return;
             objectsDestroyed++;
 
             // The counter keeps rising after completion so saved progress stays accurate, but
@@ -65,7 +65,7 @@ namespace FreakTruck.Base
 
         public override void OnDestroyHuman(AIHuman human, IPhysical from, BaseBonus usedBonus, BaseSkill usedSkill)
         {
-            if (objectType != GameTag.Untyped && (objectType & human.GameTags) == 0) return;
+            if (objectType != GameTag.None && (objectType & human.GameTags) == 0) return;
             objectsDestroyed++;
 
             if (isComplete) return;
@@ -78,7 +78,7 @@ namespace FreakTruck.Base
 
         public override void OnDestroySmallObject(SmallObject obj, IPhysical from, BaseBonus usedBonus, BaseSkill usedSkill)
         {
-            if (objectType != GameTag.Untyped && (objectType & obj.GameTags) == 0) return;
+            if (objectType != GameTag.None && (objectType & obj.GameTags) == 0) return;
             objectsDestroyed++;
 
             if (isComplete) return;
@@ -91,7 +91,7 @@ namespace FreakTruck.Base
 
         public override void OnDestroyStreetLight(StreetLight light, IPhysical from, BaseBonus usedBonus, BaseSkill usedSkill)
         {
-            if (objectType != GameTag.Untyped && (objectType & light.GameTags) == 0) return;
+            if (objectType != GameTag.None && (objectType & light.GameTags) == 0) return;
             objectsDestroyed++;
 
             if (isComplete) return;
@@ -151,7 +151,7 @@ namespace FreakTruck.Base
         {
             List<int> possibleConditions = new List<int>();
             if (!forOneRide) possibleConditions.Add(0);
-            if (objectType == GameTag.Untyped) possibleConditions.Add(1);
+            if (objectType == GameTag.None) possibleConditions.Add(1);
             
             // If both conditions are already applied the list is empty and indexing it throws.
             int randInd = UnityEngine.Random.Range(0, possibleConditions.Count);

@@ -111,7 +111,7 @@ namespace FreakTruck.Base
         /// Draws without replacement from the nine-entry pool, so every kit holds exactly one Best,
         /// two Good, two Medium, three Simple and one Fail in random order.
         /// </summary>
-        public static GoldBonusKit GenerateKit(bool open)
+        public static GoldBonusKit GenerateKit(bool open = false)
         {
             var kit = new GoldBonusKit();
             kit.isOpened = open;

@@ -50,6 +50,7 @@ namespace FreakTruck.Base
     [Flags]
     public enum GameTag
     {
+        None = 0,
         Human = 1 << 0,
         Man = 1 << 1,
         Woman = 1 << 2,

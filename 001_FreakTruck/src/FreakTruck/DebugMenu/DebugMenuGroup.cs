@@ -70,7 +70,7 @@ namespace FreakTruck.DebugMenu
         /// <param name="label">Text for field label.</param>
         /// <param name="value">Value that input field will have by default.</param>
         /// <param name="validationType">Type of character validation which input will use.</param>
-        internal DebugInputField AddInputField(string name, string label, int value, TMP_InputField.CharacterValidation validationType)
+        internal DebugInputField AddInputField(string name, string label, int value, TMP_InputField.CharacterValidation validationType = TMP_InputField.CharacterValidation.Decimal)
         {
             return AddInputField(name, label, value.ToString(), validationType);
         }
@@ -82,7 +82,7 @@ namespace FreakTruck.DebugMenu
         /// <param name="label">Text for field label.</param>
         /// <param name="value">Value that input field will have by default.</param>
         /// <param name="validationType">Type of character validation which input will use.</param>
-        internal DebugInputField AddInputField(string name, string label, float value, TMP_InputField.CharacterValidation validationType)
+        internal DebugInputField AddInputField(string name, string label, float value, TMP_InputField.CharacterValidation validationType = TMP_InputField.CharacterValidation.Decimal)
         {
             // "n3" gives three decimals with group separators, so 1234.5 shows as "1,234.500" in
             // the current culture. The separators and decimal mark can interfere with numeric

@@ -11,7 +11,6 @@ using FreakTruck.MainScene;
 using Alnolix.Unity.MonoUnityObject.UI;
 using UnityEngine.UI;
 using FreakTruck.UI;
-using Alnolix.Unity.Input;
 using Alnolix.Unity.Sound;
 
 namespace FreakTruck.Garage
