@@ -1,0 +1,49 @@
+// Stand-in for Unity's UnityEngine.Rect: an axis-aligned 2-D rectangle from its corner and size.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Rect : IEquatable<Rect>
+    {
+        [SerializeField] float m_XMin;
+        [SerializeField] float m_YMin;
+        [SerializeField] float m_Width;
+        [SerializeField] float m_Height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            m_XMin = x; m_YMin = y; m_Width = width; m_Height = height;
+        }
+
+        public float x { get { return m_XMin; } set { m_XMin = value; } }
+        public float y { get { return m_YMin; } set { m_YMin = value; } }
+        public float width { get { return m_Width; } set { m_Width = value; } }
+        public float height { get { return m_Height; } set { m_Height = value; } }
+        public float xMax { get { return m_XMin + m_Width; } set { m_Width = value - m_XMin; } }
+        public float yMax { get { return m_YMin + m_Height; } set { m_Height = value - m_YMin; } }
+        public Vector2 size { get { return new Vector2(m_Width, m_Height); } }
+
+        public Vector2 center
+        {
+            get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
+            set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+        }
+
+        public static bool operator ==(Rect a, Rect b)
+        {
+            return a.m_XMin == b.m_XMin && a.m_YMin == b.m_YMin && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
+        }
+        public static bool operator !=(Rect a, Rect b) { return !(a == b); }
+
+        public bool Equals(Rect other) { return this == other; }
+        public override bool Equals(object other) { return other is Rect && Equals((Rect)other); }
+        public override int GetHashCode() { return m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1); }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+        }
+    }
+}
