@@ -83,7 +83,7 @@ namespace Alnolix.Unity.Core
                 UpdateManager.Current.RegisterLateFixedUpdate(this);
 
             if (autoRegisterEndOfFrame)
-                UpdateManager.Current.UnRegisterEndOfFrame(this);
+                UpdateManager.Current.RegisterEndOfFrame(this);
 
             isAwaked = true;
         }

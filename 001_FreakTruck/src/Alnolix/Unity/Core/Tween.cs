@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Alnolix.Unity.Loops;
 using Object = UnityEngine.Object;
 
 namespace Alnolix.Unity.Core

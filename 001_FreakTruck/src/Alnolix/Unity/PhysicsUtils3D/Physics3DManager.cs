@@ -37,13 +37,17 @@ namespace Alnolix.Unity.PhysicsUtils3D {
         }
 
         public IEnumerator BeforeFixedUpdate() {
-            CheckValues();
-            yield return -1f;
+            while (true) {
+                CheckValues();
+                yield return -1f;
+            }
         }
 
         public IEnumerator AfterFixedUpdate() {
-            CheckValues();
-            yield return -2f;
+            while (true) {
+                CheckValues();
+                yield return -2f;
+            }
         }
 
         private void CheckValues() {
