@@ -1,0 +1,12 @@
+// Stand-in for Unity's UnityEngine.EventSystems: the base of the UI components, and the event
+// system component (stored; no pointer or key events are sent here).
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+    }
+}
