@@ -183,9 +183,9 @@ namespace FyberPlugin
         public static event Action<RequestError> RequestFail;
         public static event Action<Ad> AdStarted;
         public static event Action<AdResult> AdFinished;
-#pragma warning disable 67 // never raised: with no network, no currency answer comes back
+#pragma warning disable 67, 414 // never raised: with no network, no currency answer comes back
         public static event Action<VirtualCurrencyResponse> VirtualCurrencySuccess;
-#pragma warning restore 67
+#pragma warning restore 67, 414
         public static event Action<VirtualCurrencyErrorResponse> VirtualCurrencyError;
 
         internal static void OnAdAvailable(Ad ad) { if (AdAvailable != null) AdAvailable(ad); }
@@ -194,6 +194,18 @@ namespace FyberPlugin
         internal static void OnAdStarted(Ad ad) { if (AdStarted != null) AdStarted(ad); }
         internal static void OnAdFinished(AdResult result) { if (AdFinished != null) AdFinished(result); }
         internal static void OnVirtualCurrencyError(VirtualCurrencyErrorResponse response) { if (VirtualCurrencyError != null) VirtualCurrencyError(response); }
+
+        /// <summary>Drops every handler (a new player starts with none).</summary>
+        internal static void Clear()
+        {
+            AdAvailable = null;
+            AdNotAvailable = null;
+            RequestFail = null;
+            AdStarted = null;
+            AdFinished = null;
+            VirtualCurrencySuccess = null;
+            VirtualCurrencyError = null;
+        }
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ namespace GooglePlayGames
 
     public class PlayGamesPlatform : ISocialPlatform
     {
-        private static PlayGamesPlatform instance;
+        internal static PlayGamesPlatform instance;
 
         private readonly PlayGamesLocalUser user = new PlayGamesLocalUser();
 
