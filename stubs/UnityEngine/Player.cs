@@ -158,7 +158,7 @@ namespace UnityEngine.StandIn
         /// <summary>
         /// Forgets all engine state: every object (DontDestroyOnLoad ones too) is destroyed, time,
         /// input, screen, scenes and their registered roots, loaded resources, layer names and the
-        /// log start afresh, and PlayerPrefs are read again from the (possibly new) persistent path.
+        /// log start afresh, as do the other stand-ins' settings (StandInState), and PlayerPrefs are read again from the (possibly new) persistent path.
         /// The game's own static fields are the caller's business.
         /// </summary>
         public static void Reset()
@@ -171,6 +171,7 @@ namespace UnityEngine.StandIn
             Screen.Reset();
             LayerMask.ResetNames();
             PlayerPrefs.Unload();
+            StandInState.Reset();
             log.Clear();
             FrameTime = 0.02f;
         }
