@@ -30,6 +30,7 @@ namespace UnityEngine
             m_SceneHandle = sceneHandle;
             Engine.gameObjects.Add(this);
             m_Transform = (Transform)Engine.CreateComponent(this, rectTransform ? typeof(RectTransform) : typeof(Transform));
+            m_Transform.m_GameObject = this;
             m_Components.Add(m_Transform);
         }
 
