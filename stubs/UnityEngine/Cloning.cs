@@ -128,6 +128,20 @@ namespace UnityEngine.StandIn
             if (receiver != null && !(target is ValueType)) receiver.OnAfterDeserialize();
         }
 
+        /// <summary>An engine type's dictionary or set: a new one with the same entries.</summary>
+        static object CopyCollection(object value, Type type)
+        {
+            if (!(value is IEnumerable)) return Skip;
+            try
+            {
+                return Activator.CreateInstance(type, value);
+            }
+            catch (MissingMethodException)
+            {
+                return Skip;
+            }
+        }
+
         object Copy(object value, Type type, bool userRules, int depth)
         {
             if (typeof(Object).IsAssignableFrom(type))
@@ -151,6 +165,8 @@ namespace UnityEngine.StandIn
             Type actual = value.GetType();
             if (actual.IsPrimitive || actual.IsEnum || actual == typeof(string)) return value;
             if (value is Delegate) return Skip;
+            if ((actual.IsArray || Serialization.IsList(actual)) && typeof(Delegate).IsAssignableFrom(Serialization.ElementType(actual)))
+                return Skip;
             if (actual.IsArray)
             {
                 Array source = (Array)value;
@@ -183,6 +199,7 @@ namespace UnityEngine.StandIn
             }
             if (depth >= Serialization.MaxDepth) return userRules ? null : Skip;
             Type made = userRules ? type : actual;
+            if (!userRules && Serialization.IsSystemType(actual)) return CopyCollection(value, actual);
             if (!userRules && !Serialization.IsEngineType(actual)) return Skip;
             object instance = Serialization.New(made);
             CopyFields(value, instance, depth + 1);

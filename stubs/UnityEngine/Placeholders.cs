@@ -5,7 +5,6 @@
 // one loaded asset, so cycles end. Placeholders of components are components on blank GameObjects
 // (children of the prefab's root when the asset is a prefab).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -119,16 +118,10 @@ namespace UnityEngine.StandIn
                 Object obj = value as Object;
                 return (object)obj != null && !obj.m_Destroyed ? obj : Placeholder(type);
             }
-            if (type == typeof(string)) return value ?? "";
+            if (type == typeof(string)) return "";
             if (type.IsPrimitive || type.IsEnum) return value;
-            if (type.IsArray || Serialization.IsList(type))
-            {
-                Type element = Serialization.ElementType(type);
-                IList list = (IList)value ?? (type.IsArray ? (IList)Array.CreateInstance(element, 0) : (IList)Activator.CreateInstance(type));
-                for (int i = 0; i < list.Count; i++)
-                    list[i] = Blank(list[i], element, depth + 1);
-                return list;
-            }
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            if (Serialization.IsList(type)) return Activator.CreateInstance(type);
             if (depth >= Serialization.MaxDepth) return value;
             if (value == null) value = Serialization.New(type);
             if (!Serialization.IsEngineType(type)) Fill(value, depth + 1);
