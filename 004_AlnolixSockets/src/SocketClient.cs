@@ -419,6 +419,9 @@ namespace Alnolix.Sockets
             // The same lock that ParseData uses, so appends and consumption never interleave.
             lock (recieveStream)
             {                
+                // A receive on a socket the client has already closed (or replaced) must not
+                // overwrite the reason CloseSocket was given.
+                if (s != socket) return;
                 if (e.SocketError == SocketError.Success)
                 {
                     // Zero bytes transferred is a graceful shutdown by the server. It is treated

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Alnolix.Sockets;
+using SocketServer;
+using Xunit;
+
+namespace Tests.Sockets
+{
+    public class SocketClientTests
+    {
+        private const int Timeout = 10000;
+
+        private readonly ManualResetEventSlim connected = new ManualResetEventSlim();
+        private readonly BlockingCollection<byte[]> packets = new BlockingCollection<byte[]>();
+        private readonly BlockingCollection<SocketErrorTypes> closes = new BlockingCollection<SocketErrorTypes>();
+        private readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
+
+        private T Attach<T>(T client) where T : SocketClient
+        {
+            client.DebugLog = log.Enqueue;
+            return client;
+        }
+
+        private SocketClient Connect(LoopbackServer server)
+        {
+            var client = Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+            client.Connect("127.0.0.1", server.Port);
+            Assert.True(connected.Wait(Timeout));
+            Assert.True(server.WaitForClients(1, Timeout));
+            return client;
+        }
+
+        private byte[] NextPacket()
+        {
+            Assert.True(packets.TryTake(out var packet, Timeout));
+            return packet;
+        }
+
+        private SocketErrorTypes NextClose()
+        {
+            Assert.True(closes.TryTake(out var type, Timeout));
+            return type;
+        }
+
+        private static byte[] Bytes(int count, int seed)
+        {
+            return Enumerable.Range(seed, count).Select(i => (byte)i).ToArray();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool StepUntil(Coroutine coroutine, Func<bool> done)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(Timeout);
+            while (!done() && DateTime.Now < deadline)
+            {
+                coroutine.Step();
+                Thread.Sleep(1);
+            }
+            return done();
+        }
+
+        [Fact]
+        public void SendPacket_ComesBackWholeThroughOnReceivePacket()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                // longer than 255 for both length bytes, and than one 512-byte read
+                var payload = Bytes(700, 3);
+                client.SendPacket(payload);
+
+                Assert.True(server.Received.TryTake(out var received, Timeout));
+                Assert.Equal(payload, received);
+                Assert.Equal(payload, NextPacket());
+                client.CloseSocket(SocketErrorTypes.Success);
+            }
+        }
+
+        [Fact]
+        public void ReceivedBytes_AreCutIntoWholePacketsWhenJoinedOrSplit()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                var first = LoopbackServer.Frame(Bytes(5, 0));
+                var split = LoopbackServer.Frame(Bytes(300, 7));
+
+                server.SendRaw(first.Concat(split.Take(1)).ToArray());
+                Thread.Sleep(50);
+                server.SendRaw(split.Skip(1).Take(100).ToArray());
+                Thread.Sleep(50);
+                server.SendRaw(split.Skip(101).ToArray());
+
+                Assert.Equal(Bytes(5, 0), NextPacket());
+                Assert.Equal(Bytes(300, 7), NextPacket());
+                Assert.False(packets.TryTake(out _, 100));
+                client.CloseSocket(SocketErrorTypes.Success);
+            }
+        }
+
+        [Fact]
+        public void SendRawBytes_GoesOutWithoutAPrefix()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                client.SendRawBytes(new byte[] { 3, 0, 10, 20, 30 });
+                Assert.True(server.Received.TryTake(out var received, Timeout));
+                Assert.Equal(new byte[] { 10, 20, 30 }, received);
+                client.CloseSocket(SocketErrorTypes.Success);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, SocketErrorTypes.Success)]
+        [InlineData(true, SocketErrorTypes.LostConnection)]
+        public void OnDisconnect_TellsAClientCloseFromAServerDrop(bool serverDrops, SocketErrorTypes reason)
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                if (serverDrops) server.DropClients();
+                else client.CloseSocket(SocketErrorTypes.Success);
+
+                Assert.Equal(reason, NextClose());
+                Assert.False(client.Connected);
+                Assert.False(closes.TryTake(out _, 200));
+            }
+        }
+
+        [Fact]
+        public void RefusedConnect_IsRetriedUpToTheLimit()
+        {
+            var client = Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+            client.RetryConnectLimit = 3;
+            client.ConnectInterval = 0;
+            client.Connect("127.0.0.1", FreePort());
+
+            Assert.Equal(SocketErrorTypes.LostConnection, NextClose());
+            Assert.False(connected.IsSet);
+            Assert.Equal(3, log.Count(line => line.Contains("TryConnect")));
+        }
+
+        [Fact]
+        public void WebPlayerClient_RunsOnSteppedCoroutines()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Attach(new WebPlayerSocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+                client.Connect("127.0.0.1", server.Port);
+                Coroutine.Run(client.Connecting(0));
+                Assert.True(connected.Wait(Timeout));
+
+                var parse = new Coroutine(client.ParseDataProcess());
+                server.SendRaw(LoopbackServer.Frame(Bytes(3, 1)).Concat(LoopbackServer.Frame(Bytes(4, 2))).ToArray());
+                Assert.True(StepUntil(parse, () => packets.Count == 2));
+                Assert.Equal(Bytes(3, 1), NextPacket());
+                Assert.Equal(Bytes(4, 2), NextPacket());
+
+                client.CloseSocket(SocketErrorTypes.Success);
+                Assert.True(StepUntil(parse, () => closes.Count == 1));
+                Assert.Equal(SocketErrorTypes.Success, NextClose());
+                Assert.False(parse.Step());
+            }
+        }
+
+        [Fact]
+        public void WebPlayerClient_RefusedConnectClosesWithoutRetry()
+        {
+            var client = Attach(new WebPlayerSocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+            client.Connect("127.0.0.1", FreePort());
+            Coroutine.Run(client.Connecting(0));
+            Assert.True(StepUntil(new Coroutine(client.ParseDataProcess()), () => closes.Count == 1));
+
+            Assert.Equal(SocketErrorTypes.LostConnection, NextClose());
+            Assert.False(connected.IsSet);
+            Assert.Equal(1, log.Count(line => line.Contains("TryConnect")));
+        }
+    }
+}
