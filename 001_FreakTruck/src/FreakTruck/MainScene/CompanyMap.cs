@@ -153,9 +153,9 @@ namespace FreakTruck.MainScene
 			Vector2 startPosition = scroll.normalizedPosition;
 			Vector2 targetPosition = startPosition;
 			if (scroll.horizontal)
-				targetPosition.x = ScrollPosition(pointPosition.x, contentRect.xMin, contentRect.width, viewRect.width);
+				targetPosition.x = ScrollPosition(pointPosition.x, contentRect.x, contentRect.width, viewRect.width);
 			if (scroll.vertical)
-				targetPosition.y = ScrollPosition(pointPosition.y, contentRect.yMin, contentRect.height, viewRect.height);
+				targetPosition.y = ScrollPosition(pointPosition.y, contentRect.y, contentRect.height, viewRect.height);
 
 			float timer = 0f;
 			while (timer < 1f && scrollPoint == point)
