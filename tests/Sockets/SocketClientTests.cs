@@ -162,6 +162,7 @@ namespace Tests.Sockets
                 client.Connect("127.0.0.1", server.Port);
                 Coroutine.Run(client.Connecting(0));
                 Assert.True(connected.Wait(Timeout));
+                Assert.True(server.WaitForClients(1, Timeout));
 
                 var parse = new Coroutine(client.ParseDataProcess());
                 server.SendRaw(LoopbackServer.Frame(Bytes(3, 1)).Concat(LoopbackServer.Frame(Bytes(4, 2))).ToArray());
