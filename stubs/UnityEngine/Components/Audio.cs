@@ -4,6 +4,8 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
+        /// <summary>Seconds; a blank clip loaded from Resources is 0 long (clips aren't shipped).</summary>
+        public float length { get; internal set; }
     }
 
     public sealed class AudioListener : Behaviour
@@ -22,6 +24,9 @@ namespace UnityEngine
         public bool loop { get; set; }
 
         public bool playOnAwake { get; set; } = true;
+
+        /// <summary>The play position in seconds, as last set (nothing plays here).</summary>
+        public float time { get; set; }
 
         /// <summary>From Play until Stop.</summary>
         public bool isPlaying { get; private set; }

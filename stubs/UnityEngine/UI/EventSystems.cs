@@ -9,4 +9,10 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
     }
+
+    /// <summary>A pointer event as a drag handler receives it; only tests create them here.</summary>
+    public class PointerEventData
+    {
+        public Vector2 delta { get; set; }
+    }
 }

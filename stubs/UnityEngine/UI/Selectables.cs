@@ -113,5 +113,27 @@ namespace UnityEngine.UI
         }
 
         public Vector2 velocity { get; set; }
+
+        public RectTransform viewport { get; set; }
+
+        public bool horizontal { get; set; } = true;
+
+        public bool vertical { get; set; } = true;
+
+        public virtual void OnBeginDrag(PointerEventData eventData)
+        {
+            velocity = Vector2.zero;
+        }
+
+        /// <summary>Moves the content by the drag along the axes that scroll; no inertia here.</summary>
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (content != null)
+                content.anchoredPosition += new Vector2(horizontal ? eventData.delta.x : 0f, vertical ? eventData.delta.y : 0f);
+        }
+
+        public virtual void OnEndDrag(PointerEventData eventData)
+        {
+        }
     }
 }
