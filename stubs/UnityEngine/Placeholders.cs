@@ -24,7 +24,7 @@ namespace UnityEngine.StandIn
                 return new GameObject(name, SceneRegistry.AssetHandle, false);
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = new GameObject(name, SceneRegistry.AssetHandle, type == typeof(RectTransform));
+                GameObject go = new GameObject(name, SceneRegistry.AssetHandle, OnRect(type));
                 Placeholders placeholders = new Placeholders(go.m_Transform);
                 Component component = placeholders.AddTo(go, type);
                 if ((object)component != null) placeholders.Fill(component, 0);
@@ -59,6 +59,15 @@ namespace UnityEngine.StandIn
         {
             Object found;
             if (made.TryGetValue(type, out found)) return found;
+            if (type.IsAbstract && typeof(Component).IsAssignableFrom(type) && Serialization.IsEngineType(type))
+            {
+                // A field of an abstract engine type (TMP_Text, Graphic...) holds one of its concrete kinds.
+                Type concrete = ConcreteKind(type);
+                if (concrete == null) return null;
+                found = Placeholder(concrete);
+                made[type] = found;
+                return found;
+            }
             if (type.IsAbstract || type == typeof(Object) || type == typeof(Component) || type == typeof(Behaviour)
                 || type == typeof(MonoBehaviour) || type == typeof(ScriptableObject))
                 return null;
@@ -70,7 +79,7 @@ namespace UnityEngine.StandIn
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = NewGameObject(type.Name, type == typeof(RectTransform));
+                GameObject go = NewGameObject(type.Name, OnRect(type));
                 Component component = AddTo(go, type);
                 if ((object)component != null) Fill(component, 0);
                 return component;
@@ -78,6 +87,22 @@ namespace UnityEngine.StandIn
             Object obj = MakeObject(type);
             if ((object)obj != null) obj.name = type.Name;
             return obj;
+        }
+
+        /// <summary>UI elements live on RectTransforms.</summary>
+        static bool OnRect(Type type)
+        {
+            return type == typeof(RectTransform) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type);
+        }
+
+        static Type ConcreteKind(Type type)
+        {
+            Type result = null;
+            foreach (Type t in type.Assembly.GetTypes())
+                if (!t.IsAbstract && !t.IsGenericTypeDefinition && type.IsAssignableFrom(t)
+                    && (result == null || string.CompareOrdinal(t.FullName, result.FullName) < 0))
+                    result = t;
+            return result;
         }
 
         Object MakeObject(Type type)

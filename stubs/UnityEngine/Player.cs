@@ -92,6 +92,15 @@ namespace UnityEngine.StandIn
             SceneRegistry.RegisterRoot(sceneName, rootComponentType);
         }
 
+        /// <summary>
+        /// The asset at this Resources path, put in the build (a blank placeholder unless shipped),
+        /// even where a numbered series would end before it; a test fills in what the asset would hold.
+        /// </summary>
+        public static T AddAsset<T>(string path) where T : Object
+        {
+            return (T)Resources.Load(path, typeof(T), true);
+        }
+
         /// <summary>Names a layer, as the project's layer settings would.</summary>
         public static void SetLayerName(int layer, string name) { LayerMask.names[layer] = name; }
 

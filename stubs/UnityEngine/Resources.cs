@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.Resources and TextAsset. A data file that ships with the game
 // (under Application.streamingAssetsPath, with one of Unity's text-asset extensions) loads as a
-// TextAsset for real; any other asset is a blank placeholder of the asked type (Placeholders.cs).
+// TextAsset for real; any other asset is a blank placeholder of the asked type (Placeholders.cs),
+// except the later members of a numbered series, which are missing (LaterInSeries).
 // A path loads the same object until it is unloaded; LoadAsync finishes on the next frame.
 using System;
 using System.Collections.Generic;
@@ -36,6 +37,12 @@ namespace UnityEngine
 
         internal static Object Load(string path, Type type)
         {
+            return Load(path, type, false);
+        }
+
+        /// <summary>inBuild: the host or a test puts the asset in the build even if it is a later member of a series.</summary>
+        internal static Object Load(string path, Type type, bool inBuild)
+        {
             string key = type.FullName + "|" + path;
             Object asset;
             if (loaded.TryGetValue(key, out asset) && !asset.m_Destroyed) return asset;
@@ -46,12 +53,37 @@ namespace UnityEngine
                 asset = file != null ? new TextAsset(File.ReadAllBytes(file)) : new TextAsset();
                 asset.name = name;
             }
+            else if (!inBuild && LaterInSeries(path))
+            {
+                return null;
+            }
             else
             {
                 asset = Placeholders.CreateAsset(type, name);
             }
             loaded[key] = asset;
             return asset;
+        }
+
+        /// <summary>
+        /// The game finds some assets by counting (road1, road2, ... or Musics/1/, Musics/2/, ...)
+        /// until one is missing. None of them ships, so of each such series only number 1 is there,
+        /// unless the host or a test put a later one in the build (Player.AddAsset).
+        /// </summary>
+        static bool LaterInSeries(string path)
+        {
+            string[] parts = path.Split('/');
+            for (int i = 0; i < parts.Length; i++)
+            {
+                string part = parts[i];
+                int start = part.Length;
+                while (start > 0 && char.IsDigit(part[start - 1])) start--;
+                long number;
+                bool counted = i == parts.Length - 1 || start == 0;
+                if (counted && start < part.Length && long.TryParse(part.Substring(start), out number) && number > 1)
+                    return true;
+            }
+            return false;
         }
 
         static string FindDataFile(string path)

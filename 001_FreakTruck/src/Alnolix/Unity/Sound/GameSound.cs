@@ -28,6 +28,7 @@ namespace Alnolix.Unity.Sound
         float loopTime;
         float playTime;
         float timePosition;
+        int beginFrame;
         bool isDestroyed;
 
         /// <summary>
@@ -106,6 +107,7 @@ namespace Alnolix.Unity.Sound
             source.pitch = pitch;
             source.loop = loopTime != 0;
             source.Play();
+            beginFrame = Time.frameCount;
 
             UpdateManager.Current.RegisterUpdate(this);
             updateEnable = true;
@@ -119,7 +121,8 @@ namespace Alnolix.Unity.Sound
 
         public override void OnUpdate()
         {
-            if (isDestroyed || AudioListener.pause)
+            // A sound begun during this frame's updates has not played yet.
+            if (isDestroyed || AudioListener.pause || Time.frameCount == beginFrame)
                 return;
 
             float deltaTime = Time.unscaledDeltaTime;

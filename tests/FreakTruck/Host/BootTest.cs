@@ -1,0 +1,167 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Alnolix.Unity.Core;
+using Alnolix.Utils;
+using FreakTruck;
+using FreakTruck.Base;
+using FreakTruck.UI;
+using NativeServicesUtils;
+using Tests.FreakTruck.Engine;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace Tests.FreakTruck.Host
+{
+    /// <summary>
+    /// Base of the tests that start the game the way its host does (FreakTruck.Host.Program.Start):
+    /// each test starts from a reset player, a fresh save folder and the game's statics as a new
+    /// process has them. Boot(scene) supplies the prefab content the boot needs, loads the scene and
+    /// runs frames until GameManager is initiated and the scene's PrepareScene has ended.
+    /// </summary>
+    public abstract class BootTest : EngineTest
+    {
+        /// <summary>The achievements GameStatistic reports progress to when it reads the save.</summary>
+        static readonly string[] achievementIds =
+        {
+            "simpleCrate10", "simpleCrate100", "metalCrate10", "metalCrate100", "diamondCrate10", "diamondCrate100",
+            "openGoldCrate", "destroyLightCars1000", "destroyLightCars10000", "destroyHeavyCars100", "destroyHeavyCars1000",
+            "destroyHumans100", "destroyHumans1000", "destroyHumans10000", "destroyGold10", "destroyGold100",
+            "upgradeAllBonuses", "allDailyMissions", "spentMoney10000", "spentMoney100000", "spentMoney1000000",
+            "spentSpanners100", "spentSpanners1000", "spentSpanners10000", "campaignMissions15", "campaignMissions30",
+            "campaignMissions45", "buyCars5", "buyAllAddons"
+        };
+
+        protected BootTest()
+        {
+            ResetGame();
+        }
+
+        /// <summary>Sets the game's static fields back to what a new process starts with.</summary>
+        protected static void ResetGame()
+        {
+            GameStatics.Restore();
+        }
+
+        /// <summary>
+        /// Fills the blank prefabs with what the boot reads from them and the build doesn't ship:
+        /// the GameManager prefab's locations (the free ride's first, TownLevel3), one car and the
+        /// achievements; the DailyMissions asset with the values a new one holds; the car's base stats.
+        /// </summary>
+        protected static void SupplyContent()
+        {
+            GameManager prefab = Resources.Load<GameManager>("FreakTruck/GameManager");
+            prefab.gameLocations = new[] { new GameManager.GameLocation { id = "TownLevel3", name = "Town", colorSchemes = new[] { ColorSchemeType.Red } } };
+            prefab.playerCars = new[] { new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" } };
+            prefab.gameAchievements = achievementIds.Select(id => new ServiceManager.GameAchievement { gameId = id, serviceId = id, stages = 10 }).ToArray();
+
+            DailyMissions daily = Resources.Load<DailyMissions>("FreakTruck/DailyMissions");
+            DailyMissions fresh = new DailyMissions();
+            daily.distanceValues = fresh.distanceValues;
+            daily.destroyHumansValues = fresh.destroyHumansValues;
+            daily.destroyLightCarsValues = fresh.destroyLightCarsValues;
+            daily.destroyHeavyCarsValues = fresh.destroyHeavyCarsValues;
+            daily.getMoneyValues = fresh.getMoneyValues;
+            daily.useBonusValues = fresh.useBonusValues;
+            daily.destroyBonusHeavyCarValues = fresh.destroyBonusHeavyCarValues;
+            daily.destroySkillHeavyCarValues = fresh.destroySkillHeavyCarValues;
+
+            PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
+            car.vehicleHealth = 100;
+            car.baseRegeneration = 2;
+            car.baseSkillCharge = 50;
+        }
+
+        /// <summary>
+        /// Starts the game from the scene as the host does, on the save folder of this test, and runs
+        /// frames until GameManager is initiated and the scene's PrepareScene has ended. True if it
+        /// ended without an exception. sceneContent, if given, runs once the scene's root has woken
+        /// (before its PrepareScene goes past the boot), to put in what the scene would hold.
+        /// </summary>
+        protected static bool Boot(string scene, Action sceneContent = null, int maxFrames = 2000)
+        {
+            SupplyContent();
+            global::FreakTruck.Host.Program.Start(scene, Player.PersistentDataPath);
+            Player.Frame();
+            if (sceneContent != null) sceneContent();
+            bool seen = false;
+            Player.RunUntil(() => (seen |= Preparing()) && !Preparing(), maxFrames);
+            bool failed = Player.Log.Any(e => e.type == LogType.Exception && e.message.Contains("PrepareScene()"));
+            return seen && !Preparing() && !failed && GameManager.Current.Initiated;
+        }
+
+        /// <summary>
+        /// A text field of its own (the blank scene gives every text field of a scene manager the same
+        /// placeholder, as it gives one placeholder per type).
+        /// </summary>
+        protected static FakeShadowedText NewText()
+        {
+            FakeShadowedText text = new GameObject("text").AddComponent<FakeShadowedText>();
+            text.generalText = text.gameObject.AddComponent<TextMeshProUGUI>();
+            text.shadowTexts = new TMP_Text[0];
+            return text;
+        }
+
+        /// <summary>Quits the game and starts a new process on the same save folder (not booted yet).</summary>
+        protected static void Restart()
+        {
+            string save = Player.PersistentDataPath;
+            Player.Quit();
+            Player.Reset();
+            Player.EchoLog = false;
+            Player.PersistentDataPath = save;
+            ResetGame();
+        }
+
+        /// <summary>Whether a scene manager's PrepareScene is among the running actions.</summary>
+        static bool Preparing()
+        {
+            object updateManager = typeof(UpdateManager).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            if (updateManager == null) return false;
+            IDictionary actions = (IDictionary)typeof(UpdateManager).GetField("actions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updateManager);
+            return actions.Keys.Cast<object>().Any(e => e.GetType().Name.StartsWith("<PrepareScene>"));
+        }
+    }
+
+    /// <summary>
+    /// Every static field of the game's assemblies as a new process has it (singletons, loaded texts,
+    /// combos, statistics, daily missions...), taken when the tests load, before any test runs, and
+    /// put back by Restore (collections as copies, so a test's changes don't reach the next).
+    /// </summary>
+    static class GameStatics
+    {
+        static readonly List<KeyValuePair<FieldInfo, object>> initial = new List<KeyValuePair<FieldInfo, object>>();
+
+        [ModuleInitializer]
+        internal static void Take()
+        {
+            foreach (Type type in new[] { typeof(GameManager).Assembly, typeof(Variables).Assembly }.SelectMany(a => a.GetTypes()))
+            {
+                if (type.ContainsGenericParameters || type.IsEnum) continue;
+                RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!field.IsLiteral && !field.IsInitOnly)
+                        initial.Add(new KeyValuePair<FieldInfo, object>(field, Copy(field.GetValue(null))));
+            }
+        }
+
+        internal static void Restore()
+        {
+            foreach (KeyValuePair<FieldInfo, object> field in initial)
+                field.Key.SetValue(null, Copy(field.Value));
+        }
+
+        static object Copy(object value)
+        {
+            if (value is Array array) return array.Clone();
+            if (value == null || value.GetType().Namespace != "System.Collections.Generic") return value;
+            Type items = value.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+            ConstructorInfo copy = items == null ? null : value.GetType().GetConstructor(new[] { items });
+            return copy == null ? value : copy.Invoke(new[] { value });
+        }
+    }
+}
