@@ -36,6 +36,17 @@ namespace FreakTruck.Base
 			traveledDistance = 0;
 		}
 
+		/// <summary>
+		/// GameOver stops a running bonus without reporting it as used, so a bonus cut short by the
+		/// crash starts the distance over here, before a repair lets the ride go on.
+		/// </summary>
+		public override void OnPlayerDie ()
+		{
+			if (BaseBonus.usedBonus != null) {
+				traveledDistance = 0;
+			}
+		}
+
 		public override float Progress {
 			get {
 				return traveledDistance / needDistance;
