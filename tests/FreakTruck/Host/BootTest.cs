@@ -51,29 +51,39 @@ namespace Tests.FreakTruck.Host
         /// Fills the blank prefabs with what the boot reads from them and the build doesn't ship:
         /// the GameManager prefab's locations (the free ride's first, TownLevel3), one car and the
         /// achievements; the DailyMissions asset with the values a new one holds; the car's base stats.
+        /// Only what is still blank is filled, so what a test set on the loaded prefabs before stays.
         /// </summary>
         protected static void SupplyContent()
         {
             GameManager prefab = Resources.Load<GameManager>("FreakTruck/GameManager");
-            prefab.gameLocations = new[] { new GameManager.GameLocation { id = "TownLevel3", name = "Town", colorSchemes = new[] { ColorSchemeType.Red } } };
-            prefab.playerCars = new[] { new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" } };
-            prefab.gameAchievements = achievementIds.Select(id => new ServiceManager.GameAchievement { gameId = id, serviceId = id, stages = 10 }).ToArray();
+            if (prefab.gameLocations.Length == 0)
+                prefab.gameLocations = new[] { new GameManager.GameLocation { id = "TownLevel3", name = "Town", colorSchemes = new[] { ColorSchemeType.Red } } };
+            if (prefab.playerCars.Length == 0)
+                prefab.playerCars = new[] { new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" } };
+            if (prefab.gameAchievements.Length == 0)
+                prefab.gameAchievements = achievementIds.Select(id => new ServiceManager.GameAchievement { gameId = id, serviceId = id, stages = 10 }).ToArray();
 
             DailyMissions daily = Resources.Load<DailyMissions>("FreakTruck/DailyMissions");
-            DailyMissions fresh = new DailyMissions();
-            daily.distanceValues = fresh.distanceValues;
-            daily.destroyHumansValues = fresh.destroyHumansValues;
-            daily.destroyLightCarsValues = fresh.destroyLightCarsValues;
-            daily.destroyHeavyCarsValues = fresh.destroyHeavyCarsValues;
-            daily.getMoneyValues = fresh.getMoneyValues;
-            daily.useBonusValues = fresh.useBonusValues;
-            daily.destroyBonusHeavyCarValues = fresh.destroyBonusHeavyCarValues;
-            daily.destroySkillHeavyCarValues = fresh.destroySkillHeavyCarValues;
+            if (daily.distanceValues.Length == 0)
+            {
+                DailyMissions fresh = new DailyMissions();
+                daily.distanceValues = fresh.distanceValues;
+                daily.destroyHumansValues = fresh.destroyHumansValues;
+                daily.destroyLightCarsValues = fresh.destroyLightCarsValues;
+                daily.destroyHeavyCarsValues = fresh.destroyHeavyCarsValues;
+                daily.getMoneyValues = fresh.getMoneyValues;
+                daily.useBonusValues = fresh.useBonusValues;
+                daily.destroyBonusHeavyCarValues = fresh.destroyBonusHeavyCarValues;
+                daily.destroySkillHeavyCarValues = fresh.destroySkillHeavyCarValues;
+            }
 
             PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
-            car.vehicleHealth = 100;
-            car.baseRegeneration = 2;
-            car.baseSkillCharge = 50;
+            if (car.vehicleHealth == 0)
+            {
+                car.vehicleHealth = 100;
+                car.baseRegeneration = 2;
+                car.baseSkillCharge = 50;
+            }
         }
 
         /// <summary>
