@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using FreakTruck;
+using FreakTruck.Base;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Level
+{
+    public class RunTests : LevelTest
+    {
+        [Fact]
+        public void J35_TheRunIsBuiltFromTheSavedCarAddonsPowerUpsAndLevelOptions()
+        {
+            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex1");
+            addon.healthMultiply = 1.5f;
+            addon.startSpeedMultiply = 2f;
+            addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Dash, openSkill = true } };
+            GameManager.SetSelectedAddons("Car1", new Dictionary<BaseAddon.AddonPositions, string> { { BaseAddon.AddonPositions.Roof, "ex1" } });
+            GameManager.SetPowerUpLevel("Nitro", 3);
+            Directory.CreateDirectory(Path.Combine(Player.PersistentDataPath, Location));
+            File.WriteAllText(Path.Combine(Player.PersistentDataPath, Location, "levelData.txt"), "{\"version\":10,\"startPlayerSpeed\":9,\"startDifficulty\":60}");
+
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+
+            LevelManager level = Level;
+            Assert.True(level.freeMode);
+            Assert.Equal(Location, level.locationLoader.locationId);
+            Assert.Equal(9f, level.levelOptions.startPlayerSpeed);
+            Assert.Equal(60, level.levelOptions.startDifficulty);
+            Assert.Equal(18f, level.player.StartPlayerSpeed);
+            Assert.Equal(150f, level.player.maxHealth);
+            Assert.Equal(SkillType.Dash, level.currentSkillType);
+            Assert.Equal(3f, level.bonusDict[BonusType.Nitro].bonusLevel);
+            Assert.True(level.locationLoader.LocationLoaded);
+            Assert.Equal(4, level.locationLoader.buildings.Count);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+
+        [Fact]
+        public void J36_TheRoadIsGeneratedAheadAndRecycledBehindWithTrafficAndRampingDifficulty()
+        {
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+            float difficulty = level.difficulty;
+            float speed = level.speedMultiplier;
+
+            Player.Run(500);
+
+            Assert.True(level.playerPos.z > 50);
+            Assert.True(level.lastSpawnerRoad.SelfTransform.position.z + level.lastSpawnerRoad.EndBound > level.playerPos.z + 10);
+            Assert.InRange(level.spawnedRoads.Count, 2, 5);
+            Assert.All(level.spawnedRoads, r => Assert.True(r.SelfTransform.position.z + r.EndBound > level.playerPos.z - r.EndBound - 4));
+            Assert.NotEmpty(level.spawnedCars);
+            Assert.NotEmpty(level.spawnedHumans);
+            Assert.True(level.difficulty > difficulty);
+            Assert.True(level.speedMultiplier > speed);
+            Assert.InRange(level.playerPos.z - 1 - level.playerPoints, 0f, 1f);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    }
+}
