@@ -32,13 +32,14 @@ namespace FreakTruck.UI
 		}
 
 		/// <summary>
-		/// Read from the first shadow; setting it colours every shadow.
+		/// Read from the first shadow (clear for a label without shadows); setting it colours every
+		/// shadow.
 		/// </summary>
 		public Color ShadowColor
 		{
 			get
 			{
-				return shadowTexts[0].color;
+				return shadowTexts.Length > 0 ? shadowTexts[0].color : Color.clear;
 			}
 			set
 			{

@@ -1,0 +1,75 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using FreakTruck;
+using FreakTruck.Garage;
+using FreakTruck.MainScene;
+using FreakTruck.UI;
+using Alnolix.Unity.Core;
+using Tests.FreakTruck.Host;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace Tests.FreakTruck.Global
+{
+    /// <summary>
+    /// Base of the tests of GameManager's windows and services. A blank prefab or scene gives all
+    /// fields of one type the same placeholder (every window of GameManager would be one window),
+    /// so the windows, buttons, texts, animations, images and canvases of the GameManager prefab
+    /// and the buttons of the scene get one object each, as the prefab and the scene hold them.
+    /// </summary>
+    public abstract class GlobalTest : BootTest
+    {
+        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas) };
+
+        protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
+
+        protected static GameManager Game { get { return GameManager.Current; } }
+
+        /// <summary>Gives each field of owner of one of these types a blank object of its own, under owner.</summary>
+        protected static void OwnParts(Component owner, params Type[] types)
+        {
+            foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                if (types.Contains(field.FieldType))
+                {
+                    UnityEngine.Object blank = Resources.Load("Parts/" + owner.GetType().Name + "/" + field.Name + "/part", field.FieldType);
+                    field.SetValue(owner, UnityEngine.Object.Instantiate(blank, owner.transform));
+                }
+        }
+
+        /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons each their own.</summary>
+        protected static bool BootWithParts(string scene, Action sceneContent = null)
+        {
+            OwnParts(Prefab, gameManagerParts);
+            return Boot(scene, () =>
+            {
+                OwnParts(SceneRoot(scene), typeof(BaseGarageButton));
+                if (sceneContent != null) sceneContent();
+            });
+        }
+
+        static Component SceneRoot(string scene)
+        {
+            if (scene == "Main") return MainSceneManager.Current;
+            if (scene == "Garage") return GarageManager.Current;
+            return LevelManager.Current;
+        }
+
+        protected static void Press(BaseGarageButton button)
+        {
+            button.button.Press();
+        }
+
+        /// <summary>Runs frames until the window has opened (or closed) and its animation ended.</summary>
+        protected static bool WaitWindow(UIWindow window, bool open = true, int maxFrames = 200)
+        {
+            return Player.RunUntil(() => window.gameObject.activeSelf == open && !window.windowAnim.IsPlaying, maxFrames);
+        }
+
+        protected static string Text(FakeShadowedText field)
+        {
+            return field.generalText.text;
+        }
+    }
+}
