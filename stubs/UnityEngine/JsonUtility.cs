@@ -98,6 +98,26 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Sets the fields the JSON names on an existing object (also a MonoBehaviour or ScriptableObject).</summary>
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            if (objectToOverwrite == null) throw new ArgumentNullException("objectToOverwrite");
+            if (string.IsNullOrWhiteSpace(json)) return;
+            JsonDocument doc;
+            try
+            {
+                doc = JsonDocument.Parse(json);
+            }
+            catch (JsonException e)
+            {
+                throw new ArgumentException("JSON parse error: " + e.Message);
+            }
+            using (doc)
+            {
+                if (doc.RootElement.ValueKind == JsonValueKind.Object) ReadFields(doc.RootElement, objectToOverwrite);
+            }
+        }
+
         static object Read(JsonElement e, Type type, object existing)
         {
             try
@@ -130,12 +150,7 @@ namespace UnityEngine
                 }
                 if (e.ValueKind != JsonValueKind.Object) return existing;
                 object target = existing ?? Serialization.New(type);
-                foreach (FieldInfo f in Serialization.Fields(target.GetType()))
-                {
-                    JsonElement value;
-                    if (e.TryGetProperty(f.Name, out value))
-                        f.SetValue(target, Read(value, f.FieldType, f.GetValue(target)));
-                }
+                ReadFields(e, target);
                 return target;
             }
             catch (FormatException)
@@ -145,6 +160,16 @@ namespace UnityEngine
             catch (OverflowException)
             {
                 return existing;
+            }
+        }
+
+        static void ReadFields(JsonElement e, object target)
+        {
+            foreach (FieldInfo f in Serialization.Fields(target.GetType()))
+            {
+                JsonElement value;
+                if (e.TryGetProperty(f.Name, out value))
+                    f.SetValue(target, Read(value, f.FieldType, f.GetValue(target)));
             }
         }
     }

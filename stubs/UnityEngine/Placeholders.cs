@@ -3,8 +3,10 @@
 // them: strings "", [Serializable] class fields filled with new instances, arrays and lists empty,
 // and fields that hold engine objects filled with blank placeholders in turn, one per type within
 // one loaded asset, so cycles end. Placeholders of components are components on blank GameObjects
-// (children of the prefab's root when the asset is a prefab).
+// (children of the prefab's root when the asset is a prefab). An asset whose data ships (Resources.cs)
+// gets that data over its root object's blank fields, then blanks for what the data left empty.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -17,8 +19,11 @@ namespace UnityEngine.StandIn
 
         Placeholders(Transform root) { this.root = root; }
 
-        /// <summary>A blank asset outside every scene (a prefab's root object, or a data asset).</summary>
-        internal static Object CreateAsset(Type type, string name)
+        /// <summary>
+        /// A blank asset outside every scene (a prefab's root object, or a data asset); data, if the
+        /// asset's data ships, is the JSON of its root object's fields.
+        /// </summary>
+        internal static Object CreateAsset(Type type, string name, string data)
         {
             if (type == typeof(GameObject))
                 return new GameObject(name, SceneRegistry.AssetHandle, false);
@@ -27,11 +32,11 @@ namespace UnityEngine.StandIn
                 GameObject go = new GameObject(name, SceneRegistry.AssetHandle, OnRect(type));
                 Placeholders placeholders = new Placeholders(go.m_Transform);
                 Component component = placeholders.AddTo(go, type);
-                if ((object)component != null) placeholders.Fill(component, 0);
+                if ((object)component != null) placeholders.FillAsset(component, data);
                 return component;
             }
-            Placeholders data = new Placeholders(null);
-            Object asset = data.MakeObject(type);
+            Placeholders placeholder = new Placeholders(null);
+            Object asset = placeholder.MakeObject(type, data);
             if ((object)asset != null) asset.name = name;
             return asset;
         }
@@ -39,7 +44,7 @@ namespace UnityEngine.StandIn
         /// <summary>A registered scene root: a blank placeholder moved into the scene and woken.</summary>
         internal static void CreateSceneRoot(Type type, int sceneHandle)
         {
-            Component component = CreateAsset(type, type.Name) as Component;
+            Component component = CreateAsset(type, type.Name, null) as Component;
             if ((object)component == null) return;
             GameObject go = component.m_GameObject;
             go.m_SceneHandle = sceneHandle;
@@ -105,12 +110,12 @@ namespace UnityEngine.StandIn
             return result;
         }
 
-        Object MakeObject(Type type)
+        Object MakeObject(Type type, string data = null)
         {
             if (type.IsAbstract) return null;
             Object obj = (Object)Serialization.New(type);
             made[type] = obj;
-            Fill(obj, 0);
+            FillAsset(obj, data);
             if (obj is ScriptableObject)
             {
                 Messages.Send(obj, "Awake", null, false);
@@ -126,30 +131,49 @@ namespace UnityEngine.StandIn
             return go;
         }
 
-        /// <summary>Fills the script fields (the engine's own types keep what they construct).</summary>
-        void Fill(object target, int depth)
+        /// <summary>Blank fields, then the shipped data over them, then blanks for what it left empty.</summary>
+        void FillAsset(Object asset, string data)
+        {
+            Fill(asset, 0, false);
+            if (data == null) return;
+            JsonUtility.FromJsonOverwrite(data, asset);
+            Fill(asset, 0, true);
+        }
+
+        /// <summary>
+        /// Fills the script fields (the engine's own types keep what they construct); keep: strings,
+        /// arrays and lists already there stay (the elements are filled in turn).
+        /// </summary>
+        void Fill(object target, int depth, bool keep = false)
         {
             foreach (FieldInfo f in Serialization.Fields(target.GetType()))
             {
                 if (Serialization.IsEngineType(f.DeclaringType)) continue;
-                f.SetValue(target, Blank(f.GetValue(target), f.FieldType, depth));
+                f.SetValue(target, Blank(f.GetValue(target), f.FieldType, depth, keep));
             }
         }
 
-        object Blank(object value, Type type, int depth)
+        object Blank(object value, Type type, int depth, bool keep)
         {
             if (typeof(Object).IsAssignableFrom(type))
             {
                 Object obj = value as Object;
                 return (object)obj != null && !obj.m_Destroyed ? obj : Placeholder(type);
             }
-            if (type == typeof(string)) return "";
+            if (type == typeof(string)) return keep && value != null ? value : "";
             if (type.IsPrimitive || type.IsEnum) return value;
+            if (keep && value != null && (type.IsArray || Serialization.IsList(type)))
+            {
+                IList items = (IList)value;
+                for (int i = 0; i < items.Count; i++)
+                    items[i] = Blank(items[i], Serialization.ElementType(type), depth + 1, true);
+                return value;
+            }
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (Serialization.IsList(type)) return Activator.CreateInstance(type);
             if (depth >= Serialization.MaxDepth) return value;
             if (value == null) value = Serialization.New(type);
-            if (!Serialization.IsEngineType(type)) Fill(value, depth + 1);
+            if (!Serialization.IsEngineType(type)) Fill(value, depth + 1, keep);
             return value;
         }
     }

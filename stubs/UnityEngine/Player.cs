@@ -21,6 +21,7 @@ namespace UnityEngine.StandIn
         static readonly List<LogEntry> log = new List<LogEntry>();
         static string persistentDataPath;
         static string streamingAssetsPath;
+        static string resourcesPath;
 
         /// <summary>Unscaled seconds one frame advances (by default one fixed step, 0.02).</summary>
         public static float FrameTime { get; set; } = 0.02f;
@@ -64,21 +65,42 @@ namespace UnityEngine.StandIn
                 if (streamingAssetsPath == null)
                 {
                     string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
-                    streamingAssetsPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData();
+                    streamingAssetsPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("StreamingAssets");
                 }
                 return streamingAssetsPath;
             }
             set { streamingAssetsPath = value; }
         }
 
-        static string FindShippedData()
+        /// <summary>
+        /// Where the data of the game's Resources assets ships: e.g. the file FreakTruck/GameManager.json
+        /// there fills the serialized fields of Resources.Load("FreakTruck/GameManager"), as Unity's
+        /// serialized asset would.
+        /// By default the environment variable UNITY_RESOURCES_PATH, else the folder
+        /// 001_FreakTruck/Resources of the checkout this program runs from.
+        /// </summary>
+        public static string ResourcesPath
+        {
+            get
+            {
+                if (resourcesPath == null)
+                {
+                    string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_RESOURCES_PATH");
+                    resourcesPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("Resources");
+                }
+                return resourcesPath;
+            }
+            set { resourcesPath = value; }
+        }
+
+        static string FindShippedData(string folder)
         {
             for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
                 string game = Path.Combine(dir.FullName, "001_FreakTruck");
-                if (Directory.Exists(game)) return Path.Combine(game, "StreamingAssets");
+                if (Directory.Exists(game)) return Path.Combine(game, folder);
             }
-            return Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+            return Path.Combine(AppContext.BaseDirectory, folder);
         }
 
         /// <summary>

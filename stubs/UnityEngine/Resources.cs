@@ -1,7 +1,9 @@
 // Stand-in for Unity's UnityEngine.Resources and TextAsset. A data file that ships with the game
 // (under Application.streamingAssetsPath, with one of Unity's text-asset extensions) loads as a
 // TextAsset for real; any other asset is a blank placeholder of the asked type (Placeholders.cs),
-// except the later members of a numbered series, which are missing (LaterInSeries).
+// except the later members of a numbered series, which are missing (LaterInSeries). An asset whose
+// data ships (<path>.json under Player.ResourcesPath) is in the build, and that JSON fills its root
+// object's serialized fields (the prefab's component of the asked type, or the ScriptableObject).
 // A path loads the same object until it is unloaded; LoadAsync finishes on the next frame.
 using System;
 using System.Collections.Generic;
@@ -53,13 +55,11 @@ namespace UnityEngine
                 asset = file != null ? new TextAsset(File.ReadAllBytes(file)) : new TextAsset();
                 asset.name = name;
             }
-            else if (!inBuild && LaterInSeries(path))
-            {
-                return null;
-            }
             else
             {
-                asset = Placeholders.CreateAsset(type, name);
+                string data = FindAssetData(path);
+                if (data == null && !inBuild && LaterInSeries(path)) return null;
+                asset = Placeholders.CreateAsset(type, name, data);
             }
             loaded[key] = asset;
             return asset;
@@ -96,6 +96,14 @@ namespace UnityEngine
                 if (File.Exists(file)) return file;
             }
             return null;
+        }
+
+        static string FindAssetData(string path)
+        {
+            string root = Player.ResourcesPath;
+            if (string.IsNullOrEmpty(root)) return null;
+            string file = Path.Combine(root, path + ".json");
+            return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
         public static ResourceRequest LoadAsync<T>(string path) where T : Object

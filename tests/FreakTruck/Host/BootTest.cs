@@ -7,9 +7,7 @@ using System.Runtime.CompilerServices;
 using Alnolix.Unity.Core;
 using Alnolix.Utils;
 using FreakTruck;
-using FreakTruck.Base;
 using FreakTruck.UI;
-using NativeServicesUtils;
 using Tests.FreakTruck.Engine;
 using TMPro;
 using UnityEngine;
@@ -20,22 +18,12 @@ namespace Tests.FreakTruck.Host
     /// <summary>
     /// Base of the tests that start the game the way its host does (FreakTruck.Host.Program.Start):
     /// each test starts from a reset player, a fresh save folder and the game's statics as a new
-    /// process has them. Boot(scene) supplies the prefab content the boot needs, loads the scene and
-    /// runs frames until GameManager is initiated and the scene's PrepareScene has ended.
+    /// process has them. Boot(scene) loads the scene (the prefab content the boot needs ships in
+    /// 001_FreakTruck/Resources) and runs frames until GameManager is initiated and the scene's
+    /// PrepareScene has ended.
     /// </summary>
     public abstract class BootTest : EngineTest
     {
-        /// <summary>The achievements GameStatistic reports progress to when it reads the save.</summary>
-        static readonly string[] achievementIds =
-        {
-            "simpleCrate10", "simpleCrate100", "metalCrate10", "metalCrate100", "diamondCrate10", "diamondCrate100",
-            "openGoldCrate", "destroyLightCars1000", "destroyLightCars10000", "destroyHeavyCars100", "destroyHeavyCars1000",
-            "destroyHumans100", "destroyHumans1000", "destroyHumans10000", "destroyGold10", "destroyGold100",
-            "upgradeAllBonuses", "allDailyMissions", "spentMoney10000", "spentMoney100000", "spentMoney1000000",
-            "spentSpanners100", "spentSpanners1000", "spentSpanners10000", "campaignMissions15", "campaignMissions30",
-            "campaignMissions45", "buyCars5", "buyAllAddons"
-        };
-
         protected BootTest()
         {
             ResetGame();
@@ -48,42 +36,12 @@ namespace Tests.FreakTruck.Host
         }
 
         /// <summary>
-        /// Fills the blank prefabs with what the boot reads from them and the build doesn't ship:
-        /// the GameManager prefab's locations (the free ride's first, TownLevel3), one car and the
-        /// achievements; the DailyMissions asset with the values a new one holds; the car's base stats.
-        /// Only what is still blank is filled, so what a test set on the loaded prefabs before stays.
+        /// Nothing left to do: the content the boot reads from the prefabs (the GameManager prefab's
+        /// locations, cars and achievements, the DailyMissions asset's values, Car1's health) ships
+        /// in 001_FreakTruck/Resources. Kept for the tests that call it.
         /// </summary>
         protected static void SupplyContent()
         {
-            GameManager prefab = Resources.Load<GameManager>("FreakTruck/GameManager");
-            if (prefab.gameLocations.Length == 0)
-                prefab.gameLocations = new[] { new GameManager.GameLocation { id = "TownLevel3", name = "Town", colorSchemes = new[] { ColorSchemeType.Red } } };
-            if (prefab.playerCars.Length == 0)
-                prefab.playerCars = new[] { new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" } };
-            if (prefab.gameAchievements.Length == 0)
-                prefab.gameAchievements = achievementIds.Select(id => new ServiceManager.GameAchievement { gameId = id, serviceId = id, stages = 10 }).ToArray();
-
-            DailyMissions daily = Resources.Load<DailyMissions>("FreakTruck/DailyMissions");
-            if (daily.distanceValues.Length == 0)
-            {
-                DailyMissions fresh = new DailyMissions();
-                daily.distanceValues = fresh.distanceValues;
-                daily.destroyHumansValues = fresh.destroyHumansValues;
-                daily.destroyLightCarsValues = fresh.destroyLightCarsValues;
-                daily.destroyHeavyCarsValues = fresh.destroyHeavyCarsValues;
-                daily.getMoneyValues = fresh.getMoneyValues;
-                daily.useBonusValues = fresh.useBonusValues;
-                daily.destroyBonusHeavyCarValues = fresh.destroyBonusHeavyCarValues;
-                daily.destroySkillHeavyCarValues = fresh.destroySkillHeavyCarValues;
-            }
-
-            PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
-            if (car.vehicleHealth == 0)
-            {
-                car.vehicleHealth = 100;
-                car.baseRegeneration = 2;
-                car.baseSkillCharge = 50;
-            }
         }
 
         /// <summary>
@@ -94,7 +52,6 @@ namespace Tests.FreakTruck.Host
         /// </summary>
         protected static bool Boot(string scene, Action sceneContent = null, int maxFrames = 2000)
         {
-            SupplyContent();
             global::FreakTruck.Host.Program.Start(scene, Player.PersistentDataPath);
             Player.Frame();
             if (sceneContent != null) sceneContent();
