@@ -62,5 +62,33 @@ namespace Tests.FreakTruck.Level
             Assert.InRange(level.playerPos.z - 1 - level.playerPoints, 0f, 1f);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
+    
+        [Fact]
+        public void J37_AHorizontalSwipeChangesLaneUpToTheOuterLaneWhereTheNextStreetLightWarns()
+        {
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            PlayerVehicle truck = Level.player;
+
+            Swipe(20, 3);
+            Assert.Equal(1, truck.lane);
+            Assert.Equal(Level.laneWidth, truck.SelfTransform.position.x, 3);
+
+            Swipe(20, 0);
+            Swipe(20, 0);
+            Assert.Equal(2, truck.lane);
+            Assert.Equal(2 * Level.laneWidth, truck.SelfTransform.position.x, 3);
+            StreetLight ahead = Level.spawnedRoads.SelectMany(r => r.spawnedLights)
+                .Where(l => l.SelfTransform.position.x > 0 && l.SelfTransform.position.z > truck.SelfTransform.position.z)
+                .OrderBy(l => l.SelfTransform.position.z).First();
+            Assert.True(ahead.warningSign.gameObject.activeSelf);
+
+            Swipe(-20, 0);
+            Assert.Equal(1, truck.lane);
+            Swipe(2, 0);
+            Swipe(0, 20);
+            Assert.Equal(1, truck.lane);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
     }
 }
