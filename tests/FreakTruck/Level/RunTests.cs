@@ -14,11 +14,10 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J35_TheRunIsBuiltFromTheSavedCarAddonsPowerUpsAndLevelOptions()
         {
-            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex1");
+            BaseAddon addon = FitAddon();
             addon.healthMultiply = 1.5f;
             addon.startSpeedMultiply = 2f;
             addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Dash, openSkill = true } };
-            GameManager.SetSelectedAddons("Car1", new Dictionary<BaseAddon.AddonPositions, string> { { BaseAddon.AddonPositions.Roof, "ex1" } });
             GameManager.SetPowerUpLevel("Nitro", 3);
             Directory.CreateDirectory(Path.Combine(Player.PersistentDataPath, Location));
             File.WriteAllText(Path.Combine(Player.PersistentDataPath, Location, "levelData.txt"), "{\"version\":10,\"startPlayerSpeed\":9,\"startDifficulty\":60}");

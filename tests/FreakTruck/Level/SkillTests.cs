@@ -1,0 +1,94 @@
+using System.Linq;
+using Alnolix.Unity.PhysicsUtils3D;
+using FreakTruck;
+using FreakTruck.Base;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Level
+{
+    public class SkillTests : LevelTest
+    {
+        [Theory]
+        [InlineData(SkillType.Dash)]
+        [InlineData(SkillType.Shot)]
+        [InlineData(SkillType.Bomb)]
+        [InlineData(SkillType.Expander)]
+        [InlineData(SkillType.Laser)]
+        [InlineData(SkillType.Slowdown)]
+        [InlineData(SkillType.Killer)]
+        public void J39_TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type)
+        {
+            BaseAddon addon = FitAddon();
+            addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = type, openSkill = true } };
+            if (type == SkillType.Shot || type == SkillType.Bomb)
+            {
+                ShotAddon gun = Player.AddAsset<ShotAddon>("Addons/gun");
+                gun.shotBulletPref.trigger = gun.shotBulletPref.gameObject.AddComponent<GameTrigger3D>();
+                addon.prefab = gun.gameObject;
+            }
+            if (type == SkillType.Killer)
+            {
+                KillerAddon rockets = Player.AddAsset<KillerAddon>("Addons/rockets");
+                Set(rockets, "shotPoints", new[] { rockets.transform });
+                addon.prefab = rockets.gameObject;
+            }
+            Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player").dashEffect.SetActive(type == SkillType.Dash);
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            Player.Run(300);
+            LevelManager level = Level;
+            PlayerVehicle truck = level.player;
+            BaseSkill skill = level.currentSkill;
+            Assert.Equal(type, skill.type);
+
+            // Charged with one charge and a half (the truck's 50% of skill charge), short of one use.
+            Swipe(0, 20);
+            Assert.Null(BaseSkill.usedSkill);
+            Assert.Equal(11f, skill.charge, 3);
+            // A tenth of an object's scores, at that 50%, charges it: 180 scores give 9.
+            level.AddScoreObject(new GameObject("sign"), 180, false);
+            Assert.Equal(20f, skill.charge, 3);
+
+            AIVehicle car = level.spawnedCars.Where(c => c.lane == 0 && c.IsActive && (type != SkillType.Killer || c.isHeavy))
+                .OrderBy(c => c.SelfTransform.position.z).FirstOrDefault();
+            Assert.NotNull(car);
+            Swipe(0, 20, 2);
+            Assert.InRange(skill.charge, 0f, 2f);
+            switch (type)
+            {
+                case SkillType.Dash:
+                    Assert.Same(skill, DashSkill.current);
+                    truck.dashEffect.SetActive(false);
+                    break;
+                case SkillType.Shot:
+                case SkillType.Bomb:
+                    GameBullet bullet = Object.FindObjectsOfType<GameBullet>().Single(b => b.IsActive);
+                    bullet.trigger.gameObject.SendMessage("OnTriggerEnter", car.corpusCollider);
+                    Assert.True(car.exploded);
+                    break;
+                case SkillType.Expander:
+                    Assert.True(truck.expanderCollider.gameObject.activeSelf);
+                    break;
+                case SkillType.Laser:
+                    Assert.True(car.exploded || !car.IsActive);
+                    break;
+                case SkillType.Slowdown:
+                    Assert.Equal(0.5f, Time.timeScale);
+                    Assert.Equal(1.5f, level.playerSlowdown);
+                    break;
+                case SkillType.Killer:
+                    Player.Run(100);
+                    Assert.True(car.exploded || !car.IsActive);
+                    break;
+            }
+
+            Assert.True(Player.RunUntil(() => BaseSkill.usedSkill == null, 400));
+            Assert.Equal(1UL, GameStatistic.UsedSkills[type]);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(truck.expanderCollider.gameObject.activeSelf);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    }
+}
