@@ -123,6 +123,16 @@ namespace UnityEngine.StandIn
             return (T)Resources.Load(path, typeof(T), true);
         }
 
+        /// <summary>
+        /// The asset at this Resources path, put in the build with this data (the JSON of its root
+        /// object's fields, as if it shipped as path.json), so it loads with it again after an unload.
+        /// </summary>
+        public static T AddAsset<T>(string path, string data) where T : Object
+        {
+            Resources.AddData(path, typeof(T), data);
+            return AddAsset<T>(path);
+        }
+
         /// <summary>Names a layer, as the project's layer settings would.</summary>
         public static void SetLayerName(int layer, string name) { LayerMask.names[layer] = name; }
 

@@ -2,8 +2,9 @@
 // (under Application.streamingAssetsPath, with one of Unity's text-asset extensions) loads as a
 // TextAsset for real; any other asset is a blank placeholder of the asked type (Placeholders.cs),
 // except the later members of a numbered series, which are missing (LaterInSeries). An asset whose
-// data ships (<path>.json under Player.ResourcesPath) is in the build, and that JSON fills its root
-// object's serialized fields (the prefab's component of the asked type, or the ScriptableObject).
+// data ships (<path>.json under Player.ResourcesPath, or data a test added with Player.AddAsset) is
+// in the build, and that JSON fills its root object's serialized fields (the prefab's component of
+// the asked type, or the ScriptableObject).
 // A path loads the same object until it is unloaded; LoadAsync finishes on the next frame.
 using System;
 using System.Collections.Generic;
@@ -31,6 +32,7 @@ namespace UnityEngine
         static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml", ".fnt" };
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         static readonly List<KeyValuePair<AsyncOperation, Func<Object>>> pending = new List<KeyValuePair<AsyncOperation, Func<Object>>>();
+        static readonly Dictionary<string, string> added = new Dictionary<string, string>();
 
         public static T Load<T>(string path) where T : Object
         {
@@ -98,8 +100,17 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Ships data for the asset at path, as <path>.json would (Player.AddAsset).</summary>
+        internal static void AddData(string path, Type type, string data)
+        {
+            added[path] = data;
+            loaded.Remove(type.FullName + "|" + path);
+        }
+
         static string FindAssetData(string path)
         {
+            string data;
+            if (added.TryGetValue(path, out data)) return data;
             string root = Player.ResourcesPath;
             if (string.IsNullOrEmpty(root)) return null;
             string file = Path.Combine(root, path + ".json");
@@ -142,6 +153,7 @@ namespace UnityEngine
         {
             loaded.Clear();
             pending.Clear();
+            added.Clear();
         }
     }
 }

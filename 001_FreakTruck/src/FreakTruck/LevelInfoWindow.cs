@@ -70,7 +70,7 @@ namespace FreakTruck
             if (ShowNextSketch())
                 return;
             MapLevelPoint nextPoint = CompanyMap.Current.selectedPoint;
-            if (nextPoint.status == MapLevelStatus.PreviousNeed)
+            if (nextPoint.status == MapLevelStatus.Disable)
             {
                 CompanyMap.Current.needAnyWindow.InitWindow(Variables.GetTextVar("main", "prevLevels"),
                      Variables.GetTextVar("main", "ok"), null, CompanyMap.Current.needAnyWindow.CloseWindow);

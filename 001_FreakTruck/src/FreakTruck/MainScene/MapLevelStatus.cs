@@ -6,7 +6,6 @@ namespace FreakTruck.MainScene
     /// </summary>
     public enum MapLevelStatus
     {
-        PreviousNeed = -1,
         Disable,
         Current,
         Stars0,

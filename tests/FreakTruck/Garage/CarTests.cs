@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using FreakTruck;
+using FreakTruck.Base;
+using FreakTruck.Garage;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Garage
+{
+    public class CarTests : GarageTest
+    {
+        static void Buy(string carId)
+        {
+            GameManager.SetPlayerCarData(carId, "skin1", new Dictionary<BaseAddon.AddonPositions, BaseAddon>(), new List<BaseAddon>(), new List<BaseSkin>(), new HashSet<string>(), new Dictionary<string, int>());
+        }
+
+        static void MakeAvailable(string carId)
+        {
+            GameManager.SetAvailableCars(new Dictionary<string, string> { { carId, string.Empty } });
+        }
+
+        [Fact]
+        public void J26_BrowsingOntoAnOwnedCarSelectsIt()
+        {
+            Buy("Car2");
+            BootGarage();
+            Assert.Equal("Car1", garage.showingCarID);
+
+            garage.nextCarButton.button.Press();
+            WaitCar("Car2");
+
+            Assert.Equal("Car2", GameManager.PlayerCarID);
+            Assert.True(garage.boughtCarPanel.activeSelf);
+            Assert.Equal("Monster", garage.carNameField1.generalText.text);
+            Assert.True(garage.carsParamsContainer.gameObject.activeSelf);
+
+            garage.prevCarButton.button.Press();
+            WaitCar("Car1");
+            Assert.Equal("Car1", GameManager.PlayerCarID);
+        }
+
+        [Fact]
+        public void J27_BuyingACarWithoutTheMoneyOpensTheCratesThenWithItOwnsAndSelectsIt()
+        {
+            MakeAvailable("Car2");
+            GameManager.ChangeMoneyAmount(499);
+            BootGarage();
+            garage.nextCarButton.button.Press();
+            WaitCar("Car2");
+            Assert.True(garage.availableCarPanel.activeSelf);
+            Assert.Equal("$500", garage.moneyCarPriceField.generalText.text);
+
+            garage.moneyCarBuyButton.button.Press();
+            Player.Run(5);
+            Assert.True(garage.shopWindow.gameObject.activeSelf);
+            Assert.True(garage.shopPanels[2].gameObject.activeSelf);
+            Assert.Equal(499UL, GameManager.PlayerMoney);
+
+            GameManager.ChangeMoneyAmount(1);
+            garage.moneyCarBuyButton.button.Press();
+            Assert.Equal(0UL, GameManager.PlayerMoney);
+            Assert.Equal("Car2", GameManager.PlayerCarID);
+            GameManager.GetPlayerCarData("Car2", out bool bought, out string skin);
+            Assert.True(bought);
+            Assert.Equal("skin1", skin);
+            Assert.True(garage.boughtCarPanel.activeSelf);
+            Assert.Equal(1, GameStatistic.BoughtCars);
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using FreakTruck.Base;
+using FreakTruck.Garage;
+using Tests.FreakTruck.MainScene;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Garage
+{
+    /// <summary>
+    /// Base of the garage job tests: boots into the garage with the scene's fields each holding an
+    /// object of its own, its windows closed, the three shop panels, one crate for sale, the camera point of the
+    /// roof mount, the content of the crates scroll, the shadow of the car's spanner price and the UI
+    /// transform of the mount icon; then
+    /// waits for the shown car.
+    /// </summary>
+    public abstract class GarageTest : SceneTest
+    {
+        protected GarageManager garage;
+
+        protected void BootGarage()
+        {
+            Assert.True(Boot("Garage", () =>
+            {
+                Separate(garage = GarageManager.Current);
+                garage.shopPanels = new[] { Own<RectTransform>(garage.transform), Own<RectTransform>(garage.transform), Own<RectTransform>(garage.transform) };
+                foreach (RectTransform panel in garage.shopPanels) panel.gameObject.SetActive(false);
+                garage.cratesBuySlots = new[] { Own<BonusKitBuySlot>(garage.cratesBuyContainer) };
+                garage.cratesScroll.content = Own<RectTransform>(garage.transform);
+                garage.customizeCameraPoints.Add(new GarageManager.GarageCameraPoint { addonPosition = BaseAddon.AddonPositions.Roof });
+                garage.customizeAddonIconPrefab = Own<AddonPanelIcon>(garage.transform, true);
+                garage.spannerCarPriceField.shadowTexts = new TMP_Text[] { garage.spannerCarPriceField.generalText };
+                foreach (Component window in new Component[] { garage.shopWindow, garage.carLockedWindow, garage.itemProgressWindow, garage.itemStarsWindow, garage.carStatsPanel })
+                    window.gameObject.SetActive(false);
+                foreach (GameObject window in new[] { garage.buyAddonWindow, garage.buyColorWindow, garage.carAddonWindow, garage.hintWindow })
+                    window.SetActive(false);
+            }));
+            Assert.True(Player.RunUntil(() => garage.player != null, 100));
+        }
+
+        /// <summary>Runs until the browsing has shown carId and grown it back.</summary>
+        protected void WaitCar(string carId)
+        {
+            Assert.True(Player.RunUntil(() => garage.showingCarID == carId && garage.playerCarPoint.localScale == Vector3.one, 200));
+        }
+    }
+}

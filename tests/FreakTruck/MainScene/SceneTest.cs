@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using FreakTruck;
+using Tests.FreakTruck.Host;
+using TMPro;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Tests.FreakTruck.MainScene
+{
+    /// <summary>
+    /// Base of the menu and garage job tests. A blank scene gives all the fields of one type the same
+    /// placeholder (every button of the menu is one button); a built scene holds an object per field.
+    /// Separate gives the scene's fields objects of their own, Own makes one more scene object. The
+    /// GameManager prefab gets what these jobs read from it past the boot: the two cars the garage
+    /// browses (Car1, the default, and Car2, its prefab's name and health), a UI sound source of its own (each UI sound plays on a
+    /// copy of it) and the shadow of its loading texts (a scene change fades them).
+    /// </summary>
+    public abstract class SceneTest : BootTest
+    {
+        static int owned;
+
+        protected SceneTest()
+        {
+            GameManager prefab = Resources.Load<GameManager>("FreakTruck/GameManager");
+            prefab.playerCars = new[]
+            {
+                new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" },
+                new GameManager.PlayerCarItem { carId = "Car2", carName = "Monster", starsForOpen = 6 },
+            };
+            PlayerVehicle car2 = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car2/Player");
+            car2.carName = "Monster";
+            car2.vehicleHealth = 100;
+            prefab.uiAudioSource.source = prefab.uiAudioSource.gameObject.AddComponent<AudioSource>();
+            prefab.loadingTextField.shadowTexts = new TMP_Text[] { prefab.loadingTextField.gameObject.AddComponent<TextMeshProUGUI>() };
+        }
+
+        /// <summary>
+        /// Gives each field of target (and of the scene objects it holds) that holds an object another
+        /// field already holds an object of its own, placed under target.
+        /// </summary>
+        protected static void Separate(Component target)
+        {
+            Separate(target, new HashSet<Object> { target });
+        }
+
+        static void Separate(Component target, HashSet<Object> seen)
+        {
+            foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                Object value = field.GetValue(target) as Object;
+                if (value == null || !(value is Component || value is GameObject)) continue;
+                if (!seen.Add(value))
+                    field.SetValue(target, Own(field.FieldType, target.transform, seen));
+                else if (value.GetType().Assembly == typeof(GameManager).Assembly)
+                    Separate((Component)value, seen);
+            }
+        }
+
+        /// <summary>
+        /// A scene object of its own, as a scene holds it: woken once its fields are its own; ui: on a
+        /// RectTransform, as a UI object is.
+        /// </summary>
+        protected static T Own<T>(Transform parent = null, bool ui = false) where T : Object
+        {
+            return (T)Own(typeof(T), parent, new HashSet<Object>(), ui);
+        }
+
+        static Object Own(Type type, Transform parent, HashSet<Object> seen, bool ui = false)
+        {
+            GameObject holder = new GameObject(type.Name);
+            holder.SetActive(false);
+            holder.transform.SetParent(parent, false);
+            Object own = Object.Instantiate(Resources.Load("Tests/own" + ++owned + "/" + type.Name, type), holder.transform);
+            if (own is Component component)
+            {
+                if (ui) component.gameObject.AddComponent<RectTransform>();
+                Separate(component, seen);
+            }
+            holder.SetActive(true);
+            return own;
+        }
+    }
+}
