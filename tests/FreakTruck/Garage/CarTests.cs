@@ -67,5 +67,25 @@ namespace Tests.FreakTruck.Garage
             Assert.True(garage.boughtCarPanel.activeSelf);
             Assert.Equal(1, GameStatistic.BoughtCars);
         }
+
+        [Fact]
+        public void J28_StatsPanelTotalsTheCarWithItsFittedAddons()
+        {
+            RoofMount("ex1");
+            BaseAddon rack = Addon("ex1");
+            rack.healthMultiply = 1.2f;
+            rack.addedHealth = 10;
+            GameManager.SetSelectedAddons("Car1", new Dictionary<BaseAddon.AddonPositions, string> { { Roof, "ex1" } });
+            BootGarage();
+
+            garage.openCarStatsButton.button.Press();
+
+            Assert.True(garage.carStatsPanel.gameObject.activeSelf);
+            Transform slots = garage.carStatsPanel.slotsContainer;
+            Assert.Equal(5, slots.childCount);
+            Assert.Equal("130", Child<StatsPanelSlot>(slots, 0).plusParamLine.valueField.generalText.text);
+            Assert.Equal("<color=#56FF56>+10</color>", Child<StatsPanelSlot>(slots, 3).plusParamLine.valueField.generalText.text);
+            Assert.Equal("<color=#56FF56>+20%</color>", Child<StatsPanelSlot>(slots, 4).plusParamLine.valueField.generalText.text);
+        }
     }
 }

@@ -10,32 +10,6 @@ namespace Tests.FreakTruck.Garage
 {
     public class CustomizeTests : GarageTest
     {
-        const BaseAddon.AddonPositions Roof = BaseAddon.AddonPositions.Roof;
-
-        /// <summary>Car1 with a roof mount in its prefab, and what its items list offers there.</summary>
-        static void RoofMount(params string[] addons)
-        {
-            PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
-            Transform roof = new GameObject("roof").transform;
-            roof.SetParent(car.transform);
-            car.addonLocations = new[] { new BaseAddon.AddonContainer { positionType = Roof, container = roof } };
-            Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
-                "{\"addons\":[" + string.Join(",", System.Array.ConvertAll(addons, a => "{\"name\":\"" + a + "\",\"addonPositions\":" + (int)Roof + "}")) + "]}");
-        }
-
-        static BaseAddon Addon(string name)
-        {
-            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/" + name);
-            addon.addonPositions = Roof;
-            addon.title = name;
-            return addon;
-        }
-
-        static T Child<T>(Transform container, int index) where T : Component
-        {
-            return container.GetChild(index).GetComponent<T>();
-        }
-
         [Fact]
         public void J29_AddonPreviewedBoughtInstalledAndUninstalled()
         {

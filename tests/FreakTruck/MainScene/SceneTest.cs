@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using FreakTruck;
 using Tests.FreakTruck.Host;
-using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -11,11 +10,12 @@ namespace Tests.FreakTruck.MainScene
 {
     /// <summary>
     /// Base of the menu and garage job tests. A blank scene gives all the fields of one type the same
-    /// placeholder (every button of the menu is one button); a built scene holds an object per field.
+    /// placeholder (every button of the menu is one button, and a prefab's parts lie outside it); a
+    /// built scene holds an object per field.
     /// Separate gives the scene's fields objects of their own, Own makes one more scene object. The
     /// GameManager prefab gets what these jobs read from it past the boot: the two cars the garage
-    /// browses (Car1, the default, and Car2, its prefab's name and health), a UI sound source of its own (each UI sound plays on a
-    /// copy of it) and the shadow of its loading texts (a scene change fades them).
+    /// browses (Car1, the default, and Car2, its prefab's name and health) and a UI sound source of
+    /// its own (each UI sound plays on a copy of it).
     /// </summary>
     public abstract class SceneTest : BootTest
     {
@@ -33,12 +33,12 @@ namespace Tests.FreakTruck.MainScene
             car2.carName = "Monster";
             car2.vehicleHealth = 100;
             prefab.uiAudioSource.source = prefab.uiAudioSource.gameObject.AddComponent<AudioSource>();
-            prefab.loadingTextField.shadowTexts = new TMP_Text[] { prefab.loadingTextField.gameObject.AddComponent<TextMeshProUGUI>() };
         }
 
         /// <summary>
-        /// Gives each field of target (and of the scene objects it holds) that holds an object another
-        /// field already holds an object of its own, placed under target.
+        /// Gives each field of target, and of the scene objects it holds, an object of its own inside
+        /// the object that holds it (as a prefab holds its parts) where the field shares its object
+        /// with another or holds one from outside.
         /// </summary>
         protected static void Separate(Component target)
         {
@@ -50,12 +50,20 @@ namespace Tests.FreakTruck.MainScene
             foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 Object value = field.GetValue(target) as Object;
-                if (value == null || !(value is Component || value is GameObject)) continue;
-                if (!seen.Add(value))
-                    field.SetValue(target, Own(field.FieldType, target.transform, seen));
+                Transform place = value is Component component ? component.transform : value is GameObject go ? go.transform : null;
+                if (place == null) continue;
+                if (!seen.Add(value) || !Within(place, target.transform))
+                    field.SetValue(target, Own(value.GetType(), target.transform, seen));
                 else if (value.GetType().Assembly == typeof(GameManager).Assembly)
                     Separate((Component)value, seen);
             }
+        }
+
+        static bool Within(Transform place, Transform holder)
+        {
+            for (; place != null; place = place.parent)
+                if (place == holder) return true;
+            return false;
         }
 
         /// <summary>
