@@ -435,8 +435,8 @@ namespace FreakTruck
 					else
 					{
 						float addValue = scoreBonus * ScoresMultyply;
-						levelManager.AddScoreObject(gameObject, scoreBonus, false);
-						levelManager.AddPlayerScores(scoreBonus, Color.yellow, point, true);
+						levelManager.AddScoreObject(gameObject, addValue, false);
+						levelManager.AddPlayerScores(addValue, Color.yellow, point, true);
 
 						internalCombo.AddRange(gameTagStrings);
 						externalCombo.AddRange(gameTagStrings);

@@ -1,0 +1,74 @@
+using System.Linq;
+using FreakTruck;
+using FreakTruck.Base;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Level
+{
+    public class ScoreTests : LevelTest
+    {
+        [Fact]
+        public void J40_HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboWhoseScoresAreXp()
+        {
+            FitAddon().humanMoneyMultiply = 3;
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            Player.Run(300);
+            LevelManager level = Level;
+            AIHuman[] humans = level.spawnedHumans.Where(h => h.IsActive && !h.damaged).Take(6).ToArray();
+            Assert.Equal(6, humans.Length);
+
+            // The truck runs a human down: its scores times the addon's human multiplier, held until the human goes.
+            float expected = level.CalculateScores(humans[5].scoreBonus * 3, false);
+            Hit(humans[5].corpusCollider);
+            Assert.Equal(expected, level.mainScoresObjects[humans[5].gameObject]);
+
+            // The truck throws a light car, which then hits five more humans.
+            AIVehicle car = CarAhead(false);
+            Hit(car.corpusCollider);
+            Assert.True(car.hasRigBody);
+            Assert.True(level.mainScoresObjects.ContainsKey(car.gameObject));
+            foreach (AIHuman human in humans.Take(5)) HitHuman(human, car.corpusCollider);
+
+            Assert.Equal(1UL, GameStatistic.Combos["BOWLING!"]);
+            Assert.Equal(3000f, level.playerXP);
+            Assert.True(level.comboScoresObjects.Values.Sum() >= 3000);
+
+            // Once the objects are gone (3 s after a hit), their scores are the run's money.
+            Player.Run(200);
+            Assert.DoesNotContain(car.gameObject, level.mainScoresObjects.Keys);
+            Assert.DoesNotContain(humans[5].gameObject, level.mainScoresObjects.Keys);
+            Assert.Empty(level.comboScoresObjects);
+            Assert.True(level.playerScores >= 3000 + expected);
+            Assert.True(GameStatistic.DestroyedObjects[GameTag.Human] >= 6);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+
+        [Fact]
+        public void J41_AKitBoxOnTheRoadIsACrateFoundKeptForTheEndOfTheRun()
+        {
+            BonusManager bonuses = SupplyBonuses();
+            foreach (BaseBonus bonus in new BaseBonus[] { bonuses.nitroBonus, bonuses.shellBonus, bonuses.snailBonus, bonuses.warpBonus,
+                bonuses.shrinkBonus, bonuses.growBonus, bonuses.nukeBonus, bonuses.x2MoneyBonus, bonuses.simpleKitBonus })
+                bonus.chance = 0;
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+
+            BonusBox box = NextBonusBox();
+            Assert.Equal(BonusKitType.Metal, box.bonusKit.KitType);
+            Assert.False(box.selfRenderer.enabled);
+            Hit(box.boxCollider);
+
+            Assert.Null(level.player.currentBonus);
+            BaseBonusKit crate = Assert.Single(level.foundBonusKits);
+            Assert.Equal(BonusKitType.Metal, crate.KitType);
+            Assert.False(crate.IsOpened);
+            Assert.Same(GameManager.Current.metalKitCloseIcon, level.crateIcon.sprite);
+            Assert.Empty(level.spawnedBonusBoxes);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    }
+}
