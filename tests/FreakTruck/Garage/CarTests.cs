@@ -87,5 +87,46 @@ namespace Tests.FreakTruck.Garage
             Assert.Equal("<color=#56FF56>+10</color>", Child<StatsPanelSlot>(slots, 3).plusParamLine.valueField.generalText.text);
             Assert.Equal("<color=#56FF56>+20%</color>", Child<StatsPanelSlot>(slots, 4).plusParamLine.valueField.generalText.text);
         }
+
+        [Fact]
+        public void ACarNotYetUnlockedShowsTheStarsItNeedsAndIsNotSelected()
+        {
+            BootGarage();
+            garage.nextCarButton.button.Press();
+            WaitCar("Car2");
+
+            Assert.True(garage.notAvailableCarPanel.activeSelf);
+            Assert.False(garage.availableCarPanel.activeSelf);
+            Assert.True(garage.carBlockImage.activeSelf);
+            Assert.False(garage.customizeButton.button.interactable);
+            Assert.Equal("Car1", GameManager.PlayerCarID);
+            garage.notAvailableCarButton.button.Press();
+            Assert.True(garage.carLockedWindow.gameObject.activeSelf);
+            Assert.Equal("6", garage.carLockedStarsField.generalText.text);
+        }
+
+        [Fact]
+        public void AnUnlockedCarSellsForSpannersOrSendsToTheSpannerShop()
+        {
+            MakeAvailable("Car2");
+            GameManager.ChangeSpannersAmount(4);
+            BootGarage();
+            garage.nextCarButton.button.Press();
+            WaitCar("Car2");
+            Assert.Equal("5", garage.spannerCarPriceField.generalText.text);
+
+            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
+            garage.spannerCarBuyButton.button.Press();
+            Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
+            GameManager.GetPlayerCarData("Car2", out bool bought, out _);
+            Assert.False(bought);
+
+            GameManager.ChangeSpannersAmount(1);
+            garage.spannerCarBuyButton.button.Press();
+            Assert.Equal(0UL, GameManager.PlayerSpanners);
+            GameManager.GetPlayerCarData("Car2", out bought, out _);
+            Assert.True(bought);
+            Assert.Equal("Car2", GameManager.PlayerCarID);
+        }
     }
 }

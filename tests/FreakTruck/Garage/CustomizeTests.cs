@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
+using FreakTruck.MainScene;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -80,6 +81,120 @@ namespace Tests.FreakTruck.Garage
             GameManager.GetPlayerCarData("Car1", out _, out installed);
             Assert.Equal("skin2", installed);
             Assert.False(garage.colorInstallButton.gameObject.activeSelf);
+        }
+
+        /// <summary>Customise mode, then the roof mount's addons; or the colours when colours.</summary>
+        void OpenList(bool colours = false)
+        {
+            garage.customizeButton.button.Press();
+            Player.Run(60);
+            if (colours) garage.openColorsButton.button.Press();
+            else Child<AddonPanelIcon>(garage.customizeAddonIconsCont, 0).button.Press();
+            Player.Run(60);
+        }
+
+        void Pick(int item, bool colours = false)
+        {
+            Child<AddonPanelIcon>(colours ? garage.carColorContainer : garage.carAddonContainer, item).button.Press();
+        }
+
+        [Fact]
+        public void AddonsSellForMoneyOrSpannersAndStayLockedUntilTheirStarsOrParts()
+        {
+            RoofMount("ex1", "ex2", "ex3", "ex4");
+            Addon("ex1").moneyPrice = 400;
+            BaseAddon premium = Addon("ex2");
+            premium.addonType = BaseAddon.AddonType.Premium;
+            premium.spannerToOpen = 10;
+            BaseAddon starred = Addon("ex3");
+            starred.availability = BaseAddon.Availability.FromStars;
+            starred.starsToOpen = 3;
+            BaseAddon parted = Addon("ex4");
+            parted.availability = BaseAddon.Availability.ForParts;
+            parted.partsToOpen = 4;
+            GameManager.SetCompanyLevelStatus(1, MapLevelStatus.Stars1);
+            GameManager.SetAddonsParts("Car1", new Dictionary<string, int> { { "ex4", 1 } });
+            GameManager.ChangeMoneyAmount(300);
+            GameManager.ChangeSpannersAmount(15);
+            BootGarage();
+            OpenList();
+
+            Pick(1);
+            Assert.Equal("10", garage.addonSpannerPriceField.generalText.text);
+            garage.addonBuyButton.button.Press();
+            Assert.Equal(5UL, GameManager.PlayerSpanners);
+            GameManager.GetBoughtAddonsIDs("Car1", out List<string> bought);
+            Assert.Equal(new[] { "ex2" }, bought);
+
+            Pick(2);
+            Assert.True(garage.addonLockedButton.gameObject.activeSelf);
+            Assert.Equal("1/3", garage.addonEnoughStarsField.generalText.text);
+            garage.addonLockedButton.button.Press();
+            Assert.True(garage.itemStarsWindow.gameObject.activeSelf);
+            Assert.Equal("3", garage.itemStarsField.generalText.text);
+
+            Pick(3);
+            garage.addonLockedButton.button.Press();
+            Assert.True(garage.itemProgressWindow.gameObject.activeSelf);
+            Assert.Equal("1/4", garage.itemProgressField.generalText.text);
+
+            Pick(0);
+            garage.addonBuyButton.button.Press();
+            Player.Run(150);
+            Assert.True(garage.shopPanels[2].gameObject.activeSelf);
+            Assert.False(garage.customizePanel.activeSelf);
+            Assert.Equal(300UL, GameManager.PlayerMoney);
+            GameManager.GetBoughtAddonsIDs("Car1", out bought);
+            Assert.Equal(new[] { "ex2" }, bought);
+        }
+
+        [Fact]
+        public void SkinsSellForMoneyOrSpannersOnceTheCampaignOrPartsOpenThem()
+        {
+            BaseSkin premium = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
+            premium.addonType = BaseAddon.AddonType.Premium;
+            premium.spannerToOpen = 10;
+            BaseSkin[] starred = { Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin3"), Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin4") };
+            foreach (BaseSkin skin in starred)
+            {
+                skin.availability = BaseAddon.Availability.FromStars;
+                skin.starsToOpen = 3;
+                skin.moneyPrice = 200;
+            }
+            BaseSkin parted = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin5");
+            parted.availability = BaseAddon.Availability.ForParts;
+            parted.partsToOpen = 4;
+            GameManager.SetAvailableSkins("Car1", new HashSet<string> { "skin3" });
+            GameManager.SetAddonsParts("Car1", new Dictionary<string, int> { { "skin5", 1 } });
+            GameManager.ChangeMoneyAmount(300);
+            GameManager.ChangeSpannersAmount(5);
+            BootGarage();
+            OpenList(true);
+
+            Pick(1, true);
+            Assert.Equal("10", garage.colorSpannerPriceField.generalText.text);
+            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
+            garage.colorBuyButton.button.Press();
+            Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
+            Assert.Equal(5UL, GameManager.PlayerSpanners);
+
+            Pick(2, true);
+            garage.colorBuyButton.button.Press();
+            Assert.Equal(100UL, GameManager.PlayerMoney);
+
+            Pick(3, true);
+            garage.colorLockedButton.button.Press();
+            Assert.True(garage.itemStarsWindow.gameObject.activeSelf);
+            Assert.Equal("3", garage.itemStarsField.generalText.text);
+
+            Pick(4, true);
+            Assert.Equal("1/4", garage.colorEnoughPartsField.generalText.text);
+            garage.colorLockedButton.button.Press();
+            Assert.True(garage.itemProgressWindow.gameObject.activeSelf);
+
+            GameManager.GetBoughtSkins("Car1", out List<string> bought);
+            Assert.Equal(new[] { "skin1", "skin3" }, bought);
+            Assert.Equal(100UL, GameManager.PlayerMoney);
         }
     }
 }

@@ -13,33 +13,11 @@ namespace Tests.FreakTruck.Garage
     /// Base of the garage job tests: boots into the garage with the scene's fields each holding an
     /// object of its own, its windows closed, the three shop panels, one crate for sale, the camera
     /// point of the roof mount, the content of the crates scroll, the shadow of the car's spanner
-    /// price and a mount icon on a UI transform; then waits for the shown car. RoofMount gives Car1
-    /// a roof mount and the addons its items list offers there.
+    /// price and a mount icon on a UI transform; then waits for the shown car.
     /// </summary>
     public abstract class GarageTest : SceneTest
     {
         protected GarageManager garage;
-
-        protected const BaseAddon.AddonPositions Roof = BaseAddon.AddonPositions.Roof;
-
-        /// <summary>Car1 with a roof mount in its prefab, and what its items list offers there.</summary>
-        protected static void RoofMount(params string[] addons)
-        {
-            PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
-            Transform roof = new GameObject("roof").transform;
-            roof.SetParent(car.transform);
-            car.addonLocations = new[] { new BaseAddon.AddonContainer { positionType = Roof, container = roof } };
-            Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
-                "{\"addons\":[" + string.Join(",", System.Array.ConvertAll(addons, a => "{\"name\":\"" + a + "\",\"addonPositions\":" + (int)Roof + "}")) + "]}");
-        }
-
-        protected static BaseAddon Addon(string name)
-        {
-            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/" + name);
-            addon.addonPositions = Roof;
-            addon.title = name;
-            return addon;
-        }
 
         protected static T Child<T>(Transform container, int index) where T : Component
         {

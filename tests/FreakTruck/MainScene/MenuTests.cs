@@ -143,5 +143,91 @@ namespace Tests.FreakTruck.MainScene
             Assert.Equal("Monster", GameManager.Current.unlockItemWindow.itemNameField.generalText.text);
             Assert.Empty(CompanyMap.openedCars);
         }
+
+        [Theory]
+        [InlineData(new int[0], new[] { "TownLevel1" })]
+        [InlineData(new[] { 11, 21, 31, 41, 51 }, new[] { "TownLevel1", "TownLevel2", "TownLevel3", "TownLevel1", "TownLevel3", "TownLevel2" })]
+        [InlineData(new[] { 31, 51 }, new[] { "TownLevel1", "TownLevel1", "TownLevel2" })]
+        public void FreeRideAddsTheTownOfEachCampaignBlockReached(int[] reached, string[] towns)
+        {
+            foreach (int level in reached) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Current);
+            BootMenu(0);
+
+            menu.GotoGame(null, -1);
+
+            Assert.Equal(towns, LevelManager.levelIds);
+        }
+
+        [Theory]
+        [InlineData(10, "TownLevel1")]
+        [InlineData(11, "TownLevel2")]
+        [InlineData(30, "TownLevel3")]
+        [InlineData(31, "TownLevel1")]
+        [InlineData(50, "TownLevel3")]
+        [InlineData(51, "TownLevel2")]
+        public void CampaignLevelPlaysInTheTownOfItsBlock(int level, string town)
+        {
+            BootMenu(0);
+
+            menu.GotoGame(new DistanceMission(), level);
+
+            Assert.Equal(new[] { town }, LevelManager.levelIds);
+        }
+
+        /// <summary>
+        /// garage: what the save holds, by words: Car2 (selected), Nitro (upgraded once), or
+        /// mount:addon fitted to the selected car, where an addon named after a skill opens it and one
+        /// named $price costs that. need: the item the blocked level's popup asks for.
+        /// </summary>
+        [Theory]
+        [InlineData(8, "Roof:ex1", false, null)]
+        [InlineData(7, "", true, null)]
+        [InlineData(7, "Nitro", false, null)]
+        [InlineData(10, "FrontBumper:ex14", false, null)]
+        [InlineData(11, "Car2 FrontBumper:ex14", true, "ex14")]
+        [InlineData(12, "", false, null)]
+        [InlineData(12, "Roof:ex1", true, null)]
+        [InlineData(13, "", true, "Monster")]
+        [InlineData(13, "Car2", false, null)]
+        [InlineData(23, "FrontBumper:Shot", false, null)]
+        [InlineData(23, "FrontBumper:Bomb", true, null)]
+        [InlineData(34, "FrontBumper:Slowdown", true, null)]
+        [InlineData(34, "FrontBumper:Laser", false, null)]
+        [InlineData(25, "", true, null)]
+        [InlineData(25, "Roof:ex1", false, null)]
+        [InlineData(46, "Roof:$60000 Back:$50000", false, null)]
+        [InlineData(46, "Roof:$60000", true, null)]
+        public void LevelIsBlockedUntilTheGarageMeetsItsRequirement(int level, string garage, bool blocked, string need)
+        {
+            RoofMount();
+            Addon("ex14");
+            string car = "Car1";
+            var fitted = new Dictionary<BaseAddon.AddonPositions, string>();
+            foreach (string word in garage.Split(' ', System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] fit = word.Split(':');
+                if (word == "Car2") GameManager.PlayerCarID = car = "Car2";
+                else if (word == "Nitro") GameManager.SetPowerUpLevel("Nitro", 0.1f);
+                else
+                {
+                    BaseAddon addon = Addon(fit[1], car);
+                    if (System.Enum.TryParse(fit[1], out SkillType skill))
+                        addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = skill, openSkill = true } };
+                    if (fit[1].StartsWith("$")) addon.moneyPrice = int.Parse(fit[1].Substring(1));
+                    fitted[System.Enum.Parse<BaseAddon.AddonPositions>(fit[0])] = fit[1];
+                }
+            }
+            GameManager.SetSelectedAddons(car, fitted);
+            BootMenu(0);
+            menu.companyButton.button.Press();
+
+            MapLevelPoint point = Own<MapLevelPoint>(menu.companyMap.transform);
+            point.InitMapLevel(MapLevelStatus.Current, level);
+
+            Assert.Equal(blocked, point.blocked);
+            if (need == null) return;
+            point.blockedAction();
+            Assert.Equal(need, menu.companyMap.needItemWindow.infoField.generalText.text);
+        }
     }
 }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using FreakTruck;
+using FreakTruck.Base;
 using Tests.FreakTruck.Host;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Object = UnityEngine.Object;
 
 namespace Tests.FreakTruck.MainScene
@@ -11,11 +13,11 @@ namespace Tests.FreakTruck.MainScene
     /// <summary>
     /// Base of the menu and garage job tests. A blank scene gives all the fields of one type the same
     /// placeholder (every button of the menu is one button, and a prefab's parts lie outside it); a
-    /// built scene holds an object per field.
-    /// Separate gives the scene's fields objects of their own, Own makes one more scene object. The
-    /// GameManager prefab gets what these jobs read from it past the boot: the two cars the garage
-    /// browses (Car1, the default, and Car2, its prefab's name and health) and a UI sound source of
-    /// its own (each UI sound plays on a copy of it).
+    /// built scene holds an object per field. Separate gives the scene's fields objects of their own,
+    /// Own makes one more scene object. The GameManager prefab gets what these jobs read from it past
+    /// the boot: the two cars the garage browses (Car1, the default, and Car2, its prefab's name and
+    /// health) and a UI sound source of its own (each UI sound plays on a copy of it). RoofMount and
+    /// Addon give Car1 a roof mount and the addons offered there.
     /// </summary>
     public abstract class SceneTest : BootTest
     {
@@ -33,6 +35,28 @@ namespace Tests.FreakTruck.MainScene
             car2.carName = "Monster";
             car2.vehicleHealth = 100;
             prefab.uiAudioSource.source = prefab.uiAudioSource.gameObject.AddComponent<AudioSource>();
+        }
+
+        protected const BaseAddon.AddonPositions Roof = BaseAddon.AddonPositions.Roof;
+
+        /// <summary>Car1 with a roof mount in its prefab, and what its items list offers there.</summary>
+        protected static void RoofMount(params string[] addons)
+        {
+            PlayerVehicle car = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
+            Transform roof = new GameObject("roof").transform;
+            roof.SetParent(car.transform);
+            car.addonLocations = new[] { new BaseAddon.AddonContainer { positionType = Roof, container = roof } };
+            Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
+                "{\"addons\":[" + string.Join(",", Array.ConvertAll(addons, a => "{\"name\":\"" + a + "\",\"addonPositions\":" + (int)Roof + "}")) + "]}");
+        }
+
+        /// <summary>An addon of the car (Car1 unless given) for the roof.</summary>
+        protected static BaseAddon Addon(string name, string carId = "Car1")
+        {
+            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/" + carId + "/addons/" + name);
+            addon.addonPositions = Roof;
+            addon.title = name;
+            return addon;
         }
 
         /// <summary>
