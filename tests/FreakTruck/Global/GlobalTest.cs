@@ -16,32 +16,49 @@ namespace Tests.FreakTruck.Global
     /// <summary>
     /// Base of the tests of GameManager's windows and services. A blank prefab or scene gives all
     /// fields of one type the same placeholder (every window of GameManager would be one window),
-    /// so the windows, buttons, texts, animations, images and canvases of the GameManager prefab
-    /// and the buttons of the scene get one object each, as the prefab and the scene hold them.
+    /// so the windows, buttons, texts, animations, images, canvases, sliders and the UI sound
+    /// source (whose AudioSource is its own) of the GameManager prefab and the buttons of the scene
+    /// get one object each, as the prefab and the scene hold them.
     /// </summary>
     public abstract class GlobalTest : BootTest
     {
-        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas) };
+        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource) };
 
         protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
 
         protected static GameManager Game { get { return GameManager.Current; } }
 
-        /// <summary>Gives each field of owner of one of these types a blank object of its own, under owner.</summary>
+        /// <summary>
+        /// Gives each field of owner of one of these types a blank object of its own, under owner;
+        /// windows and canvases start closed.
+        /// </summary>
         protected static void OwnParts(Component owner, params Type[] types)
         {
             foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                 if (types.Contains(field.FieldType))
-                {
-                    UnityEngine.Object blank = Resources.Load("Parts/" + owner.GetType().Name + "/" + field.Name + "/part", field.FieldType);
-                    field.SetValue(owner, UnityEngine.Object.Instantiate(blank, owner.transform));
-                }
+                    field.SetValue(owner, Part(field.FieldType, owner.GetType().Name + "/" + field.Name, owner.transform));
+        }
+
+        /// <summary>A slot of a list the prefab holds, its texts and images each its own.</summary>
+        protected static T Slot<T>(string name, Transform parent) where T : Component
+        {
+            T slot = (T)Part(typeof(T), name, parent);
+            OwnParts(slot, typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton));
+            return slot;
+        }
+
+        protected static Component Part(Type type, string name, Transform parent)
+        {
+            Component part = (Component)UnityEngine.Object.Instantiate(Resources.Load("Parts/" + name + "/part", type), parent);
+            if (part is UIWindow || part is Canvas) part.gameObject.SetActive(false);
+            return part;
         }
 
         /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons each their own.</summary>
         protected static bool BootWithParts(string scene, Action sceneContent = null)
         {
             OwnParts(Prefab, gameManagerParts);
+            Prefab.dailyAllSlot = Slot<DailyMissionAllSlot>("dailyAll", Prefab.transform);
             return Boot(scene, () =>
             {
                 OwnParts(SceneRoot(scene), typeof(BaseGarageButton));
