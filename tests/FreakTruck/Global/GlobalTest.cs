@@ -54,14 +54,14 @@ namespace Tests.FreakTruck.Global
             return part;
         }
 
-        /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons each their own.</summary>
+        /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons and texts each their own.</summary>
         protected static bool BootWithParts(string scene, Action sceneContent = null)
         {
             OwnParts(Prefab, gameManagerParts);
             Prefab.dailyAllSlot = Slot<DailyMissionAllSlot>("dailyAll", Prefab.transform);
             return Boot(scene, () =>
             {
-                OwnParts(SceneRoot(scene), typeof(BaseGarageButton));
+                OwnParts(SceneRoot(scene), typeof(BaseGarageButton), typeof(FakeShadowedText));
                 if (sceneContent != null) sceneContent();
             });
         }
