@@ -4,7 +4,8 @@
 // except the later members of a numbered series, which are missing (LaterInSeries). An asset whose
 // data ships (<path>.json under Player.ResourcesPath) is in the build, and that JSON fills its root
 // object's serialized fields (the prefab's component of the asked type, or the ScriptableObject).
-// A path loads the same object until it is unloaded; LoadAsync finishes on the next frame.
+// A path loads the same object until it is unloaded (one a test put in the build keeps what the
+// test gave it, as a reload from the build would); LoadAsync finishes on the next frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,6 +31,7 @@ namespace UnityEngine
     {
         static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml", ".fnt" };
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
+        static readonly HashSet<Object> added = new HashSet<Object>();
         static readonly List<KeyValuePair<AsyncOperation, Func<Object>>> pending = new List<KeyValuePair<AsyncOperation, Func<Object>>>();
 
         public static T Load<T>(string path) where T : Object
@@ -47,7 +49,11 @@ namespace UnityEngine
         {
             string key = type.FullName + "|" + path;
             Object asset;
-            if (loaded.TryGetValue(key, out asset) && !asset.m_Destroyed) return asset;
+            if (loaded.TryGetValue(key, out asset) && !asset.m_Destroyed)
+            {
+                if (inBuild) added.Add(asset);
+                return asset;
+            }
             string name = Path.GetFileName(path);
             if (type == typeof(TextAsset))
             {
@@ -62,6 +68,7 @@ namespace UnityEngine
                 asset = Placeholders.CreateAsset(type, name, data);
             }
             loaded[key] = asset;
+            if (inBuild) added.Add(asset);
             return asset;
         }
 
@@ -115,6 +122,7 @@ namespace UnityEngine
 
         public static void UnloadAsset(Object assetToUnload)
         {
+            if (added.Contains(assetToUnload)) return;
             foreach (KeyValuePair<string, Object> entry in new List<KeyValuePair<string, Object>>(loaded))
                 if (ReferenceEquals(entry.Value, assetToUnload)) loaded.Remove(entry.Key);
         }
@@ -141,6 +149,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             loaded.Clear();
+            added.Clear();
             pending.Clear();
         }
     }

@@ -17,12 +17,15 @@ namespace Tests.FreakTruck.Global
     /// Base of the tests of GameManager's windows and services. A blank prefab or scene gives all
     /// fields of one type the same placeholder (every window of GameManager would be one window),
     /// so the windows, buttons, texts, animations, images, canvases, sliders and the UI sound
-    /// source (whose AudioSource is its own) of the GameManager prefab and the buttons of the scene
-    /// get one object each, as the prefab and the scene hold them.
+    /// source (whose AudioSource is its own) of the GameManager prefab, and the buttons and texts
+    /// of the scene, get one object each, as the prefab and the scene hold them; so do the texts,
+    /// images, buttons and objects inside each of them.
     /// </summary>
     public abstract class GlobalTest : BootTest
     {
-        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource) };
+        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource),
+            typeof(DailyMissionAllSlot), typeof(SocialWindow), typeof(UnlockItemWindow) };
+        static readonly Type[] innerParts = { typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton), typeof(GameObject) };
 
         protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
 
@@ -39,26 +42,25 @@ namespace Tests.FreakTruck.Global
                     field.SetValue(owner, Part(field.FieldType, owner.GetType().Name + "/" + field.Name, owner.transform));
         }
 
-        /// <summary>A slot of a list the prefab holds, its texts and images each its own.</summary>
-        protected static T Slot<T>(string name, Transform parent) where T : Component
+        /// <summary>A blank object of its own under parent, whose texts, images, buttons and objects are its own too.</summary>
+        protected static UnityEngine.Object Part(Type type, string name, Transform parent)
         {
-            T slot = (T)Part(typeof(T), name, parent);
-            OwnParts(slot, typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton));
-            return slot;
+            UnityEngine.Object part = UnityEngine.Object.Instantiate(Resources.Load("Parts/" + name + "/part", type), parent);
+            if (part is UIWindow || part is Canvas) ((Component)part).gameObject.SetActive(false);
+            if (part is Component && !(part is Image)) OwnParts((Component)part, innerParts);
+            return part;
         }
 
-        protected static Component Part(Type type, string name, Transform parent)
+        protected static T Part<T>(string name, Transform parent) where T : Component
         {
-            Component part = (Component)UnityEngine.Object.Instantiate(Resources.Load("Parts/" + name + "/part", type), parent);
-            if (part is UIWindow || part is Canvas) part.gameObject.SetActive(false);
-            return part;
+            return (T)Part(typeof(T), name, parent);
         }
 
         /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons and texts each their own.</summary>
         protected static bool BootWithParts(string scene, Action sceneContent = null)
         {
             OwnParts(Prefab, gameManagerParts);
-            Prefab.dailyAllSlot = Slot<DailyMissionAllSlot>("dailyAll", Prefab.transform);
+
             return Boot(scene, () =>
             {
                 OwnParts(SceneRoot(scene), typeof(BaseGarageButton), typeof(FakeShadowedText));

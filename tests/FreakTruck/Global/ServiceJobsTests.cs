@@ -17,7 +17,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
-            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Slot<DailyMissionSlot>("daily" + i, Prefab.transform)).ToArray();
+            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Part<DailyMissionSlot>("daily" + i, Prefab.transform)).ToArray();
             Assert.True(BootWithParts("Main"));
 
             var missions = LevelManager.dailyMissions;

@@ -32,7 +32,7 @@ namespace Tests.FreakTruck.Global
             var slots = new List<SpannerPackSlot>();
             foreach (var pack in Prefab.spannerPacks)
             {
-                SpannerPackSlot slot = Slot<SpannerPackSlot>(pack.packId, Prefab.spannerShop.transform);
+                SpannerPackSlot slot = Part<SpannerPackSlot>(pack.packId, Prefab.spannerShop.transform);
                 slot.packId = pack.packId;
                 slots.Add(slot);
             }
