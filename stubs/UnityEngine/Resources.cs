@@ -2,10 +2,10 @@
 // (under Application.streamingAssetsPath, with one of Unity's text-asset extensions) loads as a
 // TextAsset for real; any other asset is a blank placeholder of the asked type (Placeholders.cs),
 // except the later members of a numbered series, which are missing (LaterInSeries). An asset whose
-// data ships (<path>.json under Player.ResourcesPath) is in the build, and that JSON fills its root
-// object's serialized fields (the prefab's component of the asked type, or the ScriptableObject).
-// A path loads the same object until it is unloaded (one a test put in the build keeps what the
-// test gave it, as a reload from the build would); LoadAsync finishes on the next frame.
+// data ships (<path>.json under Player.ResourcesPath, or data a test added with Player.AddAsset) is
+// in the build, and that JSON fills its root object's serialized fields (the prefab's component of
+// the asked type, or the ScriptableObject).
+// A path loads the same object until it is unloaded; LoadAsync finishes on the next frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,8 +31,8 @@ namespace UnityEngine
     {
         static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml", ".fnt" };
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
-        static readonly HashSet<Object> added = new HashSet<Object>();
         static readonly List<KeyValuePair<AsyncOperation, Func<Object>>> pending = new List<KeyValuePair<AsyncOperation, Func<Object>>>();
+        static readonly Dictionary<string, string> added = new Dictionary<string, string>();
 
         public static T Load<T>(string path) where T : Object
         {
@@ -49,11 +49,7 @@ namespace UnityEngine
         {
             string key = type.FullName + "|" + path;
             Object asset;
-            if (loaded.TryGetValue(key, out asset) && !asset.m_Destroyed)
-            {
-                if (inBuild) added.Add(asset);
-                return asset;
-            }
+            if (loaded.TryGetValue(key, out asset) && !asset.m_Destroyed) return asset;
             string name = Path.GetFileName(path);
             if (type == typeof(TextAsset))
             {
@@ -68,7 +64,6 @@ namespace UnityEngine
                 asset = Placeholders.CreateAsset(type, name, data);
             }
             loaded[key] = asset;
-            if (inBuild) added.Add(asset);
             return asset;
         }
 
@@ -105,8 +100,17 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Ships data for the asset at path, as <path>.json would (Player.AddAsset).</summary>
+        internal static void AddData(string path, Type type, string data)
+        {
+            added[path] = data;
+            loaded.Remove(type.FullName + "|" + path);
+        }
+
         static string FindAssetData(string path)
         {
+            string data;
+            if (added.TryGetValue(path, out data)) return data;
             string root = Player.ResourcesPath;
             if (string.IsNullOrEmpty(root)) return null;
             string file = Path.Combine(root, path + ".json");
@@ -122,7 +126,6 @@ namespace UnityEngine
 
         public static void UnloadAsset(Object assetToUnload)
         {
-            if (added.Contains(assetToUnload)) return;
             foreach (KeyValuePair<string, Object> entry in new List<KeyValuePair<string, Object>>(loaded))
                 if (ReferenceEquals(entry.Value, assetToUnload)) loaded.Remove(entry.Key);
         }
@@ -149,8 +152,8 @@ namespace UnityEngine
         internal static void Reset()
         {
             loaded.Clear();
-            added.Clear();
             pending.Clear();
+            added.Clear();
         }
     }
 }

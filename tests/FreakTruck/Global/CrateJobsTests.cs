@@ -61,8 +61,7 @@ namespace Tests.FreakTruck.Global
         public void J11_AClosedMetalCrateIsUnlockedForASpannerAndOpenedIntoMoneyAndAWholeAddon()
         {
             GiveCrateParts();
-            CarItemsInfo items = Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo");
-            items.addons.Add(new CarItemsInfo.SearchAddonData { name = "ex1", partsToOpen = 5, addonType = BaseAddon.AddonType.Rare, availability = BaseAddon.Availability.ForParts });
+            Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo", "{\"addons\":[{\"name\":\"ex1\",\"partsToOpen\":5,\"addonType\":1,\"availability\":8}]}");
             SaveCrates(SimpleBonusKit.GenerateKit(), MetalBonusKit.GenerateKit(false));
             GameManager.ChangeSpannersAmount(1);
             Assert.True(BootWithParts("Main"));
