@@ -14,11 +14,10 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J35_TheRunIsBuiltFromTheSavedCarAddonsPowerUpsAndLevelOptions()
         {
-            BaseAddon addon = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex1");
+            BaseAddon addon = FitAddon();
             addon.healthMultiply = 1.5f;
             addon.startSpeedMultiply = 2f;
             addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Dash, openSkill = true } };
-            GameManager.SetSelectedAddons("Car1", new Dictionary<BaseAddon.AddonPositions, string> { { BaseAddon.AddonPositions.Roof, "ex1" } });
             GameManager.SetPowerUpLevel("Nitro", 3);
             Directory.CreateDirectory(Path.Combine(Player.PersistentDataPath, Location));
             File.WriteAllText(Path.Combine(Player.PersistentDataPath, Location, "levelData.txt"), "{\"version\":10,\"startPlayerSpeed\":9,\"startDifficulty\":60}");
@@ -60,6 +59,34 @@ namespace Tests.FreakTruck.Level
             Assert.True(level.difficulty > difficulty);
             Assert.True(level.speedMultiplier > speed);
             Assert.InRange(level.playerPos.z - 1 - level.playerPoints, 0f, 1f);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    
+        [Fact]
+        public void J37_AHorizontalSwipeChangesLaneUpToTheOuterLaneWhereTheNextStreetLightWarns()
+        {
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            PlayerVehicle truck = Level.player;
+
+            Swipe(20, 3);
+            Assert.Equal(1, truck.lane);
+            Assert.Equal(Level.laneWidth, truck.SelfTransform.position.x, 3);
+
+            Swipe(20, 0);
+            Swipe(20, 0);
+            Assert.Equal(2, truck.lane);
+            Assert.Equal(2 * Level.laneWidth, truck.SelfTransform.position.x, 3);
+            StreetLight ahead = Level.spawnedRoads.SelectMany(r => r.spawnedLights)
+                .Where(l => l.SelfTransform.position.x > 0 && l.SelfTransform.position.z > truck.SelfTransform.position.z)
+                .OrderBy(l => l.SelfTransform.position.z).First();
+            Assert.True(ahead.warningSign.gameObject.activeSelf);
+
+            Swipe(-20, 0);
+            Assert.Equal(1, truck.lane);
+            Swipe(2, 0);
+            Swipe(0, 20);
+            Assert.Equal(1, truck.lane);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     }
