@@ -1,4 +1,3 @@
-using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
 using Tests.FreakTruck.MainScene;
@@ -33,7 +32,7 @@ namespace Tests.FreakTruck.Garage
                 foreach (RectTransform panel in garage.shopPanels) panel.gameObject.SetActive(false);
                 garage.cratesBuySlots = new[] { Own<BonusKitBuySlot>(garage.cratesBuyContainer) };
                 garage.cratesScroll.content = Own<RectTransform>(garage.transform);
-                garage.customizeCameraPoints.Add(new GarageManager.GarageCameraPoint { addonPosition = BaseAddon.AddonPositions.Roof });
+                garage.customizeCameraPoints.Add(new GarageManager.GarageCameraPoint { addonPosition = Roof });
                 garage.customizeAddonIconPrefab = Own<AddonPanelIcon>(garage.transform, true);
                 garage.spannerCarPriceField.shadowTexts = new TMP_Text[] { garage.spannerCarPriceField.generalText };
                 foreach (Component window in new Component[] { garage.shopWindow, garage.carLockedWindow, garage.itemProgressWindow, garage.itemStarsWindow, garage.carStatsPanel })

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -37,7 +36,6 @@ namespace Tests.FreakTruck.MainScene
         {
             BaseAddon bumper = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car2/addons/ex14");
             Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car2/Skins/skin2");
-            Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car2/Player").carName = "Monster";
             GameManager.PlayerCarID = "Car2";
             GameManager.SetPlayerCarData("Car2", "skin2", new Dictionary<BaseAddon.AddonPositions, BaseAddon> { { BaseAddon.AddonPositions.FrontBumper, bumper } },
                 new List<BaseAddon> { bumper }, new List<BaseSkin>(), new HashSet<string>(), new Dictionary<string, int>());
