@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
+using FreakTruck.Garage;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -87,6 +88,49 @@ namespace Tests.FreakTruck.Level
             Swipe(2, 0);
             Swipe(0, 20);
             Assert.Equal(1, truck.lane);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    
+        [Fact]
+        public void J42_AtACrossroadTheButtonsOfferTheOtherLocationsAndATurnLoadsTheNextOne()
+        {
+            // An event location running now goes first in the free ride's locations.
+            GameManager game = Resources.Load<GameManager>("FreakTruck/GameManager");
+            game.eventLocation = new GameManager.GameLocation { id = "TownLevel1", name = "TownLevel1", colorSchemes = new[] { ColorSchemeType.RedScheme } };
+            System.DateTime start = System.DateTime.UtcNow.AddHours(-1);
+            game.eventLocationDate = new SpecialOfferSlot.SpecialOfferDate { year = start.Year, month = start.Month, days = start.Day, hours = start.Hour, minutes = start.Minute };
+            game.eventLocationHours = 24;
+            SupplyLocation("TownLevel1");
+            Assert.True(StartRun(level =>
+            {
+                level.leftCrossroadButton = new GameObject("left");
+                level.rightCrossroadButton = new GameObject("right");
+                level.leftCrossroadField = NewText();
+                level.rightCrossroadField = NewText();
+            }));
+            LevelManager run = Level;
+            Assert.Equal(new[] { "TownLevel1", Location }, LevelManager.levelIds);
+            Assert.Equal("TownLevel1", run.locationLoader.locationId);
+
+            Assert.True(Player.RunUntil(() => run.rightCrossroadButton.activeSelf, 1000));
+            Assert.True(run.leftCrossroadButton.activeSelf);
+            Assert.Equal(Location, run.rightCrossroadField.generalText.text);
+            Assert.Equal(Location, run.leftCrossroadField.generalText.text);
+            run.StartCrossroadTurn(1);
+            Assert.False(run.rightCrossroadButton.activeSelf);
+
+            Assert.True(Player.RunUntil(() => run.isCrossroadTurn, 300));
+            Assert.True(Player.RunUntil(() => !run.isCrossroadTurn, 300));
+            Assert.Equal(1, run.levelIdNum);
+            Assert.Equal(Location, run.locationLoader.locationId);
+            Assert.Equal(Location, run.currentLocation.id);
+            Assert.True(GameStatistic.GameDistances["TownLevel1"] > 0);
+            Assert.True(Player.RunUntil(() => run.locationLoader.LocationLoaded, 100));
+            Assert.Equal(4, run.locationLoader.buildings.Count);
+            float z = run.playerPos.z;
+            Player.Run(200);
+            Assert.True(run.playerPos.z > z + 10);
+            Assert.True(run.lastSpawnerRoad.SelfTransform.position.z + run.lastSpawnerRoad.EndBound > run.playerPos.z + 10);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     }
