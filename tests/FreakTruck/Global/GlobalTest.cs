@@ -25,7 +25,7 @@ namespace Tests.FreakTruck.Global
     {
         static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource),
             typeof(DailyMissionAllSlot), typeof(SocialWindow), typeof(UnlockItemWindow) };
-        static readonly Type[] innerParts = { typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton), typeof(GameObject) };
+        static readonly Type[] innerParts = { typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton), typeof(GameObject), typeof(WatchAdSlot) };
 
         protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
 

@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using FreakTruck;
+using FreakTruck.Base;
+using FreakTruck.Garage;
+using FreakTruck.MainScene;
+using FreakTruck.Social;
+using FyberPlugin;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Global
+{
+    /// <summary>J18-J20: the free-rewards window (ad for a crate, share for spanners) and rating the game.</summary>
+    public class SocialJobsTests : GlobalTest
+    {
+        static int CrateCount()
+        {
+            return GameManager.GetPlayerCrates().Values.Sum(list => list.Count);
+        }
+
+        [Fact]
+        public void J18_AnAdGivesACrateOnlyWhenItPlaysToItsEndThenWaitsAnHour()
+        {
+            Assert.True(BootWithParts("Main"));
+            SocialWindow social = Game.socialWindow;
+            Press(MainSceneManager.Current.questionButton);
+            Assert.True(WaitWindow(social));
+
+            Press(social.watchAdSlot);
+            Player.Run(520);
+            Assert.Equal(0, CrateCount());
+            Assert.False(Game.smallPreloaderCanvas.gameObject.activeSelf);
+
+            TestAds.NextAdFinishes = true;
+            Press(social.watchAdSlot);
+            Player.Frame();
+            var crates = GameManager.GetPlayerCrates();
+            Assert.Equal(1, crates[BonusKitType.Simple].Count + crates[BonusKitType.Metal].Count(k => k.IsOpened));
+            Assert.True(Game.kitBoxCanvas.gameObject.activeSelf);
+            Assert.False(AudioListener.pause);
+            DateTime next = DateTime.FromBinary(long.Parse(GameManager.Decrypt(PlayerPrefs.GetString(GameManager.Encrypt("watchAdTimer"), ""))));
+            Assert.InRange((next - DateTime.UtcNow).TotalMinutes, 59, 60);
+            Assert.Equal("60<sub>m</sub>", Text(social.watchAdSlot.timerField));
+            Assert.True(social.watchAdSlot.blockImage.gameObject.activeSelf);
+
+            TestAds.NextAdFinishes = true;
+            Press(social.watchAdSlot);
+            Player.Frame();
+            Assert.Equal(1, CrateCount());
+        }
+
+        [Fact]
+        public void J19_SharingGoesToEachNetworkAndGivesNothingWithoutALogin()
+        {
+            Assert.True(BootWithParts("Main"));
+            SocialWindow social = Game.socialWindow;
+            social.shareSlots = new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }.Select(platform =>
+            {
+                SocialShareSlot slot = Part<SocialShareSlot>(platform.ToString(), social.transform);
+                slot.platform = platform;
+                return slot;
+            }).ToArray();
+            Press(MainSceneManager.Current.questionButton);
+            Assert.True(WaitWindow(social));
+            Assert.All(social.shareSlots, slot => Assert.True(slot.gameObject.activeSelf));
+
+            Press(social.shareSlots[0]);
+            Assert.Contains(Player.Log, e => e.message == "Vk Call Auth");
+            Assert.Contains(Player.Log, e => e.message.StartsWith("Fail Auth Vk: 5"));
+            Assert.DoesNotContain(Player.Log, e => e.message == "Call Twitter Auth");
+            Press(social.shareSlots[1]);
+            Assert.Contains(Player.Log, e => e.message == "Call Twitter Auth");
+            Assert.Contains(Player.Log, e => e.message.StartsWith("Twitter LoginFail="));
+
+            Assert.Equal(0UL, GameManager.PlayerSpanners);
+            Assert.All(social.shareSlots, slot => Assert.True(slot.gameObject.activeSelf));
+            Assert.False(PlayerPrefs.HasKey(GameManager.Encrypt("socialShaer_VK")));
+            Assert.False(Game.smallPreloaderCanvas.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void J20_RatingTheGameOpensTheStoreAndHidesTheSlotForGood()
+        {
+            Assert.True(BootWithParts("Main"));
+            RateGameSlot slot = OpenWithRateSlot();
+            Assert.True(slot.gameObject.activeSelf);
+
+            slot.GoToStore();
+            Assert.False(slot.gameObject.activeSelf);
+            Assert.Contains(Player.Log, e => e.message == "Application.OpenURL: market://details?id=" + slot.googleMarketId);
+
+            Restart();
+            Assert.True(BootWithParts("Main"));
+            Assert.False(OpenWithRateSlot().gameObject.activeSelf);
+        }
+
+        /// <summary>
+        /// Opens the free-rewards window with a rate slot in it (through the window's own call: on a
+        /// second start the menu wires its buttons in the first frame, before a test can give them
+        /// their own objects).
+        /// </summary>
+        static RateGameSlot OpenWithRateSlot()
+        {
+            RateGameSlot slot = Part<RateGameSlot>("rate", Game.socialWindow.transform);
+            Game.socialWindow.OpenWindow();
+            Assert.True(WaitWindow(Game.socialWindow));
+            return slot;
+        }
+    }
+}
