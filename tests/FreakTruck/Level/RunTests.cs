@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Alnolix.Utils;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -114,8 +115,9 @@ namespace Tests.FreakTruck.Level
 
             Assert.True(Player.RunUntil(() => run.rightCrossroadButton.activeSelf, 1000));
             Assert.True(run.leftCrossroadButton.activeSelf);
-            Assert.Equal(Location, run.rightCrossroadField.generalText.text);
-            Assert.Equal(Location, run.leftCrossroadField.generalText.text);
+            string name = Variables.GetTextVar("main", GameManager.Current.GetLocationFromID(Location).name);
+            Assert.Equal(name, run.rightCrossroadField.generalText.text);
+            Assert.Equal(name, run.leftCrossroadField.generalText.text);
             run.StartCrossroadTurn(1);
             Assert.False(run.rightCrossroadButton.activeSelf);
 
