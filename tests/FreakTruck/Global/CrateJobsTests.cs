@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Alnolix.Utils;
 using FreakTruck;
 using FreakTruck.Base;
@@ -32,9 +33,13 @@ namespace Tests.FreakTruck.Global
             Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Part<BoxCellButton>("cell" + i, Prefab.transform)).ToArray();
         }
 
-        /// <summary>Runs frames, closing each reward window once it has opened, as the player does, until done.</summary>
-        static bool TakeRewardsUntil(System.Func<bool> done)
+        /// <summary>
+        /// Runs frames, closing each reward window once it has opened, as the player does, until the
+        /// crate's or cell's opening has ended.
+        /// </summary>
+        static bool TakeRewards()
         {
+            FieldInfo opening = typeof(GameManager).GetField("openBonisKit", BindingFlags.NonPublic | BindingFlags.Instance);
             var windows = new Dictionary<UIWindow, BaseGarageButton>
             {
                 { Game.moneyRewardWindow, Game.moneyRewardCloseButton1 }, { Game.spannersRewardWindow, Game.spannersRewardCloseButton2 },
@@ -45,7 +50,7 @@ namespace Tests.FreakTruck.Global
             {
                 foreach (var window in windows)
                     if (window.Key.gameObject.activeSelf && !window.Key.windowAnim.IsPlaying) Press(window.Value);
-                return done();
+                return opening.GetValue(Game) == null;
             }, 1000);
         }
 
@@ -64,7 +69,7 @@ namespace Tests.FreakTruck.Global
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo", "{\"addons\":[{\"name\":\"ex1\",\"partsToOpen\":5,\"addonType\":1,\"availability\":8}]}");
             SaveCrates(SimpleBonusKit.GenerateKit(), MetalBonusKit.GenerateKit(false));
             GameManager.ChangeSpannersAmount(1);
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             var crates = GameManager.GetPlayerCrates();
             Game.BeginAction(Game.ShowKitBoxWindow(crates, BonusKitType.Metal, 0));
@@ -83,7 +88,7 @@ namespace Tests.FreakTruck.Global
             Assert.False(Game.unlockKitButton.gameObject.activeSelf);
 
             Press(Game.openKitButton);
-            Assert.True(TakeRewardsUntil(() => Game.kitLightAnim.Speed < 0 && !Game.closeBonusKitBox));
+            Assert.True(TakeRewards());
             Press(Game.closeKitButton);
             Assert.True(WaitWindow(Game.kitBoxCanvas, false));
 
@@ -108,7 +113,7 @@ namespace Tests.FreakTruck.Global
         {
             GiveCrateParts();
             SaveCrates(GoldBonusKit.GenerateKit(false));
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             var crates = GameManager.GetPlayerCrates();
             Game.BeginAction(Game.ShowKitBoxWindow(crates, BonusKitType.Gold, 0));
@@ -126,8 +131,7 @@ namespace Tests.FreakTruck.Global
             Assert.Equal(4, ((GoldBonusKit)GameManager.GetPlayerCrates()[BonusKitType.Gold][0]).GetOpenedCellsCount());
 
             Press(Game.cellsIcons[4].cellButton);
-            int frames = 0;
-            TakeRewardsUntil(() => ++frames == 200);
+            Assert.True(TakeRewards());
             Assert.True(Game.cellsIcons[4].opened.activeSelf);
             var gold = (GoldBonusKit)GameManager.GetPlayerCrates()[BonusKitType.Gold][0];
             Assert.True(gold.GetCellAt(4).IsUsed);

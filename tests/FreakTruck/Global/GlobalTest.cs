@@ -56,23 +56,18 @@ namespace Tests.FreakTruck.Global
             return (T)Part(typeof(T), name, parent);
         }
 
-        /// <summary>Boots the scene with GameManager's parts and the scene manager's buttons and texts each their own.</summary>
-        protected static bool BootWithParts(string scene, Action sceneContent = null)
+        /// <summary>
+        /// Boots the menu with GameManager's parts and the menu's buttons and texts each their own.
+        /// On a second start the menu wires its buttons in the first frame, before they get their own.
+        /// </summary>
+        protected static bool BootMain(Action sceneContent = null)
         {
             OwnParts(Prefab, gameManagerParts);
-
-            return Boot(scene, () =>
+            return Boot("Main", () =>
             {
-                OwnParts(SceneRoot(scene), typeof(BaseGarageButton), typeof(FakeShadowedText));
+                OwnParts(MainSceneManager.Current, typeof(BaseGarageButton), typeof(FakeShadowedText));
                 if (sceneContent != null) sceneContent();
             });
-        }
-
-        static Component SceneRoot(string scene)
-        {
-            if (scene == "Main") return MainSceneManager.Current;
-            if (scene == "Garage") return GarageManager.Current;
-            return LevelManager.Current;
         }
 
         protected static void Press(BaseGarageButton button)

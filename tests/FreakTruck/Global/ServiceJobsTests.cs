@@ -18,7 +18,7 @@ namespace Tests.FreakTruck.Global
         public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
             Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Part<DailyMissionSlot>("daily" + i, Prefab.transform)).ToArray();
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             var missions = LevelManager.dailyMissions;
             Assert.Equal(new[] { 0, 0, 1, 1, 2 }, missions.Select(m => m.difficulty).OrderBy(d => d));
@@ -47,7 +47,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J7_AchievementProgressIsBatchedAndTheWindowNeedsASignIn()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             Assert.Equal(ServiceManager.ServiceAuthStatus.Failed, ServiceManager.GetServiceAuthStatus());
 
             GameManager.ChangeSpannersAmount(30);
@@ -67,7 +67,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J8_TheBestDistanceUploadIsRetriedEveryTenSecondsAndTheWindowNeedsASignIn()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             string upload = "UpdateLeaderboard: " + Game.leaderboardServiceID + " / 1234";
 
             GameStatistic.MaxOneRunDistance = 1234.9f;
@@ -86,7 +86,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J14_TheConnectionErrorWindowShowsItsTextAndCloses()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             Game.ShowConnectionError();
             Assert.True(WaitWindow(Game.infoCanvas));

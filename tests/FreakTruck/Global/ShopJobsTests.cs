@@ -37,7 +37,7 @@ namespace Tests.FreakTruck.Global
                 slots.Add(slot);
             }
             Prefab.spannerShop.spannerPackSlots = slots;
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             Variables.AddTextVar("main", "spanners10", "A few spanners");
             Variables.AddTextVar("main", "spanners50", "Many spanners");
 
@@ -78,7 +78,7 @@ namespace Tests.FreakTruck.Global
             SpecialOfferSlot slotPrefab = Player.AddAsset<SpecialOfferSlot>("FreakTruck/SpecialOffers/starter");
             OwnParts(slotPrefab, typeof(FakeShadowedText));
             Prefab.spannerShop.currentOfferSlot = null;
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             Game.ShowSpannersShop();
             Player.Frame();

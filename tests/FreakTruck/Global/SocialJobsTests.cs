@@ -23,7 +23,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J18_AnAdGivesACrateOnlyWhenItPlaysToItsEndThenWaitsAnHour()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             SocialWindow social = Game.socialWindow;
             Press(MainSceneManager.Current.questionButton);
             Assert.True(WaitWindow(social));
@@ -54,7 +54,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J19_SharingGoesToEachNetworkAndGivesNothingWithoutALogin()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             SocialWindow social = Game.socialWindow;
             social.shareSlots = new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }.Select(platform =>
             {
@@ -83,7 +83,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J20_RatingTheGameOpensTheStoreAndHidesTheSlotForGood()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             RateGameSlot slot = OpenWithRateSlot();
             Assert.True(slot.gameObject.activeSelf);
 
@@ -92,7 +92,7 @@ namespace Tests.FreakTruck.Global
             Assert.Contains(Player.Log, e => e.message == "Application.OpenURL: market://details?id=" + slot.googleMarketId);
 
             Restart();
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             Assert.False(OpenWithRateSlot().gameObject.activeSelf);
         }
 

@@ -23,7 +23,7 @@ namespace Tests.FreakTruck.Global
             CompanyMap.openedSkins.Add("Car1", new List<string> { "skin2" });
             MainSceneManager.fromLevelComplete = true;
             LevelManager.levelNum = 3;
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             UnlockItemWindow car = Game.unlockItemWindow, skin = Game.unlockAddonWindow;
             Assert.True(WaitWindow(car));
@@ -47,7 +47,7 @@ namespace Tests.FreakTruck.Global
             Prefab.eventLocation = new GameManager.GameLocation { id = "EventTown", name = "EventTown" };
             Prefab.eventLocationDate = ShopJobsTests.Date(DateTime.UtcNow.AddHours(-1));
             Prefab.eventLocationHours = 48;
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
 
             MainSceneManager menu = MainSceneManager.Current;
             Assert.True(Game.EventLocationEnabled);
@@ -94,7 +94,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J17_StatisticsAreKeptInTheSaveAndShownInTheirWindow()
         {
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             GameStatistic.AddGameTime("TownLevel2", 125);
             GameStatistic.AddOpenedBonusKit(BonusKitType.Gold, 2);
             GameManager.ChangeMoneyAmount(5000);
@@ -102,7 +102,7 @@ namespace Tests.FreakTruck.Global
             Assert.Equal("1500", GameManager.Decrypt(PlayerPrefs.GetString(GameManager.Encrypt("stat_spentMoney"), "")));
 
             Restart();
-            Assert.True(BootWithParts("Main"));
+            Assert.True(BootMain());
             Assert.Equal(1500UL, GameStatistic.SpentMoney);
             Assert.Equal(125UL, GameStatistic.GameTimes["TownLevel2"]);
 
