@@ -712,11 +712,11 @@ namespace FreakTruck
             {
                 levelManager.timeSlowdownDefault *= addon.timeSlowdown;
 
-                // Only values above 1 apply. Example: 1.5 changes fromScoreToMoney by 1 - 1.5 =
-                // -0.5.
+                // Only values above 1 apply. Example: 1.3 adds 0.3 to fromScoreToMoney, money per
+                // metre at the end of the run.
                 if (addon.fromScoreToMoney > 1)
                 {
-                    levelManager.fromScoreToMoney += 1 - addon.fromScoreToMoney;
+                    levelManager.fromScoreToMoney += addon.fromScoreToMoney - 1;
                 }
 
                 foreach (var addSkill in addon.addedSkills)

@@ -79,5 +79,99 @@ namespace Tests.FreakTruck.Level
             Assert.All(metal, k => Assert.False(k.IsOpened));
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
+    
+        /// <summary>Runs into the next heavy car and waits for the game-over screen to settle.</summary>
+        static void CrashIntoAHeavyCar()
+        {
+            Hit(CarAhead(true).corpusCollider);
+            Assert.True(Level.isGameOver);
+            Assert.True(Player.RunUntil(() => Level.gameoverPanel.gameObject.activeSelf && !Level.gameOverBlockButton.gameObject.activeSelf, 300));
+            Player.Run(5);
+        }
+
+        [Fact]
+        public void J46_TheTruckIsRepairedForFreeFirstThenForSpannersAtARisingPriceAndTheAdRepairNeedsTheNetwork()
+        {
+            FitAddon().freeResurrection = 1;
+            GameManager.ChangeSpannersAmount(100);
+            Assert.True(StartRun(OwnParts));
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+
+            CrashIntoAHeavyCar();
+            Assert.True(level.gameoverRepairFree.activeSelf);
+            Assert.True(level.gameoverRepairSpannersBtn.gameObject.activeSelf);
+            Assert.False(level.gameoverRepairChooseBtn.gameObject.activeSelf);
+            level.gameoverRepairSpannersBtn.button.Press();
+            Assert.True(Player.RunUntil(() => !level.isGameOver, 300));
+            Assert.Equal(100UL, GameManager.PlayerSpanners);
+            Assert.Equal(0f, level.player.freeResurrection);
+            Assert.Equal(level.player.maxHealth, level.player.baseHealth);
+            Assert.False(level.gameoverPanel.gameObject.activeSelf);
+            Assert.True(level.gamePanel.gameObject.activeSelf);
+            Assert.Equal(0f, level.player.SelfTransform.position.x);
+            Assert.DoesNotContain(level.spawnedCars, c => c.isHeavy);
+
+            foreach (int price in new[] { 5, 10 })
+            {
+                CrashIntoAHeavyCar();
+                Assert.False(level.gameoverRepairFree.activeSelf);
+                Assert.Equal(price.ToString(), level.gameoverRepairSpannersField.generalText.text);
+                // No network: no ad to watch, the free repair button does nothing.
+                level.gameoverRepairFreeBtn.button.Press();
+                Player.Run(20);
+                Assert.True(level.isGameOver);
+                ulong spanners = GameManager.PlayerSpanners;
+                level.gameoverRepairSpannersBtn.button.Press();
+                Assert.True(Player.RunUntil(() => !level.isGameOver, 300));
+                Assert.Equal(spanners - (ulong)price, GameManager.PlayerSpanners);
+            }
+            Assert.Equal(3, level.repairCount);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    
+        /// <summary>Closes the crate window each time it shows a found crate, until all are presented.</summary>
+        static void CloseEachCrate()
+        {
+            Assert.True(Player.RunUntil(() => Level.showFoundBonusKits, 300));
+            Assert.True(Player.RunUntil(() =>
+            {
+                if (GameManager.Current.kitBoxCanvas.gameObject.activeSelf) GameManager.Current.closeKitButton.button.Press();
+                return !Level.showFoundBonusKits;
+            }, 500));
+        }
+
+        [Fact]
+        public void J47_LeavingAfterTheRunBanksScoresAndDistanceMoneyTheBestDistanceAllFiveDailiesRewardAndStatistics()
+        {
+            FitAddon().fromScoreToMoney = 1.3f;
+            SaveDailyDistances(20, 25, 30, 35, 40);
+            Assert.True(StartRun(OwnParts));
+            CrateWindow();
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+            Hit(level.spawnedHumans.First(h => h.IsActive && !h.damaged).corpusCollider);
+            Assert.True(Player.RunUntil(() => LevelManager.dailyMissions.All(m => m.IsComplete), 500));
+            Player.Run(100);
+            Assert.True(level.playerScores > 0);
+
+            CrashIntoAHeavyCar();
+            CloseEachCrate();
+            Assert.Equal(10UL, GameManager.PlayerSpanners);
+            Dictionary<BonusKitType, List<BaseBonusKit>> crates = GameManager.GetPlayerCrates();
+            Assert.Equal(new[] { 2, 2, 1 }, new[] { BonusKitType.Simple, BonusKitType.Metal, BonusKitType.Gold }.Select(t => crates[t].Count));
+
+            double money = level.playerScores + 0.3f * level.playerPoints;
+            level.gameoverMenuButton.button.Press();
+            Assert.True(Player.RunUntil(() => SceneManager.GetActiveScene().name == "Main", 300));
+            Assert.Equal((ulong)money, GameManager.PlayerMoney);
+            Assert.Equal(level.playerPoints, GameManager.PlayerScores);
+            Assert.Equal(10UL, GameManager.PlayerSpanners);
+            Assert.Equal(1UL, GameStatistic.FullDailyMissions);
+            Assert.Equal(new ulong[] { 2, 2, 1 }, Enumerable.Range(0, 3).Select(d => GameStatistic.DailyMissions[d]));
+            Assert.Equal(1UL, GameStatistic.GameRunCount);
+            Assert.Equal(money, GameStatistic.MaxOneRunMoney, 3);
+            Assert.Equal(level.playerPos.z, GameStatistic.MaxOneRunDistance);
+        }
     }
 }
