@@ -173,5 +173,35 @@ namespace Tests.FreakTruck.Level
             Assert.Equal(money, GameStatistic.MaxOneRunMoney, 3);
             Assert.Equal(level.playerPos.z, GameStatistic.MaxOneRunDistance);
         }
+    
+        [Fact]
+        public void J49_FoundCratesArePresentedAtTheEndAndAClosedCrateBeyondThreeOfItsKindIsLost()
+        {
+            Assert.True(StartRun(OwnParts));
+            CrateWindow();
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+            Dictionary<BonusKitType, List<BaseBonusKit>> owned = GameManager.GetPlayerCrates();
+            for (int i = 0; i < 3; i++) owned[BonusKitType.Metal].Add(MetalBonusKit.GenerateKit(false));
+            GameManager.SetPlayerCrates(owned);
+            // Crates found on the road (J41): a closed metal one and a simple one.
+            level.AddFoundBonusKit(MetalBonusKit.GenerateKit(false));
+            level.AddFoundBonusKit(SimpleBonusKit.GenerateKit());
+
+            CrashIntoAHeavyCar();
+            Assert.True(Player.RunUntil(() =>
+            {
+                if (GameManager.Current.skipBoxWindow.gameObject.activeSelf) GameManager.Current.skipBoxCloseButton1.button.Press();
+                else if (GameManager.Current.kitBoxCanvas.gameObject.activeSelf) GameManager.Current.closeKitButton.button.Press();
+                return !level.showFoundBonusKits;
+            }, 600));
+
+            Dictionary<BonusKitType, List<BaseBonusKit>> crates = GameManager.GetPlayerCrates();
+            Assert.Equal(3, crates[BonusKitType.Metal].Count);
+            Assert.Single(crates[BonusKitType.Simple]);
+            Assert.Equal(1UL, GameStatistic.LostBonusKits[BonusKitType.Metal]);
+            Assert.Equal("<color=#f3fa00>1</color> crates will be lost!", GameManager.Current.skipBoxField.generalText.text);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
     }
 }

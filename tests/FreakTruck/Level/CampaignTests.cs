@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using System.Linq;
+using FreakTruck;
+using FreakTruck.Base;
+using FreakTruck.MainScene;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Tests.FreakTruck.Level
+{
+    public class CampaignTests : LevelTest
+    {
+        [Fact]
+        public void J48_ACompletedCampaignLevelGetsItsStarsUnlocksByTotalStarsAndOneRewardCrate()
+        {
+            // The map's choice of level 1, as MainSceneManager.GotoGame leaves it: a mission, its town.
+            LevelManager.campaignMission = new DistanceMission
+            {
+                needDistance = 30, bonusKitType = BonusKitType.Metal, isBonusKitOpen = true,
+                secondStar = new BaseMission.MissionStar { starOption = BaseMission.StarOption.FromTime, starValue = 1000 },
+                thirdStar = new BaseMission.MissionStar { starOption = BaseMission.StarOption.FromDistance, starValue = 10 },
+            };
+            LevelManager.levelNum = 1;
+            LevelManager.levelIds = new List<string> { "TownLevel1" };
+            SupplyLocation("TownLevel1");
+            GameManager game = Resources.Load<GameManager>("FreakTruck/GameManager");
+            game.playerCars = game.playerCars.Concat(new[] { new GameManager.PlayerCarItem { carId = "Car2", carName = "Car2", starsForOpen = 2 } }).ToArray();
+            // Car1's addons ex5 and ex6 open from 2 and 3 campaign stars (availability 32: FromStars).
+            Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
+                "{\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
+            Assert.True(StartRun(level =>
+            {
+                OwnParts(level);
+                level.campaignBar = Fresh<UnityEngine.UI.Image>("campaignBar");
+                level.campaignBar.rectTransform.sizeDelta = new Vector2(10, 100);
+            }));
+            CrateWindow();
+            LevelManager run = Level;
+            Assert.False(run.freeMode);
+            Assert.Equal("TownLevel1", run.locationLoader.locationId);
+            Assert.True(run.pauseCampaignPanel.gameObject.activeSelf);
+
+            Assert.True(Player.RunUntil(() => LevelManager.campaignMission.IsComplete, 600));
+            Assert.Equal(BaseCombo.greenColor, run.campaignBar.color);
+            Assert.True(run.isLevelComplete);
+            Assert.True(Player.RunUntil(() => run.levelCompletePanel.gameObject.activeSelf, 300));
+            Assert.True(Player.RunUntil(() => GameStatistic.GameRunCount == 1, 300));
+
+            Assert.Equal(MapLevelStatus.Stars2, GameManager.GetCompanyLevelStatus(1));
+            Assert.Equal(MapLevelStatus.Current, GameManager.GetCompanyLevelStatus(2));
+            Assert.Equal(1, GameStatistic.CampaignMissions);
+            Dictionary<string, string> cars;
+            GameManager.GetAvailableCars(out cars);
+            Assert.Contains("Car2", cars.Keys);
+            Assert.Contains("Car2", CompanyMap.openedCars);
+            HashSet<string> addons;
+            GameManager.GetAvailableAddonsIDs("Car1", out addons);
+            Assert.Contains("ex5", addons);
+            Assert.DoesNotContain("ex6", addons);
+            BaseBonusKit reward = Assert.Single(run.foundBonusKits);
+            Assert.Equal(BonusKitType.Metal, reward.KitType);
+
+            run.levelCompleteOkButton.button.Press();
+            Assert.True(Player.RunUntil(() =>
+            {
+                if (GameManager.Current.kitBoxCanvas.gameObject.activeSelf) GameManager.Current.closeKitButton.button.Press();
+                return SceneManager.GetActiveScene().name == "Main";
+            }, 600));
+            Assert.True(MainSceneManager.fromLevelComplete);
+            Assert.True(GameManager.GetPlayerCrates()[BonusKitType.Metal].Single().IsOpened);
+        }
+    }
+}
