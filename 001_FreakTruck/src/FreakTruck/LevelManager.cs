@@ -1656,10 +1656,10 @@ namespace FreakTruck
       {
         levelOptions.startDifficulty = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startDifficulty"));
         levelOptions.increaseDifficultyTime = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("increaseDifficultyTime"));
-        levelOptions.startPlayerSpeed = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startPlayerSpeed"));
+        levelOptions.startPlayerSpeed = float.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startPlayerSpeed"));
         levelOptions.increasePlayerSpeedTime = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("increasePlayerSpeedTime"));
-        levelOptions.startBotBackwardSpeed = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startBotBackwardSpeed"));
-        levelOptions.startBotTowardSpeed = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startBotTowardSpeed"));
+        levelOptions.startBotBackwardSpeed = float.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startBotBackwardSpeed"));
+        levelOptions.startBotTowardSpeed = float.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("startBotTowardSpeed"));
         levelOptions.carTurnDistance = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("carTurnDistance"));
         levelOptions.carTurnChance = int.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("carTurnChance"));
         levelOptions.carDamageDistance = float.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("carDamageDistance"));

@@ -4,9 +4,12 @@ using System.Linq;
 using Alnolix.Utils;
 using FreakTruck;
 using FreakTruck.Base;
+using FreakTruck.DebugMenu;
 using FreakTruck.Garage;
+using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests.FreakTruck.Level
@@ -134,6 +137,43 @@ namespace Tests.FreakTruck.Level
             Assert.True(run.playerPos.z > z + 10);
             Assert.True(run.lastSpawnerRoad.SelfTransform.position.z + run.lastSpawnerRoad.EndBound > run.playerPos.z + 10);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+    
+        [Fact]
+        public void J50_TheDebugMenuSavesTheEditedLevelOptionsAndRestartsTheLevelWithThem()
+        {
+            Assert.True(StartRun(level =>
+            {
+                level.debugMenuButton = Fresh<Button>("debugButton");
+                level.debugMenuPrefab.scrollRect.content = Fresh<RectTransform>("debugContent");
+                // Each field prefab carries its own input, toggle, text or button.
+                DebugMenuGroup group = level.debugMenuPrefab.groupPrefab;
+                group.inputFieldPrefab.inputField = group.inputFieldPrefab.gameObject.AddComponent<TMP_InputField>();
+                group.toggleFieldPrefab.toggleField = group.toggleFieldPrefab.gameObject.AddComponent<Toggle>();
+                group.infoFieldPrefab.infoField = group.infoFieldPrefab.gameObject.AddComponent<TextMeshProUGUI>();
+                group.buttonFieldPrefab.buttonField = group.buttonFieldPrefab.gameObject.AddComponent<Button>();
+                group.buttonFieldPrefab.buttonField.image = group.buttonFieldPrefab.gameObject.AddComponent<Image>();
+            }));
+            LevelManager run = Level;
+            DebugMenuGroup options = run.debugMenu.GetGroup("LevelOptions");
+            Assert.Equal("40", options.GetInputFieldValue("startDifficulty"));
+            Assert.Equal(7.5f.ToString("n3"), options.GetInputFieldValue("startPlayerSpeed"));
+
+            run.debugMenuButton.Press();
+            Assert.True(run.debugMenu.scrollRect.gameObject.activeSelf);
+            Assert.Equal(0.001f, Time.timeScale);
+            ((DebugInputField)options.fields["startDifficulty"]).inputField.text = "70";
+            ((DebugInputField)options.fields["startPlayerSpeed"]).inputField.text = "9.5";
+            ((DebugButtonField)options.fields["SaveAndRestart"]).buttonField.Press();
+
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+            LevelOptions saved = LevelOptions.LoadData(Location);
+            Assert.Equal(70, saved.startDifficulty);
+            Assert.Equal(9.5f, saved.startPlayerSpeed);
+            Assert.Equal(LevelOptions.optVersion, saved.version);
+            Assert.Equal(25, saved.carTurnChance);
+            Assert.True(Player.RunUntil(() => Level != run && Level.levelOptions != null, 100));
+            Assert.Equal(70, Level.levelOptions.startDifficulty);
         }
     }
 }
