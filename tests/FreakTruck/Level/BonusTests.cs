@@ -23,10 +23,7 @@ namespace Tests.FreakTruck.Level
         [Theory, MemberData(nameof(Bonuses))]
         public void J38_ABonusPickedUpIsUsedByATapForItsTimeAndDiscardedByASwipeDown(BonusType type, float time)
         {
-            BonusManager bonuses = SupplyBonuses();
-            foreach (BaseBonus other in new BaseBonus[] { bonuses.nitroBonus, bonuses.shellBonus, bonuses.snailBonus, bonuses.warpBonus,
-                bonuses.shrinkBonus, bonuses.growBonus, bonuses.nukeBonus, bonuses.x2MoneyBonus, bonuses.simpleKitBonus, bonuses.metalKitBonus })
-                other.chance = other.type == type ? 1 : 0;
+            OnlyBonuses(type);
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             LevelManager level = Level;

@@ -49,10 +49,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J41_AKitBoxOnTheRoadIsACrateFoundKeptForTheEndOfTheRun()
         {
-            BonusManager bonuses = SupplyBonuses();
-            foreach (BaseBonus bonus in new BaseBonus[] { bonuses.nitroBonus, bonuses.shellBonus, bonuses.snailBonus, bonuses.warpBonus,
-                bonuses.shrinkBonus, bonuses.growBonus, bonuses.nukeBonus, bonuses.x2MoneyBonus, bonuses.simpleKitBonus })
-                bonus.chance = 0;
+            OnlyBonuses(BonusType.MetalKitBox);
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
