@@ -1400,11 +1400,11 @@ namespace FreakTruck
               Dictionary<string, int> changedAddons;
               GameManager.GetChangedAddons(carItem.carId, out changedAddons);
               HashSet<string> availableAddons;
-              GameManager.GetAvailableAddonsIDs(carItem.carId, out availableAddons);
+              GameManager.GetAvailableSkins(carItem.carId, out availableAddons);
               if (availableAddons.Add(addon.name))
               {
                 GameStatistic.OpenedAddons++;
-                GameManager.SetAvailableAddons(carItem.carId, availableAddons);
+                GameManager.SetAvailableSkins(carItem.carId, availableAddons);
 
                 if (CompanyMap.openedSkins.ContainsKey(carItem.carId))
                 {

@@ -27,9 +27,9 @@ namespace Tests.FreakTruck.Level
             SupplyLocation("TownLevel1");
             GameManager game = Resources.Load<GameManager>("FreakTruck/GameManager");
             game.playerCars = game.playerCars.Concat(new[] { new GameManager.PlayerCarItem { carId = "Car2", carName = "Car2", starsForOpen = 2 } }).ToArray();
-            // Car1's addons ex5 and ex6 open from 2 and 3 campaign stars (availability 32: FromStars).
+            // Car1's skin3 and addons ex5 and ex6 open from 2, 2 and 3 campaign stars (availability 32: FromStars).
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
-                "{\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
+                "{\"skins\":[{\"name\":\"skin3\",\"availability\":32,\"starsToOpen\":2}],\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
             Assert.True(StartRun(level =>
             {
                 OwnParts(level);
@@ -59,6 +59,10 @@ namespace Tests.FreakTruck.Level
             GameManager.GetAvailableAddonsIDs("Car1", out addons);
             Assert.Contains("ex5", addons);
             Assert.DoesNotContain("ex6", addons);
+            Assert.DoesNotContain("skin3", addons);
+            HashSet<string> skins;
+            GameManager.GetAvailableSkins("Car1", out skins);
+            Assert.Contains("skin3", skins);
             BaseBonusKit reward = Assert.Single(run.foundBonusKits);
             Assert.Equal(BonusKitType.Metal, reward.KitType);
 
