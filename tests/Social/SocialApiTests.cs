@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Alnolix.Social;
+using Examples;
 using Xunit;
 
 namespace Tests.Social

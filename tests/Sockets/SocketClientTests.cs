@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Alnolix.Sockets;
+using Examples;
 using SocketServer;
 using Xunit;
 

@@ -28,9 +28,9 @@ namespace Tests.FreakTruck.Global
             kit.openAnimName = "open";
             kit.closedAnimName = "closed";
             Prefab.simpleKitPrefab = Prefab.metalKitPrefab = Prefab.goldKitPrefab = Prefab.diamondKitPrefab = kit;
-            Prefab.renderKitBoxToUI = Part<RenderObjectToUI>("render", Prefab.transform);
+            Prefab.renderKitBoxToUI = Own<RenderObjectToUI>(Prefab.transform);
             Prefab.renderKitBoxToUI.renderObjectTransform = null;
-            Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Part<BoxCellButton>("cell" + i, Prefab.transform)).ToArray();
+            Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Own<BoxCellButton>(Prefab.transform)).ToArray();
         }
 
         /// <summary>

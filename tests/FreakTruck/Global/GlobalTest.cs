@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Reflection;
 using FreakTruck;
 using FreakTruck.Garage;
 using FreakTruck.MainScene;
@@ -18,43 +16,15 @@ namespace Tests.FreakTruck.Global
     /// fields of one type the same placeholder (every window of GameManager would be one window),
     /// so the windows, buttons, texts, animations, images, canvases, sliders and the UI sound
     /// source (whose AudioSource is its own) of the GameManager prefab, and the buttons and texts
-    /// of the scene, get one object each, as the prefab and the scene hold them; so do the texts,
-    /// images, buttons and objects inside each of them.
+    /// of the scene, get one object each (BootTest.OwnParts), as the prefab and the scene hold them,
+    /// the windows and canvases closed; so do the fields inside each of them.
     /// </summary>
     public abstract class GlobalTest : BootTest
     {
         static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource),
             typeof(DailyMissionAllSlot), typeof(SocialWindow), typeof(UnlockItemWindow) };
-        static readonly Type[] innerParts = { typeof(FakeShadowedText), typeof(Image), typeof(BaseGarageButton), typeof(GameObject), typeof(WatchAdSlot) };
-
-        protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
 
         protected static GameManager Game { get { return GameManager.Current; } }
-
-        /// <summary>
-        /// Gives each field of owner of one of these types a blank object of its own, under owner;
-        /// windows and canvases start closed.
-        /// </summary>
-        protected static void OwnParts(Component owner, params Type[] types)
-        {
-            foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-                if (types.Contains(field.FieldType))
-                    field.SetValue(owner, Part(field.FieldType, owner.GetType().Name + "/" + field.Name, owner.transform));
-        }
-
-        /// <summary>A blank object of its own under parent, whose texts, images, buttons and objects are its own too.</summary>
-        protected static UnityEngine.Object Part(Type type, string name, Transform parent)
-        {
-            UnityEngine.Object part = UnityEngine.Object.Instantiate(Resources.Load("Parts/" + name + "/part", type), parent);
-            if (part is UIWindow || part is Canvas) ((Component)part).gameObject.SetActive(false);
-            if (part is Component && !(part is Image)) OwnParts((Component)part, innerParts);
-            return part;
-        }
-
-        protected static T Part<T>(string name, Transform parent) where T : Component
-        {
-            return (T)Part(typeof(T), name, parent);
-        }
 
         /// <summary>
         /// Boots the menu with GameManager's parts and the menu's buttons and texts each their own.
@@ -62,7 +32,8 @@ namespace Tests.FreakTruck.Global
         /// </summary>
         protected static bool BootMain(Action sceneContent = null)
         {
-            OwnParts(Prefab, gameManagerParts);
+            foreach (UnityEngine.Object part in OwnParts(Prefab, gameManagerParts))
+                if (part is UIWindow || part is Canvas) ((Component)part).gameObject.SetActive(false);
             return Boot("Main", () =>
             {
                 OwnParts(MainSceneManager.Current, typeof(BaseGarageButton), typeof(FakeShadowedText));

@@ -121,7 +121,7 @@ namespace Tests.FreakTruck.Global
             Assert.True(Boot("Main", () => Object.Instantiate(imagePrefab)));
 
             Assert.Equal("This needs an internet connection.", Text(Game.infoTextField));
-            FakeShadowedText later = NewText();
+            FakeShadowedText later = Own<FakeShadowedText>();
             later.textVarName = "goals";
             Player.Frame();
             Assert.Equal("Goals", Text(later));
@@ -132,7 +132,7 @@ namespace Tests.FreakTruck.Global
             Assert.Single(Player.Log, e => e.type == LogType.Error && e.message.StartsWith("Download: file://") && e.message.EndsWith("Locale/en_us/title.png"));
 
             MissionSketch sketch = new GameObject("sketch").AddComponent<MissionSketch>();
-            var field = new MissionSketch.LocalizedTextField { field = NewText() };
+            var field = new MissionSketch.LocalizedTextField { field = Own<FakeShadowedText>() };
             JsonUtility.FromJsonOverwrite("{\"texts\":[{\"lang\":30,\"text\":\"Ru\"},{\"lang\":10,\"text\":\"Smash it\"}]}", field);
             sketch.textFields = new[] { field };
             sketch.InitSketch();

@@ -17,7 +17,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
-            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Part<DailyMissionSlot>("daily" + i, Prefab.transform)).ToArray();
+            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Own<DailyMissionSlot>(Prefab.transform)).ToArray();
             Assert.True(BootMain());
 
             var missions = LevelManager.dailyMissions;

@@ -32,7 +32,7 @@ namespace Tests.FreakTruck.Global
             var slots = new List<SpannerPackSlot>();
             foreach (var pack in Prefab.spannerPacks)
             {
-                SpannerPackSlot slot = Part<SpannerPackSlot>(pack.packId, Prefab.spannerShop.transform);
+                SpannerPackSlot slot = Own<SpannerPackSlot>(Prefab.spannerShop.transform);
                 slot.packId = pack.packId;
                 slots.Add(slot);
             }

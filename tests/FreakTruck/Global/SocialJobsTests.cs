@@ -58,7 +58,7 @@ namespace Tests.FreakTruck.Global
             SocialWindow social = Game.socialWindow;
             social.shareSlots = new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }.Select(platform =>
             {
-                SocialShareSlot slot = Part<SocialShareSlot>(platform.ToString(), social.transform);
+                SocialShareSlot slot = Own<SocialShareSlot>(social.transform);
                 slot.platform = platform;
                 return slot;
             }).ToArray();
@@ -103,7 +103,7 @@ namespace Tests.FreakTruck.Global
         /// </summary>
         static RateGameSlot OpenWithRateSlot()
         {
-            RateGameSlot slot = Part<RateGameSlot>("rate", Game.socialWindow.transform);
+            RateGameSlot slot = Own<RateGameSlot>(Game.socialWindow.transform);
             Game.socialWindow.OpenWindow();
             Assert.True(WaitWindow(Game.socialWindow));
             return slot;

@@ -106,12 +106,13 @@ namespace Tests.FreakTruck.Global
             Assert.Equal(1500UL, GameStatistic.SpentMoney);
             Assert.Equal(125UL, GameStatistic.GameTimes["TownLevel2"]);
 
-            StatisticPanel panel = Part<StatisticPanel>("statistics", MainSceneManager.Current.transform);
+            StatisticPanel panel = Own<StatisticPanel>(MainSceneManager.Current.transform);
+            panel.gameObject.SetActive(false);
             panel.levelBarFill = null;
-            panel.blocksContainer = Part<RectTransform>("blocks", panel.transform);
-            StatisicBlock block = Part<StatisicBlock>("block", panel.transform);
-            block.linesContainer = Part<RectTransform>("lines", block.transform);
-            block.linePrefab = Part<StatisticLine>("line", block.transform);
+            panel.blocksContainer = Own<RectTransform>(panel.transform);
+            StatisicBlock block = Own<StatisicBlock>(panel.transform);
+            block.linesContainer = Own<RectTransform>(block.transform);
+            block.linePrefab = Own<StatisticLine>(block.transform);
             panel.statBlockPrefab = block;
             panel.OpenWindow();
             Assert.True(WaitWindow(panel));

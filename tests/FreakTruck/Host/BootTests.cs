@@ -2,6 +2,7 @@ using System.Linq;
 using FreakTruck;
 using FreakTruck.Garage;
 using FreakTruck.MainScene;
+using FreakTruck.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -22,9 +23,9 @@ namespace Tests.FreakTruck.Host
             Assert.True(Boot("Main", () =>
             {
                 menu = MainSceneManager.Current;
-                menu.moneyTextField = NewText();
-                menu.spannerTextField = NewText();
-                menu.scoresTextField = NewText();
+                menu.moneyTextField = Own<FakeShadowedText>();
+                menu.spannerTextField = Own<FakeShadowedText>();
+                menu.scoresTextField = Own<FakeShadowedText>();
             }));
 
             Assert.True(GameManager.Current.Initiated);
@@ -63,7 +64,7 @@ namespace Tests.FreakTruck.Host
         [Fact]
         public void BootStraightIntoAFreeRidePreparesTheLevel()
         {
-            Boot("Game", () => LevelManager.Current.goalsField = NewText());
+            Boot("Game", () => LevelManager.Current.goalsField = Own<FakeShadowedText>());
 
             LevelManager level = LevelManager.Current;
             Assert.True(GameManager.Current.Initiated);

@@ -25,7 +25,7 @@ namespace Tests.FreakTruck.Level
             LevelManager.levelNum = 1;
             LevelManager.levelIds = new List<string> { "TownLevel1" };
             SupplyLocation("TownLevel1");
-            GameManager game = Resources.Load<GameManager>("FreakTruck/GameManager");
+            GameManager game = Prefab;
             game.playerCars = game.playerCars.Concat(new[] { new GameManager.PlayerCarItem { carId = "Car2", carName = "Car2", starsForOpen = 2 } }).ToArray();
             // Car1's skin3 and addons ex5 and ex6 open from 2, 2 and 3 campaign stars (availability 32: FromStars).
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
@@ -33,7 +33,7 @@ namespace Tests.FreakTruck.Level
             Assert.True(StartRun(level =>
             {
                 OwnParts(level);
-                level.campaignBar = Fresh<UnityEngine.UI.Image>("campaignBar");
+                level.campaignBar = Own<UnityEngine.UI.Image>();
                 level.campaignBar.rectTransform.sizeDelta = new Vector2(10, 100);
             }));
             CrateWindow();

@@ -17,11 +17,11 @@ namespace Tests.FreakTruck.Level
             Assert.True(StartRun(level =>
             {
                 DailyBars(level);
-                level.dailyCongratsWindow = Fresh<UIWindow>("congrats");
+                level.dailyCongratsWindow = Own<UIWindow>();
                 level.dailyCongratsWindow.gameObject.SetActive(false);
-                level.goalsCrossIcon = Fresh<UnityEngine.UI.Image>("cross");
-                level.campaignBarButton = Fresh<BaseGarageButton>("goals");
-                level.pausePanel = Fresh<UIWindow>("pause");
+                level.goalsCrossIcon = Own<UnityEngine.UI.Image>();
+                level.campaignBarButton = Own<BaseGarageButton>();
+                level.pausePanel = Own<UIWindow>();
             }));
             LevelManager run = Level;
             Assert.Equal(5, LevelManager.dailyMissions.Count);

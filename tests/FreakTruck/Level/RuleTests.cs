@@ -67,7 +67,7 @@ namespace Tests.FreakTruck.Level
             Assert.True(StartRun(level => { OwnParts(level); level.repairPrices = new[] { 5, 10 }; }));
             Assert.True(RunUntilStarted());
             LevelManager run = Level;
-            GameManager.Current.spannerShopCanvas = Fresh<UIWindow>("spannerShop");
+            GameManager.Current.spannerShopCanvas = Own<UIWindow>();
             GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             foreach (int price in new[] { 5, 10, 10 })
             {

@@ -6,6 +6,7 @@ using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.DebugMenu;
 using FreakTruck.Garage;
+using FreakTruck.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -99,7 +100,7 @@ namespace Tests.FreakTruck.Level
         public void J42_AtACrossroadTheButtonsOfferTheOtherLocationsAndATurnLoadsTheNextOne()
         {
             // An event location running now goes first in the free ride's locations.
-            GameManager game = Resources.Load<GameManager>("FreakTruck/GameManager");
+            GameManager game = Prefab;
             game.eventLocation = new GameManager.GameLocation { id = "TownLevel1", name = "TownLevel1", colorSchemes = new[] { ColorSchemeType.RedScheme } };
             System.DateTime start = System.DateTime.UtcNow.AddHours(-1);
             game.eventLocationDate = new SpecialOfferSlot.SpecialOfferDate { year = start.Year, month = start.Month, days = start.Day, hours = start.Hour, minutes = start.Minute };
@@ -109,8 +110,8 @@ namespace Tests.FreakTruck.Level
             {
                 level.leftCrossroadButton = new GameObject("left");
                 level.rightCrossroadButton = new GameObject("right");
-                level.leftCrossroadField = NewText();
-                level.rightCrossroadField = NewText();
+                level.leftCrossroadField = Own<FakeShadowedText>();
+                level.rightCrossroadField = Own<FakeShadowedText>();
             }));
             LevelManager run = Level;
             Assert.Equal(new[] { "TownLevel1", Location }, LevelManager.levelIds);
@@ -144,8 +145,8 @@ namespace Tests.FreakTruck.Level
         {
             Assert.True(StartRun(level =>
             {
-                level.debugMenuButton = Fresh<Button>("debugButton");
-                level.debugMenuPrefab.scrollRect.content = Fresh<RectTransform>("debugContent");
+                level.debugMenuButton = Own<Button>();
+                level.debugMenuPrefab.scrollRect.content = Own<RectTransform>();
                 // Each field prefab carries its own input, toggle, text or button.
                 DebugMenuGroup group = level.debugMenuPrefab.groupPrefab;
                 group.inputFieldPrefab.inputField = group.inputFieldPrefab.gameObject.AddComponent<TMP_InputField>();

@@ -146,12 +146,8 @@ namespace Tests.FreakTruck.Missions
             mission.OnDestroyHuman(Inactive<AIHuman>(), level.player, null, null);
             mission.OnDestroyStreetLight(light, level.player, null, null);
             mission.OnDestroySmallObject(tree, level.player, null, null);
-            AssertOpen(mission);
             Assert.Equal(0.75f, mission.Progress);
-
-            mission.OnDestroySmallObject(barrier, level.player, null, null);
-            mission.OnDestroySmallObject(barrier, level.player, null, null);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => mission.OnDestroySmallObject(barrier, level.player, null, null));
         }
 
         [Fact]
@@ -166,11 +162,7 @@ namespace Tests.FreakTruck.Missions
                 mission.OnBonusUsed(bonuses[0]);
             }
             mission.OnBonusUsed(new KitBonus());
-            AssertOpen(mission);
-
-            mission.OnBonusUsed(bonuses[7]);
-            mission.OnBonusUsed(bonuses[7]);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => mission.OnBonusUsed(bonuses[7]));
         }
 
         static void SetTags(Component obj, GameTag tags)

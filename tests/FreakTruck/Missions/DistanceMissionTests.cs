@@ -58,10 +58,7 @@ namespace Tests.FreakTruck.Missions
             Drive(300);
             level.player.lane = -2;
             Drive(199);
-            AssertOpen(mission);
-            Drive(1);
-            Drive(1);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => Drive(1));
         }
 
         [Fact]
@@ -76,10 +73,7 @@ namespace Tests.FreakTruck.Missions
             Drive(600);
             mission.OnResurrection(2, 10, false);
             Drive(399);
-            AssertOpen(mission);
-            Drive(1);
-            Drive(1);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => Drive(1));
 
             mission.ResetProgress();
             Drive(1000);
@@ -95,10 +89,7 @@ namespace Tests.FreakTruck.Missions
             mission.OnPlayerCollisionCar(Inactive<AIVehicle>(), true);
             mission.OnPlayerCollisionSmallObject(Inactive<SmallObject>(), true);
             Drive(999);
-            AssertOpen(mission);
-            Drive(1);
-            Drive(1);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => Drive(1));
         }
 
         [Fact]
@@ -122,10 +113,7 @@ namespace Tests.FreakTruck.Missions
                 collide();
             }
             Drive(999);
-            AssertOpen(mission);
-            Drive(1);
-            Drive(1);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => Drive(1));
         }
 
         [Fact]
@@ -147,10 +135,7 @@ namespace Tests.FreakTruck.Missions
             bonus.StopBonus();
             level.isGameOver = false;
             Drive(1999);
-            AssertOpen(mission);
-            Drive(1);
-            Drive(1);
-            AssertCompleteOnce(mission);
+            AssertCompletesOnNext(mission, () => Drive(1));
         }
 
         [Fact]

@@ -72,17 +72,25 @@ namespace Tests.FreakTruck.Missions
             Assert.True(mission.Progress >= 1f);
         }
 
+        /// <summary>The mission is still open; the next report completes it once, and a report after that fires nothing.</summary>
+        protected void AssertCompletesOnNext(BaseMission mission, Action report)
+        {
+            AssertOpen(mission);
+            report();
+            report();
+            AssertCompleteOnce(mission);
+        }
+
         /// <summary>
         /// One report short of the goal leaves the mission open; the next completes it once, and a
-        /// report after that fires nothing. ResetProgress (the next level) starts it over.
+        /// report after that fires nothing (AssertCompletesOnNext). ResetProgress (the next level)
+        /// starts it over.
         /// </summary>
         protected void AssertCompletesOnceAfter(BaseMission mission, int reports, Action<int> report)
         {
-            for (int i = 0; i < reports - 1; i++) report(i);
-            AssertOpen(mission);
-            report(reports - 1);
-            report(reports);
-            AssertCompleteOnce(mission);
+            int i = 0;
+            for (; i < reports - 1; i++) report(i);
+            AssertCompletesOnNext(mission, () => report(i++));
             mission.ResetProgress();
             Assert.False(mission.IsComplete);
             Assert.Equal(0f, mission.Progress);
