@@ -35,15 +35,6 @@ namespace Tests.FreakTruck.Host
         }
 
         /// <summary>
-        /// Nothing left to do: the content the boot reads from the prefabs (the GameManager prefab's
-        /// locations, cars and achievements, the DailyMissions asset's values, Car1's health) ships
-        /// in 001_FreakTruck/Resources. Kept for the tests that call it.
-        /// </summary>
-        protected static void SupplyContent()
-        {
-        }
-
-        /// <summary>
         /// Starts the game from the scene as the host does, on the save folder of this test, and runs
         /// frames until GameManager is initiated and the scene's PrepareScene has ended. True if it
         /// ended without an exception. sceneContent, if given, runs once the scene's root has woken
