@@ -82,19 +82,22 @@ namespace UnityEngine
             if (string.IsNullOrWhiteSpace(json)) throw new ArgumentException("JSON parse error: The document is empty.");
             if (typeof(Object).IsAssignableFrom(typeof(T)))
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + typeof(T).Name + ".'");
-            JsonDocument doc;
+            using (JsonDocument doc = Parse(json))
+            {
+                object result = Read(doc.RootElement, typeof(T), null);
+                return (T)result;
+            }
+        }
+
+        static JsonDocument Parse(string json)
+        {
             try
             {
-                doc = JsonDocument.Parse(json);
+                return JsonDocument.Parse(json);
             }
             catch (JsonException e)
             {
                 throw new ArgumentException("JSON parse error: " + e.Message);
-            }
-            using (doc)
-            {
-                object result = Read(doc.RootElement, typeof(T), null);
-                return (T)result;
             }
         }
 
@@ -103,16 +106,7 @@ namespace UnityEngine
         {
             if (objectToOverwrite == null) throw new ArgumentNullException("objectToOverwrite");
             if (string.IsNullOrWhiteSpace(json)) return;
-            JsonDocument doc;
-            try
-            {
-                doc = JsonDocument.Parse(json);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message);
-            }
-            using (doc)
+            using (JsonDocument doc = Parse(json))
             {
                 if (doc.RootElement.ValueKind == JsonValueKind.Object) ReadFields(doc.RootElement, objectToOverwrite);
             }
