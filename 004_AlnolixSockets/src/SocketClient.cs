@@ -88,12 +88,12 @@ namespace Alnolix.Sockets
         }
 
         /// <summary>
-        /// The finalizer closes the socket. CloseSocket locks recieveStream, which is still null if
-        /// Connect was never called.
+        /// The finalizer closes the socket. A client that never called Connect has no recieveStream
+        /// to lock and nothing to close.
         /// </summary>
         ~SocketClient()
         {
-            CloseSocket(SocketErrorTypes.Destroy);
+            if (recieveStream != null) CloseSocket(SocketErrorTypes.Destroy);
         }
 
         protected event ClientEvent onConnect;
@@ -496,13 +496,22 @@ namespace Alnolix.Sockets
                     }
                 }
 
-                // With no header, nextPacketLength stays 0. Every pass then dispatches an empty
-                // packet and clears the buffer.
-                if (packetHeaderLength == 0 || (packetHeaderLength > 0 && nextPacketLength > 0))
+                // With no header nothing frames the stream. The bytes received so far go out as one
+                // packet, and ParseData returns until more bytes come.
+                if (packetHeaderLength == 0)
                 {
                     lock (recieveStream)
                     {
-                        // A length prefix of 0 dispatches an empty packet and moves on.
+                        if (recieveStream.Length > 0) DispatchOnReceivePacket(recieveStream.ToArray());
+                        recieveStream.SetLength(0);
+                    }
+                    break;
+                }
+
+                if (packetHeaderLength > 0 && nextPacketLength > 0)
+                {
+                    lock (recieveStream)
+                    {
                         if (recieveStream.Length >= nextPacketLength)
                         {
                             recieveStream.Position = 0;
@@ -807,6 +816,15 @@ namespace Alnolix.Sockets
                             break;
                         }
                     }
+                }
+                else if (packetHeaderLength == 0)
+                {
+                    lock (recieveStream)
+                    {
+                        if (recieveStream.Length > 0) DispatchOnReceivePacket(recieveStream.ToArray());
+                        recieveStream.SetLength(0);
+                    }
+                    break;
                 }
                 else
                 {

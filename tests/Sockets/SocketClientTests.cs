@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Alnolix.Sockets;
 using Examples;
@@ -26,9 +27,9 @@ namespace Tests.Sockets
             return client;
         }
 
-        private SocketClient Connect(LoopbackServer server)
+        private SocketClient Connect(LoopbackServer server, byte packetHeaderLength = 2)
         {
-            var client = Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+            var client = Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }, packetHeaderLength));
             client.Connect("127.0.0.1", server.Port);
             Assert.True(connected.Wait(Timeout));
             Assert.True(server.WaitForClients(1, Timeout));
@@ -112,6 +113,21 @@ namespace Tests.Sockets
         }
 
         [Fact]
+        public void NoPrefix_ReceivedBytesComeAsOnePacketAndTheClientStillCloses()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server, 0);
+                server.SendRaw(Bytes(5, 9));
+                Assert.Equal(Bytes(5, 9), NextPacket());
+                Assert.False(packets.TryTake(out _, 100));
+
+                client.CloseSocket(SocketErrorTypes.CustomDestroy);
+                Assert.Equal(SocketErrorTypes.CustomDestroy, NextClose());
+            }
+        }
+
+        [Fact]
         public void SendRawBytes_GoesOutWithoutAPrefix()
         {
             using (var server = new LoopbackServer(0))
@@ -179,6 +195,29 @@ namespace Tests.Sockets
         }
 
         [Fact]
+        public void WebPlayerClient_NoPrefix_ReceivedBytesComeAsOnePacket()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Attach(new WebPlayerSocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }, 0));
+                client.Connect("127.0.0.1", server.Port);
+                Coroutine.Run(client.Connecting(0));
+                Assert.True(connected.Wait(Timeout));
+                Assert.True(server.WaitForClients(1, Timeout));
+
+                var parse = new Coroutine(client.ParseDataProcess());
+                server.SendRaw(Bytes(5, 9));
+                Assert.True(StepUntil(parse, () => packets.Count > 0));
+                Assert.Equal(Bytes(5, 9), NextPacket());
+
+                client.CloseSocket(SocketErrorTypes.CustomDestroy);
+                Assert.True(StepUntil(parse, () => closes.Count == 1));
+                Assert.Equal(SocketErrorTypes.CustomDestroy, NextClose());
+                Assert.Empty(packets);
+            }
+        }
+
+        [Fact]
         public void WebPlayerClient_RefusedConnectClosesWithoutRetry()
         {
             var client = Attach(new WebPlayerSocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
@@ -189,6 +228,21 @@ namespace Tests.Sockets
             Assert.Equal(SocketErrorTypes.LostConnection, NextClose());
             Assert.False(connected.IsSet);
             Assert.Equal(1, log.Count(line => line.Contains("TryConnect")));
+        }
+
+        [Fact]
+        public void NeverConnectedClients_AreCollectedWithTheProcessStillRunning()
+        {
+            Drop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Drop()
+        {
+            Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+            Attach(new WebPlayerSocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
         }
     }
 }
