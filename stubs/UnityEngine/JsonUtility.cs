@@ -112,7 +112,7 @@ namespace UnityEngine
             }
         }
 
-        static object Read(JsonElement e, Type type, object existing)
+        internal static object Read(JsonElement e, Type type, object existing)
         {
             try
             {

@@ -1,23 +1,27 @@
 // Stand-in for the assets Unity's loader would give: art, prefabs and scenes are not shipped, so a
 // loaded asset is a blank placeholder of the asked type with its fields as Unity's loader leaves
 // them: strings "", [Serializable] class fields filled with new instances, arrays and lists empty,
-// and fields that hold engine objects filled with blank placeholders in turn, one per type within
-// one loaded asset, so cycles end. Placeholders of components are components on blank GameObjects
-// (children of the prefab's root when the asset is a prefab). An asset whose data ships (Resources.cs)
-// gets that data over its root object's blank fields, then blanks for what the data left empty.
+// and each field that holds an engine object filled with a blank object of its own inside the
+// object that holds it (a component on a child GameObject named after the field), as a built
+// prefab or scene holds its parts; the parts' fields in turn. Cycles end where a field's type is
+// one of the parts that hold it: the field holds the nearest of them. An asset whose data ships
+// (Resources.cs) gets that data in place of the blanks it names: for a field or element that holds
+// an engine object, a JSON object is a part of its own with those field values, a string is the
+// asset at that Resources path, and null holds nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.Json;
 
 namespace UnityEngine.StandIn
 {
     internal sealed class Placeholders
     {
-        readonly Dictionary<Type, Object> made = new Dictionary<Type, Object>();
-        readonly Transform root;
+        static readonly Dictionary<Type, Type> concreteKinds = new Dictionary<Type, Type>();
 
-        Placeholders(Transform root) { this.root = root; }
+        /// <summary>The parts being filled, outermost first.</summary>
+        readonly List<Object> holders = new List<Object>();
 
         /// <summary>
         /// A blank asset outside every scene (a prefab's root object, or a data asset); data, if the
@@ -27,18 +31,21 @@ namespace UnityEngine.StandIn
         {
             if (type == typeof(GameObject))
                 return new GameObject(name, SceneRegistry.AssetHandle, false);
-            if (typeof(Component).IsAssignableFrom(type))
+            if (data == null) return new Placeholders().Part(type, null, name, null);
+            using (JsonDocument doc = Parse(data))
+                return new Placeholders().Part(type, null, name, doc.RootElement);
+        }
+
+        static JsonDocument Parse(string json)
+        {
+            try
             {
-                GameObject go = new GameObject(name, SceneRegistry.AssetHandle, OnRect(type));
-                Placeholders placeholders = new Placeholders(go.m_Transform);
-                Component component = placeholders.AddTo(go, type);
-                if ((object)component != null) placeholders.FillAsset(component, data);
-                return component;
+                return JsonDocument.Parse(json);
             }
-            Placeholders placeholder = new Placeholders(null);
-            Object asset = placeholder.MakeObject(type, data);
-            if ((object)asset != null) asset.name = name;
-            return asset;
+            catch (JsonException e)
+            {
+                throw new ArgumentException("JSON parse error: " + e.Message);
+            }
         }
 
         /// <summary>A registered scene root: a blank placeholder moved into the scene and woken.</summary>
@@ -51,47 +58,46 @@ namespace UnityEngine.StandIn
             Engine.ActivationChanged(go, false);
         }
 
-        Component AddTo(GameObject go, Type type)
+        /// <summary>An object of its own for a field, inside holder (null: outside every scene).</summary>
+        Object Part(Type type, Transform holder, string name, JsonElement? data)
         {
-            Component component = type == typeof(Transform) || type == typeof(RectTransform)
-                ? go.m_Transform
-                : Engine.AddComponent(go, type, false);
-            if ((object)component != null) made[type] = component;
-            return component;
-        }
-
-        Object Placeholder(Type type)
-        {
-            Object found;
-            if (made.TryGetValue(type, out found)) return found;
             if (type.IsAbstract && typeof(Component).IsAssignableFrom(type) && Serialization.IsEngineType(type))
             {
                 // A field of an abstract engine type (TMP_Text, Graphic...) holds one of its concrete kinds.
-                Type concrete = ConcreteKind(type);
-                if (concrete == null) return null;
-                found = Placeholder(concrete);
-                made[type] = found;
-                return found;
+                type = ConcreteKind(type);
+                if (type == null) return null;
             }
             if (type.IsAbstract || type == typeof(Object) || type == typeof(Component) || type == typeof(Behaviour)
                 || type == typeof(MonoBehaviour) || type == typeof(ScriptableObject))
                 return null;
-            if (type == typeof(GameObject))
+            if (data == null)
             {
-                GameObject go = NewGameObject("GameObject", false);
-                made[type] = go;
-                return go;
+                for (int i = holders.Count - 1; i >= 0; i--)
+                    if (type.IsInstanceOfType(holders[i])) return holders[i];
             }
+            if (type == typeof(GameObject)) return NewGameObject(name, holder, false);
+            Object part;
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = NewGameObject(type.Name, OnRect(type));
-                Component component = AddTo(go, type);
-                if ((object)component != null) Fill(component, 0);
-                return component;
+                GameObject go = NewGameObject(name, holder, OnRect(type));
+                part = type == typeof(Transform) || type == typeof(RectTransform) ? go.m_Transform : Engine.AddComponent(go, type, false);
+                if ((object)part == null) return null;
+                holder = go.m_Transform;
             }
-            Object obj = MakeObject(type);
-            if ((object)obj != null) obj.name = type.Name;
-            return obj;
+            else
+            {
+                part = (Object)Serialization.New(type);
+                part.name = name;
+            }
+            holders.Add(part);
+            Fill(part, data, holder, 0);
+            holders.RemoveAt(holders.Count - 1);
+            if (part is ScriptableObject)
+            {
+                Messages.Send(part, "Awake", null, false);
+                Messages.Send(part, "OnEnable", null, false);
+            }
+            return part;
         }
 
         /// <summary>UI elements live on RectTransforms.</summary>
@@ -102,78 +108,72 @@ namespace UnityEngine.StandIn
 
         static Type ConcreteKind(Type type)
         {
-            Type result = null;
+            Type result;
+            if (concreteKinds.TryGetValue(type, out result)) return result;
             foreach (Type t in type.Assembly.GetTypes())
                 if (!t.IsAbstract && !t.IsGenericTypeDefinition && type.IsAssignableFrom(t)
                     && (result == null || string.CompareOrdinal(t.FullName, result.FullName) < 0))
                     result = t;
-            return result;
+            return concreteKinds[type] = result;
         }
 
-        Object MakeObject(Type type, string data = null)
-        {
-            if (type.IsAbstract) return null;
-            Object obj = (Object)Serialization.New(type);
-            made[type] = obj;
-            FillAsset(obj, data);
-            if (obj is ScriptableObject)
-            {
-                Messages.Send(obj, "Awake", null, false);
-                Messages.Send(obj, "OnEnable", null, false);
-            }
-            return obj;
-        }
-
-        GameObject NewGameObject(string name, bool rectTransform)
+        static GameObject NewGameObject(string name, Transform holder, bool rectTransform)
         {
             GameObject go = new GameObject(name, SceneRegistry.AssetHandle, rectTransform);
-            if (root != null) go.m_Transform.AttachRaw(root);
+            if (holder != null) go.m_Transform.AttachRaw(holder);
             return go;
         }
 
-        /// <summary>Blank fields, then the shipped data over them, then blanks for what it left empty.</summary>
-        void FillAsset(Object asset, string data)
-        {
-            Fill(asset, 0, false);
-            if (data == null) return;
-            JsonUtility.FromJsonOverwrite(data, asset);
-            Fill(asset, 0, true);
-        }
-
         /// <summary>
-        /// Fills the script fields (the engine's own types keep what they construct); keep: strings,
-        /// arrays and lists already there stay (the elements are filled in turn).
+        /// Fills the script fields from data where it names them, else blank (the engine's own types
+        /// keep what they construct).
         /// </summary>
-        void Fill(object target, int depth, bool keep = false)
+        void Fill(object target, JsonElement? data, Transform holder, int depth)
         {
             foreach (FieldInfo f in Serialization.Fields(target.GetType()))
             {
                 if (Serialization.IsEngineType(f.DeclaringType)) continue;
-                f.SetValue(target, Blank(f.GetValue(target), f.FieldType, depth, keep));
+                JsonElement value = default(JsonElement);
+                bool named = data.HasValue && data.Value.ValueKind == JsonValueKind.Object && data.Value.TryGetProperty(f.Name, out value);
+                f.SetValue(target, Value(f.FieldType, f.GetValue(target), named ? value : (JsonElement?)null, holder, f.Name, depth));
             }
         }
 
-        object Blank(object value, Type type, int depth, bool keep)
+        object Value(Type type, object existing, JsonElement? data, Transform holder, string name, int depth)
         {
             if (typeof(Object).IsAssignableFrom(type))
             {
-                Object obj = value as Object;
-                return (object)obj != null && !obj.m_Destroyed ? obj : Placeholder(type);
+                if (data == null)
+                {
+                    Object obj = existing as Object;
+                    return (object)obj != null && !obj.m_Destroyed ? obj : Part(type, holder, name, null);
+                }
+                if (data.Value.ValueKind == JsonValueKind.String) return Resources.Load(data.Value.GetString(), type, true);
+                return data.Value.ValueKind == JsonValueKind.Object ? Part(type, holder, name, data) : null;
             }
-            if (type == typeof(string)) return keep && value != null ? value : "";
-            if (type.IsPrimitive || type.IsEnum) return value;
-            if (keep && value != null && (type.IsArray || Serialization.IsList(type)))
+            if (type == typeof(string) || type.IsPrimitive || type.IsEnum)
             {
-                IList items = (IList)value;
-                for (int i = 0; i < items.Count; i++)
-                    items[i] = Blank(items[i], Serialization.ElementType(type), depth + 1, true);
-                return value;
+                if (data != null) return JsonUtility.Read(data.Value, type, existing);
+                return type == typeof(string) ? "" : existing;
             }
-            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
-            if (Serialization.IsList(type)) return Activator.CreateInstance(type);
-            if (depth >= Serialization.MaxDepth) return value;
-            if (value == null) value = Serialization.New(type);
-            if (!Serialization.IsEngineType(type)) Fill(value, depth + 1, keep);
+            if (type.IsArray || Serialization.IsList(type))
+            {
+                Type element = Serialization.ElementType(type);
+                int count = data != null && data.Value.ValueKind == JsonValueKind.Array ? data.Value.GetArrayLength() : 0;
+                IList list = type.IsArray ? (IList)Array.CreateInstance(element, count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < count; i++)
+                {
+                    object item = Value(element, element.IsValueType ? Activator.CreateInstance(element) : null,
+                        data.Value[i], holder, name, depth + 1);
+                    if (type.IsArray) list[i] = item;
+                    else list.Add(item);
+                }
+                return list;
+            }
+            if (depth >= Serialization.MaxDepth) return existing;
+            object value = existing ?? Serialization.New(type);
+            if (!Serialization.IsEngineType(type)) Fill(value, data, holder, depth + 1);
+            else if (data != null) value = JsonUtility.Read(data.Value, type, value);
             return value;
         }
     }
