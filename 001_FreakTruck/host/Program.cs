@@ -36,6 +36,29 @@ namespace FreakTruck.Host
             SceneManager.LoadScene(scene);
         }
 
+        /// <summary>
+        /// One frame, with the physics engine's part in a run: the road's collider holds the truck on
+        /// the road (the level lifts it by playerY each frame).
+        /// </summary>
+        public static void Frame()
+        {
+            Player.Frame();
+            LevelManager level = LevelManager.Current;
+            if (level != null && level.player != null && level.player.GetComponent<Road>() == null)
+                level.player.gameObject.AddComponent<Road>();
+        }
+
+        /// <summary>The road's collider under the truck: each physics step the truck is back on the road.</summary>
+        public class Road : MonoBehaviour
+        {
+            void FixedUpdate()
+            {
+                Vector3 position = transform.position;
+                position.y = 0;
+                transform.position = position;
+            }
+        }
+
         static int Main(string[] args)
         {
             string scene = args.Length > 0 ? args[0] : "Main";
@@ -43,7 +66,7 @@ namespace FreakTruck.Host
             string saveFolder = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "save");
 
             Start(scene, saveFolder);
-            Player.Run(frames);
+            for (int i = 0; i < frames; i++) Frame();
             Player.Quit();
 
             Console.WriteLine();
@@ -53,6 +76,10 @@ namespace FreakTruck.Host
             Console.WriteLine("money: " + GameManager.PlayerMoney + ", spanners: " + GameManager.PlayerSpanners
                 + ", player level: " + GameManager.GetLevelOfPlayerXP(GameManager.PlayerXP));
             Console.WriteLine("selected car: " + GameManager.PlayerCarID);
+            LevelManager level = LevelManager.Current;
+            if (level != null)
+                Console.WriteLine("run started: " + level.isGameStarted + ", truck at " + level.playerPos.z.ToString("0") + " m, road fragments: "
+                    + level.spawnedRoads.Count + ", cars: " + level.spawnedCars.Count + ", humans: " + level.spawnedHumans.Count);
             Console.WriteLine("daily missions: " + (LevelManager.dailyMissions == null ? "none" : LevelManager.dailyMissions.Count.ToString()));
             if (LevelManager.dailyMissions != null)
                 foreach (BaseMission mission in LevelManager.dailyMissions)

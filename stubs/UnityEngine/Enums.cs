@@ -1,5 +1,6 @@
 // Stand-in for Unity's small enums and the LayerMask struct. Layer names are the engine's
-// built-in ones unless the host or a test names more (UnityEngine.StandIn.Player.SetLayerName).
+// built-in ones and those the project's settings name (001_FreakTruck/ProjectSettings/TagManager.json),
+// unless a test names more (UnityEngine.StandIn.Player.SetLayerName).
 using System;
 
 namespace UnityEngine
@@ -54,6 +55,17 @@ namespace UnityEngine
             names[2] = "Ignore Raycast";
             names[4] = "Water";
             names[5] = "UI";
+            string settings = System.IO.Path.Combine(StandIn.Player.ProjectSettingsPath, "TagManager.json");
+            if (!System.IO.File.Exists(settings)) return;
+            using (System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(settings)))
+            {
+                int layer = 0;
+                foreach (System.Text.Json.JsonElement name in doc.RootElement.GetProperty("layers").EnumerateArray())
+                {
+                    if (name.GetString() != "") names[layer] = name.GetString();
+                    layer++;
+                }
+            }
         }
 
         static LayerMask() { ResetNames(); }

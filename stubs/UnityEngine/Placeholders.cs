@@ -7,7 +7,10 @@
 // one of the parts that hold it: the field holds the nearest of them. An asset whose data ships
 // (Resources.cs) gets that data in place of the blanks it names: for a field or element that holds
 // an engine object, a JSON object is a part of its own with those field values, a string is the
-// asset at that Resources path, and null holds nothing.
+// asset at that Resources path, and null holds nothing. A part's data can also give its GameObject's
+// values as Unity's scene files name them (m_Name, m_IsActive, m_TagString, m_Layer, m_Component: the
+// type names of more components on it, and m_Transform: its transform's properties), and an engine
+// component's public properties.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -48,10 +51,15 @@ namespace UnityEngine.StandIn
             }
         }
 
-        /// <summary>A registered scene root: a blank placeholder moved into the scene and woken.</summary>
-        internal static void CreateSceneRoot(Type type, int sceneHandle)
+        /// <summary>
+        /// A registered scene root: a blank placeholder, with the scene's data over it if it ships
+        /// (Player.ScenesPath/scene.json), moved into the scene and woken.
+        /// </summary>
+        internal static void CreateSceneRoot(Type type, string scene, int sceneHandle)
         {
-            Component component = CreateAsset(type, type.Name, null) as Component;
+            string file = string.IsNullOrEmpty(Player.ScenesPath) ? null : System.IO.Path.Combine(Player.ScenesPath, scene + ".json");
+            string data = file != null && System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
+            Component component = CreateAsset(type, type.Name, data) as Component;
             if ((object)component == null) return;
             GameObject go = component.m_GameObject;
             go.m_SceneHandle = sceneHandle;
@@ -75,11 +83,11 @@ namespace UnityEngine.StandIn
                 for (int i = holders.Count - 1; i >= 0; i--)
                     if (type.IsInstanceOfType(holders[i])) return holders[i];
             }
-            if (type == typeof(GameObject)) return NewGameObject(name, holder, false);
+            if (type == typeof(GameObject)) return GameObjectValues(NewGameObject(name, holder, false), data);
             Object part;
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = NewGameObject(name, holder, OnRect(type));
+                GameObject go = GameObjectValues(NewGameObject(name, holder, OnRect(type)), data);
                 part = type == typeof(Transform) || type == typeof(RectTransform) ? go.m_Transform : Engine.AddComponent(go, type, false);
                 if ((object)part == null) return null;
                 holder = go.m_Transform;
@@ -98,6 +106,29 @@ namespace UnityEngine.StandIn
                 Messages.Send(part, "OnEnable", null, false);
             }
             return part;
+        }
+
+        GameObject GameObjectValues(GameObject go, JsonElement? data)
+        {
+            JsonElement value;
+            if (data == null || data.Value.ValueKind != JsonValueKind.Object) return go;
+            if (data.Value.TryGetProperty("m_Name", out value)) go.name = value.GetString();
+            if (data.Value.TryGetProperty("m_IsActive", out value)) go.SetActive(value.GetBoolean());
+            if (data.Value.TryGetProperty("m_TagString", out value)) go.tag = value.GetString();
+            if (data.Value.TryGetProperty("m_Layer", out value)) go.layer = value.GetInt32();
+            if (data.Value.TryGetProperty("m_Component", out value))
+                foreach (JsonElement component in value.EnumerateArray())
+                    Engine.AddComponent(go, TypeNamed(component.GetString()), false);
+            if (data.Value.TryGetProperty("m_Transform", out value)) Fill(go.m_Transform, value, go.m_Transform, 0);
+            return go;
+        }
+
+        static Type TypeNamed(string name)
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Type type in assembly.GetTypes())
+                    if (type.FullName == name) return type;
+            return null;
         }
 
         /// <summary>UI elements live on RectTransforms.</summary>
@@ -130,6 +161,15 @@ namespace UnityEngine.StandIn
         /// </summary>
         void Fill(object target, JsonElement? data, Transform holder, int depth)
         {
+            if (data.HasValue && data.Value.ValueKind == JsonValueKind.Object && Serialization.IsEngineType(target.GetType()))
+            {
+                foreach (JsonProperty named in data.Value.EnumerateObject())
+                {
+                    PropertyInfo p = target.GetType().GetProperty(named.Name, BindingFlags.Public | BindingFlags.Instance);
+                    if (p != null && p.CanWrite && p.GetIndexParameters().Length == 0)
+                        p.SetValue(target, Value(p.PropertyType, p.GetValue(target), named.Value, holder, named.Name, depth));
+                }
+            }
             foreach (FieldInfo f in Serialization.Fields(target.GetType()))
             {
                 if (Serialization.IsEngineType(f.DeclaringType)) continue;

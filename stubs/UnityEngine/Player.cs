@@ -22,6 +22,7 @@ namespace UnityEngine.StandIn
         static string persistentDataPath;
         static string streamingAssetsPath;
         static string resourcesPath;
+        static string scenesPath;
 
         /// <summary>Unscaled seconds one frame advances (by default one fixed step, 0.02).</summary>
         public static float FrameTime { get; set; } = 0.02f;
@@ -92,6 +93,32 @@ namespace UnityEngine.StandIn
             }
             set { resourcesPath = value; }
         }
+
+        /// <summary>
+        /// Where each scene's data ships: the file Main.json there fills the serialized fields of the
+        /// root that scene Main holds (RegisterSceneRoot), in the form of Resources data. By default
+        /// the environment variable UNITY_SCENES_PATH, else the folder 001_FreakTruck/Scenes of the checkout.
+        /// </summary>
+        public static string ScenesPath
+        {
+            get
+            {
+                if (scenesPath == null)
+                {
+                    string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_SCENES_PATH");
+                    scenesPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("Scenes");
+                }
+                return scenesPath;
+            }
+            set { scenesPath = value; }
+        }
+
+        /// <summary>
+        /// The project's settings: TagManager.json there names the layers ({"layers": [name of layer
+        /// 0, 1, ...]}), read whenever the player starts or resets. The folder 001_FreakTruck/ProjectSettings
+        /// of the checkout.
+        /// </summary>
+        internal static string ProjectSettingsPath { get { return FindShippedData("ProjectSettings"); } }
 
         static string FindShippedData(string folder)
         {

@@ -11,6 +11,8 @@ namespace UnityEngine
         Custom
     }
 
+    // As in Unity, a particle system comes with its renderer.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         private bool emissionEnabled = true;

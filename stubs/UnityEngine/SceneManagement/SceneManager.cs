@@ -100,7 +100,7 @@ namespace UnityEngine.StandIn
             if (roots.TryGetValue(sceneName, out types))
             {
                 foreach (System.Type type in types)
-                    Placeholders.CreateSceneRoot(type, ActiveHandle);
+                    Placeholders.CreateSceneRoot(type, sceneName, ActiveHandle);
             }
         }
 
