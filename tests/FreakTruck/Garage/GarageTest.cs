@@ -1,4 +1,4 @@
-using FreakTruck.Base;
+using System.Linq;
 using FreakTruck.Garage;
 using Tests.FreakTruck.MainScene;
 using TMPro;
@@ -9,10 +9,11 @@ using Xunit;
 namespace Tests.FreakTruck.Garage
 {
     /// <summary>
-    /// Base of the garage job tests: boots into the garage with the scene's fields each holding an
-    /// object of its own, its windows closed, the three shop panels, one crate for sale, the camera
-    /// point of the roof mount, the content of the crates scroll, the shadow of the car's spanner
-    /// price and a mount icon on a UI transform; then waits for the shown car.
+    /// Base of the garage job tests: boots into the garage with its windows closed, the three shop
+    /// panels, one crate for sale, the camera point of the roof mount, the content of the crates
+    /// scroll, the shadow of the car's spanner price, a mount icon prefab on a UI transform and the
+    /// item prices each in a panel of its own (the garage shows and hides a price's panel); then
+    /// waits for the shown car.
     /// </summary>
     public abstract class GarageTest : SceneTest
     {
@@ -27,13 +28,16 @@ namespace Tests.FreakTruck.Garage
         {
             Assert.True(Boot("Garage", () =>
             {
-                Separate(garage = GarageManager.Current);
-                garage.shopPanels = new[] { Own<RectTransform>(garage.transform), Own<RectTransform>(garage.transform), Own<RectTransform>(garage.transform) };
+                garage = GarageManager.Current;
+                garage.shopPanels = Enumerable.Range(0, 3).Select(i => new GameObject("shopPanel").AddComponent<RectTransform>()).ToArray();
                 foreach (RectTransform panel in garage.shopPanels) panel.gameObject.SetActive(false);
-                garage.cratesBuySlots = new[] { Own<BonusKitBuySlot>(garage.cratesBuyContainer) };
-                garage.cratesScroll.content = Own<RectTransform>(garage.transform);
+                garage.cratesBuySlots = new[] { Object.Instantiate(Resources.Load<BonusKitBuySlot>("Parts/BonusKitBuySlot"), garage.cratesBuyContainer) };
+                garage.cratesScroll.content = new GameObject("content").AddComponent<RectTransform>();
                 garage.customizeCameraPoints.Add(new GarageManager.GarageCameraPoint { addonPosition = Roof });
-                garage.customizeAddonIconPrefab = Own<AddonPanelIcon>(garage.transform, true);
+                garage.customizeAddonIconPrefab = Resources.Load<AddonPanelIcon>("Parts/AddonPanelIcon");
+                garage.customizeAddonIconPrefab.gameObject.AddComponent<RectTransform>();
+                foreach (Component price in new Component[] { garage.colorMoneyPriceField, garage.colorSpannerPriceField, garage.addonMoneyPriceField, garage.addonSpannerPriceField })
+                    price.transform.SetParent(new GameObject("pricePanel").transform);
                 garage.spannerCarPriceField.shadowTexts = new TMP_Text[] { garage.spannerCarPriceField.generalText };
                 foreach (Component window in new Component[] { garage.shopWindow, garage.carLockedWindow, garage.itemProgressWindow, garage.itemStarsWindow, garage.carStatsPanel })
                     window.gameObject.SetActive(false);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Alnolix.Utils;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -19,7 +18,7 @@ namespace Tests.FreakTruck.Global
     {
         /// <summary>
         /// What the crate windows need from the prefab: the crate models (prefabs of their own, lock
-        /// and animation inside), the renderer of the model into the UI, the nine Gold cells.
+        /// and animation inside) and the nine Gold cells.
         /// </summary>
         static void GiveCrateParts()
         {
@@ -28,9 +27,7 @@ namespace Tests.FreakTruck.Global
             kit.openAnimName = "open";
             kit.closedAnimName = "closed";
             Prefab.simpleKitPrefab = Prefab.metalKitPrefab = Prefab.goldKitPrefab = Prefab.diamondKitPrefab = kit;
-            Prefab.renderKitBoxToUI = Own<RenderObjectToUI>(Prefab.transform);
-            Prefab.renderKitBoxToUI.renderObjectTransform = null;
-            Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Own<BoxCellButton>(Prefab.transform)).ToArray();
+            Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Object.Instantiate(Resources.Load<BoxCellButton>("Parts/BoxCellButton"), Prefab.transform)).ToArray();
         }
 
         /// <summary>

@@ -1,44 +1,30 @@
 using System;
+using System.Reflection;
 using FreakTruck;
 using FreakTruck.Garage;
-using FreakTruck.MainScene;
 using FreakTruck.UI;
-using Alnolix.Unity.Core;
 using Tests.FreakTruck.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 
 namespace Tests.FreakTruck.Global
 {
     /// <summary>
-    /// Base of the tests of GameManager's windows and services. A blank prefab or scene gives all
-    /// fields of one type the same placeholder (every window of GameManager would be one window),
-    /// so the windows, buttons, texts, animations, images, canvases, sliders and the UI sound
-    /// source (whose AudioSource is its own) of the GameManager prefab, and the buttons and texts
-    /// of the scene, get one object each (BootTest.OwnParts), as the prefab and the scene hold them,
-    /// the windows and canvases closed; so do the fields inside each of them.
+    /// Base of the tests of GameManager's windows and services: boots the menu with the GameManager
+    /// prefab's windows and canvases closed, as the prefab holds them.
     /// </summary>
     public abstract class GlobalTest : BootTest
     {
-        static readonly Type[] gameManagerParts = { typeof(UIWindow), typeof(BaseGarageButton), typeof(FakeShadowedText), typeof(AnimationController), typeof(Image), typeof(Canvas), typeof(Slider), typeof(PreparedAudioSource),
-            typeof(DailyMissionAllSlot), typeof(SocialWindow), typeof(UnlockItemWindow) };
-
         protected static GameManager Game { get { return GameManager.Current; } }
 
-        /// <summary>
-        /// Boots the menu with GameManager's parts and the menu's buttons and texts each their own.
-        /// On a second start the menu wires its buttons in the first frame, before they get their own.
-        /// </summary>
+        /// <summary>Boots the menu with the GameManager prefab's windows and canvases closed.</summary>
         protected static bool BootMain(Action sceneContent = null)
         {
-            foreach (UnityEngine.Object part in OwnParts(Prefab, gameManagerParts))
-                if (part is UIWindow || part is Canvas) ((Component)part).gameObject.SetActive(false);
-            return Boot("Main", () =>
-            {
-                OwnParts(MainSceneManager.Current, typeof(BaseGarageButton), typeof(FakeShadowedText));
-                if (sceneContent != null) sceneContent();
-            });
+            GameManager prefab = Prefab;
+            foreach (FieldInfo field in typeof(GameManager).GetFields(BindingFlags.Public | BindingFlags.Instance))
+                if (typeof(UIWindow).IsAssignableFrom(field.FieldType) || field.FieldType == typeof(Canvas))
+                    ((Component)field.GetValue(prefab)).gameObject.SetActive(false);
+            return Boot("Main", sceneContent);
         }
 
         protected static void Press(BaseGarageButton button)

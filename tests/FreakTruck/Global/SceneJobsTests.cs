@@ -114,14 +114,13 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J5_TextsOfTheLocaleFileShowOnceLoadedAndAMissingImageIsReported()
         {
-            OwnParts(Prefab, typeof(FakeShadowedText));
             Prefab.infoTextField.textVarName = "serviceNeedNet";
             LocalizedImage imagePrefab = Resources.Load<LocalizedImage>("Parts/LocalizedImage");
             imagePrefab.textureName = "title.png";
             Assert.True(Boot("Main", () => Object.Instantiate(imagePrefab)));
 
             Assert.Equal("This needs an internet connection.", Text(Game.infoTextField));
-            FakeShadowedText later = Own<FakeShadowedText>();
+            FakeShadowedText later = Object.Instantiate(Resources.Load<FakeShadowedText>("Parts/FakeShadowedText"));
             later.textVarName = "goals";
             Player.Frame();
             Assert.Equal("Goals", Text(later));
@@ -132,7 +131,7 @@ namespace Tests.FreakTruck.Global
             Assert.Single(Player.Log, e => e.type == LogType.Error && e.message.StartsWith("Download: file://") && e.message.EndsWith("Locale/en_us/title.png"));
 
             MissionSketch sketch = new GameObject("sketch").AddComponent<MissionSketch>();
-            var field = new MissionSketch.LocalizedTextField { field = Own<FakeShadowedText>() };
+            var field = new MissionSketch.LocalizedTextField { field = Object.Instantiate(Resources.Load<FakeShadowedText>("Parts/FakeShadowedText")) };
             JsonUtility.FromJsonOverwrite("{\"texts\":[{\"lang\":30,\"text\":\"Ru\"},{\"lang\":10,\"text\":\"Smash it\"}]}", field);
             sketch.textFields = new[] { field };
             sketch.InitSketch();

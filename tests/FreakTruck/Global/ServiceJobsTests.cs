@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using FreakTruck;
-using FreakTruck.Base;
 using FreakTruck.Garage;
 using FreakTruck.MainScene;
 using NativeServicesUtils;
@@ -17,7 +16,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
-            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => Own<DailyMissionSlot>(Prefab.transform)).ToArray();
+            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => UnityEngine.Object.Instantiate(Resources.Load<DailyMissionSlot>("Parts/DailyMissionSlot"), Prefab.transform)).ToArray();
             Assert.True(BootMain());
 
             var missions = LevelManager.dailyMissions;

@@ -5,7 +5,6 @@ using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
 using FreakTruck.MainScene;
-using FreakTruck.UI;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.StandIn;
@@ -32,7 +31,7 @@ namespace Tests.FreakTruck.Global
             var slots = new List<SpannerPackSlot>();
             foreach (var pack in Prefab.spannerPacks)
             {
-                SpannerPackSlot slot = Own<SpannerPackSlot>(Prefab.spannerShop.transform);
+                SpannerPackSlot slot = UnityEngine.Object.Instantiate(Resources.Load<SpannerPackSlot>("Parts/SpannerPackSlot"), Prefab.spannerShop.transform);
                 slot.packId = pack.packId;
                 slots.Add(slot);
             }
@@ -75,8 +74,7 @@ namespace Tests.FreakTruck.Global
                 },
                 new GameManager.SpecialOffer { serviceID = "later", priority = 9, startTime = Date(now.AddDays(1)) },
             };
-            SpecialOfferSlot slotPrefab = Player.AddAsset<SpecialOfferSlot>("FreakTruck/SpecialOffers/starter");
-            OwnParts(slotPrefab, typeof(FakeShadowedText));
+            Player.AddAsset<SpecialOfferSlot>("FreakTruck/SpecialOffers/starter");
             Prefab.spannerShop.currentOfferSlot = null;
             Assert.True(BootMain());
 

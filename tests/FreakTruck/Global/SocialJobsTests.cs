@@ -58,7 +58,7 @@ namespace Tests.FreakTruck.Global
             SocialWindow social = Game.socialWindow;
             social.shareSlots = new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }.Select(platform =>
             {
-                SocialShareSlot slot = Own<SocialShareSlot>(social.transform);
+                SocialShareSlot slot = UnityEngine.Object.Instantiate(Resources.Load<SocialShareSlot>("Parts/SocialShareSlot"), social.transform);
                 slot.platform = platform;
                 return slot;
             }).ToArray();
@@ -96,14 +96,10 @@ namespace Tests.FreakTruck.Global
             Assert.False(OpenWithRateSlot().gameObject.activeSelf);
         }
 
-        /// <summary>
-        /// Opens the free-rewards window with a rate slot in it (through the window's own call: on a
-        /// second start the menu wires its buttons in the first frame, before a test can give them
-        /// their own objects).
-        /// </summary>
+        /// <summary>Opens the free-rewards window with a rate slot in it.</summary>
         static RateGameSlot OpenWithRateSlot()
         {
-            RateGameSlot slot = Own<RateGameSlot>(Game.socialWindow.transform);
+            RateGameSlot slot = UnityEngine.Object.Instantiate(Resources.Load<RateGameSlot>("Parts/RateGameSlot"), Game.socialWindow.transform);
             Game.socialWindow.OpenWindow();
             Assert.True(WaitWindow(Game.socialWindow));
             return slot;

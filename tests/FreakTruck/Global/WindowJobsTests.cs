@@ -106,14 +106,9 @@ namespace Tests.FreakTruck.Global
             Assert.Equal(1500UL, GameStatistic.SpentMoney);
             Assert.Equal(125UL, GameStatistic.GameTimes["TownLevel2"]);
 
-            StatisticPanel panel = Own<StatisticPanel>(MainSceneManager.Current.transform);
+            StatisticPanel panel = UnityEngine.Object.Instantiate(Resources.Load<StatisticPanel>("Parts/StatisticPanel"), MainSceneManager.Current.transform);
             panel.gameObject.SetActive(false);
             panel.levelBarFill = null;
-            panel.blocksContainer = Own<RectTransform>(panel.transform);
-            StatisicBlock block = Own<StatisicBlock>(panel.transform);
-            block.linesContainer = Own<RectTransform>(block.transform);
-            block.linePrefab = Own<StatisticLine>(block.transform);
-            panel.statBlockPrefab = block;
             panel.OpenWindow();
             Assert.True(WaitWindow(panel));
 

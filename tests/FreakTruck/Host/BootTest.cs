@@ -10,7 +10,6 @@ using FreakTruck;
 using Tests.FreakTruck.Engine;
 using UnityEngine;
 using UnityEngine.StandIn;
-using Object = UnityEngine.Object;
 
 namespace Tests.FreakTruck.Host
 {
@@ -51,88 +50,8 @@ namespace Tests.FreakTruck.Host
             return seen && !Preparing() && !failed && GameManager.Current.Initiated;
         }
 
-        static int owned;
-
         /// <summary>The GameManager prefab, as the boot loads it.</summary>
         protected static GameManager Prefab { get { return Resources.Load<GameManager>("FreakTruck/GameManager"); } }
-
-        /// <summary>
-        /// A scene object of its own under parent, as a scene or prefab holds it (a blank scene or
-        /// prefab gives every field of one type the same placeholder, one per type within one loaded
-        /// asset): woken once its fields are its own (Separate); ui: on a RectTransform, as a UI
-        /// object is.
-        /// </summary>
-        protected static T Own<T>(Transform parent = null, bool ui = false) where T : Object
-        {
-            return (T)Own(typeof(T), parent, new HashSet<Object>(), ui);
-        }
-
-        static Object Own(Type type, Transform parent, HashSet<Object> seen, bool ui = false)
-        {
-            GameObject holder = new GameObject(type.Name);
-            holder.SetActive(false);
-            holder.transform.SetParent(parent, false);
-            Object own = Object.Instantiate(Resources.Load("Tests/own" + ++owned + "/" + type.Name, type), holder.transform);
-            if (own is Component component)
-            {
-                if (ui) component.gameObject.AddComponent<RectTransform>();
-                Separate(component, seen);
-            }
-            holder.SetActive(true);
-            return own;
-        }
-
-        /// <summary>Gives each field of owner of one of these types an object of its own (Own) under owner; returns them.</summary>
-        protected static List<Object> OwnParts(Component owner, params Type[] types)
-        {
-            List<Object> parts = new List<Object>();
-            foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-                if (types.Contains(field.FieldType))
-                {
-                    Object part = Own(field.FieldType, owner.transform, new HashSet<Object>());
-                    field.SetValue(owner, part);
-                    parts.Add(part);
-                }
-            return parts;
-        }
-
-        /// <summary>
-        /// Gives each field of target, and of the scene objects it holds, an object of its own inside
-        /// the object that holds it (as a prefab holds its parts) where the field shares its object
-        /// with another or holds one from outside.
-        /// </summary>
-        protected static void Separate(Component target)
-        {
-            Separate(target, new HashSet<Object> { target });
-        }
-
-        static void Separate(Component target, HashSet<Object> seen)
-        {
-            foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-            {
-                Object value = field.GetValue(target) as Object;
-                Transform place = value is Component component ? component.transform : value is GameObject go ? go.transform : null;
-                if (place == null) continue;
-                if (!seen.Add(value) || !Within(place, target.transform))
-                    field.SetValue(target, Own(value.GetType(), target.transform, seen));
-                else if (value.GetType().Assembly == typeof(GameManager).Assembly)
-                    Separate((Component)value, seen);
-            }
-        }
-
-        static bool Within(Transform place, Transform holder)
-        {
-            for (; place != null; place = place.parent)
-                if (place == holder) return true;
-            return false;
-        }
-
-        /// <summary>The GameManager prefab's UI sound source with an AudioSource of its own (each UI sound plays on a copy of it).</summary>
-        protected static void OwnUiSound()
-        {
-            PreparedAudioSource ui = Prefab.uiAudioSource;
-            if (ui.source.gameObject != ui.gameObject) ui.source = ui.gameObject.AddComponent<AudioSource>();
-        }
 
         /// <summary>Quits the game and starts a new process on the same save folder (not booted yet).</summary>
         protected static void Restart()

@@ -2,7 +2,6 @@ using System.Linq;
 using FreakTruck;
 using FreakTruck.Garage;
 using FreakTruck.MainScene;
-using FreakTruck.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -19,14 +18,8 @@ namespace Tests.FreakTruck.Host
             GameManager.PlayerScores = 12345;
             PlayerPrefs.Save();
 
-            MainSceneManager menu = null;
-            Assert.True(Boot("Main", () =>
-            {
-                menu = MainSceneManager.Current;
-                menu.moneyTextField = Own<FakeShadowedText>();
-                menu.spannerTextField = Own<FakeShadowedText>();
-                menu.scoresTextField = Own<FakeShadowedText>();
-            }));
+            Assert.True(Boot("Main"));
+            MainSceneManager menu = MainSceneManager.Current;
 
             Assert.True(GameManager.Current.Initiated);
             Assert.Equal(5, LevelManager.dailyMissions.Count);
@@ -64,7 +57,7 @@ namespace Tests.FreakTruck.Host
         [Fact]
         public void BootStraightIntoAFreeRidePreparesTheLevel()
         {
-            Boot("Game", () => LevelManager.Current.goalsField = Own<FakeShadowedText>());
+            Boot("Game");
 
             LevelManager level = LevelManager.Current;
             Assert.True(GameManager.Current.Initiated);

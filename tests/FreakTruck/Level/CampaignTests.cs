@@ -32,8 +32,7 @@ namespace Tests.FreakTruck.Level
                 "{\"skins\":[{\"name\":\"skin3\",\"availability\":32,\"starsToOpen\":2}],\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
             Assert.True(StartRun(level =>
             {
-                OwnParts(level);
-                level.campaignBar = Own<UnityEngine.UI.Image>();
+                CloseWindows(level);
                 level.campaignBar.rectTransform.sizeDelta = new Vector2(10, 100);
             }));
             CrateWindow();

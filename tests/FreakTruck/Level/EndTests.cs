@@ -14,7 +14,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J44_ThePauseMenuStopsTheRunResumesItAndLeavesForTheMenuBankingTheMoney()
         {
-            Assert.True(StartRun(OwnParts));
+            Assert.True(StartRun(CloseWindows));
             Assert.True(RunUntilStarted());
             Player.Run(100);
             LevelManager level = Level;
@@ -48,7 +48,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J45_AHeavyCarEndsTheRunWithTheResultsAndEachLevelGainedGivesASpannerAndACrate()
         {
-            Assert.True(StartRun(OwnParts));
+            Assert.True(StartRun(CloseWindows));
             CrateWindow();
             Assert.True(RunUntilStarted());
             Player.Run(300);
@@ -71,7 +71,8 @@ namespace Tests.FreakTruck.Level
             level.levelUpCloseButton.button.Press();
             // The two metal crates are presented; closing the window keeps them.
             Assert.True(Player.RunUntil(() => GameManager.Current.kitBoxCanvas.gameObject.activeSelf, 100));
-            Player.Run(5);
+            // The crate grows in (a third of a second) before the window's buttons answer.
+            Player.Run(30);
             GameManager.Current.closeKitButton.button.Press();
             Assert.True(Player.RunUntil(() => !level.showFoundBonusKits, 100));
             List<BaseBonusKit> metal = GameManager.GetPlayerCrates()[BonusKitType.Metal];
@@ -94,7 +95,7 @@ namespace Tests.FreakTruck.Level
         {
             FitAddon().freeResurrection = 1;
             GameManager.ChangeSpannersAmount(100);
-            Assert.True(StartRun(OwnParts));
+            Assert.True(StartRun(CloseWindows));
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
 
@@ -146,7 +147,7 @@ namespace Tests.FreakTruck.Level
         {
             FitAddon().fromScoreToMoney = 1.3f;
             SaveDailyDistances(20, 25, 30, 35, 40);
-            Assert.True(StartRun(OwnParts));
+            Assert.True(StartRun(CloseWindows));
             CrateWindow();
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
@@ -177,7 +178,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J49_FoundCratesArePresentedAtTheEndAndAClosedCrateBeyondThreeOfItsKindIsLost()
         {
-            Assert.True(StartRun(OwnParts));
+            Assert.True(StartRun(CloseWindows));
             CrateWindow();
             Assert.True(RunUntilStarted());
             LevelManager level = Level;

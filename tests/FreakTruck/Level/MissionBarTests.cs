@@ -1,7 +1,5 @@
-using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
-using FreakTruck.Garage;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -17,11 +15,7 @@ namespace Tests.FreakTruck.Level
             Assert.True(StartRun(level =>
             {
                 DailyBars(level);
-                level.dailyCongratsWindow = Own<UIWindow>();
                 level.dailyCongratsWindow.gameObject.SetActive(false);
-                level.goalsCrossIcon = Own<UnityEngine.UI.Image>();
-                level.campaignBarButton = Own<BaseGarageButton>();
-                level.pausePanel = Own<UIWindow>();
             }));
             LevelManager run = Level;
             Assert.Equal(5, LevelManager.dailyMissions.Count);

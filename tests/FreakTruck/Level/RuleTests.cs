@@ -64,10 +64,9 @@ namespace Tests.FreakTruck.Level
         public void RepairPrices_EachPaidRepairTakesTheNextPriceUpToTheLastAndTooFewSpannersOpenTheShop()
         {
             GameManager.ChangeSpannersAmount(20);
-            Assert.True(StartRun(level => { OwnParts(level); level.repairPrices = new[] { 5, 10 }; }));
+            Assert.True(StartRun(level => { CloseWindows(level); level.repairPrices = new[] { 5, 10 }; }));
             Assert.True(RunUntilStarted());
             LevelManager run = Level;
-            GameManager.Current.spannerShopCanvas = Own<UIWindow>();
             GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             foreach (int price in new[] { 5, 10, 10 })
             {

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Alnolix.Utils;
@@ -6,8 +5,6 @@ using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.DebugMenu;
 using FreakTruck.Garage;
-using FreakTruck.UI;
-using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -106,13 +103,7 @@ namespace Tests.FreakTruck.Level
             game.eventLocationDate = new SpecialOfferSlot.SpecialOfferDate { year = start.Year, month = start.Month, days = start.Day, hours = start.Hour, minutes = start.Minute };
             game.eventLocationHours = 24;
             SupplyLocation("TownLevel1");
-            Assert.True(StartRun(level =>
-            {
-                level.leftCrossroadButton = new GameObject("left");
-                level.rightCrossroadButton = new GameObject("right");
-                level.leftCrossroadField = Own<FakeShadowedText>();
-                level.rightCrossroadField = Own<FakeShadowedText>();
-            }));
+            Assert.True(StartRun());
             LevelManager run = Level;
             Assert.Equal(new[] { "TownLevel1", Location }, LevelManager.levelIds);
             Assert.Equal("TownLevel1", run.locationLoader.locationId);
@@ -145,14 +136,10 @@ namespace Tests.FreakTruck.Level
         {
             Assert.True(StartRun(level =>
             {
-                level.debugMenuButton = Own<Button>();
-                level.debugMenuPrefab.scrollRect.content = Own<RectTransform>();
-                // Each field prefab carries its own input, toggle, text or button.
+                level.debugMenuButton = new GameObject("debugMenuButton").AddComponent<Button>();
+                level.debugMenuPrefab.scrollRect.content = new GameObject("content").AddComponent<RectTransform>();
+                // The button field's button shows its state on an image (Selectable.image, set in the prefab).
                 DebugMenuGroup group = level.debugMenuPrefab.groupPrefab;
-                group.inputFieldPrefab.inputField = group.inputFieldPrefab.gameObject.AddComponent<TMP_InputField>();
-                group.toggleFieldPrefab.toggleField = group.toggleFieldPrefab.gameObject.AddComponent<Toggle>();
-                group.infoFieldPrefab.infoField = group.infoFieldPrefab.gameObject.AddComponent<TextMeshProUGUI>();
-                group.buttonFieldPrefab.buttonField = group.buttonFieldPrefab.gameObject.AddComponent<Button>();
                 group.buttonFieldPrefab.buttonField.image = group.buttonFieldPrefab.gameObject.AddComponent<Image>();
             }));
             LevelManager run = Level;

@@ -1,7 +1,6 @@
 using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
-using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -13,7 +12,8 @@ namespace Tests.FreakTruck.Level
         public void J40_HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboWhoseScoresAreXp()
         {
             FitAddon().humanMoneyMultiply = 3;
-            Assert.True(StartRun());
+            // Humans come every second on each side, so six are on the road at once.
+            Assert.True(StartRun(level => level.humanMaxGenInterval = 1));
             Assert.True(RunUntilStarted());
             Player.Run(300);
             LevelManager level = Level;

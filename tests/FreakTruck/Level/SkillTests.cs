@@ -51,8 +51,12 @@ namespace Tests.FreakTruck.Level
             level.AddScoreObject(new GameObject("sign"), 180, false);
             Assert.Equal(20f, skill.charge, 3);
 
-            AIVehicle car = level.spawnedCars.Where(c => c.lane == 0 && c.IsActive && (type != SkillType.Killer || c.isHeavy))
-                .OrderBy(c => c.SelfTransform.position.z).FirstOrDefault();
+            // The nearest car in the truck's lane (a heavy one for the rockets) 3 to 8 m ahead, within
+            // the bomb's blast and its colliders on: waits for one (the traffic comes and goes).
+            System.Func<AIVehicle> ahead = () => level.spawnedCars.Where(c => c.lane == 0 && c.IsActive && c.CollidersEnabled && (type != SkillType.Killer || c.isHeavy)
+                && c.SelfTransform.position.z - truck.SelfTransform.position.z is > 3 and < 8).OrderBy(c => c.SelfTransform.position.z).FirstOrDefault();
+            Player.RunUntil(() => ahead() != null, 1000);
+            AIVehicle car = ahead();
             Assert.NotNull(car);
             Swipe(0, 20, 2);
             Assert.InRange(skill.charge, 0f, 2f);

@@ -15,18 +15,18 @@ namespace Tests.FreakTruck.MainScene
         MainSceneManager menu;
 
         /// <summary>
-        /// Boots into the menu, its fields each with an object of its own, and the campaign map the scene
-        /// holds (closed) with a point per level for the first levels.
+        /// Boots into the menu with the campaign map the scene holds (closed) with a point per level for
+        /// the first levels.
         /// </summary>
         void BootMenu(int levels = 3)
         {
             Assert.True(Boot("Main", () =>
             {
-                Separate(menu = MainSceneManager.Current);
-                CompanyMap map = menu.companyMap = Own<CompanyMap>(menu.transform);
-                map.scroll.content = Own<RectTransform>(map.transform);
+                menu = MainSceneManager.Current;
+                CompanyMap map = menu.companyMap;
+                map.scroll.content = new GameObject("content").AddComponent<RectTransform>();
                 map.levelPoints = new MapLevelPoint[levels];
-                for (int i = 0; i < levels; i++) map.levelPoints[i] = Own<MapLevelPoint>(map.scroll.content);
+                for (int i = 0; i < levels; i++) map.levelPoints[i] = Object.Instantiate(Resources.Load<MapLevelPoint>("Parts/MapLevelPoint"), map.transform);
                 map.gameObject.SetActive(false);
             }));
         }
@@ -219,7 +219,7 @@ namespace Tests.FreakTruck.MainScene
             BootMenu(0);
             menu.companyButton.button.Press();
 
-            MapLevelPoint point = Own<MapLevelPoint>(menu.companyMap.transform);
+            MapLevelPoint point = Object.Instantiate(Resources.Load<MapLevelPoint>("Parts/MapLevelPoint"), menu.companyMap.transform);
             point.InitMapLevel(MapLevelStatus.Current, level);
 
             Assert.Equal(blocked, point.blocked);

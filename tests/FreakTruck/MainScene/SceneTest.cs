@@ -8,13 +8,9 @@ using UnityEngine.StandIn;
 namespace Tests.FreakTruck.MainScene
 {
     /// <summary>
-    /// Base of the menu and garage job tests. A blank scene gives all the fields of one type the same
-    /// placeholder (every button of the menu is one button, and a prefab's parts lie outside it); a
-    /// built scene holds an object per field. Separate gives the scene's fields objects of their own,
-    /// Own makes one more scene object (both in BootTest). The GameManager prefab gets what these
-    /// jobs read from it past the boot: the two cars the garage browses (Car1, the default, and Car2,
-    /// its prefab's name and health) and a UI sound source of its own (each UI sound plays on a copy
-    /// of it). RoofMount and Addon give Car1 a roof mount and the addons offered there.
+    /// Base of the menu and garage job tests. The GameManager prefab gets what these jobs read from
+    /// it past the boot: the two cars the garage browses (Car1, the default, and Car2, its prefab's
+    /// name and health). RoofMount and Addon give Car1 a roof mount and the addons offered there.
     /// </summary>
     public abstract class SceneTest : BootTest
     {
@@ -29,7 +25,6 @@ namespace Tests.FreakTruck.MainScene
             PlayerVehicle car2 = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car2/Player");
             car2.carName = "Monster";
             car2.vehicleHealth = 100;
-            OwnUiSound();
         }
 
         protected const BaseAddon.AddonPositions Roof = BaseAddon.AddonPositions.Roof;
