@@ -71,7 +71,7 @@ namespace Tests.FreakTruck.Level
                 if (GameManager.Current.kitBoxCanvas.gameObject.activeSelf) GameManager.Current.closeKitButton.button.Press();
                 return SceneManager.GetActiveScene().name == "Main";
             }, 600));
-            Assert.True(MainSceneManager.fromLevelComplete);
+            Assert.True(Player.RunUntil(() => MainSceneManager.Current.companyMap.gameObject.activeSelf, 100));
             Assert.True(GameManager.GetPlayerCrates()[BonusKitType.Metal].Single().IsOpened);
         }
     }
