@@ -32,8 +32,7 @@ namespace Tests.FreakTruck.Level
                 "{\"skins\":[{\"name\":\"skin3\",\"availability\":32,\"starsToOpen\":2}],\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
             Assert.True(StartRun(level =>
             {
-                OwnParts(level);
-                level.campaignBar = Own<UnityEngine.UI.Image>();
+                CloseWindows(level);
                 level.campaignBar.rectTransform.sizeDelta = new Vector2(10, 100);
             }));
             CrateWindow();
@@ -72,7 +71,7 @@ namespace Tests.FreakTruck.Level
                 if (GameManager.Current.kitBoxCanvas.gameObject.activeSelf) GameManager.Current.closeKitButton.button.Press();
                 return SceneManager.GetActiveScene().name == "Main";
             }, 600));
-            Assert.True(MainSceneManager.fromLevelComplete);
+            Assert.True(Player.RunUntil(() => MainSceneManager.Current.companyMap.gameObject.activeSelf, 100));
             Assert.True(GameManager.GetPlayerCrates()[BonusKitType.Metal].Single().IsOpened);
         }
     }
