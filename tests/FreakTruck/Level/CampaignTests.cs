@@ -24,18 +24,12 @@ namespace Tests.FreakTruck.Level
             };
             LevelManager.levelNum = 1;
             LevelManager.levelIds = new List<string> { "TownLevel1" };
-            SupplyLocation("TownLevel1");
             GameManager game = Prefab;
             game.playerCars = game.playerCars.Concat(new[] { new GameManager.PlayerCarItem { carId = "Car2", carName = "Car2", starsForOpen = 2 } }).ToArray();
             // Car1's skin3 and addons ex5 and ex6 open from 2, 2 and 3 campaign stars (availability 32: FromStars).
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
                 "{\"skins\":[{\"name\":\"skin3\",\"availability\":32,\"starsToOpen\":2}],\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");
-            Assert.True(StartRun(level =>
-            {
-                CloseWindows(level);
-                level.campaignBar.rectTransform.sizeDelta = new Vector2(10, 100);
-            }));
-            CrateWindow();
+            Assert.True(StartRun());
             LevelManager run = Level;
             Assert.False(run.freeMode);
             Assert.Equal("TownLevel1", run.locationLoader.locationId);

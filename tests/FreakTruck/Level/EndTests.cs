@@ -14,7 +14,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J44_ThePauseMenuStopsTheRunResumesItAndLeavesForTheMenuBankingTheMoney()
         {
-            Assert.True(StartRun(CloseWindows));
+            Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(100);
             LevelManager level = Level;
@@ -48,8 +48,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J45_AHeavyCarEndsTheRunWithTheResultsAndEachLevelGainedGivesASpannerAndACrate()
         {
-            Assert.True(StartRun(CloseWindows));
-            CrateWindow();
+            Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(300);
             LevelManager level = Level;
@@ -95,7 +94,7 @@ namespace Tests.FreakTruck.Level
         {
             FitAddon().freeResurrection = 1;
             GameManager.ChangeSpannersAmount(100);
-            Assert.True(StartRun(CloseWindows));
+            Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
 
@@ -147,8 +146,7 @@ namespace Tests.FreakTruck.Level
         {
             FitAddon().fromScoreToMoney = 1.3f;
             SaveDailyDistances(20, 25, 30, 35, 40);
-            Assert.True(StartRun(CloseWindows));
-            CrateWindow();
+            Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
             Hit(level.spawnedHumans.First(h => h.IsActive && !h.damaged).corpusCollider);
@@ -178,8 +176,7 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J49_FoundCratesArePresentedAtTheEndAndAClosedCrateBeyondThreeOfItsKindIsLost()
         {
-            Assert.True(StartRun(CloseWindows));
-            CrateWindow();
+            Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             LevelManager level = Level;
             Dictionary<BonusKitType, List<BaseBonusKit>> owned = GameManager.GetPlayerCrates();

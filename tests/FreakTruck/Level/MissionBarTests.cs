@@ -12,11 +12,7 @@ namespace Tests.FreakTruck.Level
         public void J43_DailyBarsFillWithTheRunAndACompletedMissionOpensTheCongratsWindow()
         {
             SaveDailyDistances(30, 100000, 100000, 100000, 100000);
-            Assert.True(StartRun(level =>
-            {
-                DailyBars(level);
-                level.dailyCongratsWindow.gameObject.SetActive(false);
-            }));
+            Assert.True(StartRun());
             LevelManager run = Level;
             Assert.Equal(5, LevelManager.dailyMissions.Count);
             Assert.True(RunUntilStarted());

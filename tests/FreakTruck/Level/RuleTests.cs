@@ -64,10 +64,9 @@ namespace Tests.FreakTruck.Level
         public void RepairPrices_EachPaidRepairTakesTheNextPriceUpToTheLastAndTooFewSpannersOpenTheShop()
         {
             GameManager.ChangeSpannersAmount(20);
-            Assert.True(StartRun(level => { CloseWindows(level); level.repairPrices = new[] { 5, 10 }; }));
+            Assert.True(StartRun(level => level.repairPrices = new[] { 5, 10 }));
             Assert.True(RunUntilStarted());
             LevelManager run = Level;
-            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             foreach (int price in new[] { 5, 10, 10 })
             {
                 ulong spanners = GameManager.PlayerSpanners;
@@ -122,6 +121,7 @@ namespace Tests.FreakTruck.Level
             BaseAddon addon = FitAddon();
             addon.bonusTimeMutiply = 2;
             addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Laser, openSkill = true } };
+            Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player").baseSkillCharge = 50;
             Assert.True(StartRun());
             LevelManager level = Level;
             FieldInfo time = typeof(X2MoneyBonus).GetField("time", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -187,8 +187,7 @@ namespace Tests.FreakTruck.Level
         {
             Assert.True(StartRun());
             LevelManager level = Level;
-            string path = "FreakTruck/Level8/";
-            SupplyLocation("Level8");
+            string path = "FreakTruck/TownLevel2/";
             Player.AddAsset<RoadFragment>(path + "Roads/road2");
             Building sub = Player.AddAsset<Building>(path + "Buildings/House5");
             Set(sub, "subBuilding", true);
@@ -198,7 +197,7 @@ namespace Tests.FreakTruck.Level
             Player.AddAsset<AIHuman>(path + "Humans/cyclist2");
             Player.AddAsset<AudioClip>(path + "Musics/1/sample2");
             Player.AddAsset<AudioClip>(path + "Musics/2/sample1");
-            LocationLoader loader = new LocationLoader { locationId = "Level8" };
+            LocationLoader loader = new LocationLoader { locationId = "TownLevel2" };
             level.sortedBuilding.Clear();
             level.sortedSmallBuilding.Clear();
 

@@ -102,7 +102,6 @@ namespace Tests.FreakTruck.Level
             System.DateTime start = System.DateTime.UtcNow.AddHours(-1);
             game.eventLocationDate = new SpecialOfferSlot.SpecialOfferDate { year = start.Year, month = start.Month, days = start.Day, hours = start.Hour, minutes = start.Minute };
             game.eventLocationHours = 24;
-            SupplyLocation("TownLevel1");
             Assert.True(StartRun());
             LevelManager run = Level;
             Assert.Equal(new[] { "TownLevel1", Location }, LevelManager.levelIds);
@@ -134,14 +133,8 @@ namespace Tests.FreakTruck.Level
         [Fact]
         public void J50_TheDebugMenuSavesTheEditedLevelOptionsAndRestartsTheLevelWithThem()
         {
-            Assert.True(StartRun(level =>
-            {
-                level.debugMenuButton = new GameObject("debugMenuButton").AddComponent<Button>();
-                level.debugMenuPrefab.scrollRect.content = new GameObject("content").AddComponent<RectTransform>();
-                // The button field's button shows its state on an image (Selectable.image, set in the prefab).
-                DebugMenuGroup group = level.debugMenuPrefab.groupPrefab;
-                group.buttonFieldPrefab.buttonField.image = group.buttonFieldPrefab.gameObject.AddComponent<Image>();
-            }));
+            // A developer build's scene holds the debug menu's button.
+            Assert.True(StartRun(level => level.debugMenuButton = new GameObject("debugMenuButton").AddComponent<Button>()));
             LevelManager run = Level;
             DebugMenuGroup options = run.debugMenu.GetGroup("LevelOptions");
             Assert.Equal("40", options.GetInputFieldValue("startDifficulty"));

@@ -34,7 +34,9 @@ namespace Tests.FreakTruck.Level
                 Set(rockets, "shotPoints", new[] { rockets.transform });
                 addon.prefab = rockets.gameObject;
             }
-            Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player").dashEffect.SetActive(type == SkillType.Dash);
+            PlayerVehicle prefab = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
+            prefab.dashEffect.SetActive(type == SkillType.Dash);
+            prefab.baseSkillCharge = 50;
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(300);
