@@ -61,15 +61,7 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static string StreamingAssetsPath
         {
-            get
-            {
-                if (streamingAssetsPath == null)
-                {
-                    string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
-                    streamingAssetsPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("StreamingAssets");
-                }
-                return streamingAssetsPath;
-            }
+            get { return Shipped(ref streamingAssetsPath, "UNITY_STREAMING_ASSETS_PATH", "StreamingAssets"); }
             set { streamingAssetsPath = value; }
         }
 
@@ -82,15 +74,7 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static string ResourcesPath
         {
-            get
-            {
-                if (resourcesPath == null)
-                {
-                    string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_RESOURCES_PATH");
-                    resourcesPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("Resources");
-                }
-                return resourcesPath;
-            }
+            get { return Shipped(ref resourcesPath, "UNITY_RESOURCES_PATH", "Resources"); }
             set { resourcesPath = value; }
         }
 
@@ -101,15 +85,7 @@ namespace UnityEngine.StandIn
         /// </summary>
         public static string ScenesPath
         {
-            get
-            {
-                if (scenesPath == null)
-                {
-                    string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_SCENES_PATH");
-                    scenesPath = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData("Scenes");
-                }
-                return scenesPath;
-            }
+            get { return Shipped(ref scenesPath, "UNITY_SCENES_PATH", "Scenes"); }
             set { scenesPath = value; }
         }
 
@@ -119,6 +95,17 @@ namespace UnityEngine.StandIn
         /// of the checkout.
         /// </summary>
         internal static string ProjectSettingsPath { get { return FindShippedData("ProjectSettings"); } }
+
+        /// <summary>The folder the environment variable names, else the checkout's 001_FreakTruck/folder.</summary>
+        static string Shipped(ref string path, string variable, string folder)
+        {
+            if (path == null)
+            {
+                string fromEnvironment = Environment.GetEnvironmentVariable(variable);
+                path = !string.IsNullOrEmpty(fromEnvironment) ? fromEnvironment : FindShippedData(folder);
+            }
+            return path;
+        }
 
         static string FindShippedData(string folder)
         {
