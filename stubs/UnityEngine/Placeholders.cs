@@ -9,8 +9,9 @@
 // an engine object, a JSON object is a part of its own with those field values, a string is the
 // asset at that Resources path, and null holds nothing. A part's data can also give its GameObject's
 // values as Unity's scene files name them (m_Name, m_IsActive, m_TagString, m_Layer, m_Component: the
-// type names of more components on it, and m_Transform: its transform's properties), and an engine
-// component's public properties.
+// type names of more components on it, m_Transform: its transform's properties, m_Father: a
+// GameObject of its own, with those values, between the holder and the part, and m_Children:
+// GameObjects of their own inside it, with those values), and an engine component's public properties.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,11 +84,11 @@ namespace UnityEngine.StandIn
                 for (int i = holders.Count - 1; i >= 0; i--)
                     if (type.IsInstanceOfType(holders[i])) return holders[i];
             }
-            if (type == typeof(GameObject)) return GameObjectValues(NewGameObject(name, holder, false), data);
+            if (type == typeof(GameObject)) return GameObjectValues(NewGameObject(name, Father(holder, name, data), false), data);
             Object part;
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = GameObjectValues(NewGameObject(name, holder, OnRect(type)), data);
+                GameObject go = GameObjectValues(NewGameObject(name, Father(holder, name, data), OnRect(type)), data);
                 part = type == typeof(Transform) || type == typeof(RectTransform) ? go.m_Transform : Engine.AddComponent(go, type, false);
                 if ((object)part == null) return null;
                 holder = go.m_Transform;
@@ -120,7 +121,19 @@ namespace UnityEngine.StandIn
                 foreach (JsonElement component in value.EnumerateArray())
                     Engine.AddComponent(go, TypeNamed(component.GetString()), false);
             if (data.Value.TryGetProperty("m_Transform", out value)) Fill(go.m_Transform, value, go.m_Transform, 0);
+            if (data.Value.TryGetProperty("m_Children", out value))
+                foreach (JsonElement child in value.EnumerateArray())
+                    GameObjectValues(NewGameObject("GameObject", go.m_Transform, false), child);
             return go;
+        }
+
+        /// <summary>The part's parent: holder, or the GameObject its data names as m_Father, inside holder.</summary>
+        Transform Father(Transform holder, string name, JsonElement? data)
+        {
+            JsonElement father;
+            if (data == null || data.Value.ValueKind != JsonValueKind.Object || !data.Value.TryGetProperty("m_Father", out father))
+                return holder;
+            return GameObjectValues(NewGameObject(name, holder, false), father).m_Transform;
         }
 
         static Type TypeNamed(string name)
