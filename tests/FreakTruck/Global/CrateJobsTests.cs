@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using FreakTruck;
 using FreakTruck.Base;
@@ -16,20 +15,6 @@ namespace Tests.FreakTruck.Global
     /// </summary>
     public class CrateJobsTests : GlobalTest
     {
-        /// <summary>
-        /// What the crate windows need from the prefab: the crate models (prefabs of their own, lock
-        /// and animation inside) and the nine Gold cells.
-        /// </summary>
-        static void GiveCrateParts()
-        {
-            BonusKitComponent kit = Resources.Load<BonusKitComponent>("Parts/kit/part");
-            kit.stayAnimName = "stay";
-            kit.openAnimName = "open";
-            kit.closedAnimName = "closed";
-            Prefab.simpleKitPrefab = Prefab.metalKitPrefab = Prefab.goldKitPrefab = Prefab.diamondKitPrefab = kit;
-            Prefab.cellsIcons = Enumerable.Range(0, 9).Select(i => Object.Instantiate(Resources.Load<BoxCellButton>("Parts/BoxCellButton"), Prefab.transform)).ToArray();
-        }
-
         /// <summary>
         /// Runs frames, closing each reward window once it has opened, as the player does, until the
         /// crate's or cell's opening has ended.
@@ -62,11 +47,10 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J11_AClosedMetalCrateIsUnlockedForASpannerAndOpenedIntoMoneyAndAWholeAddon()
         {
-            GiveCrateParts();
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo", "{\"addons\":[{\"name\":\"ex1\",\"partsToOpen\":5,\"addonType\":1,\"availability\":8}]}");
             SaveCrates(SimpleBonusKit.GenerateKit(), MetalBonusKit.GenerateKit(false));
             GameManager.ChangeSpannersAmount(1);
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             var crates = GameManager.GetPlayerCrates();
             Game.BeginAction(Game.ShowKitBoxWindow(crates, BonusKitType.Metal, 0));
@@ -108,9 +92,8 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J12_GoldCellsAreBoughtForSpannersPickedAndTheCrateIsLostWhenLeftUnfinished()
         {
-            GiveCrateParts();
             SaveCrates(GoldBonusKit.GenerateKit(false));
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             var crates = GameManager.GetPlayerCrates();
             Game.BeginAction(Game.ShowKitBoxWindow(crates, BonusKitType.Gold, 0));

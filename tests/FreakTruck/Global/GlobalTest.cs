@@ -1,31 +1,15 @@
-using System;
-using System.Reflection;
 using FreakTruck;
 using FreakTruck.Garage;
 using FreakTruck.UI;
 using Tests.FreakTruck.Host;
-using UnityEngine;
 using UnityEngine.StandIn;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>
-    /// Base of the tests of GameManager's windows and services: boots the menu with the GameManager
-    /// prefab's windows and canvases closed, as the prefab holds them.
-    /// </summary>
+    /// <summary>Base of the tests of GameManager's windows and services.</summary>
     public abstract class GlobalTest : BootTest
     {
         protected static GameManager Game { get { return GameManager.Current; } }
-
-        /// <summary>Boots the menu with the GameManager prefab's windows and canvases closed.</summary>
-        protected static bool BootMain(Action sceneContent = null)
-        {
-            GameManager prefab = Prefab;
-            foreach (FieldInfo field in typeof(GameManager).GetFields(BindingFlags.Public | BindingFlags.Instance))
-                if (typeof(UIWindow).IsAssignableFrom(field.FieldType) || field.FieldType == typeof(Canvas))
-                    ((Component)field.GetValue(prefab)).gameObject.SetActive(false);
-            return Boot("Main", sceneContent);
-        }
 
         protected static void Press(BaseGarageButton button)
         {

@@ -19,7 +19,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J1_ChangeSceneShowsTheLoadingScreenWithATipForAtLeastItsMinimumTime()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             float start = Time.time;
 
             GameManager.ChangeScene("Garage");
@@ -65,7 +65,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J3_VolumeSlidersRelevelTheMusicAndAreSaved()
         {
-            Assert.True(BootMain(() => GiveMenuMusic(30f)));
+            Assert.True(Boot("Main", () => GiveMenuMusic(30f)));
             MainSceneManager menu = MainSceneManager.Current;
             Press(menu.settingsButton);
             Assert.True(WaitWindow(Game.settingsCanvas));
@@ -81,7 +81,7 @@ namespace Tests.FreakTruck.Global
             Assert.True(WaitWindow(Game.settingsCanvas, false));
 
             Restart();
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             Assert.Equal(0.25f, Game.musicSlider.value);
             Assert.Equal(0.4f, Game.soundsSlider.value);
             Assert.Equal(0.4f, Game.PlayUISoundEffect(Game.buttonClick).volume);
@@ -91,7 +91,7 @@ namespace Tests.FreakTruck.Global
         public void J4_TheMenuPlaylistChainsItsClipsAndAnEffectEndsByItself()
         {
             AudioClip[] clips = null;
-            Assert.True(BootMain(() => clips = GiveMenuMusic(1f, 0.5f)));
+            Assert.True(Boot("Main", () => clips = GiveMenuMusic(1f, 0.5f)));
             MainSceneManager menu = MainSceneManager.Current;
             Assert.True(Player.RunUntil(() => menu.currentMusic != null, 50));
             var first = menu.currentMusic;

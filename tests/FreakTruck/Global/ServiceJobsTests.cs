@@ -16,8 +16,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
-            Prefab.dailySlots = Enumerable.Range(0, 5).Select(i => UnityEngine.Object.Instantiate(Resources.Load<DailyMissionSlot>("Parts/DailyMissionSlot"), Prefab.transform)).ToArray();
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             var missions = LevelManager.dailyMissions;
             Assert.Equal(new[] { 0, 0, 1, 1, 2 }, missions.Select(m => m.difficulty).OrderBy(d => d));
@@ -46,7 +45,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J7_AchievementProgressIsBatchedAndTheWindowNeedsASignIn()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             Assert.Equal(ServiceManager.ServiceAuthStatus.Failed, ServiceManager.GetServiceAuthStatus());
 
             GameManager.ChangeSpannersAmount(30);
@@ -66,7 +65,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J8_TheBestDistanceUploadIsRetriedEveryTenSecondsAndTheWindowNeedsASignIn()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             string upload = "UpdateLeaderboard: " + Game.leaderboardServiceID + " / 1234";
 
             GameStatistic.MaxOneRunDistance = 1234.9f;
@@ -85,7 +84,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J14_TheConnectionErrorWindowShowsItsTextAndCloses()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             Game.ShowConnectionError();
             Assert.True(WaitWindow(Game.infoCanvas));

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using Alnolix.Utils;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -23,22 +21,8 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J9_ASpannerPackStaysUnpaidUntilTheStorePaysThenItsSpannersAreAdded()
         {
-            Prefab.spannerPacks = new[]
-            {
-                new GameManager.SpannerPackItem { packId = "spanners10", spanners = 10 },
-                new GameManager.SpannerPackItem { packId = "spanners50", spanners = 50, enabled = false },
-            };
-            var slots = new List<SpannerPackSlot>();
-            foreach (var pack in Prefab.spannerPacks)
-            {
-                SpannerPackSlot slot = UnityEngine.Object.Instantiate(Resources.Load<SpannerPackSlot>("Parts/SpannerPackSlot"), Prefab.spannerShop.transform);
-                slot.packId = pack.packId;
-                slots.Add(slot);
-            }
-            Prefab.spannerShop.spannerPackSlots = slots;
-            Assert.True(BootMain());
-            Variables.AddTextVar("main", "spanners10", "A few spanners");
-            Variables.AddTextVar("main", "spanners50", "Many spanners");
+            Prefab.spannerPacks[1].enabled = false;
+            Assert.True(Boot("Main"));
 
             Game.ShowSpannersShop();
             Assert.True(WaitWindow(Game.spannerShopCanvas));
@@ -75,8 +59,7 @@ namespace Tests.FreakTruck.Global
                 new GameManager.SpecialOffer { serviceID = "later", priority = 9, startTime = Date(now.AddDays(1)) },
             };
             Player.AddAsset<SpecialOfferSlot>("FreakTruck/SpecialOffers/starter");
-            Prefab.spannerShop.currentOfferSlot = null;
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             Game.ShowSpannersShop();
             Player.Frame();

@@ -23,7 +23,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J18_AnAdGivesACrateOnlyWhenItPlaysToItsEndThenWaitsAnHour()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             SocialWindow social = Game.socialWindow;
             Press(MainSceneManager.Current.questionButton);
             Assert.True(WaitWindow(social));
@@ -54,14 +54,9 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J19_SharingGoesToEachNetworkAndGivesNothingWithoutALogin()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             SocialWindow social = Game.socialWindow;
-            social.shareSlots = new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }.Select(platform =>
-            {
-                SocialShareSlot slot = UnityEngine.Object.Instantiate(Resources.Load<SocialShareSlot>("Parts/SocialShareSlot"), social.transform);
-                slot.platform = platform;
-                return slot;
-            }).ToArray();
+            Assert.Equal(new[] { SocialManager.SocialPlatform.VK, SocialManager.SocialPlatform.Twitter }, social.shareSlots.Select(slot => slot.platform));
             Press(MainSceneManager.Current.questionButton);
             Assert.True(WaitWindow(social));
             Assert.All(social.shareSlots, slot => Assert.True(slot.gameObject.activeSelf));
@@ -83,7 +78,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J20_RatingTheGameOpensTheStoreAndHidesTheSlotForGood()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             RateGameSlot slot = OpenWithRateSlot();
             Assert.True(slot.gameObject.activeSelf);
 
@@ -92,17 +87,16 @@ namespace Tests.FreakTruck.Global
             Assert.Contains(Player.Log, e => e.message == "Application.OpenURL: market://details?id=" + slot.googleMarketId);
 
             Restart();
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             Assert.False(OpenWithRateSlot().gameObject.activeSelf);
         }
 
-        /// <summary>Opens the free-rewards window with a rate slot in it.</summary>
+        /// <summary>Opens the free-rewards window and gives its rate slot.</summary>
         static RateGameSlot OpenWithRateSlot()
         {
-            RateGameSlot slot = UnityEngine.Object.Instantiate(Resources.Load<RateGameSlot>("Parts/RateGameSlot"), Game.socialWindow.transform);
             Game.socialWindow.OpenWindow();
             Assert.True(WaitWindow(Game.socialWindow));
-            return slot;
+            return Assert.Single(Game.socialWindow.GetComponentsInChildren<RateGameSlot>(true));
         }
     }
 }

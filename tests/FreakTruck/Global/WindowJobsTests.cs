@@ -18,12 +18,11 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J13_BackFromALevelTheMapAnnouncesEachUnlockAndGoesToTheGarage()
         {
-            Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2", "{\"skinName\":\"Flames\"}");
             CompanyMap.openedCars.Add("Car1");
             CompanyMap.openedSkins.Add("Car1", new List<string> { "skin2" });
             MainSceneManager.fromLevelComplete = true;
             LevelManager.levelNum = 3;
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             UnlockItemWindow car = Game.unlockItemWindow, skin = Game.unlockAddonWindow;
             Assert.True(WaitWindow(car));
@@ -31,7 +30,7 @@ namespace Tests.FreakTruck.Global
             Assert.False(skin.gameObject.activeSelf);
             Press(car.closeButton);
             Assert.True(WaitWindow(skin));
-            Assert.Equal("Flames", Text(skin.itemNameField));
+            Assert.Equal("skin2", Text(skin.itemNameField));
             Assert.Equal("Car1", Text(skin.carNameField));
             Assert.Empty(CompanyMap.openedSkins);
 
@@ -47,7 +46,7 @@ namespace Tests.FreakTruck.Global
             Prefab.eventLocation = new GameManager.GameLocation { id = "EventTown", name = "EventTown" };
             Prefab.eventLocationDate = ShopJobsTests.Date(DateTime.UtcNow.AddHours(-1));
             Prefab.eventLocationHours = 48;
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
 
             MainSceneManager menu = MainSceneManager.Current;
             Assert.True(Game.EventLocationEnabled);
@@ -94,7 +93,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J17_StatisticsAreKeptInTheSaveAndShownInTheirWindow()
         {
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             GameStatistic.AddGameTime("TownLevel2", 125);
             GameStatistic.AddOpenedBonusKit(BonusKitType.Gold, 2);
             GameManager.ChangeMoneyAmount(5000);
@@ -102,14 +101,14 @@ namespace Tests.FreakTruck.Global
             Assert.Equal("1500", GameManager.Decrypt(PlayerPrefs.GetString(GameManager.Encrypt("stat_spentMoney"), "")));
 
             Restart();
-            Assert.True(BootMain());
+            Assert.True(Boot("Main"));
             Assert.Equal(1500UL, GameStatistic.SpentMoney);
             Assert.Equal(125UL, GameStatistic.GameTimes["TownLevel2"]);
 
-            StatisticPanel panel = UnityEngine.Object.Instantiate(Resources.Load<StatisticPanel>("Parts/StatisticPanel"), MainSceneManager.Current.transform);
-            panel.gameObject.SetActive(false);
-            panel.levelBarFill = null;
-            panel.OpenWindow();
+            GameManager.ChangeScene("Garage");
+            Assert.True(Player.RunUntil(() => GarageManager.Current != null && !Game.ChangeSceneInProcess, 1000));
+            StatisticPanel panel = GarageManager.Current.statisticPanel;
+            Press(GarageManager.Current.statisticOpenButton);
             Assert.True(WaitWindow(panel));
 
             string[] titles = panel.blocksContainer.Cast<Transform>().Select(t => Text(t.GetComponent<StatisicBlock>().titleField)).ToArray();
