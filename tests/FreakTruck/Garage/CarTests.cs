@@ -71,7 +71,6 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void J28_StatsPanelTotalsTheCarWithItsFittedAddons()
         {
-            RoofMount("ex1");
             BaseAddon rack = Addon("ex1");
             rack.healthMultiply = 1.2f;
             rack.addedHealth = 10;
@@ -91,6 +90,7 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void ACarNotYetUnlockedShowsTheStarsItNeedsAndIsNotSelected()
         {
+            Prefab.playerCars[1].starsForOpen = 6;
             BootGarage();
             garage.nextCarButton.button.Press();
             WaitCar("Car2");

@@ -14,7 +14,6 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void J29_AddonPreviewedBoughtInstalledAndUninstalled()
         {
-            RoofMount("ex1");
             BaseAddon rack = Addon("ex1");
             rack.moneyPrice = 300;
             rack.availability = BaseAddon.Availability.ForMoney;
@@ -53,9 +52,8 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void J30_SkinPreviewedBoughtAndInstalled()
         {
-            BaseSkin red = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
-            red.skinName = "Red";
-            red.moneyPrice = 200;
+            BaseSkin skin = Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
+            skin.moneyPrice = 200;
             GameManager.ChangeMoneyAmount(500);
             BootGarage();
 
@@ -68,7 +66,7 @@ namespace Tests.FreakTruck.Garage
             Child<AddonPanelIcon>(garage.carColorContainer, 1).button.Press();
 
             Assert.True(garage.buyColorWindow.activeSelf);
-            Assert.Same(red, garage.player.skin);
+            Assert.Same(skin, garage.player.skin);
             Assert.Equal("$200", garage.colorMoneyPriceField.generalText.text);
             garage.colorBuyButton.button.Press();
             Assert.Equal(300UL, GameManager.PlayerMoney);
@@ -101,7 +99,6 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void AddonsSellForMoneyOrSpannersAndStayLockedUntilTheirStarsOrParts()
         {
-            RoofMount("ex1", "ex2", "ex3", "ex4");
             Addon("ex1").moneyPrice = 400;
             BaseAddon premium = Addon("ex2");
             premium.addonType = BaseAddon.AddonType.Premium;
@@ -151,7 +148,7 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void SkinsSellForMoneyOrSpannersOnceTheCampaignOrPartsOpenThem()
         {
-            BaseSkin premium = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
+            BaseSkin premium = Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
             premium.addonType = BaseAddon.AddonType.Premium;
             premium.spannerToOpen = 10;
             BaseSkin[] starred = { Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin3"), Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin4") };

@@ -10,7 +10,7 @@ namespace Tests.FreakTruck.MainScene
     /// <summary>
     /// Base of the menu and garage job tests. The GameManager prefab gets what these jobs read from
     /// it past the boot: the two cars the garage browses (Car1, the default, and Car2, its prefab's
-    /// name and health). RoofMount and Addon give Car1 a roof mount and the addons offered there.
+    /// name and health ship). RoofMount and Addon give Car1 a roof mount and the addons offered there.
     /// </summary>
     public abstract class SceneTest : BootTest
     {
@@ -22,9 +22,6 @@ namespace Tests.FreakTruck.MainScene
                 new GameManager.PlayerCarItem { carId = "Car1", carName = "Truck" },
                 new GameManager.PlayerCarItem { carId = "Car2", carName = "Monster", starsForOpen = 6 },
             };
-            PlayerVehicle car2 = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car2/Player");
-            car2.carName = "Monster";
-            car2.vehicleHealth = 100;
         }
 
         protected const BaseAddon.AddonPositions Roof = BaseAddon.AddonPositions.Roof;
