@@ -14,28 +14,16 @@ namespace Tests.FreakTruck.MainScene
     {
         MainSceneManager menu;
 
-        /// <summary>
-        /// Boots into the menu with the campaign map the scene holds (closed) with a point per level for
-        /// the first levels.
-        /// </summary>
-        void BootMenu(int levels = 3)
+        void BootMenu()
         {
-            Assert.True(Boot("Main", () =>
-            {
-                menu = MainSceneManager.Current;
-                CompanyMap map = menu.companyMap;
-                map.scroll.content = new GameObject("content").AddComponent<RectTransform>();
-                map.levelPoints = new MapLevelPoint[levels];
-                for (int i = 0; i < levels; i++) map.levelPoints[i] = Object.Instantiate(Resources.Load<MapLevelPoint>("Parts/MapLevelPoint"), map.transform);
-                map.gameObject.SetActive(false);
-            }));
+            Assert.True(Boot("Main"));
+            menu = MainSceneManager.Current;
         }
 
         [Fact]
         public void J21_MenuShowsTheSavedTruckWithItsSkinAndAddons()
         {
-            BaseAddon bumper = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car2/addons/ex14");
-            Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car2/Skins/skin2");
+            BaseAddon bumper = Addon("ex14", "Car2");
             GameManager.PlayerCarID = "Car2";
             GameManager.SetPlayerCarData("Car2", "skin2", new Dictionary<BaseAddon.AddonPositions, BaseAddon> { { BaseAddon.AddonPositions.FrontBumper, bumper } },
                 new List<BaseAddon> { bumper }, new List<BaseSkin>(), new HashSet<string>(), new Dictionary<string, int>());
@@ -75,7 +63,7 @@ namespace Tests.FreakTruck.MainScene
             for (int level = 1; level < 6; level++) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Stars3);
             GameManager.SetCompanyLevelStatus(6, MapLevelStatus.Stars1);
             GameManager.SetCompanyLevelStatus(7, MapLevelStatus.Current);
-            BootMenu(8);
+            BootMenu();
             CompanyMap map = menu.companyMap;
 
             menu.companyButton.button.Press();
@@ -133,7 +121,7 @@ namespace Tests.FreakTruck.MainScene
             LevelManager.levelNum = 3;
             CompanyMap.openedCars.Add("Car2");
 
-            BootMenu(5);
+            BootMenu();
 
             Assert.True(menu.companyMap.gameObject.activeSelf);
             Assert.True(menu.companyMap.levelPoints[3].currentState.activeSelf);
@@ -149,7 +137,7 @@ namespace Tests.FreakTruck.MainScene
         public void FreeRideAddsTheTownOfEachCampaignBlockReached(int[] reached, string[] towns)
         {
             foreach (int level in reached) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Current);
-            BootMenu(0);
+            BootMenu();
 
             menu.GotoGame(null, -1);
 
@@ -165,7 +153,7 @@ namespace Tests.FreakTruck.MainScene
         [InlineData(51, "TownLevel2")]
         public void CampaignLevelPlaysInTheTownOfItsBlock(int level, string town)
         {
-            BootMenu(0);
+            BootMenu();
 
             menu.GotoGame(new DistanceMission(), level);
 
@@ -197,8 +185,6 @@ namespace Tests.FreakTruck.MainScene
         [InlineData(46, "Roof:$60000", true, null)]
         public void LevelIsBlockedUntilTheGarageMeetsItsRequirement(int level, string garage, bool blocked, string need)
         {
-            RoofMount();
-            Addon("ex14");
             string car = "Car1";
             var fitted = new Dictionary<BaseAddon.AddonPositions, string>();
             foreach (string word in garage.Split(' ', System.StringSplitOptions.RemoveEmptyEntries))
@@ -216,11 +202,10 @@ namespace Tests.FreakTruck.MainScene
                 }
             }
             GameManager.SetSelectedAddons(car, fitted);
-            BootMenu(0);
+            BootMenu();
             menu.companyButton.button.Press();
 
-            MapLevelPoint point = Object.Instantiate(Resources.Load<MapLevelPoint>("Parts/MapLevelPoint"), menu.companyMap.transform);
-            point.InitMapLevel(MapLevelStatus.Current, level);
+            MapLevelPoint point = menu.companyMap.levelPoints[level - 1];
 
             Assert.Equal(blocked, point.blocked);
             if (need == null) return;
