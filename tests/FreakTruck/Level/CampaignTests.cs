@@ -24,8 +24,8 @@ namespace Tests.FreakTruck.Level
             };
             LevelManager.levelNum = 1;
             LevelManager.levelIds = new List<string> { "TownLevel1" };
-            GameManager game = Prefab;
-            game.playerCars = game.playerCars.Concat(new[] { new GameManager.PlayerCarItem { carId = "Car2", carName = "Car2", starsForOpen = 2 } }).ToArray();
+            // Car2 opens from 2 campaign stars.
+            Prefab.playerCars[1].starsForOpen = 2;
             // Car1's skin3 and addons ex5 and ex6 open from 2, 2 and 3 campaign stars (availability 32: FromStars).
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo",
                 "{\"skins\":[{\"name\":\"skin3\",\"availability\":32,\"starsToOpen\":2}],\"addons\":[{\"name\":\"ex5\",\"availability\":32,\"starsToOpen\":2},{\"name\":\"ex6\",\"availability\":32,\"starsToOpen\":3}]}");

@@ -53,10 +53,13 @@ namespace Tests.FreakTruck.Level
             level.AddScoreObject(new GameObject("sign"), 180, false);
             Assert.Equal(20f, skill.charge, 3);
 
-            // The nearest car in the truck's lane (a heavy one for the rockets) 3 to 8 m ahead, within
-            // the bomb's blast and its colliders on: waits for one (the traffic comes and goes).
+            // The nearest car in the truck's lane 3 to 8 m ahead, within the bomb's blast and its colliders
+            // on; for the rockets, a heavy one far enough ahead that the truck doesn't pass it before they
+            // land (a second). Waits for one (the traffic comes and goes).
+            float near = type == SkillType.Killer ? 15 : 3, far = type == SkillType.Killer ? 40 : 8;
             System.Func<AIVehicle> ahead = () => level.spawnedCars.Where(c => c.lane == 0 && c.IsActive && c.CollidersEnabled && (type != SkillType.Killer || c.isHeavy)
-                && c.SelfTransform.position.z - truck.SelfTransform.position.z is > 3 and < 8).OrderBy(c => c.SelfTransform.position.z).FirstOrDefault();
+                && c.SelfTransform.position.z - truck.SelfTransform.position.z > near && c.SelfTransform.position.z - truck.SelfTransform.position.z < far)
+                .OrderBy(c => c.SelfTransform.position.z).FirstOrDefault();
             Player.RunUntil(() => ahead() != null, 1000);
             AIVehicle car = ahead();
             Assert.NotNull(car);
