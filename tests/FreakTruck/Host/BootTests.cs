@@ -26,6 +26,8 @@ namespace Tests.FreakTruck.Host
             Assert.Equal("$1 500", menu.moneyTextField.generalText.text);
             Assert.Equal("30", menu.spannerTextField.generalText.text);
             Assert.Equal("12.35 km", menu.scoresTextField.generalText.text);
+            // The scene's playlist plays.
+            Assert.True(Player.RunUntil(() => menu.currentMusic != null, 100));
         }
 
         [Fact]
@@ -52,6 +54,7 @@ namespace Tests.FreakTruck.Host
             GarageManager garage = GarageManager.Current;
             Assert.True(Player.RunUntil(() => garage.player != null, 100));
             Assert.True(garage.carsParamsContainer.gameObject.activeSelf);
+            Assert.True(Player.RunUntil(() => garage.currentMusic != null, 100));
         }
 
         [Fact]
