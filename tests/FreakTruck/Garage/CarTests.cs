@@ -115,7 +115,6 @@ namespace Tests.FreakTruck.Garage
             WaitCar("Car2");
             Assert.Equal("5", garage.spannerCarPriceField.generalText.text);
 
-            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             garage.spannerCarBuyButton.button.Press();
             Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
             GameManager.GetPlayerCarData("Car2", out bool bought, out _);

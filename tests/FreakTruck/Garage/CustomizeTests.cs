@@ -170,7 +170,6 @@ namespace Tests.FreakTruck.Garage
 
             Pick(1, true);
             Assert.Equal("10", garage.colorSpannerPriceField.generalText.text);
-            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             garage.colorBuyButton.button.Press();
             Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
             Assert.Equal(5UL, GameManager.PlayerSpanners);

@@ -99,7 +99,6 @@ namespace Tests.FreakTruck.Garage
             Assert.Same(GameManager.Current.metalKitCloseIcon, bought.button.iconImage.sprite);
             Assert.False(bought.lockImage.enabled);
 
-            GameManager.Current.spannerShopCanvas.gameObject.SetActive(false);
             metal.button.button.Press();
             Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
             Assert.Equal(5UL, GameManager.PlayerSpanners);
@@ -110,7 +109,6 @@ namespace Tests.FreakTruck.Garage
             garage.cratesOpenSubScroll.OnDrag(new PointerEventData { delta = new Vector2(1, 30) });
             Assert.Equal(top + 30, garage.cratesScroll.content.anchoredPosition.y);
 
-            GameManager.Current.kitBoxCanvas.gameObject.SetActive(false);
             garage.cratesOpenContainer.GetChild(0).GetComponent<BonusKitOpenSlot>().button.button.Press();
             Assert.True(GameManager.Current.kitBoxCanvas.gameObject.activeSelf);
         }

@@ -31,6 +31,16 @@ namespace Tests.FreakTruck.Host
         }
 
         [Fact]
+        public void J51_ThePushManagerPlacedInTheMenuSetsUpOneSignalWithItsHandler()
+        {
+            Assert.True(Boot("Main"));
+
+            Assert.Equal("YOUR_ONESIGNAL_APP_ID", OneSignal.builder.appID);
+            Assert.NotNull(OneSignal.builder.notificationOpenedDelegate);
+            Assert.Equal(OneSignal.OSInFocusDisplayOption.Notification, OneSignal.inFocusDisplayType);
+        }
+
+        [Fact]
         public void SecondRunOnTheSameSaveKeepsWhatTheFirstSaved()
         {
             Assert.True(Boot("Main"));

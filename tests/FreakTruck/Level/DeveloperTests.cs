@@ -8,18 +8,6 @@ namespace Tests.FreakTruck.Level
     public class DeveloperTests : LevelTest
     {
         [Fact]
-        public void J51_APushManagerPlacedInTheSceneSetsUpOneSignalWithItsHandler()
-        {
-            Assert.True(StartRun());
-            new GameObject("push").AddComponent<PushNotsManager>();
-            Player.Frame();
-
-            Assert.Equal("YOUR_ONESIGNAL_APP_ID", OneSignal.builder.appID);
-            Assert.NotNull(OneSignal.builder.notificationOpenedDelegate);
-            Assert.Equal(OneSignal.OSInFocusDisplayOption.Notification, OneSignal.inFocusDisplayType);
-        }
-
-        [Fact]
         public void J52_APrefsClearerTickedWipesTheSaveOnLoadAndATipsTextShowsATipEachTimeItIsShown()
         {
             GameManager.ChangeMoneyAmount(500);
