@@ -98,7 +98,8 @@ namespace GooglePlayGames
         public string unachievedDescription { get; private set; }
     }
 
-    public class PlayGamesPlatform : ISocialPlatform
+    /// <summary>Answers as Unity's Local platform does: no account, no service.</summary>
+    public class PlayGamesPlatform : Local
     {
         internal static PlayGamesPlatform instance;
 
@@ -127,31 +128,7 @@ namespace GooglePlayGames
             return Instance;
         }
 
-        public ILocalUser localUser { get { return user; } }
-
-        public void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
-        {
-            if (callback != null)
-                callback(new IUserProfile[0]);
-        }
-
-        public void ReportProgress(string achievementID, double progress, Action<bool> callback)
-        {
-            if (callback != null)
-                callback(false);
-        }
-
-        public void LoadAchievements(Action<IAchievement[]> callback)
-        {
-            if (callback != null)
-                callback(new IAchievement[0]);
-        }
-
-        public void ReportScore(long score, string board, Action<bool> callback)
-        {
-            if (callback != null)
-                callback(false);
-        }
+        public override ILocalUser localUser { get { return user; } }
 
         /// <summary>Answers with no scores and no player score.</summary>
         public void LoadScores(string leaderboardId, LeaderboardStart start, int rowCount, LeaderboardCollection collection, LeaderboardTimeSpan timeSpan, Action<LeaderboardScoreData> callback)

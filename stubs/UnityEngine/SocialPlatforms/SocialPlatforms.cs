@@ -56,13 +56,13 @@ namespace UnityEngine.SocialPlatforms
     }
 
     /// <summary>
-    /// The platform Social.Active holds until another is set: no account, no service.
+    /// Unity's Local, the platform Social.Active holds until another is set: no account, no service.
     /// </summary>
-    internal class LocalPlatform : ISocialPlatform
+    public class Local : ISocialPlatform
     {
         private readonly LocalUser user = new LocalUser();
 
-        public ILocalUser localUser { get { return user; } }
+        public virtual ILocalUser localUser { get { return user; } }
 
         public void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
         {
@@ -112,7 +112,7 @@ namespace UnityEngine
 
         public static ISocialPlatform Active
         {
-            get { return active ?? (active = new LocalPlatform()); }
+            get { return active ?? (active = new Local()); }
             set { active = value; }
         }
 
