@@ -607,7 +607,7 @@ namespace FreakTruck
       }
     }
 
-    internal void AddPlayerScores(float scores, Color color, Vector3 position, bool onlyEffect = false)
+    internal void AddPlayerScores(float scores, Color color, Vector3 position, bool onlyEffect = true)
     {
       scores = CalculateScores(scores, false);
       if (!onlyEffect)

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
@@ -43,6 +45,51 @@ namespace Tests.FreakTruck.Level
             Assert.Empty(level.comboScoresObjects);
             Assert.True(level.playerScores >= 3000 + expected);
             Assert.True(GameStatistic.DestroyedObjects[GameTag.Human] >= 6);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+
+        [Fact]
+        public void J40_AStrikeIsPendingUntilItsCarsLeaveThenBankedOnce()
+        {
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+            Func<AIVehicle[]> light = () => level.spawnedCars.Where(c => c.IsActive && !c.isHeavy && !c.hasRigBody && c.CollidersEnabled).Take(4).ToArray();
+            Assert.True(Player.RunUntil(() => light().Length == 4, 1000));
+            AIVehicle[] cars = light();
+            double before = level.playerScores;
+
+            // The truck throws a light car, which runs into three more: STRIKE!
+            Hit(cars[0].corpusCollider);
+            foreach (AIVehicle car in cars.Skip(1)) Collide(cars[0], cars[0].corpusCollider, car.corpusCollider, car.SelfTransform.position);
+            Assert.Equal(1UL, GameStatistic.Combos["STRIKE!"]);
+            float pending = cars.Sum(c => level.mainScoresObjects.GetValueOrDefault(c.gameObject) + level.comboScoresObjects.GetValueOrDefault(c.gameObject));
+            Assert.True(pending >= 1000);
+            Assert.Equal(before, level.playerScores);
+
+            // Banked once when the cars have gone (3 s after their hits).
+            Player.Run(200);
+            Assert.DoesNotContain(cars[0].gameObject, level.mainScoresObjects.Keys);
+            Assert.InRange(level.playerScores - before, pending, 2 * pending - 1);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+
+        [Fact]
+        public void J40_AHumanStruckByTheTruckThenFlyingIntoALightCarIsATaxi()
+        {
+            Assert.True(StartRun());
+            Assert.True(RunUntilStarted());
+            LevelManager level = Level;
+            Assert.True(Player.RunUntil(() => level.spawnedHumans.Any(h => h.IsActive && !h.damaged), 1000));
+            AIHuman human = level.spawnedHumans.First(h => h.IsActive && !h.damaged);
+            AIVehicle car = CarAhead(false);
+
+            Hit(human.corpusCollider);
+            Player.Run(10);
+            HitHuman(human, car.corpusCollider);
+
+            Assert.Equal(1UL, GameStatistic.Combos["TAXI!"]);
+            Assert.Equal(100f, level.playerXP);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
 
