@@ -1,7 +1,9 @@
 // Stand-in for Unity's UnityEngine.Input, Touch, TouchPhase and KeyCode. There is no device: no
 // touches, no mouse buttons and no keys unless the host or a test sets them through
 // UnityEngine.StandIn.Player (SetMouse, SetTouches, SetKey). A button or key pressed since the last
-// frame reads as "down" for one frame, a released one as "up".
+// frame reads as "down" for one frame, a released one as "up". While a touch is down, the mouse
+// position follows the first touch and keeps its last position after it (simulateMouseWithTouches,
+// as on a phone).
 using System;
 using System.Collections.Generic;
 
@@ -94,6 +96,8 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
+            if (s_SimulateMouseWithTouches && s_Touches.Length > 0)
+                s_MousePosition = s_Touches[0].position;
             for (int i = 0; i < 3; i++)
             {
                 s_MouseDown[i] = s_MouseWanted[i] && !s_MouseHeld[i];

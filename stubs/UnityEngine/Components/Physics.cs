@@ -1,7 +1,9 @@
 // Stand-in for Unity's physics (UnityEngine): bodies and colliders store their settings; there is
-// no simulation and no collision detection, so a raycast finds nothing and no collision message
-// is sent by the engine. A force changes a body's velocity as one physics step would; nothing then
-// moves the body. Collision and ContactPoint can be built by a test that sends collision messages.
+// no simulation and no collision detection, so no collision message is sent by the engine. A
+// raycast tests the ray against the world bounds of the enabled box colliders on active objects
+// (the only kind the project has) in its layer mask and distance, and reports the nearest hit. A
+// force changes a body's velocity as one physics step would; nothing then moves the body.
+// Collision and ContactPoint can be built by a test that sends collision messages.
 using System;
 
 namespace UnityEngine
@@ -180,7 +182,8 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Collider collider { get; private set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
@@ -200,14 +203,61 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo)
         {
-            hitInfo = new RaycastHit();
-            return false;
+            return Raycast(ray, out hitInfo, float.PositiveInfinity, ~0);
         }
 
+        /// <summary>The nearest enabled box collider of an active object in layerMask that the ray enters within maxDistance.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = new RaycastHit();
-            return false;
+            foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
+            {
+                float distance;
+                if (box.enabled && (layerMask & (1 << box.gameObject.layer)) != 0 && Enters(ray, WorldBounds(box), out distance)
+                    && distance <= maxDistance && (hitInfo.collider == null || distance < hitInfo.distance))
+                    hitInfo = new RaycastHit { collider = box, distance = distance, point = ray.GetPoint(distance) };
+            }
+            return hitInfo.collider != null;
+        }
+
+        /// <summary>The world bounds of the collider: the axis-aligned box around its eight corners.</summary>
+        static Bounds WorldBounds(BoxCollider box)
+        {
+            float[] min = { float.MaxValue, float.MaxValue, float.MaxValue }, max = { float.MinValue, float.MinValue, float.MinValue };
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 corner = box.center + Vector3.Scale(box.size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                Vector3 world = box.transform.TransformPoint(corner);
+                float[] w = { world.x, world.y, world.z };
+                for (int axis = 0; axis < 3; axis++)
+                {
+                    min[axis] = Math.Min(min[axis], w[axis]);
+                    max[axis] = Math.Max(max[axis], w[axis]);
+                }
+            }
+            Vector3 low = new Vector3(min[0], min[1], min[2]), high = new Vector3(max[0], max[1], max[2]);
+            return new Bounds((low + high) * 0.5f, high - low);
+        }
+
+        /// <summary>How far along the ray it enters the bounds (0 if it starts inside), by the slab method.</summary>
+        static bool Enters(Ray ray, Bounds bounds, out float distance)
+        {
+            float[] origin = { ray.origin.x, ray.origin.y, ray.origin.z }, direction = { ray.direction.x, ray.direction.y, ray.direction.z };
+            float[] min = { bounds.min.x, bounds.min.y, bounds.min.z }, max = { bounds.max.x, bounds.max.y, bounds.max.z };
+            float near = 0f, far = float.PositiveInfinity;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (direction[axis] == 0f)
+                {
+                    if (origin[axis] < min[axis] || origin[axis] > max[axis]) far = float.NegativeInfinity;
+                    continue;
+                }
+                float t1 = (min[axis] - origin[axis]) / direction[axis], t2 = (max[axis] - origin[axis]) / direction[axis];
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+            }
+            distance = near;
+            return near <= far;
         }
     }
 

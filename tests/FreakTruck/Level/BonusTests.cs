@@ -21,7 +21,7 @@ namespace Tests.FreakTruck.Level
         };
 
         [Theory, MemberData(nameof(Bonuses))]
-        public void J38_ABonusPickedUpIsUsedByATapForItsTimeAndDiscardedByASwipeDown(BonusType type, float time)
+        public void J38_ABonusPickedUpIsUsedByATapOnItForItsTimeAndDiscardedByASwipeDown(BonusType type, float time)
         {
             OnlyBonuses(type);
             Assert.True(StartRun());
@@ -34,10 +34,11 @@ namespace Tests.FreakTruck.Level
             Assert.Equal(type, truck.currentBonus.type);
             Assert.Empty(level.spawnedBonusBoxes);
 
-            // A tap on the carried box: the level's raycast on the bonus layer would hit it.
-            level.ResetBonus(false, truck.bonusBox.transform.position);
+            // A tap beside the carried box leaves it; a tap on it uses the bonus.
+            Tap(CarriedBonus() + new Vector2(200, 0));
+            Assert.Equal(type, truck.currentBonus.type);
             float started = Time.unscaledTime;
-            Player.Frame();
+            Tap(CarriedBonus());
             Assert.Null(truck.currentBonus);
             Assert.Equal(1UL, GameStatistic.UsedBonuses[type]);
             if (time > 0)
