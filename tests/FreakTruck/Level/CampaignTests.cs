@@ -68,5 +68,40 @@ namespace Tests.FreakTruck.Level
             Assert.True(Player.RunUntil(() => MainSceneManager.Current.companyMap.gameObject.activeSelf, 100));
             Assert.True(GameManager.GetPlayerCrates()[BonusKitType.Metal].Single().IsOpened);
         }
+
+        [Fact]
+        public void Level40FromTheMapCompletesWhenEachBonusIsPickedUpAndUsedByATapOnIt()
+        {
+            for (int level = 1; level < 40; level++) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Stars1);
+            GameManager.SetCompanyLevelStatus(40, MapLevelStatus.Current);
+            Assert.True(Boot("Main"));
+            CompanyMap map = MainSceneManager.Current.companyMap;
+            MainSceneManager.Current.companyButton.button.Press();
+            Player.Run(5);
+            map.levelPoints[39].selfButton.Press();
+            Player.Run(30);
+            map.imageLevelWindow.goButton.button.Press();
+            Assert.True(Player.RunUntil(() => Level != null && Level.player != null, 500));
+            Level.player.gameObject.AddComponent<global::FreakTruck.Host.Program.Road>();
+            Assert.True(RunUntilStarted());
+            AllBonusesMission mission = Assert.IsType<AllBonusesMission>(LevelManager.campaignMission);
+
+            // Each bonus the road brings is picked up and used by a tap on it, until every kind was used.
+            var used = new HashSet<BonusType>();
+            for (int box = 0; box < 60 && !mission.IsComplete; box++)
+            {
+                Hit(NextBonusBox().boxCollider);
+                if (Level.player.currentBonus == null) continue;
+                BonusType type = Level.player.currentBonus.type;
+                Tap(CarriedBonus());
+                Assert.Null(Level.player.currentBonus);
+                Assert.True(Player.RunUntil(() => BaseBonus.usedBonus == null, 400));
+                if (mission.needBonuses.Contains(type)) used.Add(type);
+                Assert.Equal(used.Count == mission.needBonuses.Length, mission.IsComplete);
+            }
+            Assert.True(mission.IsComplete);
+            Assert.True(Player.RunUntil(() => Level.isLevelComplete, 5));
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
     }
 }
