@@ -9,9 +9,13 @@
 // an engine object, a JSON object is a part of its own with those field values, a string is the
 // asset at that Resources path, and null holds nothing. A part's data can also give its GameObject's
 // values as Unity's scene files name them (m_Name, m_IsActive, m_TagString, m_Layer, m_Component: the
-// type names of more components on it, m_Transform: its transform's properties, m_Father: a
-// GameObject of its own, with those values, between the holder and the part, and m_Children:
-// GameObjects of their own inside it, with those values), and an engine component's public properties.
+// type names of more components on it, or objects naming the type as m_Script with that component's
+// values, m_Transform: its transform's properties, m_Father: a GameObject of its own, with those
+// values, between the holder and the part, or the path of a GameObject the same data holds to put the
+// part in, and m_Children: GameObjects of their own inside it, with those values), and an engine
+// component's public properties; a Button's m_OnClick gives its persistent calls, each m_Target the
+// path of a GameObject the same data holds (whose component with the method gets the call). A path
+// names GameObjects from the asset's root down, split by '/'; "" is the root.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,6 +31,12 @@ namespace UnityEngine.StandIn
         /// <summary>The parts being filled, outermost first.</summary>
         readonly List<Object> holders = new List<Object>();
 
+        /// <summary>The root's GameObject, where a path starts.</summary>
+        Transform root;
+
+        /// <summary>Persistent calls and the paths of their targets, found once the asset is built.</summary>
+        readonly List<KeyValuePair<Events.PersistentCall, string>> targets = new List<KeyValuePair<Events.PersistentCall, string>>();
+
         /// <summary>
         /// A blank asset outside every scene (a prefab's root object, or a data asset); data, if the
         /// asset's data ships, is the JSON of its root object's fields.
@@ -37,7 +47,13 @@ namespace UnityEngine.StandIn
                 return new GameObject(name, SceneRegistry.AssetHandle, false);
             if (data == null) return new Placeholders().Part(type, null, name, null);
             using (JsonDocument doc = Parse(data))
-                return new Placeholders().Part(type, null, name, doc.RootElement);
+            {
+                Placeholders placeholders = new Placeholders();
+                Object asset = placeholders.Part(type, null, name, doc.RootElement);
+                foreach (KeyValuePair<Events.PersistentCall, string> target in placeholders.targets)
+                    target.Key.m_Target = placeholders.Target(target.Key, target.Value);
+                return asset;
+            }
         }
 
         static JsonDocument Parse(string json)
@@ -88,7 +104,9 @@ namespace UnityEngine.StandIn
             Object part;
             if (typeof(Component).IsAssignableFrom(type))
             {
-                GameObject go = GameObjectValues(NewGameObject(name, Father(holder, name, data), OnRect(type)), data);
+                GameObject go = NewGameObject(name, Father(holder, name, data), OnRect(type));
+                if (holders.Count == 0) root = go.m_Transform;
+                GameObjectValues(go, data);
                 part = type == typeof(Transform) || type == typeof(RectTransform) ? go.m_Transform : Engine.AddComponent(go, type, false);
                 if ((object)part == null) return null;
                 holder = go.m_Transform;
@@ -119,7 +137,14 @@ namespace UnityEngine.StandIn
             if (data.Value.TryGetProperty("m_Layer", out value)) go.layer = value.GetInt32();
             if (data.Value.TryGetProperty("m_Component", out value))
                 foreach (JsonElement component in value.EnumerateArray())
-                    Engine.AddComponent(go, TypeNamed(component.GetString()), false);
+                {
+                    bool named = component.ValueKind == JsonValueKind.String;
+                    Component added = Engine.AddComponent(go, TypeNamed(named ? component.GetString() : component.GetProperty("m_Script").GetString()), false);
+                    if (named || (object)added == null) continue;
+                    holders.Add(added);
+                    Fill(added, component, go.m_Transform, 0);
+                    holders.RemoveAt(holders.Count - 1);
+                }
             if (data.Value.TryGetProperty("m_Transform", out value)) Fill(go.m_Transform, value, go.m_Transform, 0);
             if (data.Value.TryGetProperty("m_Children", out value))
                 foreach (JsonElement child in value.EnumerateArray())
@@ -127,13 +152,44 @@ namespace UnityEngine.StandIn
             return go;
         }
 
-        /// <summary>The part's parent: holder, or the GameObject its data names as m_Father, inside holder.</summary>
+        /// <summary>
+        /// The part's parent: holder, or the GameObject its data names as m_Father: one of its own
+        /// inside holder, or the one at that path.
+        /// </summary>
         Transform Father(Transform holder, string name, JsonElement? data)
         {
             JsonElement father;
             if (data == null || data.Value.ValueKind != JsonValueKind.Object || !data.Value.TryGetProperty("m_Father", out father))
                 return holder;
+            if (father.ValueKind == JsonValueKind.String) return Named(father.GetString());
             return GameObjectValues(NewGameObject(name, holder, false), father).m_Transform;
+        }
+
+        /// <summary>The GameObject at path (names from the root down; "" the root) that the data has built.</summary>
+        Transform Named(string path)
+        {
+            Transform t = root;
+            foreach (string name in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
+                t = t == null ? null : t.m_Children.Find(child => child.name == name);
+            if (t == null) throw new ArgumentException("The data names no GameObject at '" + path + "'");
+            return t;
+        }
+
+        /// <summary>The component of the GameObject at path that has the method the call names.</summary>
+        Component Target(Events.PersistentCall call, string path)
+        {
+            foreach (Component component in Named(path).m_GameObject.m_Components)
+                if (call.Method(component) != null) return component;
+            throw new ArgumentException("The data's GameObject at '" + path + "' has no method " + call.m_MethodName);
+        }
+
+        /// <summary>A button's onClick (m_PersistentCalls.m_Calls); the calls' targets are found once the asset is built.</summary>
+        void PersistentCalls(UI.Button button, JsonElement data)
+        {
+            JsonUtility.Read(data, button.onClick.GetType(), button.onClick);
+            JsonElement calls = data.GetProperty("m_PersistentCalls").GetProperty("m_Calls");
+            for (int i = 0; i < calls.GetArrayLength(); i++)
+                targets.Add(new KeyValuePair<Events.PersistentCall, string>(button.onClick.m_PersistentCalls.m_Calls[i], calls[i].GetProperty("m_Target").GetString()));
         }
 
         static Type TypeNamed(string name)
@@ -181,6 +237,8 @@ namespace UnityEngine.StandIn
                     PropertyInfo p = target.GetType().GetProperty(named.Name, BindingFlags.Public | BindingFlags.Instance);
                     if (p != null && p.CanWrite && p.GetIndexParameters().Length == 0)
                         p.SetValue(target, Value(p.PropertyType, p.GetValue(target), named.Value, holder, named.Name, depth));
+                    else if (named.Name == "m_OnClick" && target is UI.Button)
+                        PersistentCalls((UI.Button)target, named.Value);
                 }
             }
             foreach (FieldInfo f in Serialization.Fields(target.GetType()))
