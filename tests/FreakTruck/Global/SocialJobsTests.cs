@@ -82,7 +82,7 @@ namespace Tests.FreakTruck.Global
             RateGameSlot slot = OpenWithRateSlot();
             Assert.True(slot.gameObject.activeSelf);
 
-            slot.GoToStore();
+            Press(slot);
             Assert.False(slot.gameObject.activeSelf);
             Assert.Contains(Player.Log, e => e.message == "Application.OpenURL: market://details?id=" + slot.googleMarketId);
 

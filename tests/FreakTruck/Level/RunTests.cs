@@ -5,6 +5,7 @@ using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.DebugMenu;
 using FreakTruck.Garage;
+using FreakTruck.MainScene;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -112,7 +113,7 @@ namespace Tests.FreakTruck.Level
             string name = Variables.GetTextVar("main", GameManager.Current.GetLocationFromID(Location).name);
             Assert.Equal(name, run.rightCrossroadField.generalText.text);
             Assert.Equal(name, run.leftCrossroadField.generalText.text);
-            run.StartCrossroadTurn(1);
+            run.rightCrossroadButton.GetComponent<Button>().Press();
             Assert.False(run.rightCrossroadButton.activeSelf);
 
             Assert.True(Player.RunUntil(() => run.isCrossroadTurn, 300));
@@ -130,6 +131,35 @@ namespace Tests.FreakTruck.Level
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     
+        [Theory]
+        [InlineData(false, "TownLevel2")]
+        [InlineData(true, "TownLevel3")]
+        public void InAFreeRideFromTheMenuTheCrossroadButtonTurnsIntoItsTown(bool left, string town)
+        {
+            GameManager.SetCompanyLevelStatus(11, MapLevelStatus.Stars2);
+            GameManager.SetCompanyLevelStatus(21, MapLevelStatus.Current);
+            Assert.True(Boot("Main"));
+            MainSceneManager menu = MainSceneManager.Current;
+            menu.GetComponentsInChildren<Button>(true).Single(b => b.name == "playButton").Press();
+            Assert.True(Player.RunUntil(() => menu.freeplayButton.button.gameObject.activeInHierarchy, 200));
+            menu.freeplayButton.button.Press();
+            Assert.True(Player.RunUntil(() => Level != null && Level.player != null, 1000));
+            Level.player.gameObject.AddComponent<global::FreakTruck.Host.Program.Road>();
+            LevelManager run = Level;
+
+            Assert.True(Player.RunUntil(() => run.leftCrossroadButton.activeSelf, 1000));
+            Assert.Equal(Variables.GetTextVar("main", town), (left ? run.leftCrossroadField : run.rightCrossroadField).generalText.text);
+            (left ? run.leftCrossroadButton : run.rightCrossroadButton).GetComponent<Button>().Press();
+
+            Assert.True(Player.RunUntil(() => run.isCrossroadTurn, 300));
+            Assert.True(Player.RunUntil(() => !run.isCrossroadTurn, 300));
+            Assert.Equal(town, run.currentLocation.id);
+            float z = run.playerPos.z;
+            Player.Run(200);
+            Assert.True(run.playerPos.z > z + 10);
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
+        }
+
         [Fact]
         public void J50_TheDebugMenuSavesTheEditedLevelOptionsAndRestartsTheLevelWithThem()
         {

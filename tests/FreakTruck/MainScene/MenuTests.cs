@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -6,6 +7,7 @@ using FreakTruck.MainScene;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests.FreakTruck.MainScene
@@ -18,6 +20,35 @@ namespace Tests.FreakTruck.MainScene
         {
             Assert.True(Boot("Main"));
             menu = MainSceneManager.Current;
+        }
+
+        /// <summary>Presses the menu's button of that name.</summary>
+        void Press(string name)
+        {
+            menu.GetComponentsInChildren<Button>(true).Single(b => b.name == name).Press();
+        }
+
+        /// <summary>Presses Play and runs until the mode window has opened.</summary>
+        void OpenModeWindow()
+        {
+            Press("playButton");
+            Assert.True(Player.RunUntil(() => menu.selectModeWindow.gameObject.activeSelf && !menu.selectModeWindow.windowAnim.IsPlaying, 200));
+        }
+
+        [Fact]
+        public void PlayOpensTheModeWindowThatHoldsTheRideButtonsAndBackClosesIt()
+        {
+            BootMenu();
+            menu.freeplayButton.button.Press();
+            menu.companyButton.button.Press();
+            Player.Run(5);
+            Assert.True(menu.unityEventSystem.enabled);
+            Assert.False(menu.companyMap.gameObject.activeSelf);
+
+            OpenModeWindow();
+            menu.backSelectModeButton.button.Press();
+
+            Assert.True(Player.RunUntil(() => !menu.selectModeWindow.gameObject.activeSelf, 200));
         }
 
         [Fact]
@@ -45,9 +76,7 @@ namespace Tests.FreakTruck.MainScene
             GameManager.SetCompanyLevelStatus(21, MapLevelStatus.Current);
             BootMenu();
 
-            menu.ShowSelectModeWindow();
-            Player.Run(30);
-            Assert.True(menu.selectModeWindow.gameObject.activeSelf);
+            OpenModeWindow();
             menu.freeplayButton.button.Press();
 
             Assert.Null(LevelManager.campaignMission);
@@ -66,6 +95,7 @@ namespace Tests.FreakTruck.MainScene
             BootMenu();
             CompanyMap map = menu.companyMap;
 
+            OpenModeWindow();
             menu.companyButton.button.Press();
             Player.Run(5);
             Assert.True(map.gameObject.activeSelf);
@@ -105,7 +135,7 @@ namespace Tests.FreakTruck.MainScene
         {
             BootMenu();
 
-            menu.GotoGarage();
+            Press("garageButton");
 
             Assert.False(menu.unityEventSystem.enabled);
             Assert.True(Player.RunUntil(() => SceneManager.GetActiveScene().name == "Garage", 500));
@@ -203,6 +233,7 @@ namespace Tests.FreakTruck.MainScene
             }
             GameManager.SetSelectedAddons(car, fitted);
             BootMenu();
+            OpenModeWindow();
             menu.companyButton.button.Press();
 
             MapLevelPoint point = menu.companyMap.levelPoints[level - 1];
