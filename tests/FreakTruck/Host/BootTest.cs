@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using Alnolix.Unity.Core;
 using Alnolix.Utils;
 using FreakTruck;
+using FreakTruck.MainScene;
 using Tests.FreakTruck.Engine;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -62,6 +63,14 @@ namespace Tests.FreakTruck.Host
             Player.EchoLog = false;
             Player.PersistentDataPath = save;
             ResetGame();
+        }
+
+        /// <summary>Presses the menu's Play button and runs until the mode window has opened.</summary>
+        protected static void OpenModeWindow()
+        {
+            MainSceneManager menu = MainSceneManager.Current;
+            menu.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == "playButton").Press();
+            Xunit.Assert.True(Player.RunUntil(() => menu.selectModeWindow.gameObject.activeSelf && !menu.selectModeWindow.windowAnim.IsPlaying, 200));
         }
 
         /// <summary>Whether a scene manager's PrepareScene is among the running actions.</summary>

@@ -76,6 +76,7 @@ namespace Tests.FreakTruck.Level
             GameManager.SetCompanyLevelStatus(40, MapLevelStatus.Current);
             Assert.True(Boot("Main"));
             CompanyMap map = MainSceneManager.Current.companyMap;
+            OpenModeWindow();
             MainSceneManager.Current.companyButton.button.Press();
             Player.Run(5);
             map.levelPoints[39].selfButton.Press();
