@@ -16,12 +16,6 @@ namespace Tests.FreakTruck.Global
             button.button.Press();
         }
 
-        /// <summary>Runs frames until the window has opened (or closed) and its animation ended.</summary>
-        protected static bool WaitWindow(UIWindow window, bool open = true, int maxFrames = 200)
-        {
-            return Player.RunUntil(() => window.gameObject.activeSelf == open && !window.windowAnim.IsPlaying, maxFrames);
-        }
-
         protected static string Text(FakeShadowedText field)
         {
             return field.generalText.text;

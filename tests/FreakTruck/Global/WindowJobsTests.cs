@@ -85,9 +85,12 @@ namespace Tests.FreakTruck.Global
             Player.Focus(false);
             Assert.True(level.isGameOver);
             Assert.Equal(0f, Time.timeScale);
+            Assert.True(WaitWindow(level.pausePanel));
             Player.Focus(true);
             Assert.False(AudioListener.pause);
             Assert.Equal(0f, Time.timeScale);
+            Press(level.pauseResumeButton);
+            Assert.True(WaitWindow(level.pausePanel, false));
         }
 
         [Fact]

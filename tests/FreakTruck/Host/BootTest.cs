@@ -64,6 +64,18 @@ namespace Tests.FreakTruck.Host
             ResetGame();
         }
 
+        /// <summary>Runs frames until the window has opened (or closed) and its animation ended.</summary>
+        protected static bool WaitWindow(UIWindow window, bool open = true, int maxFrames = 200)
+        {
+            return Player.RunUntil(() => window.gameObject.activeSelf == open && !window.windowAnim.IsPlaying, maxFrames);
+        }
+
+        /// <summary>Exceptions the game logged (an exception in a frame is logged and the frame goes on).</summary>
+        protected static string[] Exceptions()
+        {
+            return Player.Log.Where(e => e.type == LogType.Exception).Select(e => e.message).ToArray();
+        }
+
         /// <summary>Whether a scene manager's PrepareScene is among the running actions.</summary>
         static bool Preparing()
         {

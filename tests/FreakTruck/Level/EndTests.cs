@@ -21,11 +21,22 @@ namespace Tests.FreakTruck.Level
 
             level.pauseButton.button.Press();
             Assert.Equal(0f, Time.timeScale);
-            Assert.True(level.pausePanel.gameObject.activeSelf);
+            Assert.True(WaitWindow(level.pausePanel));
             Assert.Equal((level.playerPoints / 1000f).ToString("f2") + " km", level.pausePointsField.generalText.text);
             float z = level.playerPos.z;
             Player.Run(50);
             Assert.Equal(z, level.playerPos.z);
+            // The settings, the spanner shop and the day's missions open and close while paused.
+            GameManager game = GameManager.Current;
+            foreach (var (open, window, close) in new[] { (level.pauseSettingsButton, game.settingsCanvas, game.closeSettingsButton1),
+                (level.pauseShopButton, game.spannerShopCanvas, game.closeSpannerShop), (level.showDailyMissionsInfo, game.dailyCanvas, game.closeDailySlots) })
+            {
+                open.button.Press();
+                Assert.True(WaitWindow(window));
+                close.button.Press();
+                Assert.True(WaitWindow(window, false));
+            }
+            Assert.Equal(0f, Time.timeScale);
             level.pauseButton.button.Press();
 
             level.pauseResumeButton.button.Press();
@@ -77,6 +88,12 @@ namespace Tests.FreakTruck.Level
             List<BaseBonusKit> metal = GameManager.GetPlayerCrates()[BonusKitType.Metal];
             Assert.Equal(2, metal.Count);
             Assert.All(metal, k => Assert.False(k.IsOpened));
+            // The results' statistics window opens and closes.
+            level.statisticOpenButton.button.Press();
+            Assert.True(WaitWindow(level.statisticPanel));
+            Player.Run(5);
+            level.statisticCloseButton.button.Press();
+            Assert.True(WaitWindow(level.statisticPanel, false));
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     
