@@ -188,6 +188,8 @@ namespace Tests.FreakTruck.Level
             Assert.Equal(1UL, GameStatistic.GameRunCount);
             Assert.Equal(money, GameStatistic.MaxOneRunMoney, 3);
             Assert.Equal(level.playerPos.z, GameStatistic.MaxOneRunDistance);
+            // The best distance goes to the game's leaderboard.
+            Assert.Contains(Player.Log, e => e.message == "UpdateLeaderboard: " + GPGSIds.leaderboard_freak_list + " / " + (long)level.playerPos.z);
         }
     
         [Fact]
