@@ -120,6 +120,10 @@ namespace Tests.FreakTruck.Global
             Assert.Contains(titles, t => t.EndsWith("Money spent: <color=#ffffff>$1 500</color>"));
             StatisicBlock times = panel.blocksContainer.GetChild(0).GetComponent<StatisicBlock>();
             Assert.Contains(times.linesContainer.Cast<Transform>(), l => Text(l.GetComponent<StatisticLine>().titleField) == "Suburbs: <color=#ffffff>02:05</color>");
+            Player.Run(5);
+            Press(GarageManager.Current.statisticCloseButton);
+            Assert.True(WaitWindow(panel, false));
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     }
 }
