@@ -28,6 +28,7 @@ namespace Tests.FreakTruck.Garage
             Child<AddonPanelIcon>(garage.customizeAddonIconsCont, 0).button.Press();
             Player.Run(60);
             Assert.True(garage.carAddonWindow.activeSelf);
+            Assert.Equal("Roof", garage.carAddonTypeField.generalText.text);
             Child<AddonPanelIcon>(garage.carAddonContainer, 0).button.Press();
 
             Assert.True(garage.buyAddonWindow.activeSelf);

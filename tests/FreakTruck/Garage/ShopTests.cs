@@ -27,11 +27,14 @@ namespace Tests.FreakTruck.Garage
             Assert.True(Shows(0));
             Assert.True(garage.shopWindow.gameObject.activeSelf);
             Assert.Equal(8, garage.powerUpsContainer.childCount);
+            Assert.Equal("Power-ups", garage.shopNameField.generalText.text);
             garage.shopNextButton.button.Press();
             Assert.True(Shows(1));
             Assert.NotNull(garage.shopPanels[1].GetComponentInChildren<SpannersShop>());
+            Assert.Equal("Spanners", garage.shopNameField.generalText.text);
             garage.shopNextButton.button.Press();
             Assert.True(Shows(2));
+            Assert.Equal("Crates", garage.shopNameField.generalText.text);
             garage.shopNextButton.button.Press();
             Assert.True(Shows(0));
             garage.shopPrevButton.button.Press();
