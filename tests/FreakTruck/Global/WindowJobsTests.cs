@@ -85,9 +85,12 @@ namespace Tests.FreakTruck.Global
             Player.Focus(false);
             Assert.True(level.isGameOver);
             Assert.Equal(0f, Time.timeScale);
+            Assert.True(WaitWindow(level.pausePanel));
             Player.Focus(true);
             Assert.False(AudioListener.pause);
             Assert.Equal(0f, Time.timeScale);
+            Press(level.pauseResumeButton);
+            Assert.True(WaitWindow(level.pausePanel, false));
         }
 
         [Fact]
@@ -117,6 +120,10 @@ namespace Tests.FreakTruck.Global
             Assert.Contains(titles, t => t.EndsWith("Money spent: <color=#ffffff>$1 500</color>"));
             StatisicBlock times = panel.blocksContainer.GetChild(0).GetComponent<StatisicBlock>();
             Assert.Contains(times.linesContainer.Cast<Transform>(), l => Text(l.GetComponent<StatisticLine>().titleField) == "Suburbs: <color=#ffffff>02:05</color>");
+            Player.Run(5);
+            Press(GarageManager.Current.statisticCloseButton);
+            Assert.True(WaitWindow(panel, false));
+            Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
     }
 }
