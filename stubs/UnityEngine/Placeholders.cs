@@ -9,9 +9,10 @@
 // an engine object, a JSON object is a part of its own with those field values, a string is the
 // asset at that Resources path, and null holds nothing. A part's data can also give its GameObject's
 // values as Unity's scene files name them (m_Name, m_IsActive, m_TagString, m_Layer, m_Component: the
-// type names of more components on it, m_Transform: its transform's properties, m_Father: a
-// GameObject of its own, with those values, between the holder and the part, and m_Children:
-// GameObjects of their own inside it, with those values), and an engine component's public properties.
+// type names of more components on it, or objects naming the type as m_Script with the component's
+// field values, m_Transform: its transform's properties, m_Father: a GameObject of its own, with
+// those values, between the holder and the part, and m_Children: GameObjects of their own inside
+// it, with those values), and an engine component's public properties.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -119,12 +120,27 @@ namespace UnityEngine.StandIn
             if (data.Value.TryGetProperty("m_Layer", out value)) go.layer = value.GetInt32();
             if (data.Value.TryGetProperty("m_Component", out value))
                 foreach (JsonElement component in value.EnumerateArray())
-                    Engine.AddComponent(go, TypeNamed(component.GetString()), false);
+                    AddComponent(go, component);
             if (data.Value.TryGetProperty("m_Transform", out value)) Fill(go.m_Transform, value, go.m_Transform, 0);
             if (data.Value.TryGetProperty("m_Children", out value))
                 foreach (JsonElement child in value.EnumerateArray())
                     GameObjectValues(NewGameObject("GameObject", go.m_Transform, false), child);
             return go;
+        }
+
+        /// <summary>A component by its type name (blank), or by m_Script with its field values (a part of its own).</summary>
+        void AddComponent(GameObject go, JsonElement component)
+        {
+            if (component.ValueKind == JsonValueKind.String)
+            {
+                Engine.AddComponent(go, TypeNamed(component.GetString()), false);
+                return;
+            }
+            Component part = Engine.AddComponent(go, TypeNamed(component.GetProperty("m_Script").GetString()), false);
+            if ((object)part == null) return;
+            holders.Add(part);
+            Fill(part, component, go.m_Transform, 0);
+            holders.RemoveAt(holders.Count - 1);
         }
 
         /// <summary>The part's parent: holder, or the GameObject its data names as m_Father, inside holder.</summary>
