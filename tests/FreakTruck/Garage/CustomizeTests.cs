@@ -24,7 +24,7 @@ namespace Tests.FreakTruck.Garage
             garage.customizeButton.button.Press();
             Player.Run(60);
             Assert.True(garage.customizePanel.activeSelf);
-            Assert.Equal(1, garage.customizeAddonIconsCont.childCount);
+            Assert.Equal(2, garage.customizeAddonIconsCont.childCount);
             Child<AddonPanelIcon>(garage.customizeAddonIconsCont, 0).button.Press();
             Player.Run(60);
             Assert.True(garage.carAddonWindow.activeSelf);

@@ -120,8 +120,7 @@ namespace Tests.FreakTruck.Level
         {
             BaseAddon addon = FitAddon();
             addon.bonusTimeMutiply = 2;
-            addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Laser, openSkill = true } };
-            Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player").baseSkillCharge = 50;
+            FitAddon("ex14", BaseAddon.AddonPositions.FrontBumper);
             Assert.True(StartRun());
             LevelManager level = Level;
             FieldInfo time = typeof(X2MoneyBonus).GetField("time", BindingFlags.Instance | BindingFlags.NonPublic);

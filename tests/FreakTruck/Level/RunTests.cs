@@ -20,7 +20,7 @@ namespace Tests.FreakTruck.Level
             BaseAddon addon = FitAddon();
             addon.healthMultiply = 1.5f;
             addon.startSpeedMultiply = 2f;
-            addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = SkillType.Dash, openSkill = true } };
+            FitAddon("ex14", BaseAddon.AddonPositions.FrontBumper);
             GameManager.SetPowerUpLevel("Nitro", 3);
             Directory.CreateDirectory(Path.Combine(Player.PersistentDataPath, Location));
             File.WriteAllText(Path.Combine(Player.PersistentDataPath, Location, "levelData.txt"), "{\"version\":10,\"startPlayerSpeed\":9,\"startDifficulty\":60}");

@@ -11,32 +11,20 @@ namespace Tests.FreakTruck.Level
     public class SkillTests : LevelTest
     {
         [Theory]
-        [InlineData(SkillType.Dash)]
-        [InlineData(SkillType.Shot)]
-        [InlineData(SkillType.Bomb)]
-        [InlineData(SkillType.Expander)]
-        [InlineData(SkillType.Laser)]
-        [InlineData(SkillType.Slowdown)]
-        [InlineData(SkillType.Killer)]
-        public void J39_TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type)
+        [InlineData(SkillType.Dash, "ex14")]
+        [InlineData(SkillType.Shot, "ex15")]
+        [InlineData(SkillType.Bomb, "ex16")]
+        [InlineData(SkillType.Expander, "ex17")]
+        [InlineData(SkillType.Laser, null)]
+        [InlineData(SkillType.Slowdown, null)]
+        [InlineData(SkillType.Killer, "ex18")]
+        public void J39_TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type, string frontAddon)
         {
-            BaseAddon addon = FitAddon();
-            addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = type, openSkill = true } };
-            if (type == SkillType.Shot || type == SkillType.Bomb)
-            {
-                ShotAddon gun = Player.AddAsset<ShotAddon>("Addons/gun");
-                gun.shotBulletPref.trigger = gun.shotBulletPref.gameObject.AddComponent<GameTrigger3D>();
-                addon.prefab = gun.gameObject;
-            }
-            if (type == SkillType.Killer)
-            {
-                KillerAddon rockets = Player.AddAsset<KillerAddon>("Addons/rockets");
-                Set(rockets, "shotPoints", new[] { rockets.transform });
-                addon.prefab = rockets.gameObject;
-            }
+            // The shipped front addon that opens the skill; none ships for the laser and the slowdown, so one of the test's own.
+            if (frontAddon != null) FitAddon(frontAddon, BaseAddon.AddonPositions.FrontBumper);
+            else FitAddon().addedSkills = new[] { new BaseAddon.Skillptions { skillType = type, openSkill = true } };
             PlayerVehicle prefab = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
             prefab.dashEffect.SetActive(type == SkillType.Dash);
-            prefab.baseSkillCharge = 50;
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(300);

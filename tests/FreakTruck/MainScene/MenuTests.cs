@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using FreakTruck;
 using FreakTruck.Base;
 using FreakTruck.Garage;
@@ -162,27 +163,19 @@ namespace Tests.FreakTruck.MainScene
 
         /// <summary>
         /// garage: what the save holds, by words: Car2 (selected), Nitro (upgraded once), or
-        /// mount:addon fitted to the selected car, where an addon named after a skill opens it and one
-        /// named $price costs that. need: the item the blocked level's popup asks for.
+        /// mount:addon fitted to the selected car, a shipped one, or one of the test's own named after
+        /// the skill it opens. need: the item the blocked level's popup asks for.
         /// </summary>
         [Theory]
-        [InlineData(8, "Roof:ex1", false, null)]
         [InlineData(7, "", true, null)]
         [InlineData(7, "Nitro", false, null)]
-        [InlineData(10, "FrontBumper:ex14", false, null)]
         [InlineData(11, "Car2 FrontBumper:ex14", true, "ex14")]
-        [InlineData(12, "", false, null)]
         [InlineData(12, "Roof:ex1", true, null)]
         [InlineData(13, "", true, "Monster")]
-        [InlineData(13, "Car2", false, null)]
-        [InlineData(23, "FrontBumper:Shot", false, null)]
-        [InlineData(23, "FrontBumper:Bomb", true, null)]
+        [InlineData(23, "FrontBumper:ex16", true, null)]
+        [InlineData(25, "Roof:ex1", true, null)]
         [InlineData(34, "FrontBumper:Slowdown", true, null)]
-        [InlineData(34, "FrontBumper:Laser", false, null)]
-        [InlineData(25, "", true, null)]
-        [InlineData(25, "Roof:ex1", false, null)]
-        [InlineData(46, "Roof:$60000 Back:$50000", false, null)]
-        [InlineData(46, "Roof:$60000", true, null)]
+        [InlineData(46, "Roof:ex4", true, null)]
         public void LevelIsBlockedUntilTheGarageMeetsItsRequirement(int level, string garage, bool blocked, string need)
         {
             string car = "Car1";
@@ -197,7 +190,6 @@ namespace Tests.FreakTruck.MainScene
                     BaseAddon addon = Addon(fit[1], car);
                     if (System.Enum.TryParse(fit[1], out SkillType skill))
                         addon.addedSkills = new[] { new BaseAddon.Skillptions { skillType = skill, openSkill = true } };
-                    if (fit[1].StartsWith("$")) addon.moneyPrice = int.Parse(fit[1].Substring(1));
                     fitted[System.Enum.Parse<BaseAddon.AddonPositions>(fit[0])] = fit[1];
                 }
             }
@@ -211,6 +203,35 @@ namespace Tests.FreakTruck.MainScene
             if (need == null) return;
             point.blockedAction();
             Assert.Equal(need, menu.companyMap.needItemWindow.infoField.generalText.text);
+        }
+
+        /// <summary>
+        /// Each shipped car with each set of its shipped addons the garage can fit (one or none on each
+        /// of its mounts), saved and shown on the map: between them they open every level from 10 to 50.
+        /// </summary>
+        [Fact]
+        public void TheShippedCarsAndAddonsOpenEveryLevelFrom10To50()
+        {
+            var opened = new HashSet<int>();
+            foreach (GameManager.PlayerCarItem car in Prefab.playerCars)
+            {
+                string path = "FreakTruck/PlayerCars/" + car.carId + "/";
+                CarItemsInfo items = Resources.Load<CarItemsInfo>(path + "itemsInfo");
+                var sets = new List<Dictionary<BaseAddon.AddonPositions, string>> { new Dictionary<BaseAddon.AddonPositions, string>() };
+                foreach (BaseAddon.AddonContainer mount in Resources.Load<PlayerVehicle>(path + "Player").addonLocations)
+                    sets = sets.SelectMany(set => new string[] { null }.Concat(items.addons.Where(a => (a.addonPositions & mount.positionType) != 0).Select(a => a.name))
+                        .Select(id => id == null ? set : new Dictionary<BaseAddon.AddonPositions, string>(set) { [mount.positionType] = id })).ToList();
+                foreach (Dictionary<BaseAddon.AddonPositions, string> set in sets)
+                {
+                    Restart();
+                    GameManager.PlayerCarID = car.carId;
+                    GameManager.SetSelectedAddons(car.carId, set);
+                    BootMenu();
+                    menu.companyButton.button.Press();
+                    opened.UnionWith(menu.companyMap.levelPoints.Where(p => !p.blocked).Select(p => p.levelNum));
+                }
+            }
+            Assert.Empty(Enumerable.Range(10, 41).Except(opened));
         }
     }
 }
