@@ -15,7 +15,6 @@ namespace Tests.FreakTruck.Garage
         public void J29_AddonPreviewedBoughtInstalledAndUninstalled()
         {
             BaseAddon rack = Addon("ex1");
-            rack.moneyPrice = 300;
             rack.availability = BaseAddon.Availability.ForMoney;
             GameManager.SetAvailableAddons("Car1", new HashSet<string> { "ex1" });
             GameManager.ChangeMoneyAmount(1000);
@@ -32,9 +31,9 @@ namespace Tests.FreakTruck.Garage
 
             Assert.True(garage.buyAddonWindow.activeSelf);
             Assert.Same(rack, garage.player.addedAddons[Roof]);
-            Assert.Equal("$300", garage.addonMoneyPriceField.generalText.text);
+            Assert.Equal("$500", garage.addonMoneyPriceField.generalText.text);
             garage.addonBuyButton.button.Press();
-            Assert.Equal(700UL, GameManager.PlayerMoney);
+            Assert.Equal(500UL, GameManager.PlayerMoney);
             GameManager.GetBoughtAddonsIDs("Car1", out List<string> bought);
             Assert.Equal(new[] { "ex1" }, bought);
             Assert.Equal(1, GameStatistic.BoughtAddons);
@@ -53,8 +52,7 @@ namespace Tests.FreakTruck.Garage
         public void J30_SkinPreviewedBoughtAndInstalled()
         {
             BaseSkin skin = Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
-            skin.moneyPrice = 200;
-            GameManager.ChangeMoneyAmount(500);
+            GameManager.ChangeMoneyAmount(1500);
             BootGarage();
 
             garage.customizeButton.button.Press();
@@ -67,9 +65,9 @@ namespace Tests.FreakTruck.Garage
 
             Assert.True(garage.buyColorWindow.activeSelf);
             Assert.Same(skin, garage.player.skin);
-            Assert.Equal("$200", garage.colorMoneyPriceField.generalText.text);
+            Assert.Equal("$1 000", garage.colorMoneyPriceField.generalText.text);
             garage.colorBuyButton.button.Press();
-            Assert.Equal(300UL, GameManager.PlayerMoney);
+            Assert.Equal(500UL, GameManager.PlayerMoney);
             GameManager.GetBoughtSkins("Car1", out List<string> bought);
             Assert.Contains("skin2", bought);
             GameManager.GetPlayerCarData("Car1", out _, out string installed);
@@ -99,7 +97,6 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void AddonsSellForMoneyOrSpannersAndStayLockedUntilTheirStarsOrParts()
         {
-            Addon("ex1").moneyPrice = 400;
             BaseAddon premium = Addon("ex2");
             premium.addonType = BaseAddon.AddonType.Premium;
             premium.spannerToOpen = 10;
@@ -148,35 +145,30 @@ namespace Tests.FreakTruck.Garage
         [Fact]
         public void SkinsSellForMoneyOrSpannersOnceTheCampaignOrPartsOpenThem()
         {
-            BaseSkin premium = Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
+            BaseSkin premium = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin3");
             premium.addonType = BaseAddon.AddonType.Premium;
             premium.spannerToOpen = 10;
-            BaseSkin[] starred = { Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin3"), Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin4") };
+            BaseSkin[] starred = { Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2"), Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin4") };
             foreach (BaseSkin skin in starred)
             {
                 skin.availability = BaseAddon.Availability.FromStars;
                 skin.starsToOpen = 3;
-                skin.moneyPrice = 200;
             }
             BaseSkin parted = Player.AddAsset<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin5");
             parted.availability = BaseAddon.Availability.ForParts;
             parted.partsToOpen = 4;
-            GameManager.SetAvailableSkins("Car1", new HashSet<string> { "skin3" });
+            GameManager.SetAvailableSkins("Car1", new HashSet<string> { "skin2" });
             GameManager.SetAddonsParts("Car1", new Dictionary<string, int> { { "skin5", 1 } });
             GameManager.ChangeMoneyAmount(300);
             GameManager.ChangeSpannersAmount(5);
             BootGarage();
             OpenList(true);
 
-            Pick(1, true);
+            Pick(2, true);
             Assert.Equal("10", garage.colorSpannerPriceField.generalText.text);
             garage.colorBuyButton.button.Press();
             Assert.True(GameManager.Current.spannerShopCanvas.gameObject.activeSelf);
             Assert.Equal(5UL, GameManager.PlayerSpanners);
-
-            Pick(2, true);
-            garage.colorBuyButton.button.Press();
-            Assert.Equal(100UL, GameManager.PlayerMoney);
 
             Pick(3, true);
             garage.colorLockedButton.button.Press();
@@ -188,9 +180,16 @@ namespace Tests.FreakTruck.Garage
             garage.colorLockedButton.button.Press();
             Assert.True(garage.itemProgressWindow.gameObject.activeSelf);
 
+            // The campaign opened skin2 for money, and 300 is too little for it: the shop.
+            Pick(1, true);
+            Assert.Equal("$1 000", garage.colorMoneyPriceField.generalText.text);
+            garage.colorBuyButton.button.Press();
+            Player.Run(150);
+            Assert.True(garage.shopPanels[2].gameObject.activeSelf);
+            Assert.False(garage.customizePanel.activeSelf);
             GameManager.GetBoughtSkins("Car1", out List<string> bought);
-            Assert.Equal(new[] { "skin1", "skin3" }, bought);
-            Assert.Equal(100UL, GameManager.PlayerMoney);
+            Assert.Equal(new[] { "skin1" }, bought);
+            Assert.Equal(300UL, GameManager.PlayerMoney);
         }
     }
 }

@@ -46,27 +46,33 @@ namespace Tests.FreakTruck.Garage
         public void J32_PowerUpUpgradesPayARisingPriceAndSaveTheLevelUpToTheMaximum()
         {
             BonusManager bonuses = Resources.Load<BonusManager>("FreakTruck/BonusManager");
-            bonuses.nitroBonus.bonusPrice = 100;
             bonuses.nitroBonus.priceMultiplier = 2;
             bonuses.nitroBonus.maxLevels = 2;
-            GameManager.ChangeMoneyAmount(1000);
+            GameManager.ChangeMoneyAmount(1200);
             BootGarage();
 
             garage.shopButton.button.Press();
             PowerUpSlot nitro = garage.powerUpsContainer.GetChild(0).GetComponent<PowerUpSlot>();
-            Assert.Equal("$200", nitro.priceField.generalText.text);
+            Assert.Equal("$400", nitro.priceField.generalText.text);
             nitro.buyButton.button.Press();
             Assert.Equal(800UL, GameManager.PlayerMoney);
             Assert.Equal(0.1f, GameManager.GetPowerUpLevel("Nitro"));
             Assert.Equal("1", nitro.levelField.generalText.text);
-            Assert.Equal("$400", nitro.priceField.generalText.text);
+            Assert.Equal("$800", nitro.priceField.generalText.text);
 
             nitro.buyButton.button.Press();
-            Assert.Equal(400UL, GameManager.PlayerMoney);
+            Assert.Equal(0UL, GameManager.PlayerMoney);
             Assert.Equal(0.2f, GameManager.GetPowerUpLevel("Nitro"));
             Assert.Equal("full", nitro.priceField.generalText.text);
             Assert.False(nitro.buyButton.button.interactable);
             Assert.Equal(2UL, GameStatistic.UpgradeBonuses[BonusType.Nitro]);
+
+            // Too little money for the shell's first level (200, times its 1.3): nothing is bought.
+            PowerUpSlot shell = garage.powerUpsContainer.GetChild(1).GetComponent<PowerUpSlot>();
+            Assert.Equal("$260", shell.priceField.generalText.text);
+            shell.buyButton.button.Press();
+            Assert.False(shell.buyButton.button.interactable);
+            Assert.Equal(0f, GameManager.GetPowerUpLevel("Shell"));
         }
 
         [Fact]
