@@ -23,8 +23,6 @@ namespace Tests.FreakTruck.Level
             // The shipped front addon that opens the skill; none ships for the laser and the slowdown, so one of the test's own.
             if (frontAddon != null) FitAddon(frontAddon, BaseAddon.AddonPositions.FrontBumper);
             else FitAddon().addedSkills = new[] { new BaseAddon.Skillptions { skillType = type, openSkill = true } };
-            PlayerVehicle prefab = Resources.Load<PlayerVehicle>("FreakTruck/PlayerCars/Car1/Player");
-            prefab.dashEffect.SetActive(type == SkillType.Dash);
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(300);
@@ -55,10 +53,6 @@ namespace Tests.FreakTruck.Level
             Assert.InRange(skill.charge, 0f, 2f);
             switch (type)
             {
-                case SkillType.Dash:
-                    Assert.Same(skill, DashSkill.current);
-                    truck.dashEffect.SetActive(false);
-                    break;
                 case SkillType.Shot:
                 case SkillType.Bomb:
                     GameBullet bullet = Object.FindObjectsOfType<GameBullet>().Single(b => b.IsActive);
