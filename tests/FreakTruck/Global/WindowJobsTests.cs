@@ -65,8 +65,7 @@ namespace Tests.FreakTruck.Global
         [Fact]
         public void J16_LosingFocusPausesTheSoundAndTheLevel()
         {
-            // A free ride's preparation stops at loading its location, whose content isn't shipped,
-            // before the run starts (README): the level stands where the game waits to start.
+            // Booted, the free ride waits for the truck's intro before the run starts.
             Boot("Game");
             LevelManager level = LevelManager.Current;
             Assert.True(Game.Initiated && !level.isGameStarted);
@@ -81,7 +80,7 @@ namespace Tests.FreakTruck.Global
             Game.SetApplicationPause(false, "fyber");
             Assert.False(AudioListener.pause);
 
-            level.isGameStarted = true;
+            Assert.True(Player.RunUntil(() => level.isGameStarted, 500));
             Player.Focus(false);
             Assert.True(level.isGameOver);
             Assert.Equal(0f, Time.timeScale);
