@@ -77,6 +77,8 @@ namespace Tests.FreakTruck.Missions
                 {
                     if (!level.Value(skill.type)) continue;
                     level.Key.ResetProgress();
+                    // The Killer's rockets only go for heavy cars (KillerAddon), so level 50 counts those.
+                    car.isHeavy = skill.type == SkillType.Killer;
                     level.Key.OnDestroyCar(car, null, null, skill);
                     Assert.True(level.Key.Progress > 0f, level.Key.GetType().Name + " with " + skill.type);
                 }
