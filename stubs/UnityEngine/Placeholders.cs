@@ -10,7 +10,8 @@
 // asset at that Resources path, and null holds nothing. A part's data can also give its GameObject's
 // values as Unity's scene files name them (m_Name, m_IsActive, m_TagString, m_Layer, m_Component: the
 // type names of more components on it, or objects naming the type as m_Script with that component's
-// values, m_Transform: its transform's properties, m_Father: a GameObject of its own, with those
+// values; a field of a part on that GameObject whose data names nothing holds the listed component of
+// its type, as a prefab's scripts point at their sibling components; m_Transform: its transform's properties, m_Father: a GameObject of its own, with those
 // values, between the holder and the part, or the path of a GameObject the same data holds to put the
 // part in, and m_Children: GameObjects of their own inside it, with those values), and an engine
 // component's public properties; a Button's m_OnClick gives its persistent calls, each m_Target the
@@ -33,6 +34,9 @@ namespace UnityEngine.StandIn
 
         /// <summary>The root's GameObject, where a path starts.</summary>
         Transform root;
+
+        /// <summary>The components the data lists in an m_Component; a field of its part's own GameObject holds them.</summary>
+        readonly HashSet<Component> listed = new HashSet<Component>();
 
         /// <summary>Persistent calls and the paths of their targets, found once the asset is built.</summary>
         readonly List<KeyValuePair<Events.PersistentCall, string>> targets = new List<KeyValuePair<Events.PersistentCall, string>>();
@@ -99,6 +103,9 @@ namespace UnityEngine.StandIn
             {
                 for (int i = holders.Count - 1; i >= 0; i--)
                     if (type.IsInstanceOfType(holders[i])) return holders[i];
+                if (holder != null)
+                    foreach (Component component in holder.m_GameObject.m_Components)
+                        if (listed.Contains(component) && type.IsInstanceOfType(component)) return component;
             }
             if (type == typeof(GameObject)) return GameObjectValues(NewGameObject(name, Father(holder, name, data), false), data);
             Object part;
@@ -140,6 +147,7 @@ namespace UnityEngine.StandIn
                 {
                     bool named = component.ValueKind == JsonValueKind.String;
                     Component added = Engine.AddComponent(go, TypeNamed(named ? component.GetString() : component.GetProperty("m_Script").GetString()), false);
+                    if ((object)added != null) listed.Add(added);
                     if (named || (object)added == null) continue;
                     holders.Add(added);
                     Fill(added, component, go.m_Transform, 0);

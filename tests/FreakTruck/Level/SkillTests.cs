@@ -55,9 +55,16 @@ namespace Tests.FreakTruck.Level
             {
                 case SkillType.Shot:
                 case SkillType.Bomb:
+                    // The bullet flies on until it reaches the car; the engine then reports its trigger touching the car.
                     GameBullet bullet = Object.FindObjectsOfType<GameBullet>().Single(b => b.IsActive);
+                    Assert.True(Player.RunUntil(() => bullet.SelfTransform.position.z >= car.SelfTransform.position.z, 200));
+                    Vector3 reached = bullet.SelfTransform.position;
                     bullet.trigger.gameObject.SendMessage("OnTriggerEnter", car.corpusCollider);
                     Assert.True(car.exploded);
+                    // The bomb's blast is where the bullet reached, not where it was launched.
+                    if (type == SkillType.Bomb)
+                        Assert.All(level.spawnedCars.Where(c => c.IsActive && Vector3.Distance(c.SelfTransform.position, reached) < ((BombSkill)skill).explodeRadius),
+                            c => Assert.True(c.exploded));
                     break;
                 case SkillType.Expander:
                     Assert.True(truck.expanderCollider.gameObject.activeSelf);
