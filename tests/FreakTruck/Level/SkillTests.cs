@@ -15,14 +15,13 @@ namespace Tests.FreakTruck.Level
         [InlineData(SkillType.Shot, "ex15")]
         [InlineData(SkillType.Bomb, "ex16")]
         [InlineData(SkillType.Expander, "ex17")]
-        [InlineData(SkillType.Laser, null)]
-        [InlineData(SkillType.Slowdown, null)]
+        [InlineData(SkillType.Laser, "ex19")]
+        [InlineData(SkillType.Slowdown, "ex20")]
         [InlineData(SkillType.Killer, "ex18")]
         public void J39_TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type, string frontAddon)
         {
-            // The shipped front addon that opens the skill; none ships for the laser and the slowdown, so one of the test's own.
-            if (frontAddon != null) FitAddon(frontAddon, BaseAddon.AddonPositions.FrontBumper);
-            else FitAddon().addedSkills = new[] { new BaseAddon.Skillptions { skillType = type, openSkill = true } };
+            // The shipped front addon that opens the skill.
+            FitAddon(frontAddon, BaseAddon.AddonPositions.FrontBumper);
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
             Player.Run(300);
