@@ -89,7 +89,7 @@ namespace UnityEngine
             }
         }
 
-        static JsonDocument Parse(string json)
+        internal static JsonDocument Parse(string json)
         {
             try
             {

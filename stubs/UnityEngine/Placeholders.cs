@@ -50,25 +50,13 @@ namespace UnityEngine.StandIn
             if (type == typeof(GameObject))
                 return new GameObject(name, SceneRegistry.AssetHandle, false);
             if (data == null) return new Placeholders().Part(type, null, name, null);
-            using (JsonDocument doc = Parse(data))
+            using (JsonDocument doc = JsonUtility.Parse(data))
             {
                 Placeholders placeholders = new Placeholders();
                 Object asset = placeholders.Part(type, null, name, doc.RootElement);
                 foreach (KeyValuePair<Events.PersistentCall, string> target in placeholders.targets)
                     target.Key.m_Target = placeholders.Target(target.Key, target.Value);
                 return asset;
-            }
-        }
-
-        static JsonDocument Parse(string json)
-        {
-            try
-            {
-                return JsonDocument.Parse(json);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message);
             }
         }
 
