@@ -154,6 +154,7 @@ namespace Alnolix.Unity.Core
                 // Assigned only after unregistering, because the phase to unregister from is
                 // chosen from the old value.
                 animatorIgnorParams.animatePhysics = value;
+                if (!IsPlaying) return;
 
                 // Регистрируем контроллер на обновление в правильной фазе
                 if (animatorIgnorParams.animatePhysics)
@@ -257,8 +258,10 @@ namespace Alnolix.Unity.Core
         /// <param name="time">Точка анимации в секундах</param>
         public void SetTime(string animName, float time)
         {
-            // The name is replaced without clearing length, so the division in SetTime uses the
-            // length already stored.
+            // A different animation is first seeked to its start, so its own length is read
+            // before the division in SetTime.
+            if (animatorIgnorParams.animation != animName)
+                SetNormalizedTime(animName, 0);
             animatorIgnorParams.animation = animName;
             SetTime(time);
         }
@@ -314,13 +317,13 @@ namespace Alnolix.Unity.Core
 
         /// <summary>
         /// Starts 0.01 normalized away from the target and steps back and forth so the Animator
-        /// evaluates the change. inTime is 1% of the time stored before this seek, since time is
-        /// updated only after this call: old time 2 s gives inTime 0.02 s, and the three updates
-        /// net +0.02 s from the Play point.
+        /// evaluates the change. inTime is 1% of the stored length, matching the 0.01 normalized
+        /// offset: length 2 s gives inTime 0.02 s, and the three updates net +0.02 s from the
+        /// Play point.
         /// </summary>
         void ApplyChangeAnimation()
         {
-            float inTime = animatorIgnorParams.time * 0.01f;
+            float inTime = animatorIgnorParams.length * 0.01f;
             // для того что бы вызвать изменение анимации
             if (animatorIgnorParams.normalizedTime >= 0.01f)
             {
