@@ -148,7 +148,7 @@ namespace Alnolix.Unity.Core
             if (ControlDatas.Length <= 0) return;
             List<SmoothMeshPath.ControlPointData> newData = new List<SmoothMeshPath.ControlPointData>();
 
-            if (!smooth)
+            if (!smooth || ControlDatas.Length <= n)
             {
                 // Without smoothing the points are copied with their stored directions.
                 Datas = new List<ControlPointData>(ControlDatas).ToArray();
