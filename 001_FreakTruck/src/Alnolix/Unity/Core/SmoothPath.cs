@@ -265,9 +265,11 @@ namespace Alnolix.Unity.Core {
                 index ++;
             }
 
-            // An empty ControlDatas has already returned, and the loop runs at least once when
-            // there are points, so index is at least 1 here.
-            path[index - 1] = path[index - 1];
+            // An empty ControlDatas has already returned, but with too few points the loop may not
+            // run at all, so index can still be 0 here.
+            if (index > 0) {
+                path[index - 1] = path[index - 1];
+            }
             // The loop stops short of the end knot, so the final control point is appended to make
             // the path end on it exactly.
             path.Add(ControlDatas[ControlDatas.Length - 1]);
@@ -310,7 +312,9 @@ namespace Alnolix.Unity.Core {
                 index ++;
 			}
 
-            path[index - 1] = path[index - 1];
+            if (index > 0) {
+                path[index - 1] = path[index - 1];
+            }
            	path.Add(controlDatas[controlDatas.Length - 1]);
 
             return path;
@@ -343,7 +347,9 @@ namespace Alnolix.Unity.Core {
                 index ++;
 			}
 
-            path[index - 1] = path[index - 1];
+            if (index > 0) {
+                path[index - 1] = path[index - 1];
+            }
            	path.Add(controlDatas[controlDatas.Length - 1]);
 
             return path;
