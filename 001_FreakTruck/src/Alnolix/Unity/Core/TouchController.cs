@@ -124,6 +124,7 @@ namespace Alnolix.Unity.Core
 
 
             current = this;
+            created = true;
 
             updateEnable = true;
             UpdateManager.Current.RegisterUpdate(this, 0);
@@ -307,7 +308,7 @@ namespace Alnolix.Unity.Core
                     var method = GetMethodInfo(objType, methodName, methodFlags);
                     if (method != null)
                     {
-                        method.Invoke(moni, new object[] { touchData });
+                        method.Invoke(moni, method.GetParameters().Length == 0 ? null : new object[] { touchData });
                     }
                 }
             }
