@@ -67,7 +67,8 @@ namespace Alnolix.Unity.Core
 		/// </summary>
 		protected virtual void DispatchEndAnimation ()
 		{
-			EndAnimationEvent (this);
+			if(EndAnimationEvent != null)
+				EndAnimationEvent (this);
 		}
 
 		protected virtual void UpdateAnimation ()
@@ -584,6 +585,7 @@ namespace Alnolix.Unity.Core
 			}else if(animMode == AnimatorMode.SpeedAnimate)
 			{
 				stepWay = moveDirection.normalized * actionValue;
+				passedWay = Vector3.zero;
 			}
 
 			if(withRotation)
@@ -873,7 +875,7 @@ namespace Alnolix.Unity.Core
 				// is updated after use, so it takes effect on the next frame.
 				nowTime += Time.deltaTime * speedFactor;
 				passedWay = moveDirection * (nowTime / stateTime);
-				percent = passedWay.magnitude / moveDistance;
+				percent = moveDistance > 0f ? passedWay.magnitude / moveDistance : nowTime / stateTime;
 				
 				speedFactor = Mathf.Lerp(startSpeed, endSpeed, percent);
 				
