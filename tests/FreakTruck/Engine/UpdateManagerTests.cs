@@ -72,6 +72,16 @@ namespace Tests.FreakTruck.Engine
             steps.Add("after late update " + Time.frameCount);
             yield return Nested(steps);
             steps.Add("end " + Time.frameCount);
+            // A sequence begun here that ends within its first step, then yielded: the wait after it still holds.
+            yield return UpdateManager.Current.BeginAction(Instant());
+            steps.Add("after an instant one " + Time.frameCount);
+            yield return 0.5f;
+            steps.Add("after 0.5s " + Time.frameCount);
+        }
+
+        static IEnumerator Instant()
+        {
+            yield break;
         }
 
         static IEnumerator Nested(List<string> steps)
@@ -89,12 +99,12 @@ namespace Tests.FreakTruck.Engine
             List<string> steps = new List<string>();
 
             owner.BeginAction(Sequence(steps));
-            Player.Run(6);
+            Player.Run(8);
 
             Assert.Equal(new[]
             {
                 "start 0", "after null 1", "after 0.5s 3", "after late update 3",
-                "nested 3", "nested before fixed 4", "end 4"
+                "nested 3", "nested before fixed 4", "end 4", "after an instant one 4", "after 0.5s 5"
             }, steps);
         }
 

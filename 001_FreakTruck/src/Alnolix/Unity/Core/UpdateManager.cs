@@ -509,6 +509,8 @@ namespace Alnolix.Unity.Core {
                                     // The adopted child is not scheduled in any list, so the
                                     // parent is stepped again at once.
                                     if (childAction.yieldType == 0) {
+                                        nowAction.childAction = null;
+                                        rootAction.nowAction = nowAction;
                                         return DoAction(rootAction, nowAction, removeAction);
                                     }
                                     if (yieldReplaces.ContainsKey(childAction.yieldType)) {
