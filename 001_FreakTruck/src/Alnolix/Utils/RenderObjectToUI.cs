@@ -36,7 +36,7 @@ namespace Alnolix.Utils
             renderTexture = new RenderTexture(renderWidth, renderHeight,24, RenderTextureFormat.ARGB32);
             renderTexture.dimension = UnityEngine.Rendering.TextureDimension.Tex2D;
             // Kept out of scene saves because OnValidate also runs in the editor; each texture is
-            // destroyed on the next update.
+            // destroyed on the next update or when the component is destroyed.
             renderTexture.hideFlags = HideFlags.HideAndDontSave;
             renderCamera.targetTexture = renderTexture;
 
@@ -65,6 +65,19 @@ namespace Alnolix.Utils
 		void Start()
 		{
             UpdateParams();
+        }
+
+        void OnDestroy()
+        {
+            if (renderTexture != null)
+            {
+                if (renderCamera != null && renderCamera.targetTexture == renderTexture)
+                {
+                    renderCamera.targetTexture = null;
+                }
+                DestroyImmediate(renderTexture);
+                renderTexture = null;
+            }
         }
             
 		public void SetRenderObject(Transform renderObject, Vector3 scale, bool destroyPrev)
