@@ -640,7 +640,9 @@ namespace FreakTruck {
 
                         // A struck car is forcibly destroyed after the delay. Its presence also
                         // suppresses the behind-player despawn in UpdateAI.
-                        destroyDelay = BeginAction(DestroyDelay(3.0f));
+                        if (destroyDelay == null) {
+                            destroyDelay = BeginAction(DestroyDelay(3.0f));
+                        }
                         levelManager.ShakeCamera();
 
                         if (Mathf.Abs(normal.x) < 0.2f) {
