@@ -213,11 +213,11 @@ namespace FreakTruck.Base
         summ += args[i].chanceBuffer;
       }
 
-      // If every weight is 0, summ and pos are both 0, the loop never runs, and the count of the
-      // list is returned.
+      // If every weight is 0, summ and pos are both 0; the loop still drops the last entry once,
+      // so the last index is returned.
       float pos = UnityEngine.Random.value * summ;
 
-      while (summ > pos)
+      while (summ > pos || (count == args.Count && count > 0))
       {
         summ -= args[count - 1].chanceBuffer;
         count--;
