@@ -489,7 +489,7 @@ namespace FreakTruck.Base
 
 		public override string GetFullStringData ()
 		{
-			return "UseAnyBonusMission_" + base.GetFullStringData() + needCount + "_" + (fromBonusType ? "1" : "0") + 
+			return "UseAnySkillMission_" + base.GetFullStringData() + needCount + "_" + (fromBonusType ? "1" : "0") + 
 				"_" + (int)withSkill + "_" + bonusCount;
 		}
 		
