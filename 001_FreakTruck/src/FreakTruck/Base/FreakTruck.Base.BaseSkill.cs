@@ -85,7 +85,7 @@ namespace FreakTruck.Base
             {
                 if (baseSkill != null)
                 {
-                    baseSkill.chargeBonus += oneSkillCharge - chargeBonus;
+                    baseSkill.chargeBonus += (oneSkillCharge - chargeBonus) / (baseSkill.chargeMult * globalChargeMult);
                     baseSkill.addChargeMultiply *= 0.5f;
                     baseSkill.lessThanOneCharge = true;
                 }
