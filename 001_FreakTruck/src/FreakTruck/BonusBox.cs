@@ -266,7 +266,7 @@ namespace FreakTruck
 
             var random01 = Random.value;
             float random = chancesSum * random01;
-            while (chancesSum > random)
+            while (chancesSum > random || (random01 >= 1f && chancesSum >= random))
             {
                 chancesSum -= args[bonusCount - 1].chance;
                 bonusCount--;
