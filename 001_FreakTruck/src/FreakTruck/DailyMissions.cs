@@ -121,7 +121,7 @@ namespace FreakTruck {
             while (missionsCount > 0) {
                 var tempList = new List<BaseMission>(missionList);
 
-                while (tempList.Count > 0) {
+                while (tempList.Count > 0 && missionsCount > 0) {
                     int index = UnityEngine.Random.Range(0, tempList.Count);
                     BaseMission mission = tempList[index];
                     tempList.RemoveAt(index);

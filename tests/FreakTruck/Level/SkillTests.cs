@@ -76,8 +76,8 @@ namespace Tests.FreakTruck.Level
                     Assert.Equal(1.5f, level.playerSlowdown);
                     break;
                 case SkillType.Killer:
-                    Player.Run(100);
-                    Assert.True(car.exploded || !car.IsActive);
+                    // The pool may reuse the exploded car soon after, so the explosion is awaited.
+                    Assert.True(Player.RunUntil(() => car.exploded, 100));
                     break;
             }
 
