@@ -40,10 +40,10 @@ namespace FreakTruck {
                     GameManager.Current.PlaySoundEffect(expandAudio, expandSound);
 
                 if (!string.IsNullOrEmpty(openAnimName)) {
-                    // Reversing mid-close continues from the mirrored point, so 0.3 into the
-                    // reverse restarts at 0.7 and there is no jump.
+                    // Reversing mid-close continues from the current clip position, so there is
+                    // no jump.
                     if (expanderAnim.IsPlaying && expanderAnim.AnimationName == openAnimName && expanderAnim.Speed < 0)
-                        expanderAnim.SetNormalizedTime(openAnimName, 1 - expanderAnim.NormalizedTime);
+                        expanderAnim.SetNormalizedTime(openAnimName, expanderAnim.NormalizedTime);
                     else
                         expanderAnim.SetNormalizedTime(openAnimName, 0);
 
@@ -64,10 +64,10 @@ namespace FreakTruck {
                     };
                 }
             } else if (!string.IsNullOrEmpty(openAnimName)) {
-                // Mirrors the open case: reversing mid-open starts from 1 minus the current time.
+                // Mirrors the open case: reversing mid-open continues from the current time.
                 // Otherwise it starts fully open.
                 if (expanderAnim.IsPlaying && expanderAnim.AnimationName == openAnimName && expanderAnim.Speed > 0)
-                    expanderAnim.SetNormalizedTime(openAnimName, 1 - expanderAnim.NormalizedTime);
+                    expanderAnim.SetNormalizedTime(openAnimName, expanderAnim.NormalizedTime);
                 else
                     expanderAnim.SetNormalizedTime(openAnimName, 1);
 
