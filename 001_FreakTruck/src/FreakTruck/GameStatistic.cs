@@ -1,6 +1,7 @@
 using FreakTruck.Base;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace FreakTruck
@@ -67,7 +68,7 @@ namespace FreakTruck
       string queueString = string.Empty;
       foreach (var item in queue)
       {
-        queueString += item + ",";
+        queueString += Convert.ToString(item, CultureInfo.InvariantCulture) + ",";
       }
       PlayerPrefs.SetString(GameManager.Encrypt("stat_" + paramName), GameManager.Encrypt(queueString));
     }
@@ -144,8 +145,8 @@ namespace FreakTruck
 
     /// <summary>
     /// Reads items in saved order, so the oldest stays at the front. Unparseable items are dropped
-    /// one by one. Numbers are parsed with the current culture, the same one ToString used when
-    /// writing.
+    /// one by one. Numbers are parsed with the invariant culture, the same one the queue writer
+    /// uses.
     /// </summary>
     internal static Queue<T> ReadQueue<T>(string paramName, ParseParam<T> parseAction)
     {
@@ -185,12 +186,12 @@ namespace FreakTruck
 
     internal static float ReadFloatParam(string value)
     {
-      return float.Parse(value);
+      return float.Parse(value, CultureInfo.InvariantCulture);
     }
 
     internal static double ReadDoubleParam(string value)
     {
-      return double.Parse(value);
+      return double.Parse(value, CultureInfo.InvariantCulture);
     }
 
     internal static T ReadEnumParam<T>(string value)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Alnolix.Utils;
@@ -112,6 +113,22 @@ namespace Tests.FreakTruck.Global
             Assert.Equal(3UL, GameStatistic.DestroyedObjects[GameTag.Woman]);
             Assert.Equal(100, GameStatistic.AverageOneRunDistance.Count);
             Assert.Equal(new[] { 0, 1, 2 }, GameStatistic.DailyMissions.Keys.OrderBy(k => k));
+
+            // A device whose culture writes a decimal comma reads a fraction back whole.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                GameStatistic.AddAverageOneRunMoney(2.5);
+                GameStatistic.WriteChanges();
+                Restart();
+                Assert.True(Boot("Main"));
+                Assert.Equal(2.5, GameStatistic.AverageOneRunMoney.Last());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
