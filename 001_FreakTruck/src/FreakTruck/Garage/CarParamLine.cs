@@ -350,13 +350,13 @@ namespace FreakTruck.Garage
 		/// <summary>
 		/// Adds one addon's effects into dict. Flat values add up and multipliers multiply across
 		/// addons. Secret values go under a separate key ending in _isSecret, so they never mix
-		/// with visible totals. carDict must already hold dur, regen and util, or the lookups
-		/// throw.
+		/// with visible totals. A dur, regen or util key missing from carDict counts as a base
+		/// value of 0.
 		/// </summary>
 		public static void GetAddonParams(Dictionary<string, CarParam> dict, BaseAddon baseAddon, Dictionary<string, CarParam> carDict)
 		{
-			TryAddParam(dict, "dur", baseAddon.addedHealth, baseAddon.isAddedHealthSecret, carDict["dur"].ValueFromCar);
-			TryAddParam(dict, "regen", baseAddon.addedRegeneration, baseAddon.isAddedRegenerationSecret, carDict["regen"].ValueFromCar);
+			TryAddParam(dict, "dur", baseAddon.addedHealth, baseAddon.isAddedHealthSecret, GetCarValue(carDict, "dur"));
+			TryAddParam(dict, "regen", baseAddon.addedRegeneration, baseAddon.isAddedRegenerationSecret, GetCarValue(carDict, "regen"));
 			TryAddOrMultiplyParam(dict, "durMult", baseAddon.healthMultiply, baseAddon.isHealthMultiplySecret);
 			TryAddOrMultiplyParam(dict, "moneyMult", baseAddon.moneyMultiply, baseAddon.isMoneyMultiplySecret);
 			TryAddOrMultiplyParam(dict, "carsMoneyMult", baseAddon.carsMoneyMultiply, baseAddon.isCarsMoneyMultiplySecret);
@@ -388,17 +388,23 @@ namespace FreakTruck.Garage
 				}
 				if (skill.forAll)
 				{
-					TryAddParam(dict, "skillCharge1", skill.addedCount, false, carDict["util"].ValueFromCar);
+					TryAddParam(dict, "skillCharge1", skill.addedCount, false, GetCarValue(carDict, "util"));
 					TryAddParam(dict, "fullCharge1", skill.addedFullCharge, false, 1f);
 					TryAddOrMultiplyParam(dict, "skillChargeMult1", skill.chargeMultiply, false);
 				}
 				else
 				{
-					TryAddParam(dict, "[sk]skillCharge:"+skill.skillType, skill.addedCount, false, carDict["util"].ValueFromCar);
+					TryAddParam(dict, "[sk]skillCharge:"+skill.skillType, skill.addedCount, false, GetCarValue(carDict, "util"));
 					TryAddParam(dict, "[sk]fullCharge:"+skill.skillType, skill.addedFullCharge, false, 1f);
 					TryAddOrMultiplyParam(dict, "[sk]skillChargeMult:"+skill.skillType, skill.chargeMultiply, false);
 				}
 			}
+		}
+		
+		private static float GetCarValue(Dictionary<string, CarParam> carDict, string pName)
+		{
+			CarParam param;
+			return carDict.TryGetValue(pName, out param) ? param.ValueFromCar : 0;
 		}
 		
 		/// <summary>
