@@ -38,6 +38,12 @@ namespace Tests.FreakTruck.Garage
             garage.prevCarButton.button.Press();
             WaitCar("Car1");
             Assert.Equal("Car1", GameManager.PlayerCarID);
+
+            // Pressed again while the car shrinks (before Car1 has gone, so back from it is Car2), Car2 still grows back to full size.
+            garage.nextCarButton.button.Press();
+            Player.Run(2);
+            garage.prevCarButton.button.Press();
+            WaitCar("Car2");
         }
 
         [Fact]

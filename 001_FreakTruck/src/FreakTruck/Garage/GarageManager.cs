@@ -244,6 +244,7 @@ namespace FreakTruck.Garage
         internal IEnumerator changeModeAction;
 
         private Vector3 shadowScale;
+        private Vector3 carPointScale;
 
         private List<GameObject> createdCarParams = new List<GameObject>();
 
@@ -332,6 +333,7 @@ namespace FreakTruck.Garage
             carsParamsContainer.gameObject.SetActive(false);
 
             shadowScale = playerCarPoint.lossyScale;
+            carPointScale = playerCarPoint.localScale;
 
             playerSkills = PlayerSkills.LoadPlayerSkills();
 
@@ -477,9 +479,9 @@ namespace FreakTruck.Garage
 
             float shadowSize = garageShadowProjector.orthographicSize;
 
-            Vector3 playerCarScale = playerCarPoint.localScale;
+            Vector3 playerCarScale = carPointScale;
 
-            Vector3 startScale = playerCarScale;
+            Vector3 startScale = playerCarPoint.localScale;
             Vector3 endScale = Vector3.zero;
             float timer = 0f;
 
