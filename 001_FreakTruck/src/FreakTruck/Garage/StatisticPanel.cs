@@ -194,13 +194,13 @@ namespace FreakTruck.Garage
 			if (span.TotalDays < 1)
 			{
 				var time = new DateTime(span.Ticks);
-				return time.ToString("hh\\:mm") + "h";
+				return time.ToString("HH\\:mm") + "h";
 			}
 
 			else
 			{
 				var time = new DateTime(span.Ticks);
-				return Mathf.FloorToInt((float)span.TotalDays) + "d " + time.ToString("hh\\:mm") + "h";
+				return Mathf.FloorToInt((float)span.TotalDays) + "d " + time.ToString("HH\\:mm") + "h";
 			}
 		}
 
@@ -328,7 +328,8 @@ namespace FreakTruck.Garage
 				fullValue += value;
 			}
 			// Mean of the queued runs; the result is truncated to ulong before formatting.
-			fullValue /= values.Count;
+			if (values.Count > 0)
+				fullValue /= values.Count;
 			block.SetTitleText(statName, toString((ulong)fullValue));
 		}
 
@@ -340,7 +341,8 @@ namespace FreakTruck.Garage
 			{
 				fullValue += value;
 			}
-			fullValue /= values.Count;
+			if (values.Count > 0)
+				fullValue /= values.Count;
 			block.SetTitleText(statName, toString((ulong)fullValue));
 		}
 
