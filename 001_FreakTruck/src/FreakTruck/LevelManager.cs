@@ -1514,6 +1514,7 @@ namespace FreakTruck
       player.animController.IsPaused = false;
       player.animController.AnimationCompleted += (AnimationController anim) =>
       {
+        if (isGameStarted) return;
         isGameStarted = true;
         BeginAction(GenerateCars(-1, -laneWidth, levelOptions.laneDirection1));
         BeginAction(GenerateCars(0, 0, levelOptions.laneDirection2));
