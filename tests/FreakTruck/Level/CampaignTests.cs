@@ -13,7 +13,7 @@ namespace Tests.FreakTruck.Level
     public class CampaignTests : LevelTest
     {
         [Fact]
-        public void J48_ACompletedCampaignLevelGetsItsStarsUnlocksByTotalStarsAndOneRewardCrate()
+        public void J48_ACompletedCampaignLevelGetsItsStarsUnlocksByTotalStarsAndACrateForEachNewStar()
         {
             // The map's choice of level 1, as MainSceneManager.GotoGame leaves it: a mission, its town.
             LevelManager.campaignMission = new DistanceMission
@@ -56,8 +56,9 @@ namespace Tests.FreakTruck.Level
             HashSet<string> skins;
             GameManager.GetAvailableSkins("Car1", out skins);
             Assert.Contains("skin3", skins);
-            BaseBonusKit reward = Assert.Single(run.foundBonusKits);
-            Assert.Equal(BonusKitType.Metal, reward.KitType);
+            // One crate for each of the two stars the level earned.
+            Assert.Equal(2, run.foundBonusKits.Count);
+            Assert.All(run.foundBonusKits, kit => Assert.Equal(BonusKitType.Metal, kit.KitType));
 
             run.levelCompleteOkButton.button.Press();
             Assert.True(Player.RunUntil(() =>
@@ -66,7 +67,8 @@ namespace Tests.FreakTruck.Level
                 return SceneManager.GetActiveScene().name == "Main";
             }, 600));
             Assert.True(Player.RunUntil(() => MainSceneManager.Current.companyMap.gameObject.activeSelf, 100));
-            Assert.True(GameManager.GetPlayerCrates()[BonusKitType.Metal].Single().IsOpened);
+            Assert.Equal(2, GameManager.GetPlayerCrates()[BonusKitType.Metal].Count);
+            Assert.All(GameManager.GetPlayerCrates()[BonusKitType.Metal], kit => Assert.True(kit.IsOpened));
         }
 
         [Fact]

@@ -45,9 +45,11 @@ namespace Tests.FreakTruck.Level
             Assert.True(Star(level, BaseMission.StarOption.FromDistance, 501));
             Assert.False(Star(level, BaseMission.StarOption.FromDistance, 500));
 
-            // A campaign level's reward: one crate of the mission's kind when its stars rose, however many.
+            // A campaign level's reward: one crate of the mission's kind for each star it newly earned.
             BaseMission mission = new DistanceMission { bonusKitType = BonusKitType.Gold };
-            Assert.Equal(BonusKitType.Gold, Assert.Single(MapLevelPoint.GetLevelReward(MapLevelStatus.Current, MapLevelStatus.Stars3, mission)).KitType);
+            List<BaseBonusKit> rewards = MapLevelPoint.GetLevelReward(MapLevelStatus.Current, MapLevelStatus.Stars3, mission);
+            Assert.Equal(3, rewards.Count);
+            Assert.All(rewards, kit => Assert.Equal(BonusKitType.Gold, kit.KitType));
             Assert.Single(MapLevelPoint.GetLevelReward(MapLevelStatus.Stars1, MapLevelStatus.Stars2, mission));
             Assert.Empty(MapLevelPoint.GetLevelReward(MapLevelStatus.Stars2, MapLevelStatus.Stars2, mission));
             Assert.Empty(MapLevelPoint.GetLevelReward(MapLevelStatus.Stars3, MapLevelStatus.Stars1, mission));

@@ -61,7 +61,6 @@ namespace FreakTruck.MainScene
 				rewardSet.Add(mission.GetCampaignBonusKit());
 
 				--numDif;
-				break;
 			}
 			return rewardSet;
 		}
