@@ -365,7 +365,7 @@ namespace FreakTruck
 				BonusBox bonusBox = level.SpawnBonusBox (level.bonusBoxPrefab);
 				// Lanes run from -2 to 2, since the int Range excludes its upper bound.
 				int lane = UnityEngine.Random.Range (-2, 3);
-				float positionX = UnityEngine.Random.Range (positionZ + startBound, positionZ - endBound);
+				float positionX = UnityEngine.Random.Range (positionZ + startBound, positionZ + endBound);
 				// In the outer lanes the box is moved to sit 0.5 from the first light closer than
 				// that, so it does not overlap a lamp post.
 				if (lane == -2 || lane == 2) {

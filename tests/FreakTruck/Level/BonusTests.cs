@@ -30,7 +30,11 @@ namespace Tests.FreakTruck.Level
             PlayerVehicle truck = level.player;
             float speed = truck.TowardSpeed, multiplier = level.speedMultiplier;
 
-            Hit(NextBonusBox().boxCollider);
+            BonusBox box = NextBonusBox();
+            // The box lies along the road piece just laid, not behind it (0.5 off a lamp post at most).
+            RoadFragment road = level.spawnedRoads.OrderBy(r => r.SelfTransform.position.z).Last();
+            Assert.InRange(box.SelfTransform.position.z, road.SelfTransform.position.z + road.StartBound - 0.5f, road.SelfTransform.position.z + road.EndBound + 0.5f);
+            Hit(box.boxCollider);
             Assert.Equal(type, truck.currentBonus.type);
             Assert.Empty(level.spawnedBonusBoxes);
 
