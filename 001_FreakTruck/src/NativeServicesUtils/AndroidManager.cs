@@ -148,28 +148,29 @@ namespace NativeServicesUtils
                                 }
                                 
                                 // Names come from a second request; entries are paired with scores
-                                // by index.
+                                // by user id.
                                 Social.Active.LoadUsers(userIDs, (IUserProfile[] users) =>
                                 {
                                     if(users != null && users.Length > 0) 
                                     {
-                                        // Sized to the score count; if fewer users come back, the
-                                        // trailing entries stay null.
+                                        // Sized to the score count; a score whose user is not
+                                        // returned keeps an empty name.
                                         GameScore[] gameScores = new GameScore[scores.Length];
                                         
                                         Debug.Log("LoadUsers: " + users.Length);
                                         
-                                        // Assumes users come back in the same order as the
-                                        // requested ids and no more of them than scores.
-                                        for (int i = 0; i < users.Length; i++)
+                                        // Each score looks up its user by id, whatever order or
+                                        // count the users come back in.
+                                        for (int i = 0; i < scores.Length; i++)
                                         {
-                                            IUserProfile user = users[i];
+                                            IUserProfile user = Array.Find(users, u => u != null && u.id == scores[i].userID);
                                             
-                                            Debug.Log("User item: " + user.id + " - " + user.userName + " - "+user.state + " - "+user.isFriend);
+                                            if (user != null)
+                                                Debug.Log("User item: " + user.id + " - " + user.userName + " - "+user.state + " - "+user.isFriend);
                                             
                                             gameScores[i] = new GameScore()
                                             {
-                                                userName = user.userName,
+                                                userName = user != null ? user.userName : string.Empty,
                                                 rank = scores[i].rank,
                                                 value = scores[i].value
                                             };
