@@ -148,6 +148,16 @@ namespace Alnolix.Social
 				yield break;
 			}
 
+			if (uc.users.Length == 0)
+			{
+				apiInfo.exception = new SocialApiException (
+					SocialApiErrorType.CantParseData, 
+					"ParseUserInfo: {\"response\": " + args[0] + " }\nusers.Length == 0"
+				);
+				apiInfo.ClearParams ();
+				yield break;
+			}
+
 			var user = uc.users[0];
 			apiInfo.state = 8;
 

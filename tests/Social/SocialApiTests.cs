@@ -133,6 +133,7 @@ namespace Tests.Social
         [InlineData("ML", "session_key=ml-session", "session_key=", SocialApi.SocialApiErrorType.EmptyAccessToken, 4)]
         [InlineData("ML", "vid=99", "vid=99&vid=99", SocialApi.SocialApiErrorType.CantParseData, 2)]
         [InlineData("ML", "vid=99", "vid=98", SocialApi.SocialApiErrorType.WrongUserID, 8)]
+        [InlineData("ML", MlProfile, "[]", SocialApi.SocialApiErrorType.CantParseData, 7)]
         public void InitApi_ReportsEachFailure(string network, string spoil, string with, SocialApi.SocialApiErrorType error, int state)
         {
             var api = Init(network, out var info, spoil: spoil, with: with);
