@@ -128,8 +128,16 @@ namespace Alnolix.Social
 				yield break;
 			}
 
-			// This assumes ParseUserInfo filled at least one user; an empty "response" list would
-			// throw here.
+			// An empty "response" list holds no profile to check.
+			if (uc.users.Length == 0)
+			{
+				apiInfo.exception = new SocialApi.SocialApiException(SocialApi.SocialApiErrorType.CantParseData,
+					"[firstApiParam]: " + firstApiParam + "\n" +
+						"[firstApiResult]: " + firstApiResult + "\nusers.Length == 0");
+				apiInfo.ClearParams();
+				yield break;
+			}
+
 			SocialApi.UserInfo user = uc.users[0];
 
 			apiInfo.state = 8;

@@ -122,6 +122,7 @@ namespace Tests.Social
         [InlineData("VK", "access_token=vk-token", "access_token=", SocialApi.SocialApiErrorType.EmptyAccessToken, 4)]
         [InlineData("VK", "auth_key=", "auth_kex=", SocialApi.SocialApiErrorType.CantParseData, 5)]
         [InlineData("VK", "viewer_id=42", "viewer_id=43", SocialApi.SocialApiErrorType.WrongUserID, 8)]
+        [InlineData("VK", "%7B%22id%22%3A42%2C%22first_name%22%3A%22Ivan%22%2C%22last_name%22%3A%22Petrov%22%2C%22sex%22%3A2%7D", "", SocialApi.SocialApiErrorType.CantParseData, 7)]
         [InlineData("OK", "application_key=OKKEY", "application_key=OTHER", SocialApi.SocialApiErrorType.WrongAppID, 3)]
         [InlineData("OK", "logged_user_id=7", "logged_user_id=", SocialApi.SocialApiErrorType.EmptyUserID, 4)]
         [InlineData("OK", "session_secret_key=ok-secret", "session_secret_key=", SocialApi.SocialApiErrorType.EmptyAccessToken, 4)]
