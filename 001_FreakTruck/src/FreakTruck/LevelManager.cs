@@ -3305,7 +3305,7 @@ namespace FreakTruck
       // the roll. The rolled value is in [0, total]; a roll of exactly the total returns the last
       // entry, and weights of 3 and 1 give the last entry a 1 in 4 share. An empty list or an
       // all-zero weight sum indexes out of range.
-      while (chance > rnd)
+      while (chance > rnd || chance == rnd && rnd > 0)
       {
         chance -= args[count - 1].chance;
         count--;
@@ -3408,7 +3408,7 @@ namespace FreakTruck
       float rnd = Random.value * chance;
       // Same weighted pick as ChanceOfHuman. Example: chances 50, 10, 5 give a total of 65; a roll
       // of 55 keeps the loop going until the total is 50, and returns the second car.
-      while (chance > rnd)
+      while (chance > rnd || chance == rnd && rnd > 0)
       {
         chance -= args[count - 1].chance;
         count--;

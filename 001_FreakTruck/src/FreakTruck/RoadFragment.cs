@@ -405,7 +405,7 @@ namespace FreakTruck
 				defValue += args [i].chance;
 			}
 			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result) {
+			while (defValue > result || defValue == result && result > 0) {
 				defValue -= args [count - 1].chance;
 				count--;
 			}
@@ -420,7 +420,7 @@ namespace FreakTruck
 				defValue += args [i].chance;
 			}
 			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result) {
+			while (defValue > result || defValue == result && result > 0) {
 				defValue -= args [count - 1].chance;
 				count--;
 			}
@@ -435,7 +435,7 @@ namespace FreakTruck
 				defValue += args [i].chance;
 			}
 			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result) {
+			while (defValue > result || defValue == result && result > 0) {
 				defValue -= args [count - 1].chance;
 				count--;
 			}
@@ -454,7 +454,7 @@ namespace FreakTruck
 				defValue += args [i].chance;
 			}
 			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result) {
+			while (defValue > result || defValue == result && result > 0) {
 				defValue -= args [count - 1].chance;
 				count--;
 			}
