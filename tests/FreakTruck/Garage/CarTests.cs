@@ -21,7 +21,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J26_BrowsingOntoAnOwnedCarSelectsIt()
+        public void BrowsingOntoAnOwnedCarSelectsIt()
         {
             Buy("Car2");
             BootGarage();
@@ -47,7 +47,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J27_BuyingACarWithoutTheMoneyOpensTheCratesThenWithItOwnsAndSelectsIt()
+        public void BuyingACarWithoutTheMoneyOpensTheCratesThenWithItOwnsAndSelectsIt()
         {
             MakeAvailable("Car2");
             GameManager.ChangeMoneyAmount(499);
@@ -75,7 +75,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J28_StatsPanelTotalsTheCarWithItsFittedAddons()
+        public void StatsPanelTotalsTheCarWithItsFittedAddons()
         {
             BaseAddon rack = Addon("ex1");
             rack.healthMultiply = 1.2f;

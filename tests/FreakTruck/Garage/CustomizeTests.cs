@@ -12,7 +12,7 @@ namespace Tests.FreakTruck.Garage
     public class CustomizeTests : GarageTest
     {
         [Fact]
-        public void J29_AddonPreviewedBoughtInstalledAndUninstalled()
+        public void AddonPreviewedBoughtInstalledAndUninstalled()
         {
             BaseAddon rack = Addon("ex1");
             rack.availability = BaseAddon.Availability.ForMoney;
@@ -50,7 +50,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J30_SkinPreviewedBoughtAndInstalled()
+        public void SkinPreviewedBoughtAndInstalled()
         {
             BaseSkin skin = Resources.Load<BaseSkin>("FreakTruck/PlayerCars/Car1/Skins/skin2");
             GameManager.ChangeMoneyAmount(1500);

@@ -19,7 +19,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J31_ShopOpensOnPowerUpsAndPagesThroughSpannersAndCratesBothWays()
+        public void ShopOpensOnPowerUpsAndPagesThroughSpannersAndCratesBothWays()
         {
             BootGarage();
 
@@ -46,7 +46,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J32_PowerUpUpgradesPayARisingPriceAndSaveTheLevelUpToTheMaximum()
+        public void PowerUpUpgradesPayARisingPriceAndSaveTheLevelUpToTheMaximum()
         {
             BonusManager bonuses = Resources.Load<BonusManager>("FreakTruck/BonusManager");
             bonuses.nitroBonus.priceMultiplier = 2;
@@ -79,7 +79,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J33_CratesPanelListsOwnedCratesAndSellsOneForSpanners()
+        public void CratesPanelListsOwnedCratesAndSellsOneForSpanners()
         {
             GameManager.SetPlayerCrates(new Dictionary<BonusKitType, List<BaseBonusKit>>
             {
@@ -123,7 +123,7 @@ namespace Tests.FreakTruck.Garage
         }
 
         [Fact]
-        public void J34_ExitLeavesTheGarageForTheMenu()
+        public void ExitLeavesTheGarageForTheMenu()
         {
             BootGarage();
 

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.FreakTruck.Global
 {
     /// <summary>
-    /// J11-J12: opening crates, in the menu (the garage's crates panel redraws itself on each change
+    /// Opening crates, in the menu (the garage's crates panel redraws itself on each change
     /// and needs the garage scene's content; its slots call ShowKitBoxWindow as these tests do).
     /// </summary>
     public class CrateJobsTests : GlobalTest
@@ -45,7 +45,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J11_AClosedMetalCrateIsUnlockedForASpannerAndOpenedIntoMoneyAndAWholeAddon()
+        public void AClosedMetalCrateIsUnlockedForASpannerAndOpenedIntoMoneyAndAWholeAddon()
         {
             Player.AddAsset<CarItemsInfo>("FreakTruck/PlayerCars/Car1/itemsInfo", "{\"addons\":[{\"name\":\"ex1\",\"partsToOpen\":5,\"addonType\":1,\"availability\":8}]}");
             SaveCrates(SimpleBonusKit.GenerateKit(), MetalBonusKit.GenerateKit(false));
@@ -90,7 +90,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J12_GoldCellsAreBoughtForSpannersPickedAndTheCrateIsLostWhenLeftUnfinished()
+        public void GoldCellsAreBoughtForSpannersPickedAndTheCrateIsLostWhenLeftUnfinished()
         {
             SaveCrates(GoldBonusKit.GenerateKit(false));
             Assert.True(Boot("Main"));

@@ -13,11 +13,11 @@ using static FreakTruck.MainScene.MainSceneManager;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>J1-J5: scene change, first-launch intro, volumes, music and sounds, localisation.</summary>
+    /// <summary>Scene change, first-launch intro, volumes, music and sounds, localisation.</summary>
     public class SceneJobsTests : GlobalTest
     {
         [Fact]
-        public void J1_ChangeSceneShowsTheLoadingScreenWithATipForAtLeastItsMinimumTime()
+        public void ChangeSceneShowsTheLoadingScreenWithATipForAtLeastItsMinimumTime()
         {
             Assert.True(Boot("Main"));
             float start = Time.time;
@@ -38,7 +38,7 @@ namespace Tests.FreakTruck.Global
     
 
         [Fact]
-        public void J2_TheIntroPlaysOnTheFirstStartOnly()
+        public void TheIntroPlaysOnTheFirstStartOnly()
         {
             const string played = "The Video playback is now completed.";
             Assert.True(Boot("Main"));
@@ -63,7 +63,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J3_VolumeSlidersRelevelTheMusicAndAreSaved()
+        public void VolumeSlidersRelevelTheMusicAndAreSaved()
         {
             Assert.True(Boot("Main", () => GiveMenuMusic(30f)));
             MainSceneManager menu = MainSceneManager.Current;
@@ -88,7 +88,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J4_TheMenuPlaylistChainsItsClipsAndAnEffectEndsByItself()
+        public void TheMenuPlaylistChainsItsClipsAndAnEffectEndsByItself()
         {
             AudioClip[] clips = null;
             Assert.True(Boot("Main", () => clips = GiveMenuMusic(1f, 0.5f)));
@@ -112,7 +112,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J5_TextsOfTheLocaleFileShowOnceLoadedAndAMissingImageIsReported()
+        public void TextsOfTheLocaleFileShowOnceLoadedAndAMissingImageIsReported()
         {
             Prefab.infoTextField.textVarName = "serviceNeedNet";
             LocalizedImage imagePrefab = Resources.Load<LocalizedImage>("Parts/LocalizedImage");

@@ -10,11 +10,11 @@ using Xunit;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>J6-J8 and J14: daily missions, achievements, leaderboard, the connection-error window.</summary>
+    /// <summary>Daily missions, achievements, leaderboard, the connection-error window.</summary>
     public class ServiceJobsTests : GlobalTest
     {
         [Fact]
-        public void J6_TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
+        public void TodaysDailyMissionsAreSavedAndShownWithTheirProgress()
         {
             Assert.True(Boot("Main"));
 
@@ -43,7 +43,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J7_AchievementProgressIsBatchedAndTheWindowNeedsASignIn()
+        public void AchievementProgressIsBatchedAndTheWindowNeedsASignIn()
         {
             Assert.True(Boot("Main"));
             Assert.Equal(ServiceManager.ServiceAuthStatus.Failed, ServiceManager.GetServiceAuthStatus());
@@ -63,7 +63,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J8_TheBestDistanceUploadIsRetriedEveryTenSecondsAndTheWindowNeedsASignIn()
+        public void TheBestDistanceUploadIsRetriedEveryTenSecondsAndTheWindowNeedsASignIn()
         {
             Assert.True(Boot("Main"));
             string upload = "UpdateLeaderboard: " + Game.leaderboardServiceID + " / 1234";
@@ -82,7 +82,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J14_TheConnectionErrorWindowShowsItsTextAndCloses()
+        public void TheConnectionErrorWindowShowsItsTextAndCloses()
         {
             Assert.True(Boot("Main"));
 

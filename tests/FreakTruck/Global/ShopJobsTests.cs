@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>J9-J10: spanner packs and the special offer, bought through the store stand-in.</summary>
+    /// <summary>Spanner packs and the special offer, bought through the store stand-in.</summary>
     public class ShopJobsTests : GlobalTest
     {
         internal static SpecialOfferSlot.SpecialOfferDate Date(DateTime date)
@@ -19,7 +19,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J9_ASpannerPackStaysUnpaidUntilTheStorePaysThenItsSpannersAreAdded()
+        public void ASpannerPackStaysUnpaidUntilTheStorePaysThenItsSpannersAreAdded()
         {
             Prefab.spannerPacks[1].enabled = false;
             Assert.True(Boot("Main"));
@@ -46,7 +46,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J10_TheCurrentSpecialOfferIsShownAndItsPurchaseGivesSpannersMoneyAndCrates()
+        public void TheCurrentSpecialOfferIsShownAndItsPurchaseGivesSpannersMoneyAndCrates()
         {
             DateTime now = DateTime.UtcNow;
             Prefab.specialOffers = new[]

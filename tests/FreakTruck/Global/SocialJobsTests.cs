@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>J18-J20: the free-rewards window (ad for a crate, share for spanners) and rating the game.</summary>
+    /// <summary>The free-rewards window (ad for a crate, share for spanners) and rating the game.</summary>
     public class SocialJobsTests : GlobalTest
     {
         static int CrateCount()
@@ -21,7 +21,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J18_AnAdGivesACrateOnlyWhenItPlaysToItsEndThenWaitsAnHour()
+        public void AnAdGivesACrateOnlyWhenItPlaysToItsEndThenWaitsAnHour()
         {
             Assert.True(Boot("Main"));
             SocialWindow social = Game.socialWindow;
@@ -52,7 +52,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J19_SharingGoesToEachNetworkAndGivesNothingWithoutALogin()
+        public void SharingGoesToEachNetworkAndGivesNothingWithoutALogin()
         {
             Assert.True(Boot("Main"));
             SocialWindow social = Game.socialWindow;
@@ -76,7 +76,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J20_RatingTheGameOpensTheStoreAndHidesTheSlotForGood()
+        public void RatingTheGameOpensTheStoreAndHidesTheSlotForGood()
         {
             Assert.True(Boot("Main"));
             RateGameSlot slot = OpenWithRateSlot();

@@ -12,11 +12,11 @@ using Xunit;
 
 namespace Tests.FreakTruck.Global
 {
-    /// <summary>J13 and J15-J17: unlock windows, the event location, pause on focus loss, statistics.</summary>
+    /// <summary>Unlock windows, the event location, pause on focus loss, statistics.</summary>
     public class WindowJobsTests : GlobalTest
     {
         [Fact]
-        public void J13_BackFromALevelTheMapAnnouncesEachUnlockAndGoesToTheGarage()
+        public void BackFromALevelTheMapAnnouncesEachUnlockAndGoesToTheGarage()
         {
             CompanyMap.openedCars.Add("Car1");
             CompanyMap.openedSkins.Add("Car1", new List<string> { "skin2" });
@@ -41,7 +41,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J15_TheEventLocationIsOnlyWithinItsDatesAndHasItsInfoWindowAndStatistics()
+        public void TheEventLocationIsOnlyWithinItsDatesAndHasItsInfoWindowAndStatistics()
         {
             Prefab.eventLocation = new GameManager.GameLocation { id = "EventTown", name = "EventTown" };
             Prefab.eventLocationDate = ShopJobsTests.Date(DateTime.UtcNow.AddHours(-1));
@@ -63,7 +63,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J16_LosingFocusPausesTheSoundAndTheLevel()
+        public void LosingFocusPausesTheSoundAndTheLevel()
         {
             // Booted, the free ride waits for the truck's intro before the run starts.
             Boot("Game");
@@ -93,7 +93,7 @@ namespace Tests.FreakTruck.Global
         }
 
         [Fact]
-        public void J17_StatisticsAreKeptInTheSaveAndShownInTheirWindow()
+        public void StatisticsAreKeptInTheSaveAndShownInTheirWindow()
         {
             Assert.True(Boot("Main"));
             GameStatistic.AddGameTime("TownLevel2", 125);

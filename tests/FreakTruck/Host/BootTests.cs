@@ -31,7 +31,7 @@ namespace Tests.FreakTruck.Host
         }
 
         [Fact]
-        public void J51_ThePushManagerPlacedInTheMenuSetsUpOneSignalWithItsHandler()
+        public void ThePushManagerPlacedInTheMenuSetsUpOneSignalWithItsHandler()
         {
             Assert.True(Boot("Main"));
 

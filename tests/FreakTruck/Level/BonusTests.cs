@@ -21,7 +21,7 @@ namespace Tests.FreakTruck.Level
         };
 
         [Theory, MemberData(nameof(Bonuses))]
-        public void J38_ABonusPickedUpIsUsedByATapOnItForItsTimeAndDiscardedByASwipeDown(BonusType type, float time)
+        public void ABonusPickedUpIsUsedByATapOnItForItsTimeAndDiscardedByASwipeDown(BonusType type, float time)
         {
             OnlyBonuses(type);
             Assert.True(StartRun());

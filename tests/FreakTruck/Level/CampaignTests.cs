@@ -13,7 +13,7 @@ namespace Tests.FreakTruck.Level
     public class CampaignTests : LevelTest
     {
         [Fact]
-        public void J48_ACompletedCampaignLevelGetsItsStarsUnlocksByTotalStarsAndACrateForEachNewStar()
+        public void ACompletedCampaignLevelGetsItsStarsUnlocksByTotalStarsAndACrateForEachNewStar()
         {
             // The map's choice of level 1, as MainSceneManager.GotoGame leaves it: a mission, its town.
             LevelManager.campaignMission = new DistanceMission

@@ -8,7 +8,7 @@ namespace Tests.FreakTruck.Level
     public class DeveloperTests : LevelTest
     {
         [Fact]
-        public void J52_APrefsClearerTickedWipesTheSaveOnLoadAndATipsTextShowsATipEachTimeItIsShown()
+        public void APrefsClearerTickedWipesTheSaveOnLoadAndATipsTextShowsATipEachTimeItIsShown()
         {
             GameManager.ChangeMoneyAmount(500);
             PrefsClearer unticked = Player.AddAsset<PrefsClearer>("FreakTruck/Scene/keeper");

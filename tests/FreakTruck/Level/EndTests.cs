@@ -12,7 +12,7 @@ namespace Tests.FreakTruck.Level
     public class EndTests : LevelTest
     {
         [Fact]
-        public void J44_ThePauseMenuStopsTheRunResumesItAndLeavesForTheMenuBankingTheMoney()
+        public void ThePauseMenuStopsTheRunResumesItAndLeavesForTheMenuBankingTheMoney()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -57,7 +57,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J45_AHeavyCarEndsTheRunWithTheResultsAndEachLevelGainedGivesASpannerAndACrate()
+        public void AHeavyCarEndsTheRunWithTheResultsAndEachLevelGainedGivesASpannerAndACrate()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -107,7 +107,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J46_TheTruckIsRepairedForFreeFirstThenForSpannersAtARisingPriceAndTheAdRepairNeedsTheNetwork()
+        public void TheTruckIsRepairedForFreeFirstThenForSpannersAtARisingPriceAndTheAdRepairNeedsTheNetwork()
         {
             FitAddon().freeResurrection = 1;
             GameManager.ChangeSpannersAmount(100);
@@ -159,7 +159,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J47_LeavingAfterTheRunBanksScoresAndDistanceMoneyTheBestDistanceAllFiveDailiesRewardAndStatistics()
+        public void LeavingAfterTheRunBanksScoresAndDistanceMoneyTheBestDistanceAllFiveDailiesRewardAndStatistics()
         {
             FitAddon().fromScoreToMoney = 1.3f;
             SaveDailyDistances(20, 25, 30, 35, 40);
@@ -193,7 +193,7 @@ namespace Tests.FreakTruck.Level
         }
     
         [Fact]
-        public void J49_FoundCratesArePresentedAtTheEndAndAClosedCrateBeyondThreeOfItsKindIsLost()
+        public void FoundCratesArePresentedAtTheEndAndAClosedCrateBeyondThreeOfItsKindIsLost()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -201,7 +201,7 @@ namespace Tests.FreakTruck.Level
             Dictionary<BonusKitType, List<BaseBonusKit>> owned = GameManager.GetPlayerCrates();
             for (int i = 0; i < 3; i++) owned[BonusKitType.Metal].Add(MetalBonusKit.GenerateKit(false));
             GameManager.SetPlayerCrates(owned);
-            // Crates found on the road (J41): a closed metal one and a simple one.
+            // Crates found on the road: a closed metal one and a simple one.
             level.AddFoundBonusKit(MetalBonusKit.GenerateKit(false));
             level.AddFoundBonusKit(SimpleBonusKit.GenerateKit());
 

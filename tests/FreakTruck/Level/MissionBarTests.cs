@@ -9,7 +9,7 @@ namespace Tests.FreakTruck.Level
     public class MissionBarTests : LevelTest
     {
         [Fact]
-        public void J43_DailyBarsFillWithTheRunAndACompletedMissionOpensTheCongratsWindow()
+        public void DailyBarsFillWithTheRunAndACompletedMissionOpensTheCongratsWindow()
         {
             SaveDailyDistances(30, 100000, 100000, 100000, 100000);
             Assert.True(StartRun());

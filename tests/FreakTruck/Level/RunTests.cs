@@ -16,7 +16,7 @@ namespace Tests.FreakTruck.Level
     public class RunTests : LevelTest
     {
         [Fact]
-        public void J35_TheRunIsBuiltFromTheSavedCarAddonsPowerUpsAndLevelOptions()
+        public void TheRunIsBuiltFromTheSavedCarAddonsPowerUpsAndLevelOptions()
         {
             BaseAddon addon = FitAddon();
             addon.healthMultiply = 1.5f;
@@ -44,7 +44,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J36_TheRoadIsGeneratedAheadAndRecycledBehindWithTrafficAndRampingDifficulty()
+        public void TheRoadIsGeneratedAheadAndRecycledBehindWithTrafficAndRampingDifficulty()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -67,7 +67,7 @@ namespace Tests.FreakTruck.Level
         }
     
         [Fact]
-        public void J37_AHorizontalSwipeChangesLaneUpToTheOuterLaneWhereTheNextStreetLightWarns()
+        public void AHorizontalSwipeChangesLaneUpToTheOuterLaneWhereTheNextStreetLightWarns()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -95,7 +95,7 @@ namespace Tests.FreakTruck.Level
         }
     
         [Fact]
-        public void J42_AtACrossroadTheButtonsOfferTheOtherLocationsAndATurnLoadsTheNextOne()
+        public void AtACrossroadTheButtonsOfferTheOtherLocationsAndATurnLoadsTheNextOne()
         {
             // An event location running now goes first in the free ride's locations.
             GameManager game = Prefab;
@@ -161,7 +161,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J50_TheDebugMenuSavesTheEditedLevelOptionsAndRestartsTheLevelWithThem()
+        public void TheDebugMenuSavesTheEditedLevelOptionsAndRestartsTheLevelWithThem()
         {
             // A developer build's scene holds the debug menu's button.
             Assert.True(StartRun(level => level.debugMenuButton = new GameObject("debugMenuButton").AddComponent<Button>()));

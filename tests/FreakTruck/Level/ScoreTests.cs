@@ -11,7 +11,7 @@ namespace Tests.FreakTruck.Level
     public class ScoreTests : LevelTest
     {
         [Fact]
-        public void J40_HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboWhoseScoresAreXp()
+        public void HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboWhoseScoresAreXp()
         {
             FitAddon().humanMoneyMultiply = 3;
             // Humans come every second on each side, so six are on the road at once.
@@ -49,7 +49,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J40_AStrikeIsPendingUntilItsCarsLeaveThenBankedOnce()
+        public void AStrikeIsPendingUntilItsCarsLeaveThenBankedOnce()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -75,7 +75,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J40_AHumanStruckByTheTruckThenFlyingIntoALightCarIsATaxi()
+        public void AHumanStruckByTheTruckThenFlyingIntoALightCarIsATaxi()
         {
             Assert.True(StartRun());
             Assert.True(RunUntilStarted());
@@ -94,7 +94,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void J41_AKitBoxOnTheRoadIsACrateFoundKeptForTheEndOfTheRun()
+        public void AKitBoxOnTheRoadIsACrateFoundKeptForTheEndOfTheRun()
         {
             OnlyBonuses(BonusType.MetalKitBox);
             Assert.True(StartRun());

@@ -18,7 +18,7 @@ namespace Tests.FreakTruck.Level
         [InlineData(SkillType.Laser, "ex19")]
         [InlineData(SkillType.Slowdown, "ex20")]
         [InlineData(SkillType.Killer, "ex18")]
-        public void J39_TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type, string frontAddon)
+        public void TheSkillTheAddonOpensChargesFromScoresAndFiresOnASwipeUp(SkillType type, string frontAddon)
         {
             // The shipped front addon that opens the skill.
             FitAddon(frontAddon, BaseAddon.AddonPositions.FrontBumper);

@@ -45,7 +45,7 @@ namespace Tests.FreakTruck.MainScene
         }
 
         [Fact]
-        public void J21_MenuShowsTheSavedTruckWithItsSkinAndAddons()
+        public void MenuShowsTheSavedTruckWithItsSkinAndAddons()
         {
             BaseAddon bumper = Addon("ex14", "Car2");
             GameManager.PlayerCarID = "Car2";
@@ -63,7 +63,7 @@ namespace Tests.FreakTruck.MainScene
         }
 
         [Fact]
-        public void J22_FreeRideStartsInTheTownsTheCampaignUnlocked()
+        public void FreeRideStartsInTheTownsTheCampaignUnlocked()
         {
             GameManager.SetCompanyLevelStatus(11, MapLevelStatus.Stars2);
             GameManager.SetCompanyLevelStatus(21, MapLevelStatus.Current);
@@ -80,7 +80,7 @@ namespace Tests.FreakTruck.MainScene
         }
 
         [Fact]
-        public void J23_MapShowsSavedLevelsRefusesUnreachedOrBlockedOnesAndStartsTheCurrentOne()
+        public void MapShowsSavedLevelsRefusesUnreachedOrBlockedOnesAndStartsTheCurrentOne()
         {
             for (int level = 1; level < 6; level++) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Stars3);
             GameManager.SetCompanyLevelStatus(6, MapLevelStatus.Stars1);
@@ -124,7 +124,7 @@ namespace Tests.FreakTruck.MainScene
         }
 
         [Fact]
-        public void J24_GarageButtonLeavesTheMenuForTheGarage()
+        public void GarageButtonLeavesTheMenuForTheGarage()
         {
             BootMenu();
 
@@ -136,7 +136,7 @@ namespace Tests.FreakTruck.MainScene
         }
 
         [Fact]
-        public void J25_AfterACompletedLevelTheMapReopensAndAnnouncesWhatItsStarsUnlocked()
+        public void AfterACompletedLevelTheMapReopensAndAnnouncesWhatItsStarsUnlocked()
         {
             for (int level = 1; level < 4; level++) GameManager.SetCompanyLevelStatus(level, MapLevelStatus.Stars2);
             GameManager.SetCompanyLevelStatus(4, MapLevelStatus.Current);
