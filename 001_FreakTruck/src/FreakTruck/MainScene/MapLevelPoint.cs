@@ -281,13 +281,13 @@ namespace FreakTruck.MainScene
 					// and 50000 give 110000, which reaches the 100000 threshold.
 					if (CompanyMap.Current.playerAddons.Count > 0)
 					{
-						var bonusLevel = 0;
+						var addonsPrice = 0;
 						foreach (var addonSet in CompanyMap.Current.playerAddons)
 						{
 							if (addonSet.Value != null)
-								bonusLevel += addonSet.Value.moneyPrice;
+								addonsPrice += addonSet.Value.moneyPrice;
 						}
-						if (bonusLevel >= 100000)
+						if (addonsPrice >= 100000)
 							blocked = false;
 					}
 					break;
