@@ -741,8 +741,8 @@ namespace FreakTruck.Garage
             PlayerSkills skills = PlayerSkills.GetInstance(Current.playerSkills);
             Dictionary<string, CarParamLine.CarParam> carParams = CarParamLine.GetCarParams(player);
 
-            float durationFromCar = player.vehicleHealth;
-            float durationFromAddon = durationFromCar;
+            float healthFromCar = player.vehicleHealth;
+            float healthFromAddon = healthFromCar;
 
             float regenFromCar = player.baseRegeneration;
             float regenFromAddon = regenFromCar;
@@ -770,8 +770,8 @@ namespace FreakTruck.Garage
                     // health and regeneration. For example, health 100 with x1.2 and +10 gives
                     // 130, not 132.
                     regenFromAddon *= playerAddon.regenerationMultiply;
-                    durationFromAddon *= playerAddon.healthMultiply;
-                    durationFromAddon += playerAddon.addedHealth;
+                    healthFromAddon *= playerAddon.healthMultiply;
+                    healthFromAddon += playerAddon.addedHealth;
                     regenFromAddon += playerAddon.addedRegeneration;
 
                     foreach (BaseAddon.Skillptions skillptions in playerAddon.addedSkills)
@@ -829,7 +829,7 @@ namespace FreakTruck.Garage
             // computed, after the skill entries modified above are no longer needed.
             Destroy(skills);
 
-            CreateCarParam(carParams["dur"], durationFromAddon).SetCarParam(Variables.GetTextVar("main", "dur1"), carParams["dur"], durationFromAddon);
+            CreateCarParam(carParams["dur"], healthFromAddon).SetCarParam(Variables.GetTextVar("main", "dur1"), carParams["dur"], healthFromAddon);
 
             CreateCarParam(carParams["regen"], regenFromAddon).SetCarParam(Variables.GetTextVar("main", "regen1"), carParams["regen"], regenFromAddon);
 
