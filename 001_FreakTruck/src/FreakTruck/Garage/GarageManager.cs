@@ -1420,11 +1420,11 @@ namespace FreakTruck.Garage
                     {
                         AddonPanelIcon icon = Instantiate(customizeAddonIconPrefab, customizeAddonIconsCont);
                         icon.alertSign.SetActive(false);
-                        foreach (CarItemsInfo.SearchAddonData data1 in itemsInfo.addons)
+                        foreach (CarItemsInfo.SearchAddonData addonData in itemsInfo.addons)
                         {
                             // Addon positions are flags. An item fits a location when any flag bit
                             // is shared.
-                            if ((data1.addonPositions & addonLoc.positionType) != 0 && changedAddons.ContainsKey(data1.name))
+                            if ((addonData.addonPositions & addonLoc.positionType) != 0 && changedAddons.ContainsKey(addonData.name))
                             {
                                 icon.alertSign.SetActive(true);
                                 break;
@@ -1517,9 +1517,9 @@ namespace FreakTruck.Garage
             {
                 BaseAddon.AddonPositions addonPosition = (BaseAddon.AddonPositions)pair.Key.extraData;
                 pair.Key.alertSign.SetActive(false);
-                foreach (CarItemsInfo.SearchAddonData data1 in itemsInfo.addons)
+                foreach (CarItemsInfo.SearchAddonData addonData in itemsInfo.addons)
                 {
-                    if ((data1.addonPositions & addonPosition) != 0 && changedAddons.ContainsKey(data1.name))
+                    if ((addonData.addonPositions & addonPosition) != 0 && changedAddons.ContainsKey(addonData.name))
                     {
                         pair.Key.alertSign.SetActive(true);
                         break;
