@@ -2322,8 +2322,8 @@ namespace FreakTruck.Garage
                     // that receives the skill's name.
                     if (pair.Key.StartsWith("[sk]"))
                     {
-                        string[] s = pair.Key.Substring(4).Split(':');
-                        name = string.Format(Variables.GetTextVar("main", s[0]), GameManager.Current.GetSkillName(s[1]));
+                        string[] keyParts = pair.Key.Substring(4).Split(':');
+                        name = string.Format(Variables.GetTextVar("main", keyParts[0]), GameManager.Current.GetSkillName(keyParts[1]));
                     }
                     else
                     {
