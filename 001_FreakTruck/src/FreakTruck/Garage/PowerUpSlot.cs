@@ -26,27 +26,27 @@ namespace FreakTruck.Garage
 		/// Stops any running fill animation before starting a new one, so two coroutines never
 		/// write the bar at once.
 		/// </summary>
-		internal void UpdateProgressBar(float bonusLevel)
+		internal void UpdateProgressBar(float fillFraction)
 		{
 			if (updateProgressBarAction != null)
 			{
 				EndAction(updateProgressBarAction);
 				updateProgressBarAction = null;
 			}
-			updateProgressBarAction = BeginAction(SmoothUpdateProgressBar(bonusLevel));
+			updateProgressBarAction = BeginAction(SmoothUpdateProgressBar(fillFraction));
 		}
 
-		private IEnumerator SmoothUpdateProgressBar(float bonusLevel)
+		private IEnumerator SmoothUpdateProgressBar(float fillFraction)
 		{
 			var nowSize = progressBarFill.sizeDelta;
 			// On the first call the designed full size is captured and the animation grows from
-			// empty. bonusLevel is a 0 to 1 fraction of that width.
+			// empty. fillFraction is a 0 to 1 fraction of that width.
 			if (fillBarSize.x == 0)
 			{
 				fillBarSize = progressBarFill.sizeDelta;
 				nowSize.x = 0;
 			}
-			var needSize = new Vector2(fillBarSize.x * bonusLevel, fillBarSize.y);
+			var needSize = new Vector2(fillBarSize.x * fillFraction, fillBarSize.y);
 			var timer = 0f;
 			// Eases from the current width to the target over about one second of frame time.
 			while (timer < 1)
