@@ -84,8 +84,7 @@ namespace UnityEngine
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + typeof(T).Name + ".'");
             using (JsonDocument doc = Parse(json))
             {
-                object result = Read(doc.RootElement, typeof(T), null);
-                return (T)result;
+                return (T)Read(doc.RootElement, typeof(T), null);
             }
         }
 
