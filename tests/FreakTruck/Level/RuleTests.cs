@@ -26,11 +26,11 @@ namespace Tests.FreakTruck.Level
             Assert.True(StartRun());
             LevelManager level = Level;
             Assert.Equal(0f, level.fromScoreToMoney);
-            BaseAddon bonus = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex7");
-            bonus.fromScoreToMoney = 1.5f;
+            BaseAddon above = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex7");
+            above.fromScoreToMoney = 1.5f;
             BaseAddon below = Player.AddAsset<BaseAddon>("FreakTruck/PlayerCars/Car1/addons/ex8");
             below.fromScoreToMoney = 0.5f;
-            level.player.SetAddon(BaseAddon.AddonPositions.LeftDoor, bonus);
+            level.player.SetAddon(BaseAddon.AddonPositions.LeftDoor, above);
             level.player.SetAddon(BaseAddon.AddonPositions.RightDoor, below);
             Assert.Equal(0.5f, level.fromScoreToMoney);
 
