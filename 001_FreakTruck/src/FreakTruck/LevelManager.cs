@@ -3341,13 +3341,13 @@ namespace FreakTruck
           continue;
         }
 
-        int italicCar;
+        int carType;
         // For a short window after a heavy vehicle, only light cars and bikes may spawn; the light
         // table has zero weight on heavy. Windows shrink as speed grows: at multiplier 3, 1 second
         // free and a forced heavy only after about 1.7 seconds.
-        if (Time.time - lastHeavyTime < 3 / speedMultiplier) { italicCar = MathUtils.ChanceOfRandom(onlyLightCarTypeChances); }
-        else if (Time.time - lastHeavyTime > 5 / speedMultiplier && player.lane == lane) { italicCar = 1; }
-        else italicCar = MathUtils.ChanceOfRandom(carTypeChances);        
+        if (Time.time - lastHeavyTime < 3 / speedMultiplier) { carType = MathUtils.ChanceOfRandom(onlyLightCarTypeChances); }
+        else if (Time.time - lastHeavyTime > 5 / speedMultiplier && player.lane == lane) { carType = 1; }
+        else carType = MathUtils.ChanceOfRandom(carTypeChances);        
 
         // Group-size weights scale with difficulty. At difficultyFactor 1 the weights are 50, 25
         // and 7, for groups of one to three cars.
@@ -3362,20 +3362,20 @@ namespace FreakTruck
         while (carAmount > 0)
         {
           AIVehicle vehiclePrefab = null;
-          if (italicCar == 2 && locationLoader.bikes.Count > 0)
+          if (carType == 2 && locationLoader.bikes.Count > 0)
           {
             vehiclePrefab = ChanceOfCar(locationLoader.bikes);
           }
-          else if (italicCar == 1 && locationLoader.heavyVehicles.Count > 0)
+          else if (carType == 1 && locationLoader.heavyVehicles.Count > 0)
           {
             vehiclePrefab = ChanceOfCar(locationLoader.heavyVehicles);
-            italicCar = MathUtils.ChanceOfRandom(carTypeChances);
+            carType = MathUtils.ChanceOfRandom(carTypeChances);
             lastHeavyTime = Time.time;
           }
           else
           {
             vehiclePrefab = ChanceOfCar(locationLoader.lightVehicles);
-            italicCar = MathUtils.ChanceOfRandom(carTypeChances);
+            carType = MathUtils.ChanceOfRandom(carTypeChances);
           }
 
           // Advances by half the new car's length plus a gap, so cars in a group don't overlap.
