@@ -1953,10 +1953,10 @@ namespace FreakTruck
         levelUpAnim.gameObject.SetActive(true);
         levelUpAnim.IsPlaying = true;
         levelUpField.SetText((newlev + 1).ToString());
-        // One spanner per level gained. "newXP" counts levels, not XP.
-        int newXP = newlev - lastlev;
-        levelUpRewardField.SetText("+ " + newXP.ToString());
-        GameManager.ChangeSpannersAmount(newXP);
+        // One spanner per level gained.
+        int levelsGained = newlev - lastlev;
+        levelUpRewardField.SetText("+ " + levelsGained.ToString());
+        GameManager.ChangeSpannersAmount(levelsGained);
       }
       int levelUpGoldKits = 0;
       int levelUpMetalKits = 0;
