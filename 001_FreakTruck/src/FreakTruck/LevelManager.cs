@@ -2870,17 +2870,16 @@ namespace FreakTruck
             {
               if (waitCrossroadTurn == 0 && !leftCrossroadButton.activeSelf)
               {
-                // The names are swapped: "leftId" is first the next location index and is shown on
-                // the right button. The previous index is shown on the left. Both wrap around
-                // levelIds.
-                int leftId = levelIdNum + 1;
-                if (leftId >= levelIds.Count)
-                  leftId = 0;
-                GameManager.GameLocation rightLoc = GameManager.Current.GetLocationFromID(levelIds[leftId]);
-                leftId = levelIdNum - 1;
-                if (leftId < 0)
-                  leftId = levelIds.Count - 1;
-                GameManager.GameLocation leftLoc = GameManager.Current.GetLocationFromID(levelIds[leftId]);
+                // The next location index is shown on the right button and the previous index on
+                // the left. Both wrap around levelIds.
+                int neighbourIdNum = levelIdNum + 1;
+                if (neighbourIdNum >= levelIds.Count)
+                  neighbourIdNum = 0;
+                GameManager.GameLocation rightLoc = GameManager.Current.GetLocationFromID(levelIds[neighbourIdNum]);
+                neighbourIdNum = levelIdNum - 1;
+                if (neighbourIdNum < 0)
+                  neighbourIdNum = levelIds.Count - 1;
+                GameManager.GameLocation leftLoc = GameManager.Current.GetLocationFromID(levelIds[neighbourIdNum]);
 
                 leftCrossroadField.SetText(Variables.GetTextVar("main", leftLoc.name));
                 leftCrossroadIcon.sprite = leftLoc.icon;
