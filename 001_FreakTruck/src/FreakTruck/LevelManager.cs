@@ -2838,23 +2838,23 @@ namespace FreakTruck
         }
         carsToDestroy.Clear();
 
-        foreach (AIHuman vh in spawnedHumans)
+        foreach (AIHuman human in spawnedHumans)
         {
-          vh.UpdateAI();
+          human.UpdateAI();
         }
-        foreach (AIHuman vh in humansToDestroy)
+        foreach (AIHuman human in humansToDestroy)
         {
-          vh.ResetHuman();
+          human.ResetHuman();
         }
         humansToDestroy.Clear();
 
-        foreach (BonusBox vh in spawnedBonusBoxes)
+        foreach (BonusBox box in spawnedBonusBoxes)
         {
-          vh.UpdateAI();
+          box.UpdateAI();
         }
-        foreach (BonusBox vh in bonusesToDestroy)
+        foreach (BonusBox box in bonusesToDestroy)
         {
-          vh.ResetAmbient();
+          box.ResetAmbient();
         }
         bonusesToDestroy.Clear();
 
