@@ -1171,10 +1171,10 @@ namespace FreakTruck
       player.name = playerPrefab.name;
       player.SelfTransform.eulerAngles = new Vector3(0, 90, 0);
       player.SetSkin(skin);
-      foreach (var chAddonId in playerAddons)
+      foreach (var addonPair in playerAddons)
       {
-        player.DeleteAddon(chAddonId.Key);
-        player.SetAddon(chAddonId.Key, chAddonId.Value);
+        player.DeleteAddon(addonPair.Key);
+        player.SetAddon(addonPair.Key, addonPair.Value);
       }
       if (player.wheelsAddon == null && !string.IsNullOrEmpty(player.defWheelAddonID))
       {
