@@ -1211,7 +1211,7 @@ namespace FreakTruck
       LoadLevelOptions();
       curvedWorldController.pivotPoint = player.SelfTransform;
 
-      playerBonusLayer = (LayerMask)LayerMask.GetMask("PlayerBonus");
+      playerBonusLayer = LayerMask.GetMask("PlayerBonus");
 
       leftCrossroadButton.SetActive(false);
       rightCrossroadButton.SetActive(false);
