@@ -1676,7 +1676,7 @@ namespace FreakTruck
         levelOptions.fixedDeltaTime = float.Parse(debugMenu.GetGroup("LevelOptions").GetInputFieldValue("fixedDeltaTime"));
       }
 
-      levelOptions.version = 10;
+      levelOptions.version = LevelOptions.optVersion;
 
       LevelOptions.SaveData(levelOptions, levelIds[levelIdNum], false);
       UnityEngine.SceneManagement.SceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
