@@ -311,16 +311,16 @@ namespace FreakTruck
 
         public static int GetLevelOfPlayerXP(float xp)
         {
-            float tmpResult = 0;
+            float totalXP = 0;
             int i = 0;
 
-            while(tmpResult < xp)
+            while(totalXP < xp)
             {
-                tmpResult = tmpResult + FirstLevelPlayerXP * Mathf.Pow(LevelXPMultiply, i);
+                totalXP = totalXP + FirstLevelPlayerXP * Mathf.Pow(LevelXPMultiply, i);
                 i++;
             }
 
-            return tmpResult > xp ? i - 1 : i;
+            return totalXP > xp ? i - 1 : i;
         }
 
         public static void GetPlayerXPData(float currentXP, out int currentLevel, out int nextLevel, out float currentLevelXP, out float nextLevelXP, out float currentProgress)
