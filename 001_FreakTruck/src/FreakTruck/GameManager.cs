@@ -2017,8 +2017,8 @@ namespace FreakTruck
 
         internal void ShowBonusSkipWarning(int bonusCount)
         {
-            var bununStr = Variables.GetTextVar("main", "cratesW1");
-            skipBoxField.SetRichText("<color=#f3fa00>" + bonusCount + "</color> " + bununStr, (bonusCount + bununStr));
+            var cratesText = Variables.GetTextVar("main", "cratesW1");
+            skipBoxField.SetRichText("<color=#f3fa00>" + bonusCount + "</color> " + cratesText, (bonusCount + cratesText));
 
             skipBoxCloseButton1.button.onClick.RemoveAllListeners();
             skipBoxCloseButton2.button.onClick.RemoveAllListeners();
