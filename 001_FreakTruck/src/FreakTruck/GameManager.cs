@@ -1427,8 +1427,8 @@ namespace FreakTruck
 
         public GameLocation GetRandomLocation()
         {
-            var carsList = new List<GameLocation>(gameLocations);
-            return carsList[UnityEngine.Random.Range(0, carsList.Count)];
+            var locationsList = new List<GameLocation>(gameLocations);
+            return locationsList[UnityEngine.Random.Range(0, locationsList.Count)];
         }
 
         [BeginGroup("Cars", false, true)]
