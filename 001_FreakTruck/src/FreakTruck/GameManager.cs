@@ -3395,8 +3395,7 @@ namespace FreakTruck
 
                                 localAchiev.name = remoteAchiev.name;
                                 localAchiev.description = remoteAchiev.description;
-                                double tmp = remoteAchiev.progress;
-                                localAchiev.progress = tmp;
+                                localAchiev.progress = remoteAchiev.progress;
                                 if (localAchiev.progress >= 1d)
                                 {
                                     localAchiev.progress = 1d;
@@ -3986,8 +3985,7 @@ namespace FreakTruck
 
                                 localAchiev.name = remoteAchiev.name;
                                 localAchiev.description = remoteAchiev.description;
-                                double tmp = remoteAchiev.progress;
-                                localAchiev.progress = tmp;
+                                localAchiev.progress = remoteAchiev.progress;
                                 if (localAchiev.progress >= 1d)
                                 {
                                     localAchiev.progress = 1d;
