@@ -39,14 +39,14 @@ namespace Alnolix.Unity.PhysicsUtils3D {
         public IEnumerator BeforeFixedUpdate() {
             while (true) {
                 CheckValues();
-                yield return -1f;
+                yield return UpdateManager.BeforeFixedUpdate;
             }
         }
 
         public IEnumerator AfterFixedUpdate() {
             while (true) {
                 CheckValues();
-                yield return -2f;
+                yield return UpdateManager.AfterFixedUpdate;
             }
         }
 
