@@ -32,15 +32,15 @@ namespace Alnolix.Unity.PhysicsUtils2D.Platformer {
         /// when this class changed nothing.
         /// </summary>
         protected override bool InitComponents() {
-            bool flag = false;
+            bool changed = false;
 
             var polyColl = GetComponent<PolygonCollider2D>();
             if (terrainCollider != polyColl) {
                 terrainCollider = polyColl;
-                flag = true;
+                changed = true;
             }
 
-            return base.InitComponents() || flag;
+            return base.InitComponents() || changed;
         }
 
         protected override void Awake() {
