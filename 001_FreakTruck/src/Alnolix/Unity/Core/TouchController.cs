@@ -268,11 +268,11 @@ namespace Alnolix.Unity.Core
             {
                 if (!newTouches.Contains(prevTouchId))
                 {
-                    GameObject overed = started[prevTouchId];
+                    GameObject startedObject = started[prevTouchId];
                     TouchData leaveData = new TouchData(prevTouchId);
-                    if (overed != null)
+                    if (startedObject != null)
                     {
-                        SendTouchMessage(overed, ON_LEAVE, leaveData);
+                        SendTouchMessage(startedObject, ON_LEAVE, leaveData);
 
                         started[prevTouchId] = null;
                         this.overed[prevTouchId] = null;
