@@ -76,15 +76,13 @@ namespace Alnolix.Unity.Core {
 						line.transform.localPosition = polyCol2d.offset;
 						line.positionCount = points.Length;
 						foreach (var p in points) {
-							var cp = (Vector3)p;
-							line.SetPosition(index, cp);
+							line.SetPosition(index, (Vector3)p);
 							index ++;
 						}
 					} else {
 						line.positionCount = Datas.Length;
 						foreach (var p in Datas) {
-							var cp = p.position;
-							line.SetPosition(index, cp);
+							line.SetPosition(index, p.position);
 							index ++;
 						}
 					}
