@@ -61,24 +61,20 @@ namespace Alnolix.Unity.Core
         /// </summary>
         public static ControlPointData operator -(ControlPointData data1)
         {
-            ControlPointData val = new ControlPointData(-data1.position,
+            return new ControlPointData(-data1.position,
                 -data1.scale,
                 data1.color * -1f,
                 -data1.speed,
                 -data1.euler);
-
-            return val;
         }
 
         public static ControlPointData operator *(ControlPointData data1, float value)
         {
-            ControlPointData val = new ControlPointData(data1.position * value,
+            return new ControlPointData(data1.position * value,
                 data1.scale * value,
                 data1.color * value,
                 data1.speed * value,
                 data1.euler * value);
-
-            return val;
         }
 
 
@@ -87,35 +83,29 @@ namespace Alnolix.Unity.Core
         /// </summary>
         public static ControlPointData operator *(float value, ControlPointData data1)
         {
-            ControlPointData val = new ControlPointData(data1.position * value,
+            return new ControlPointData(data1.position * value,
                 data1.scale * value,
                 data1.color * value,
                 data1.speed * value,
                 data1.euler * value);
-
-            return val;
         }
 
         public static ControlPointData operator +(ControlPointData data1, ControlPointData data2)
         {
-            ControlPointData val = new ControlPointData(data1.position + data2.position,
+            return new ControlPointData(data1.position + data2.position,
                 data1.scale + data2.scale,
                 data1.color + data2.color,
                 data1.speed + data2.speed,
                 data1.euler + data2.euler);
-
-            return val;
         }
 
         public static ControlPointData operator -(ControlPointData data1, ControlPointData data2)
         {
-            ControlPointData val = new ControlPointData(data1.position - data2.position,
+            return new ControlPointData(data1.position - data2.position,
                 data1.scale - data2.scale,
                 data1.color - data2.color,
                 data1.speed - data2.speed,
                 data1.euler - data2.euler);
-
-            return val;
         }
     }
 }
