@@ -157,7 +157,7 @@ namespace Alnolix.Unity.GameGUI
 		/// </summary>
 		Vector3 RoundVector(float x, float y, float z)
 		{
-			return new Vector3((float)Math.Round((double)x, this.roundPosDigits), (float)Math.Round((double)y, this.roundPosDigits), (float)Math.Round((double)z, this.roundPosDigits));
+			return new Vector3((float)Math.Round(x, this.roundPosDigits), (float)Math.Round(y, this.roundPosDigits), (float)Math.Round(z, this.roundPosDigits));
 		}
 
 		public enum AnchorTypes
@@ -200,7 +200,7 @@ namespace Alnolix.Unity.GameGUI
 		/// </summary>
 		public static Bounds OrthographicBounds(Camera ortCamera)
 		{
-			float aspect = (float)ortCamera.pixelWidth / (float)ortCamera.pixelHeight;
+			float aspect = (float)ortCamera.pixelWidth / ortCamera.pixelHeight;
 			float vertSize = ortCamera.orthographicSize * 2f;
 			Bounds bounds = new Bounds(ortCamera.transform.position, new Vector3(vertSize * aspect, vertSize, 0));
 			return bounds;
