@@ -202,8 +202,7 @@ namespace Alnolix.Unity.GameGUI
 		{
 			float aspect = (float)ortCamera.pixelWidth / ortCamera.pixelHeight;
 			float vertSize = ortCamera.orthographicSize * 2f;
-			Bounds bounds = new Bounds(ortCamera.transform.position, new Vector3(vertSize * aspect, vertSize, 0));
-			return bounds;
+			return new Bounds(ortCamera.transform.position, new Vector3(vertSize * aspect, vertSize, 0));
 		}
 		#endregion
 
