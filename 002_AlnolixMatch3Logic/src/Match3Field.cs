@@ -27,7 +27,7 @@ namespace Alnolix.Match3Logic
     public readonly T[] blocks;
 
     private List<Match3Line> gLines;
-    private List<Match3Line> hLines;
+    private List<Match3Line> vLines;
     private int hintStep = -1;
     private List<Match3Line> matchLines = new List<Match3Line>();
     private List<Match3Hint> matchHints = new List<Match3Hint>();
@@ -991,7 +991,7 @@ namespace Alnolix.Match3Logic
     {
       matchLines = new List<Match3Line>();
       gLines = new List<Match3Line>();
-      hLines = new List<Match3Line>();
+      vLines = new List<Match3Line>();
       matchHints = new List<Match3Hint>();
       lastHints = new List<Match3Hint>();
       hintBlocks = new Dictionary<int, UpdateDirection>();
@@ -1129,7 +1129,7 @@ namespace Alnolix.Match3Logic
               }
 
               matchLine = new Match3Line(MatchType.Vertical, vPositions);
-              hLines.Add(matchLine);
+              vLines.Add(matchLine);
 
               if (hintStep >= 0)
               {
@@ -1164,7 +1164,7 @@ namespace Alnolix.Match3Logic
           }
 
           var matchLine = new Match3Line(MatchType.Vertical, vPositions);
-          hLines.Add(matchLine);
+          vLines.Add(matchLine);
 
           if (hintStep >= 0)
           {
@@ -1191,7 +1191,7 @@ namespace Alnolix.Match3Logic
 
         if (gLine.parent == null)
         {
-          CheckCrossLine(hLines, gLines, gLine);
+          CheckCrossLine(vLines, gLines, gLine);
         }
       }
 
@@ -1208,12 +1208,12 @@ namespace Alnolix.Match3Logic
         }
       }
 
-      for (int i = 0; i < hLines.Count; i++)
+      for (int i = 0; i < vLines.Count; i++)
       {
-        var hLine = hLines[i];
-        if (hLine.parent != null)
+        var vLine = vLines[i];
+        if (vLine.parent != null)
         {
-          hLines.RemoveAt(i);
+          vLines.RemoveAt(i);
           i--;
           continue;
         }
@@ -1221,8 +1221,8 @@ namespace Alnolix.Match3Logic
 
       matchLines.AddRange(gLines);
       gLines = null;
-      matchLines.AddRange(hLines);
-      hLines = null;
+      matchLines.AddRange(vLines);
+      vLines = null;
     }
 
     /// <summary>
