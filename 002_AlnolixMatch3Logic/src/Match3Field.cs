@@ -996,14 +996,14 @@ namespace Alnolix.Match3Logic
       lastHints = new List<Match3Hint>();
       hintBlocks = new Dictionary<int, UpdateDirection>();
 
-      int step = -1;
-      int first = 0;
+      int runStart = -1;
+      int runLength = 0;
       int swap = 0;
 
       for (int z = 0; z < config.FieldHeight; z++)
       {
-        step = -1;
-        first = 0;
+        runStart = -1;
+        runLength = 0;
         lastHints.Clear();
         hintStep = -1;
 
@@ -1016,26 +1016,26 @@ namespace Alnolix.Match3Logic
 
           if (CheckMatch(num, swap))
           {
-            if (step < 0)
+            if (runStart < 0)
             {
-              step = num;
+              runStart = num;
               // A new run starts with two cells: the pair that just matched.
-              first = 2;
+              runLength = 2;
             }
             else
             {
-              first++;
+              runLength++;
             }
           }
           else
           {
             Match3Line matchLine = null;
 
-            // first > 1 means at least two pairs matched, which is three or more cells.
-            if (first > 1)
+            // runLength > 1 means at least two pairs matched, which is three or more cells.
+            if (runLength > 1)
             {
               var gPositions = new List<int>();
-              for (int j = 0, pos = step; j < first; j++, pos++)
+              for (int j = 0, pos = runStart; j < runLength; j++, pos++)
               {
                 gPositions.Add(pos);
               }
@@ -1051,9 +1051,9 @@ namespace Alnolix.Match3Logic
                 }
               }
 
-              // step % FieldWidth gives the run's starting column. Example: width 8, step 19 gives
-              // column 3 in row 2.
-              CheckGorizontalLineHint(step, first, step % config.FieldWidth, z, matchLine);
+              // runStart % FieldWidth gives the run's starting column. Example: width 8, runStart 19
+              // gives column 3 in row 2.
+              CheckGorizontalLineHint(runStart, runLength, runStart % config.FieldWidth, z, matchLine);
             }
 
             hintStep--;
@@ -1064,16 +1064,16 @@ namespace Alnolix.Match3Logic
 
             CheckGorizontalHint(num, x, z, swap, matchLine);
 
-            step = -1;
-            first = 0;
+            runStart = -1;
+            runLength = 0;
           }
         }
 
         // A run that reaches the row's end has no breaking pair, so it is closed here.
-        if (first > 1)
+        if (runLength > 1)
         {
           var gPositions = new List<int>();
-          for (int j = 0, pos = step; j < first; j++, pos++)
+          for (int j = 0, pos = runStart; j < runLength; j++, pos++)
           {
             gPositions.Add(pos);
           }
@@ -1088,14 +1088,14 @@ namespace Alnolix.Match3Logic
               lastHint.lineAfter = matchLine;
             }
           }
-          CheckGorizontalLineHint(step, first, step % config.FieldWidth, z, matchLine);
+          CheckGorizontalLineHint(runStart, runLength, runStart % config.FieldWidth, z, matchLine);
         }
       }
 
       for (int x = 0; x < config.FieldWidth; x++)
       {
-        step = -1;
-        first = 0;
+        runStart = -1;
+        runLength = 0;
         lastHints.Clear();
         hintStep = -1;
 
@@ -1106,24 +1106,24 @@ namespace Alnolix.Match3Logic
 
           if (CheckMatch(num, swap))
           {
-            if (step < 0)
+            if (runStart < 0)
             {
-              step = num;
-              first = 2;
+              runStart = num;
+              runLength = 2;
             }
             else
             {
-              first++;
+              runLength++;
             }
           }
           else
           {
             Match3Line matchLine = null;
 
-            if (first > 1)
+            if (runLength > 1)
             {
               var vPositions = new List<int>();
-              for (int j = 0, pos = step; j < first; j++, pos += config.FieldWidth)
+              for (int j = 0, pos = runStart; j < runLength; j++, pos += config.FieldWidth)
               {
                 vPositions.Add(pos);
               }
@@ -1139,7 +1139,7 @@ namespace Alnolix.Match3Logic
                 }
               }
 
-              CheckVerticalLineHint(step, first, x, step / config.FieldWidth, matchLine);
+              CheckVerticalLineHint(runStart, runLength, x, runStart / config.FieldWidth, matchLine);
             }
 
             hintStep--;
@@ -1150,15 +1150,15 @@ namespace Alnolix.Match3Logic
 
             CheckVerticalHint(num, x, z, swap, matchLine);
 
-            step = -1;
-            first = 0;
+            runStart = -1;
+            runLength = 0;
           }
         }
 
-        if (first > 1)
+        if (runLength > 1)
         {
           var vPositions = new List<int>();
-          for (int j = 0, pos = step; j < first; j++, pos += config.FieldWidth)
+          for (int j = 0, pos = runStart; j < runLength; j++, pos += config.FieldWidth)
           {
             vPositions.Add(pos);
           }
@@ -1173,7 +1173,7 @@ namespace Alnolix.Match3Logic
               lastHint.lineAfter = matchLine;
             }
           }
-          CheckVerticalLineHint(step, first, x, step / config.FieldWidth, matchLine);
+          CheckVerticalLineHint(runStart, runLength, x, runStart / config.FieldWidth, matchLine);
         }
       }
 
