@@ -69,24 +69,24 @@ namespace Alnolix.Match3Logic
 
       // Each kind appears in the pool as many times as its chance, so drawing a uniform index
       // gives weighted odds: with {30, 10} kind 0 comes up 3 times in 4.
-      var tmpList = new List<uint>();
+      var pool = new List<uint>();
       for (uint b = 0; b < blockCount; b++)
       {
         var chance = blockChances[b];
         for (uint c = 0; c < chance; c++)
         {
-          tmpList.Add(b);
+          pool.Add(b);
         }
       }
 
       // Shuffles the pool; the draw is uniform anyway, so the order does not change the odds.
-      blockRandom = new uint[tmpList.Count];
+      blockRandom = new uint[pool.Count];
       int x = 0;
-      while (tmpList.Count > 0)
+      while (pool.Count > 0)
       {
-        int rand = random.Next(0, tmpList.Count);
-        blockRandom[x] = tmpList[rand];
-        tmpList.RemoveAt(rand);
+        int rand = random.Next(0, pool.Count);
+        blockRandom[x] = pool[rand];
+        pool.RemoveAt(rand);
         x++;
       }
     }
