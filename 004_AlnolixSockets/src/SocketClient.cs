@@ -549,7 +549,7 @@ namespace Alnolix.Sockets
         }
 
         //データサイズを先頭に付加して送信する場合。
-        private void ReadPacketLength(int length)
+        private void WritePacketLength(int length)
         {
             // Writes the length byte-swapped, as in SwapUInt16.
             sendWriter.Write((ushort)((length & 0xff) << 8 | (length >> 8) & 0xff));
