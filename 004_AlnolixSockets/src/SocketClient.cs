@@ -663,7 +663,7 @@ namespace Alnolix.Sockets
         {
             // Swaps each 16-bit half and exchanges them. For example, 0x11223344 becomes
             // 0x44332211.
-            return (int)(((SwapInt16((short)v) & 0xffff) << 0x10) | (SwapInt16((short)(v >> 0x10)) & 0xffff));
+            return (((SwapInt16((short)v) & 0xffff) << 0x10) | (SwapInt16((short)(v >> 0x10)) & 0xffff));
         }
 
         public static uint SwapUInt32(uint v)
@@ -673,12 +673,12 @@ namespace Alnolix.Sockets
 
         public static long SwapInt64(long v)
         {
-            return (long)(((SwapInt32((int)v) & (long)0xffffffff) << 0x20) | (SwapInt32((int)(v >> 0x20)) & (long)0xffffffff));
+            return (((SwapInt32((int)v) & (long)0xffffffff) << 0x20) | (SwapInt32((int)(v >> 0x20)) & (long)0xffffffff));
         }
 
         public static ulong SwapUInt64(ulong v)
         {
-            return (ulong)(((SwapUInt32((uint)v) & (ulong)0xffffffff) << 0x20) | (SwapUInt32((uint)(v >> 0x20)) & (ulong)0xffffffff));
+            return (((SwapUInt32((uint)v) & (ulong)0xffffffff) << 0x20) | (SwapUInt32((uint)(v >> 0x20)) & (ulong)0xffffffff));
         }
     }
 
