@@ -211,11 +211,11 @@ namespace NativeServicesUtils
                     });
         }
 
-        protected override void UpdateLeaderboard(string leaderboardID, long scores, Action<bool> callback)
+        protected override void UpdateLeaderboard(string leaderboardID, long score, Action<bool> callback)
         {
-            Debug.Log("UpdateLeaderboard: " + leaderboardID + " / " + scores);
+            Debug.Log("UpdateLeaderboard: " + leaderboardID + " / " + score);
             // Score is reported as is; the callback receives the service's success flag.
-            Social.ReportScore(scores, leaderboardID, callback);
+            Social.ReportScore(score, leaderboardID, callback);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace NativeServicesUtils
         protected abstract void LoadAchievements(Action<Dictionary<string, GameAchievement>> callback);
         protected abstract void UpdateAchievement(GameAchievement gameAchievement, Action<bool> callback);
         protected abstract void LoadLeaderboard(string leaderboardID, int startIndex, int endIndex, Action<GameScore, GameScore[]> callback);
-        protected abstract void UpdateLeaderboard(string leaderboardID, long scores, Action<bool> callback);
+        protected abstract void UpdateLeaderboard(string leaderboardID, long score, Action<bool> callback);
 
         #region SERVICES
         public static void AuthService(Action<bool> callback)
