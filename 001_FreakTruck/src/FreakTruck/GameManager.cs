@@ -3195,8 +3195,8 @@ namespace FreakTruck
 
             if(!PlayerPrefs.HasKey("firstStartIntro"))
             {
-                yield return -7f;
-                yield return -7f;
+                yield return UpdateManager.AfterEndOfFrame;
+                yield return UpdateManager.AfterEndOfFrame;
                 while(Screen.orientation != ScreenOrientation.Portrait && Screen.orientation != ScreenOrientation.PortraitUpsideDown)
                 {
                     yield return null;
@@ -3599,10 +3599,10 @@ namespace FreakTruck
         {
             var lastOrientation = Screen.orientation;
             Screen.orientation = ScreenOrientation.LandscapeLeft;
-            yield return -7f;
+            yield return UpdateManager.AfterEndOfFrame;
             Handheld.PlayFullScreenMovie(path, Color.black, FullScreenMovieControlMode.CancelOnInput, FullScreenMovieScalingMode.AspectFit);// Запускаем видео
-            yield return -7f;
-            yield return -7f;
+            yield return UpdateManager.AfterEndOfFrame;
+            yield return UpdateManager.AfterEndOfFrame;
             Debug.Log("The Video playback is now completed."); // Пишем в лог о завершении видео
             Screen.orientation = lastOrientation;
             Screen.autorotateToLandscapeLeft = false;
