@@ -557,11 +557,11 @@ namespace FreakTruck.Base
 			m.isDaily = true;
 			
 			// Every SkillType value can be picked, with no exclusions.
-			List<SkillType> bonusTypes = new List<SkillType>();
+			List<SkillType> skillTypes = new List<SkillType>();
 			foreach (SkillType v in System.Enum.GetValues(typeof(SkillType))) {
-				bonusTypes.Add(v);
+				skillTypes.Add(v);
 			}
-			m.withSkill = bonusTypes[Random.Range(0, bonusTypes.Count)];
+			m.withSkill = skillTypes[Random.Range(0, skillTypes.Count)];
 			
 			m.needCount = count;			
 				
