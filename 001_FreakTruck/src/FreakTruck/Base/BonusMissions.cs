@@ -431,7 +431,7 @@ namespace FreakTruck.Base
 
 		public SkillType withSkill;
 
-		int bonusCount;
+		int skillCount;
 		
 		public override string MissionText {
 			get {
@@ -442,7 +442,7 @@ namespace FreakTruck.Base
 		
 		public override float Progress {
 			get {
-				return (float)bonusCount / (float)needCount;
+				return (float)skillCount / (float)needCount;
 			}
 		}
 		
@@ -450,7 +450,7 @@ namespace FreakTruck.Base
 		{
 			base.ResetProgress();
 			
-			bonusCount = 0;
+			skillCount = 0;
 		}
 
 		public override bool CheckPossible()
@@ -473,13 +473,13 @@ namespace FreakTruck.Base
 			if (baseSkill == null || fromBonusType && baseSkill.type != withSkill) {
 				
 			} else {
-				bonusCount++;
+				skillCount++;
 				
 				if (isComplete) {
 					return;
 				}
 				
-				if (bonusCount >= needCount) {
+				if (skillCount >= needCount) {
 					isComplete = true;
 					
 					OnMissionComplete();
@@ -490,7 +490,7 @@ namespace FreakTruck.Base
 		public override string GetFullStringData ()
 		{
 			return "UseAnySkillMission_" + base.GetFullStringData() + needCount + "_" + (fromBonusType ? "1" : "0") + 
-				"_" + (int)withSkill + "_" + bonusCount;
+				"_" + (int)withSkill + "_" + skillCount;
 		}
 		
 		public override void ParseFullStringData (string[] data, ref int starIndex)
@@ -501,9 +501,9 @@ namespace FreakTruck.Base
 			fromBonusType = int.Parse (data [starIndex++]) > 0;
 			withSkill = (SkillType)int.Parse (data [starIndex++]);
 			
-			bonusCount = int.Parse (data [starIndex++]);
+			skillCount = int.Parse (data [starIndex++]);
 
-			if (bonusCount >= needCount) {
+			if (skillCount >= needCount) {
 				isComplete = true;
 				wasComplete = true;
 			}
@@ -511,12 +511,12 @@ namespace FreakTruck.Base
 
 		public override string GetProgressStringData ()
 		{
-			return bonusCount.ToString();
+			return skillCount.ToString();
 		}
 		
 		public override void ParseProgressStringData (string[] data, ref int starIndex)
 		{
-			bonusCount = int.Parse(data[starIndex++]);
+			skillCount = int.Parse(data[starIndex++]);
 		}
 
 		public const int maxConditions = 1;
