@@ -192,10 +192,10 @@ namespace FreakTruck.Base
 			conditionsLeft = conditionsLeft - cond;
 			mis.isDaily = true;
 			// The required skill is drawn from these six types with equal chance.
-			List<SkillType> list2 = new List<SkillType>() {
+			List<SkillType> skillTypes = new List<SkillType>() {
 				SkillType.Bomb, SkillType.Dash, SkillType.Expander, SkillType.Killer, SkillType.Laser, SkillType.Shot
 			};
-			mis.withSkill = list2 [UnityEngine.Random.Range (0, list2.Count)];
+			mis.withSkill = skillTypes [UnityEngine.Random.Range (0, skillTypes.Count)];
 			mis.isHeavy = heavyCars;
 			mis.needCars = cars;
 			// Only condition 0 (one ride) is in the pool, so the carType branch below is never
