@@ -30,15 +30,15 @@ namespace FreakTruck.Base
 		public override void SetBonusLevel(float bonusLevel)
 		{
 			base.SetBonusLevel(bonusLevel);
-			float tAction = 0f;
+			float level = 0f;
 			time = minTime;
 			// The loop runs once per 0.1 step up to and including bonusLevel, so level 0 already
 			// applies one multiplier: 5 * 1.034 = 5.17 s. At level 1 it runs about 11 times,
 			// giving roughly 5 * 1.034^11 ≈ 7.2 s. Float accumulation of 0.1 can shift the count
 			// by one near whole levels.
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				time *= (timeMultiplier);
 			}
 
@@ -146,13 +146,13 @@ namespace FreakTruck.Base
 		public override void SetBonusLevel(float bonusLevel)
 		{
 			base.SetBonusLevel(bonusLevel);
-			float tAction = 0f;
+			float level = 0f;
 			slowDown = minSlowDown;
 			// The factor grows as minSlowDown * 1.034^n, with n = steps of 0.1 up to bonusLevel.
 			// For example, level 0 gives 1.4 * 1.034 ≈ 1.45.
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				slowDown *= (slowMultiplier);
 			}
 		}
@@ -244,14 +244,14 @@ namespace FreakTruck.Base
 		public override void SetBonusLevel(float bonusLevel)
 		{
 			base.SetBonusLevel(bonusLevel);
-			float tAction = 0f;
+			float level = 0f;
 			time = minTime;
 			speedUp = minSpeedUp;
 			// Duration and speed factor grow together. At level 0 that is 5 * 1.034 s and 1.4 *
 			// 1.034 ≈ 1.45x.
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				time *= timeMultiplier;
 				speedUp *= speedUpMultiplier;
 			}
@@ -371,11 +371,11 @@ namespace FreakTruck.Base
 		public override void SetBonusLevel(float bonusLevel)
 		{
 			base.SetBonusLevel(bonusLevel);
-			float tAction = 0f;
+			float level = 0f;
 			time = minTime;
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				time *= timeMultiplier;
 			}
 
@@ -475,12 +475,12 @@ namespace FreakTruck.Base
 		{
 			base.SetBonusLevel(bonusLevel);
 
-			float tAction = 0f;
+			float level = 0f;
 
 			time = minTime;
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				time *= timeMultiplier;
 			}
 
@@ -616,12 +616,12 @@ namespace FreakTruck.Base
 		{
 			base.SetBonusLevel(bonusLevel);
 
-			float tAction = 0f;
+			float level = 0f;
 			explodeRadius = minRadius;
 			// Radius scaling: at level 0 it is 12 * 1.034 ≈ 12.4 units.
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				explodeRadius *= (radiusMultiplier);
 			}
 		}
@@ -722,11 +722,11 @@ namespace FreakTruck.Base
 		public override void SetBonusLevel(float bonusLevel)
 		{
 			base.SetBonusLevel(bonusLevel);
-			float tAction = 0f;
+			float level = 0f;
 			time = minTime;
-			while (tAction <= bonusLevel)
+			while (level <= bonusLevel)
 			{
-				tAction += 0.1f;
+				level += 0.1f;
 				time *= timeMultiplier;
 			}
 
