@@ -274,7 +274,7 @@ namespace FreakTruck.Base
 
 
             //конвертация Enums в комбинации
-            var firstTagnames = new Dictionary<string, ulong>();
+            var comboCounts = new Dictionary<string, ulong>();
             // Joins tag codes with '_' in array order, so the order of tags in a key is part of
             // the match.
             foreach(var combo in internalCollisionChains)
@@ -287,7 +287,7 @@ namespace FreakTruck.Base
                 // Two chains that join to the same string, or two combos with the same message,
                 // throw on Add.
                 internalCollisionCombos.Add(chain, combo.Value);
-                firstTagnames.Add(combo.Value.messageId, 0);
+                comboCounts.Add(combo.Value.messageId, 0);
             }
             foreach(var combo in externalCollisionChains)
             {
@@ -297,7 +297,7 @@ namespace FreakTruck.Base
                     chain += "_" + tagToString[tags[i]];
 
                 externalCollisionCombos.Add(chain, combo.Value);
-                firstTagnames.Add(combo.Value.messageId, 0);
+                comboCounts.Add(combo.Value.messageId, 0);
             }
             foreach(var combo in simpleDestroyChains)
             {
@@ -307,11 +307,11 @@ namespace FreakTruck.Base
                     chain += "_" + tagToString[tags[i]];
 
                 simpleDestroyCombos.Add(chain, combo.Value);
-                firstTagnames.Add(combo.Value.messageId, 0);
+                comboCounts.Add(combo.Value.messageId, 0);
             }
-            firstTagnames.Add(highFlyCar.Value.messageId, 0);
-            firstTagnames.Add(highFlyHuman.Value.messageId, 0);
-            GameStatistic.InitCombos(firstTagnames);
+            comboCounts.Add(highFlyCar.Value.messageId, 0);
+            comboCounts.Add(highFlyHuman.Value.messageId, 0);
+            GameStatistic.InitCombos(comboCounts);
         }
 
         /// <summary>
