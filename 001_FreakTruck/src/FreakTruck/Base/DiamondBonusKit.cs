@@ -65,10 +65,10 @@ namespace FreakTruck.Base
             if(addonsList.Count == 0)
                 yield break;
 
-            var num = BaseAddon.ChanceOfKitAddon(addonsList);
-            var retl = addonsList[num];
-            items.Add(retl);
-            addonsList.RemoveAt(num);
+            var premiumIndex = BaseAddon.ChanceOfKitAddon(addonsList);
+            var premiumReward = addonsList[premiumIndex];
+            items.Add(premiumReward);
+            addonsList.RemoveAt(premiumIndex);
         }
     }
 }
