@@ -185,8 +185,8 @@ namespace FreakTruck.Base
             base.ParseDataString(data, ref parsePosition);    
             openedCells = int.Parse(data[parsePosition++]);
 
-            string[] temp = data[parsePosition++].Split('|');
-            foreach(var elem in temp)
+            string[] cellsData = data[parsePosition++].Split('|');
+            foreach(var elem in cellsData)
             {
                 if(string.IsNullOrEmpty(elem))
                     continue;
