@@ -72,24 +72,24 @@ namespace FreakTruck.Base
 
             // Without a skill, one bar sized for 80 charge is shown.
             float oneSkillCharge = baseSkill != null ? baseSkill.oneCharge : 80f;
-            float chargeBonus = baseSkill != null ? (baseSkill.chargeBonus + globalChargeBonus) * baseSkill.chargeMult * globalChargeMult : 0f;
+            float maxCharge = baseSkill != null ? (baseSkill.chargeBonus + globalChargeBonus) * baseSkill.chargeMult * globalChargeMult : 0f;
             var bar = lm.skillBarFirst;
 
             // Scales charge gain by capacity percentage; with a capacity of 40 the multiplier
             // becomes 0.4.
-            if (baseSkill != null) baseSkill.addChargeMultiply *= chargeBonus / 100f;
+            if (baseSkill != null) baseSkill.addChargeMultiply *= maxCharge / 100f;
 
             // Capacity under one use is raised to exactly one use, gain is halved and the single
             // bar is drawn red.
-            if (chargeBonus < oneSkillCharge)
+            if (maxCharge < oneSkillCharge)
             {
                 if (baseSkill != null)
                 {
-                    baseSkill.chargeBonus += (oneSkillCharge - chargeBonus) / (baseSkill.chargeMult * globalChargeMult);
+                    baseSkill.chargeBonus += (oneSkillCharge - maxCharge) / (baseSkill.chargeMult * globalChargeMult);
                     baseSkill.addChargeMultiply *= 0.5f;
                     baseSkill.lessThanOneCharge = true;
                 }
-                chargeBonus = oneSkillCharge;
+                maxCharge = oneSkillCharge;
                 bar.minBarSize = bar.barTransform.sizeDelta.y;
                 bar.maxFillCharge = oneSkillCharge;
                 // Height grows with charge relative to the smallest skill charge but never below
@@ -101,13 +101,13 @@ namespace FreakTruck.Base
             else
             {
                 // Capacity 50 with oneCharge 20 gives bars of 20, 20 and a red partial bar of 10.
-                for (float i = 0f; i < chargeBonus; i += oneSkillCharge)
+                for (float i = 0f; i < maxCharge; i += oneSkillCharge)
                 {
                     bar.minBarSize = bar.barTransform.sizeDelta.y;
                     float maxF = i + oneSkillCharge;
-                    if (maxF >= chargeBonus)
+                    if (maxF >= maxCharge)
                     {
-                        bar.maxFillCharge = chargeBonus - i;
+                        bar.maxFillCharge = maxCharge - i;
                         bar.barTransform.sizeDelta = new UnityEngine.Vector2(bar.barTransform.sizeDelta.x, UnityEngine.Mathf.Max(bar.minBarSize, bar.minBarSize * (bar.maxFillCharge / smallestSkillCharge)));
                         if (bar.maxFillCharge < oneSkillCharge) bar.fullColor = UnityEngine.Color.red;
                         lm.activeSkillBars.Add(bar);
