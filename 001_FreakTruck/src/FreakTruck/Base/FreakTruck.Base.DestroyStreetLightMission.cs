@@ -19,8 +19,7 @@ namespace FreakTruck.Base
         {
             get
             {
-                string res = string.Format(Alnolix.Utils.Variables.GetTextVar("main", "daily11"), needObjects);
-                return res;
+                return string.Format(Alnolix.Utils.Variables.GetTextVar("main", "daily11"), needObjects);
             }
         }
 
