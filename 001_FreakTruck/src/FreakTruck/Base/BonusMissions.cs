@@ -269,8 +269,7 @@ namespace FreakTruck.Base
 		
 		public override string MissionText {
 			get {
-				string text = string.Format(Variables.GetTextVar("main", "daily7"), GameManager.Current.GetBonusName(withBonus), needCount);
-				return text;
+				return string.Format(Variables.GetTextVar("main", "daily7"), GameManager.Current.GetBonusName(withBonus), needCount);
 			}
 		}
 		
@@ -435,8 +434,7 @@ namespace FreakTruck.Base
 		
 		public override string MissionText {
 			get {
-				string text = string.Format(Variables.GetTextVar("main", "daily8"), GameManager.Current.GetSkillName(withSkill), needCount);
-				return text;
+				return string.Format(Variables.GetTextVar("main", "daily8"), GameManager.Current.GetSkillName(withSkill), needCount);
 			}
 		}
 		
