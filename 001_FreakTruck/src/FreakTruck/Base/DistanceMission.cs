@@ -190,7 +190,7 @@ namespace FreakTruck.Base
 			if (result == 0) {
 				forOneRide = true;
 				// A one-ride condition cuts the goal to a fifth; for example, 5000 becomes 1000.
-				needDistance = needDistance * 0.2f;
+				needDistance = needDistance * DailyMissions.oneRideFactor;
 			} else if (result == 1) {
 				location = GameManager.Current.GetRandomLocation ();
 			} else if (result == 2) {
@@ -221,7 +221,7 @@ namespace FreakTruck.Base
 				list.RemoveAt (randomIndex);
 				if (result == 0) {
 					mis.forOneRide = true;
-					mis.needDistance = mis.needDistance * 0.2f;
+					mis.needDistance = mis.needDistance * DailyMissions.oneRideFactor;
 				} else if (result == 1) {
 					mis.location = GameManager.Current.GetRandomLocation ();
 				} else if (result == 2) {
