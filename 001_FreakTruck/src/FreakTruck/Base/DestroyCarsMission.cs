@@ -174,7 +174,7 @@ namespace FreakTruck.Base
 			if (result == 0) {
 				forOneRide = true;
 				// Integer truncation of the one-ride fifth: 50 becomes 10, and 4 becomes 0.
-				needCars = (int)(needCars * 0.2f);
+				needCars = (int)(needCars * DailyMissions.oneRideFactor);
 			} else if (result == 1) {
 				List<GameTag> randomTags = new List<GameTag> ();
 				foreach (GameTag t in Enum.GetValues(typeof(GameTag))) {
@@ -210,7 +210,7 @@ namespace FreakTruck.Base
 				list.RemoveAt (randomIndex);
 				if (result == 0) {
 					mis.forOneRide = true;
-					mis.needCars = (int)(mis.needCars * 0.2f);
+					mis.needCars = (int)(mis.needCars * DailyMissions.oneRideFactor);
 				} else if (result == 1) {
 					List<GameTag> randomTags = new List<GameTag> ();
 					foreach (GameTag t in Enum.GetValues(typeof(GameTag))) {
