@@ -145,7 +145,7 @@ namespace FreakTruck.Base
 			if (result == 0) {
 				forOneRide = true;
 				// Integer fifth: 50 becomes 10.
-				needHumans = (int)(needHumans * 0.2f);
+				needHumans = (int)(needHumans * DailyMissions.oneRideFactor);
 			} else if (result == 1) {
 				List<GameTag> randomTags = new List<GameTag> ();
 				foreach (GameTag t in Enum.GetValues(typeof(GameTag))) {
@@ -179,7 +179,7 @@ namespace FreakTruck.Base
 				list.RemoveAt (randomIndex);
 				if (result == 0) {
 					mis.forOneRide = true;
-					mis.needHumans = (int)(mis.needHumans * 0.2f);
+					mis.needHumans = (int)(mis.needHumans * DailyMissions.oneRideFactor);
 				} else if (result == 1) {
 					List<GameTag> randomTags = new List<GameTag> ();
 					foreach (GameTag t in Enum.GetValues(typeof(GameTag))) {
