@@ -178,7 +178,7 @@ namespace FreakTruck.Base
 
 			if (result == 0) {
 				forOneRide = true;
-				needCars = (int)(needCars * 0.2f);
+				needCars = (int)(needCars * DailyMissions.oneRideFactor);
 			}
 		}
 
@@ -208,7 +208,7 @@ namespace FreakTruck.Base
 				list.RemoveAt (randomIndex);
 				if (result == 0) {
 					mis.forOneRide = true;
-					mis.needCars = (int)(mis.needCars * 0.2f);
+					mis.needCars = (int)(mis.needCars * DailyMissions.oneRideFactor);
 				} else if (result == 1) {
 					List<GameTag> randomTags = new List<GameTag> ();
 					foreach (GameTag t in Enum.GetValues(typeof(GameTag))) {
