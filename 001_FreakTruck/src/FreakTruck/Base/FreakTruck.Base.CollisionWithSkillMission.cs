@@ -146,7 +146,7 @@ namespace FreakTruck.Base
             {
                 forOneRide = true;
                 // The target drops to a truncated fifth, for example 50 to 10.
-                needObjects = (int)(needObjects * 0.2f);
+                needObjects = (int)(needObjects * DailyMissions.oneRideFactor);
             }
         }
 
@@ -178,7 +178,7 @@ namespace FreakTruck.Base
                 if (cond == 0)
                 {
                     mission.forOneRide = true;
-                    mission.needObjects = (int)(mission.needObjects * 0.2f);
+                    mission.needObjects = (int)(mission.needObjects * DailyMissions.oneRideFactor);
                 }
                 else if (cond == 1)
                 {
