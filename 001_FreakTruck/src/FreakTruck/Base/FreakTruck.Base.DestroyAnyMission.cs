@@ -163,7 +163,7 @@ namespace FreakTruck.Base
                 forOneRide = true;
                 // Single-ride cuts the target to a fifth, truncated: 50 becomes 10, while 4
                 // becomes 0 and is met at once.
-                needObjects = (int)(needObjects * 0.2f);
+                needObjects = (int)(needObjects * DailyMissions.oneRideFactor);
             }
             else if (cond == 1)
             {
@@ -204,7 +204,7 @@ namespace FreakTruck.Base
                 if (cond == 0)
                 {
                     mission.forOneRide = true;
-                    mission.needObjects = (int)(mission.needObjects * 0.2f);
+                    mission.needObjects = (int)(mission.needObjects * DailyMissions.oneRideFactor);
                 }
                 else if (cond == 1)
                 {
