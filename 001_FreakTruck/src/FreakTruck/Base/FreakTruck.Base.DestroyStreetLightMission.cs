@@ -106,7 +106,7 @@ namespace FreakTruck.Base
             {
                 forOneRide = true;
                 // Truncating fifth of the target: 50 becomes 10.
-                needObjects = (int)(needObjects * 0.2f);
+                needObjects = (int)(needObjects * DailyMissions.oneRideFactor);
             }
         }
 
@@ -135,7 +135,7 @@ namespace FreakTruck.Base
                 if (cond == 0)
                 {
                     mission.forOneRide = true;
-                    mission.needObjects = (int)(mission.needObjects * 0.2f);
+                    mission.needObjects = (int)(mission.needObjects * DailyMissions.oneRideFactor);
                 }
             }
 
