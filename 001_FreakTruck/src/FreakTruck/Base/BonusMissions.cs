@@ -183,7 +183,7 @@ namespace FreakTruck.Base
 				forOneRide = true;
 				// A one-ride mission needs a fifth of the count, cut down to a whole number: 50
 				// cars becomes 10, and 4 cars becomes 0.
-				needCars = (int)(needCars * 0.2f);
+				needCars = (int)(needCars * DailyMissions.oneRideFactor);
 			}
 		}
 		
@@ -229,7 +229,7 @@ namespace FreakTruck.Base
 			
 				if (index == 0) {
 					m.forOneRide = true;
-					m.needCars = (int)(m.needCars * 0.2f);
+					m.needCars = (int)(m.needCars * DailyMissions.oneRideFactor);
 				}
 				else if (index == 1) {
 					// This builds a list of every GameTag value whose bits all sit inside
@@ -368,7 +368,7 @@ namespace FreakTruck.Base
 		
 			if (index == 0) {
 				forOneRide = true;
-				needCount = (int)(needCount * 0.2f);
+				needCount = (int)(needCount * DailyMissions.oneRideFactor);
 			}
 		}
 		
@@ -408,7 +408,7 @@ namespace FreakTruck.Base
 			
 				if (index == 0) {
 					m.forOneRide = true;
-					m.needCount = (int)(m.needCount * 0.2f);
+					m.needCount = (int)(m.needCount * DailyMissions.oneRideFactor);
 				}
 			}
 
@@ -538,7 +538,7 @@ namespace FreakTruck.Base
 		
 			if (index == 0) {
 				forOneRide = true;
-				needCount = (int)(needCount * 0.2f);
+				needCount = (int)(needCount * DailyMissions.oneRideFactor);
 			}
 		}
 		
@@ -576,7 +576,7 @@ namespace FreakTruck.Base
 			
 				if (index == 0) {
 					m.forOneRide = true;
-					m.needCount = (int)(m.needCount * 0.2f);
+					m.needCount = (int)(m.needCount * DailyMissions.oneRideFactor);
 				}
 			}
 
@@ -752,7 +752,7 @@ namespace FreakTruck.Base
 			if (index == 0) {
 				forOneRide = true;
 				// Unlike the counting missions, money is not rounded: 5000 becomes 1000.0.
-				needMoney = needMoney * 0.2f;
+				needMoney = needMoney * DailyMissions.oneRideFactor;
 			} else if (index == 1) {
 				location = GameManager.Current.GetRandomLocation();
 			} else if (index == 2) {
@@ -791,7 +791,7 @@ namespace FreakTruck.Base
 			
 				if (index == 0) {
 					m.forOneRide = true;
-					m.needMoney = m.needMoney * 0.2f;
+					m.needMoney = m.needMoney * DailyMissions.oneRideFactor;
 				} else if (index == 1) {
 					m.location = GameManager.Current.GetRandomLocation();
 				} else if (index == 2) {
@@ -960,7 +960,7 @@ namespace FreakTruck.Base
 		
 			if (index == 0) {
 				forOneRide = true;
-				needMoney = needMoney * 0.2f;
+				needMoney = needMoney * DailyMissions.oneRideFactor;
 			} else if (index == 1) {
 				location = GameManager.Current.GetRandomLocation();
 			} else if (index == 2) {
@@ -997,7 +997,7 @@ namespace FreakTruck.Base
 			
 				if (index == 0) {
 					m.forOneRide = true;
-					m.needMoney = m.needMoney * 0.2f;
+					m.needMoney = m.needMoney * DailyMissions.oneRideFactor;
 				} else if (index == 1) {
 					m.location = GameManager.Current.GetRandomLocation();
 				} else if (index == 2) {
