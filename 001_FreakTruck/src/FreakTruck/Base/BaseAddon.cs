@@ -203,23 +203,23 @@ namespace FreakTruck.Base
     /// index count. For weights 10, 30 and 60 with a point of 35, it drops 60 (summ 40), then 30
     /// (summ 10), and returns 1.
     /// </summary>
-    internal static int ChanceOfKitAddon(IList<CarItemsInfo.SearchAddonData> args)
+    internal static int ChanceOfKitAddon(IList<CarItemsInfo.SearchAddonData> addons)
     {
-      int count = args.Count;
+      int count = addons.Count;
 
       int summ = 0;
       for (int i = 0; i < count; i++)
       {
-        summ += args[i].chanceBuffer;
+        summ += addons[i].chanceBuffer;
       }
 
       // If every weight is 0, summ and pos are both 0; the loop still drops the last entry once,
       // so the last index is returned.
       float pos = UnityEngine.Random.value * summ;
 
-      while (summ > pos || (count == args.Count && count > 0))
+      while (summ > pos || (count == addons.Count && count > 0))
       {
-        summ -= args[count - 1].chanceBuffer;
+        summ -= addons[count - 1].chanceBuffer;
         count--;
       }
 
