@@ -42,7 +42,7 @@ namespace FreakTruck.Base
       }
       return true;
     }
-    protected IEnumerator useSkillAction;
+    protected IEnumerator useBonusAction;
     public virtual IEnumerator UseBonus()
     {
       yield break;
@@ -78,10 +78,10 @@ namespace FreakTruck.Base
       {
         usedBonus = null;
       }
-      if (useSkillAction != null)
+      if (useBonusAction != null)
       {
-        LevelManager.Current.EndAction(useSkillAction);
-        useSkillAction = null;
+        LevelManager.Current.EndAction(useBonusAction);
+        useBonusAction = null;
       }
 
       if (playingEndsound != null)
@@ -182,7 +182,7 @@ namespace FreakTruck.Base
 
       current = this;
 
-      useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+      useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
       return true;
     }

@@ -71,7 +71,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -175,7 +175,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -282,7 +282,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -398,7 +398,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -514,7 +514,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -639,7 +639,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}
@@ -751,7 +751,7 @@ namespace FreakTruck.Base
 			BaseBonus.usedBonus = this;
 			current = this;
 
-			useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+			useBonusAction = LevelManager.Current.BeginAction(UseBonus());
 
 			return true;
 		}

@@ -28,7 +28,7 @@ namespace FreakTruck.Base
          if (WarpBonus.current != null) WarpBonus.current.StopBonus();
          usedBonus = this;
          current = this;
-         useSkillAction = LevelManager.Current.BeginAction(UseBonus());
+         useBonusAction = LevelManager.Current.BeginAction(UseBonus());
          return true;
       }
 
