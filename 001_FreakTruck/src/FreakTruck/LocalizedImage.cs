@@ -33,7 +33,7 @@ namespace FreakTruck
 			image.enabled = false;
 			// Registered before the download so WaitLocalizedImages already sees it.
 			loadingImages.Add(this);
-			WWWLoader.CompleteCallback clbck = delegate(bool success, WWW www)
+			WWWLoader.CompleteCallback completeCallback = delegate(bool success, WWW www)
 			{
 				if (!string.IsNullOrEmpty(www.error))
 				{
@@ -57,7 +57,7 @@ namespace FreakTruck
 				}
 			};
 			WWWLoader.BlockOnTheNextLoad();
-			yield return WWWLoader.Create(GameManager.ContentPath + "Locale/" + GameManager.Locale + "/" + textureName, clbck, 3u);
+			yield return WWWLoader.Create(GameManager.ContentPath + "Locale/" + GameManager.Locale + "/" + textureName, completeCallback, 3u);
 			// Removed whether or not the download succeeded, so waiters never hang on a failed
 			// image.
 			loadingImages.Remove(this);
