@@ -365,26 +365,26 @@ namespace FreakTruck
 				BonusBox bonusBox = level.SpawnBonusBox (level.bonusBoxPrefab);
 				// Lanes run from -2 to 2, since the int Range excludes its upper bound.
 				int lane = UnityEngine.Random.Range (-2, 3);
-				float positionX = UnityEngine.Random.Range (positionZ + startBound, positionZ + endBound);
+				float bonusZ = UnityEngine.Random.Range (positionZ + startBound, positionZ + endBound);
 				// In the outer lanes the box is moved to sit 0.5 from the first light closer than
 				// that, so it does not overlap a lamp post.
 				if (lane == -2 || lane == 2) {
 					foreach (var item in lightPsitions) {
-						if (item.z > positionX) {
-							if (item.z - positionX < 0.5f) {
-								positionX = item.z - 0.5f;
+						if (item.z > bonusZ) {
+							if (item.z - bonusZ < 0.5f) {
+								bonusZ = item.z - 0.5f;
 								break;
 							}
 						} else {
-							if (positionX - item.z < 0.5f) {
-								positionX = item.z + 0.5f;
+							if (bonusZ - item.z < 0.5f) {
+								bonusZ = item.z + 0.5f;
 								break;
 							}
 						}
 					}
 				}
 				bonusBox.SelfTransform.position = new Vector3 (lane * level.laneWidth,
-					level.bonusBoxPrefab.SelfTransform.position.y, positionX);
+					level.bonusBoxPrefab.SelfTransform.position.y, bonusZ);
 				bonusBox.ReuseAmbient ();
 				// A higher curve value at the current difficulty shortens the wait before the next
 				// bonus.
