@@ -236,25 +236,25 @@ namespace FreakTruck
 			LevelManager level = LevelManager.Current;
 			float coord = 0;
 			float bound = 0;
-			float cache = endBound;
+			float remaining = endBound;
 			Building exceptBuilding = null;
 			List<List<Building>> sortedBuildings = new List<List<Building>> (buildings.Count);
-			while (cache > 0) {
+			while (remaining > 0) {
 				Building chosenBuilding = ChanceOfBuilding (buildings);
 				// A positive bound means the picked building overruns the segment, so the shortest
 				// one available is tried instead.
 				bound = coord + chosenBuilding.EndBound - endBound;
 				if (bound > 0) {
-					float nextCoord = float.MaxValue;
+					float shortestLength = float.MaxValue;
 					foreach (var building in buildings) {
-						if (building.EndBound < nextCoord) {
-							nextCoord = building.EndBound;
+						if (building.EndBound < shortestLength) {
+							shortestLength = building.EndBound;
 							chosenBuilding = building;
 						}
 					}
-					bound = coord + nextCoord - EndBound;
+					bound = coord + shortestLength - EndBound;
 					// Stops when even the shortest building no longer fits in the space left.
-					if (bound > cache)
+					if (bound > remaining)
 						break;
 				}
 				// Avoids placing the same prefab twice in a row by taking another of equal length.
@@ -279,21 +279,21 @@ namespace FreakTruck
 					}
 					sortedBuildings.Add (any);
 				}
-				Building building2 = level.SpawnBuilding (chosenBuilding);
-				exceptBuilding = building2.prefab as Building;
-				building2.SelfTransform.SetParent (SelfTransform);
-				building2.SelfTransform.localPosition = new Vector3 (rightBuildingXpos, 0, coord);
-				building2.SelfTransform.localEulerAngles = new Vector3 (0, 0, 0);
-				building2.ReuseAmbient ();
-				spawnedBuildings.Enqueue (building2);
+				Building newBuilding = level.SpawnBuilding (chosenBuilding);
+				exceptBuilding = newBuilding.prefab as Building;
+				newBuilding.SelfTransform.SetParent (SelfTransform);
+				newBuilding.SelfTransform.localPosition = new Vector3 (rightBuildingXpos, 0, coord);
+				newBuilding.SelfTransform.localEulerAngles = new Vector3 (0, 0, 0);
+				newBuilding.ReuseAmbient ();
+				spawnedBuildings.Enqueue (newBuilding);
 				// Subtracting a negative adds the length: coord 0 with a building EndBound of 12
 				// gives 12.
-				coord -= -building2.EndBound;
-				cache = endBound - coord;
+				coord -= -newBuilding.EndBound;
+				remaining = endBound - coord;
 			}
 			// Scales the road to the length actually filled. For example, endBound 100 with 4 left
 			// over gives koef 0.96, so the road becomes 96 long.
-			float koef = (endBound - cache) / endBound;
+			float koef = (endBound - remaining) / endBound;
 			endBound *= koef;
 			roadTransform.localScale = new Vector3 (1, 1, koef);
 			exceptBuilding = null;
@@ -315,16 +315,16 @@ namespace FreakTruck
 						}
 					}
 				}
-				Building building2 = level.SpawnBuilding (chosenBuilding);
-				exceptBuilding = building2.prefab as Building;
-				building2.SelfTransform.SetParent (SelfTransform);
+				Building newBuilding = level.SpawnBuilding (chosenBuilding);
+				exceptBuilding = newBuilding.prefab as Building;
+				newBuilding.SelfTransform.SetParent (SelfTransform);
 				// The left row starts at the far end and runs backwards, turned 180 degrees to
 				// face the road.
-				building2.SelfTransform.localPosition = new Vector3 (leftBuildingXpos, 0, coord);
-				building2.SelfTransform.localEulerAngles = new Vector3 (0, 180, 0);
-				building2.ReuseAmbient ();
-				spawnedBuildings.Enqueue (building2);
-				coord -= building2.EndBound;
+				newBuilding.SelfTransform.localPosition = new Vector3 (leftBuildingXpos, 0, coord);
+				newBuilding.SelfTransform.localEulerAngles = new Vector3 (0, 180, 0);
+				newBuilding.ReuseAmbient ();
+				spawnedBuildings.Enqueue (newBuilding);
+				coord -= newBuilding.EndBound;
 			}
 			spawnLightPrefabs.Clear ();
 			foreach (var item in lightPsitions) {
