@@ -400,13 +400,13 @@ namespace FreakTruck
 		internal static Building ChanceOfBuilding (IList<Building> args)
 		{
 			int count = args.Count;
-			int defValue = 0;
+			int chancesSum = 0;
 			for (int i = 0; i < count; i++) {
-				defValue += args [i].chance;
+				chancesSum += args [i].chance;
 			}
-			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result || defValue == result && result > 0) {
-				defValue -= args [count - 1].chance;
+			float result = UnityEngine.Random.value * chancesSum;
+			while (chancesSum > result || chancesSum == result && result > 0) {
+				chancesSum -= args [count - 1].chance;
 				count--;
 			}
 			return args [count];
@@ -415,13 +415,13 @@ namespace FreakTruck
 		internal static StreetLight ChanceOfLight (IList<StreetLight> args)
 		{
 			int count = args.Count;
-			int defValue = 0;
+			int chancesSum = 0;
 			for (int i = 0; i < count; i++) {
-				defValue += args [i].chance;
+				chancesSum += args [i].chance;
 			}
-			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result || defValue == result && result > 0) {
-				defValue -= args [count - 1].chance;
+			float result = UnityEngine.Random.value * chancesSum;
+			while (chancesSum > result || chancesSum == result && result > 0) {
+				chancesSum -= args [count - 1].chance;
 				count--;
 			}
 			return args [count];
@@ -430,13 +430,13 @@ namespace FreakTruck
 		internal static StreetLight ChanceOfLightWithoutBanner (IList<StreetLight> args)
 		{
 			int count = args.Count;
-			int defValue = 0;
+			int chancesSum = 0;
 			for (int i = 0; i < count; i++) {
-				defValue += args [i].chance;
+				chancesSum += args [i].chance;
 			}
-			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result || defValue == result && result > 0) {
-				defValue -= args [count - 1].chance;
+			float result = UnityEngine.Random.value * chancesSum;
+			while (chancesSum > result || chancesSum == result && result > 0) {
+				chancesSum -= args [count - 1].chance;
 				count--;
 			}
 			// Full-road lights are swapped for the first entry.
@@ -449,13 +449,13 @@ namespace FreakTruck
 		internal static SmallObject ChanceOfSmallObject (IList<SmallObject> args)
 		{
 			int count = args.Count;
-			int defValue = 0;
+			int chancesSum = 0;
 			for (int i = 0; i < count; i++) {
-				defValue += args [i].chance;
+				chancesSum += args [i].chance;
 			}
-			float result = UnityEngine.Random.value * defValue;
-			while (defValue > result || defValue == result && result > 0) {
-				defValue -= args [count - 1].chance;
+			float result = UnityEngine.Random.value * chancesSum;
+			while (chancesSum > result || chancesSum == result && result > 0) {
+				chancesSum -= args [count - 1].chance;
 				count--;
 			}
 			return args [count];
