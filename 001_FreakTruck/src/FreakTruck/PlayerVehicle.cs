@@ -1156,7 +1156,7 @@ namespace FreakTruck
 
             // The scale animation runs for about 0.2 s because the timer rate is 5 per second. It
             // starts from the current scale, so a change midway continues smoothly.
-            var st0 = bodyContainer.localScale;
+            var startScale = bodyContainer.localScale;
             float timer = 0;
 
             if (active)
@@ -1170,7 +1170,7 @@ namespace FreakTruck
                 {
                     yield return null;
                     timer += Time.deltaTime * 5;
-                    bodyContainer.localScale = Vector3.Lerp(st0, endScale, timer);
+                    bodyContainer.localScale = Vector3.Lerp(startScale, endScale, timer);
                     ScaleShadow(bodyContainer.localScale.x);
                 }
             }
@@ -1187,7 +1187,7 @@ namespace FreakTruck
                 {
                     yield return null;
                     timer += Time.deltaTime * 5;
-                    bodyContainer.localScale = Vector3.Lerp(st0, endScale, timer);
+                    bodyContainer.localScale = Vector3.Lerp(startScale, endScale, timer);
                     ScaleShadow(bodyContainer.localScale.x);
                 }
             }
@@ -1209,7 +1209,7 @@ namespace FreakTruck
         internal IEnumerator SetGrowActive(bool active,
             float cameraDistance, float cameraHeight, float cameraAngle)
         {
-            var st0 = bodyContainer.localScale;
+            var startScale = bodyContainer.localScale;
 
             var start_skyAngle = levelManager.skyboxXAngle;
 
@@ -1246,7 +1246,7 @@ namespace FreakTruck
                 levelManager.cameraHeight = Mathf.Lerp(start_height, cameraHeight, timer);
                 levelManager.cameraAngle.x = Mathf.Lerp(start_angleX, cameraAngle, timer);
                 levelManager.skyboxXAngle = Mathf.Lerp(start_skyAngle, endSkyBoxAngle, timer);
-                bodyContainer.localScale = Vector3.Lerp(st0, endScale, timer);
+                bodyContainer.localScale = Vector3.Lerp(startScale, endScale, timer);
 
                 ScaleShadow(bodyContainer.localScale.x);
             }
