@@ -357,23 +357,23 @@ namespace FreakTruck
         {
             ParticleSystem lastFire = null;
             ParticleSystem lastSmoke = null;
-            var pr = baseHealth / maxHealth;
-            if (pr < 0.2f)
+            var healthFraction = baseHealth / maxHealth;
+            if (healthFraction < 0.2f)
             {
                 lastFire = damageFireEffects[1];
                 lastSmoke = damageSmokeEffects[1];
             }
-            else if (pr < 0.4f)
+            else if (healthFraction < 0.4f)
             {
                 lastFire = damageFireEffects[2];
                 lastSmoke = damageSmokeEffects[2];
             }
-            else if (pr < 0.6f)
+            else if (healthFraction < 0.6f)
             {
                 lastFire = damageFireEffects[3];
                 lastSmoke = damageSmokeEffects[3];
             }
-            else if (pr < 0.8f)
+            else if (healthFraction < 0.8f)
             {
                 lastFire = damageFireEffects[4];
                 lastSmoke = damageSmokeEffects[4];
@@ -1384,17 +1384,17 @@ namespace FreakTruck
                 if (lane == 2 || lane == -2)
                 {
                     lastDistance = float.MaxValue;
-                    foreach (var f in levelManager.spawnedRoads)
+                    foreach (var road in levelManager.spawnedRoads)
                     {
-                        foreach (var l in f.spawnedLights)
+                        foreach (var light in road.spawnedLights)
                         {
-                            var distance = l.SelfTransform.position - SelfTransform.position;
+                            var distance = light.SelfTransform.position - SelfTransform.position;
                             if (distance.z > 0 && distance.z < lastDistance)
                             {
-                                if (Mathf.Abs(distance.x) <= levelManager.laneWidth || l.isFullRoad)
+                                if (Mathf.Abs(distance.x) <= levelManager.laneWidth || light.isFullRoad)
                                 {
                                     lastDistance = distance.z;
-                                    lastLight = l;
+                                    lastLight = light;
                                 }
                             }
                         }
