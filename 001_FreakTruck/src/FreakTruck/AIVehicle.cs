@@ -468,14 +468,14 @@ namespace FreakTruck {
 
                 // At most three calm, undamaged humans start panicking per explosion. Humans that
                 // are already damaged are pushed away instead.
-                AIHuman[] prefabHumans = new AIHuman[3];
+                AIHuman[] panicHumans = new AIHuman[3];
                 int index = 0;
 
                 foreach (AIHuman human in levelManager.spawnedHumans) {
                     if (human.IsActive && Vector3.Distance(corpusTransform.position, human.SelfTransform.position) < panicDist) {
                         if (!human.damaged) {
-                            if (!human.isPanic && index < prefabHumans.Length) {
-                                prefabHumans[index] = human;
+                            if (!human.isPanic && index < panicHumans.Length) {
+                                panicHumans[index] = human;
                                 index++;
                             }
                         }
@@ -486,9 +486,9 @@ namespace FreakTruck {
                     }
                 }
 
-                foreach (AIHuman prefabHuman in prefabHumans) {
-                    if (prefabHuman != null) {
-                        prefabHuman.StartPanicAnimation();
+                foreach (AIHuman panicHuman in panicHumans) {
+                    if (panicHuman != null) {
+                        panicHuman.StartPanicAnimation();
                     }
                 }
 
