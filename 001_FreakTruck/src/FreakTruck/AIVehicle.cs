@@ -779,14 +779,14 @@ namespace FreakTruck {
             Collider otherCollider = contact.otherCollider;
 
             if (levelManager.colliderObjects.ContainsKey(otherCollider.gameObject)) {
-                IPhysical user = levelManager.colliderObjects[otherCollider.gameObject];
+                IPhysical otherObject = levelManager.colliderObjects[otherCollider.gameObject];
 
-                if ((user.ObjectType & PhysicalObjectType.NotAmbient) != 0) {
-                    user.OnStartCollision(otherCollider, contact.thisCollider, contact.point, contact.normal, coll.impulse, this);
+                if ((otherObject.ObjectType & PhysicalObjectType.NotAmbient) != 0) {
+                    otherObject.OnStartCollision(otherCollider, contact.thisCollider, contact.point, contact.normal, coll.impulse, this);
                 }
                 else {
                     float force = coll.impulse.magnitude;
-                    OnHealthChange(-75.0f * force / 400.0f, user, null, null);
+                    OnHealthChange(-75.0f * force / 400.0f, otherObject, null, null);
                 }
             }
         }
