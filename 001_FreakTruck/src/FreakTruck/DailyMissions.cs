@@ -61,7 +61,7 @@ namespace FreakTruck {
             var missionsDifficulty = new List<int> { 0, 0, 1, 1, 2 };
             // This starts at 5 and is passed by ref to every generator, which may change it.
             // Whatever remains after generation is spent as extra conditions in the loop below.
-            int missionsCount = missionsDifficulty.Count;
+            int conditionsLeft = missionsDifficulty.Count;
 
             var missionList = new List<BaseMission>();
             // The loop always runs exactly five times. That matches the five entries in
@@ -80,32 +80,32 @@ namespace FreakTruck {
                 // bound.
                 switch (UnityEngine.Random.Range(1, 9)) {
                     case 1:
-                        mission = DistanceMission.GenerateDailyMission(missionDifficulty, ref missionsCount, GetDifficultyValue(distanceValues, missionDifficulty));
+                        mission = DistanceMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, GetDifficultyValue(distanceValues, missionDifficulty));
                         break;
                     case 2:
-                        mission = DestroyHumansMission.GenerateDailyMission(missionDifficulty, ref missionsCount,
+                        mission = DestroyHumansMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft,
                                                                             destroyHumanTypes, (int)GetDifficultyValue(destroyHumansValues, missionDifficulty));
                         break;
                     case 3:
-                        mission = DestroyCarsMission.GenerateDailyMission(missionDifficulty, ref missionsCount, false,
+                        mission = DestroyCarsMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, false,
                                                                           destroyLightCarTypes, (int)GetDifficultyValue(destroyLightCarsValues, missionDifficulty));
                         break;
                     case 4:
-                        mission = DestroyCarsMission.GenerateDailyMission(missionDifficulty, ref missionsCount, true,
+                        mission = DestroyCarsMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, true,
                                                                           destroyHeavyCarTypes, (int)GetDifficultyValue(destroyHeavyCarsValues, missionDifficulty));
                         break;
                     case 5:
-                        mission = GetMoneyMission.GenerateDailyMission(missionDifficulty, ref missionsCount, GetDifficultyValue(getMoneyValues, missionDifficulty));
+                        mission = GetMoneyMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, GetDifficultyValue(getMoneyValues, missionDifficulty));
                         break;
                     case 6:
-                        mission = UseAnyBonusMission.GenerateDailyMission(missionDifficulty, ref missionsCount, (int)GetDifficultyValue(useBonusValues, missionDifficulty));
+                        mission = UseAnyBonusMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, (int)GetDifficultyValue(useBonusValues, missionDifficulty));
                         break;
                     case 7:
-                        mission = BonusCarsMission.GenerateDailyMission(missionDifficulty, ref missionsCount, true,
+                        mission = BonusCarsMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, true,
                                                                         destroyBonusHeavyCarTypes, (int)GetDifficultyValue(destroyBonusHeavyCarValues, missionDifficulty));
                         break;
                     case 8:
-                        mission = SkillCarsMission.GenerateDailyMission(missionDifficulty, ref missionsCount, true,
+                        mission = SkillCarsMission.GenerateDailyMission(missionDifficulty, ref conditionsLeft, true,
                                                                         destroySkillHeavyCarTypes, (int)GetDifficultyValue(destroySkillHeavyCarValues, missionDifficulty));
                         break;
                     default:
@@ -117,18 +117,18 @@ namespace FreakTruck {
 
             // Hands out the remaining condition budget one at a time to missions in random order,
             // skipping any mission already at MaxConditions. If every mission is full while
-            // missionsCount is still above zero, this loop never ends.
-            while (missionsCount > 0) {
+            // conditionsLeft is still above zero, this loop never ends.
+            while (conditionsLeft > 0) {
                 var tempList = new List<BaseMission>(missionList);
 
-                while (tempList.Count > 0 && missionsCount > 0) {
+                while (tempList.Count > 0 && conditionsLeft > 0) {
                     int index = UnityEngine.Random.Range(0, tempList.Count);
                     BaseMission mission = tempList[index];
                     tempList.RemoveAt(index);
 
                     if (mission.advancedConditions < mission.MaxConditions) {
                         mission.AddCondition();
-                        missionsCount--;
+                        conditionsLeft--;
                     }
                 }
             }
