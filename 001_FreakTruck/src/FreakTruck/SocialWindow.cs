@@ -84,14 +84,14 @@ namespace FreakTruck
         {
             // The stored value is when the ad becomes available again, not when it was watched. A
             // missing or unparseable value falls back to MinValue, meaning available now.
-            string lastTimestamp = PlayerPrefs.GetString( GameManager.Encrypt( "watchAdTimer" ), string.Empty );
-            System.DateTime lastDate = System.DateTime.MinValue;
-            if ( !string.IsNullOrEmpty( lastTimestamp ) )
+            string nextTimestamp = PlayerPrefs.GetString( GameManager.Encrypt( "watchAdTimer" ), string.Empty );
+            System.DateTime nextDate = System.DateTime.MinValue;
+            if ( !string.IsNullOrEmpty( nextTimestamp ) )
             {
                 try
                 {
-                    long binary  = long.Parse( GameManager.Decrypt( lastTimestamp ) );
-                    lastDate     = System.DateTime.FromBinary( binary );
+                    long binary  = long.Parse( GameManager.Decrypt( nextTimestamp ) );
+                    nextDate     = System.DateTime.FromBinary( binary );
                 }
                 catch
                 {
@@ -102,7 +102,7 @@ namespace FreakTruck
             {
                 this.EndAction( this.updateAdSlotTimer );
             }
-            this.updateAdSlotTimer = this.BeginAction( this.UpdateAdSlotTimer( lastDate ) );
+            this.updateAdSlotTimer = this.BeginAction( this.UpdateAdSlotTimer( nextDate ) );
 
             this.watchAdSlot.button.onClick.RemoveAllListeners();
             this.watchAdSlot.button.onClick.AddListener(
@@ -149,14 +149,14 @@ namespace FreakTruck
         {
             Debug.LogWarning( "ShowAdReward" );
             // Records the time of the next allowed watch, one hour ahead, in UTC.
-            System.DateTime lastDate = System.DateTime.UtcNow + System.TimeSpan.FromMinutes( 60 );
+            System.DateTime nextDate = System.DateTime.UtcNow + System.TimeSpan.FromMinutes( 60 );
 
-            PlayerPrefs.SetString( GameManager.Encrypt( "watchAdTimer" ), GameManager.Encrypt( lastDate.ToBinary().ToString() ) );
+            PlayerPrefs.SetString( GameManager.Encrypt( "watchAdTimer" ), GameManager.Encrypt( nextDate.ToBinary().ToString() ) );
             if ( this.updateAdSlotTimer != null )
             {
                 this.EndAction( this.updateAdSlotTimer );
             }
-            this.updateAdSlotTimer = this.BeginAction( this.UpdateAdSlotTimer( lastDate ) );
+            this.updateAdSlotTimer = this.BeginAction( this.UpdateAdSlotTimer( nextDate ) );
 
             var crates       = GameManager.GetPlayerCrates();
             BaseBonusKit
@@ -211,15 +211,15 @@ namespace FreakTruck
         private IEnumerator updateAdSlotTimer;
         private
           IEnumerator
-        UpdateAdSlotTimer( System.DateTime lastDate )
+        UpdateAdSlotTimer( System.DateTime nextDate )
         {
             while ( true )
             {
                 var nowDate = System.DateTime.UtcNow;
 
-                if ( lastDate > nowDate)
+                if ( nextDate > nowDate)
                 {
-                    System.TimeSpan diff = lastDate - nowDate;
+                    System.TimeSpan diff = nextDate - nowDate;
                     // Shows whole seconds under a minute, minutes under an hour, and hours under a
                     // day. At one day or more the text is left unchanged.
                     if ( diff.TotalMinutes < 1 )
