@@ -79,14 +79,14 @@ namespace FreakTruck
             float angle = UnityEngine.Random.Range(-this.randomRotation, this.randomRotation);
             this.SelfTransform.localEulerAngles = new Vector3(0, 0, angle);
 
-            float minX = this.startPosition.x;
+            float startX = this.startPosition.x;
             // The end X is a random offset from the start, so with the defaults a message drifts
             // anywhere from 200 units left to 200 units right.
-            float maxX = (minX + UnityEngine.Random.Range(minFlyWidth, maxFlyWidth));
-            float minY = this.startPosition.y;
+            float endX = (startX + UnityEngine.Random.Range(minFlyWidth, maxFlyWidth));
+            float startY = this.startPosition.y;
             // Rise varies by up to 10 percent either way, e.g. flyHeight 100 gives an end Y
             // between 90 and 110 units above the start.
-            float maxY = (minY + (this.flyHeight * UnityEngine.Random.Range(0.9f, 1.1f)));
+            float endY = (startY + (this.flyHeight * UnityEngine.Random.Range(0.9f, 1.1f)));
 
             Vector3 pos = this.startPosition;
             float scale = 1;
@@ -97,8 +97,8 @@ namespace FreakTruck
             {
                 lifeTimer += Time.deltaTime;
                 lerpValue = lifeTimer / this.lifeTime;
-                pos.x = Mathf.Lerp(minX, maxX, lerpValue);
-                pos.y = Mathf.Lerp(minY, maxY, lerpValue);
+                pos.x = Mathf.Lerp(startX, endX, lerpValue);
+                pos.y = Mathf.Lerp(startY, endY, lerpValue);
                 scale = Mathf.Lerp(1, this.minScale, lerpValue);
                 textColor.a = this.alphaCurve.Evaluate(lerpValue);
                 this.SelfTransform.localScale = new Vector3(scale, scale, scale);
