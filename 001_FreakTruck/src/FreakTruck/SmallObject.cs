@@ -196,23 +196,23 @@ namespace FreakTruck
 
             if (!this.leftSide)
             {
-                Vector3 scale = this.prefab.corpusTransform.localScale;
-                scale.x *= -1.0f;
-                this.corpusTransform.localScale = scale;
-                scale = this.prefab.corpusTransform.localPosition;
-                scale.x *= -1.0f;
-                this.corpusTransform.localPosition = scale;
+                Vector3 mirrored = this.prefab.corpusTransform.localScale;
+                mirrored.x *= -1.0f;
+                this.corpusTransform.localScale = mirrored;
+                mirrored = this.prefab.corpusTransform.localPosition;
+                mirrored.x *= -1.0f;
+                this.corpusTransform.localPosition = mirrored;
                 // Assumes colliders and collidersTransforms line up by index and have the same
                 // length as the prefab's arrays.
                 for (int i = 0; i < this.colliders.Length; i++)
                 {
-                    scale = this.prefab.colliders[i].center;
-                    scale.x *= -1.0f;
-                    this.colliders[i].center = scale;
+                    mirrored = this.prefab.colliders[i].center;
+                    mirrored.x *= -1.0f;
+                    this.colliders[i].center = mirrored;
 
-                    scale = this.prefab.collidersTransforms[i].localPosition;
-                    scale.x *= -1.0f;
-                    this.collidersTransforms[i].localPosition = scale;
+                    mirrored = this.prefab.collidersTransforms[i].localPosition;
+                    mirrored.x *= -1.0f;
+                    this.collidersTransforms[i].localPosition = mirrored;
                 }
             }
             else
