@@ -381,11 +381,11 @@ namespace FreakTruck
 			// contact; Z scales with game speed and Y varies by plus or minus 25%.
 			rigBody.AddForce(new Vector3(point.x * 400, 500 * Random.Range(0.75f, 1.25f), LevelManager.Current.speedMultiplier *  100), ForceMode.Impulse);
 			
-			Vector3 dir = rigBody.angularVelocity;
-			dir.y += Random.Range(-1f, 1f) * 50000;
+			Vector3 angularVelocity = rigBody.angularVelocity;
+			angularVelocity.y += Random.Range(-1f, 1f) * 50000;
 			// Adds a forward topple spin plus a random twist about Y.
-			dir.x -= 50000;
-			rigBody.angularVelocity = dir;
+			angularVelocity.x -= 50000;
+			rigBody.angularVelocity = angularVelocity;
 		}
 	}
 }
