@@ -89,8 +89,8 @@ namespace FreakTruck
 		internal static void SaveData(LevelOptions data, string levelID, bool likeDefault)
 		{
 			string text = JsonUtility.ToJson(data);
-			string text2 = Application.persistentDataPath + "/" + levelID + "/levelData.txt";
-			FileInfo fileInfo = new FileInfo(text2);
+			string filePath = Application.persistentDataPath + "/" + levelID + "/levelData.txt";
+			FileInfo fileInfo = new FileInfo(filePath);
 			fileInfo.Directory.Create();
 			File.WriteAllText(fileInfo.FullName, text);
 		}
