@@ -80,9 +80,9 @@ namespace FreakTruck
 					toDestroy.Add(keyValuePair.Key, 0f);
 				}
 			}
-			foreach (KeyValuePair<GameObject, float> keyValuePair2 in toDestroy)
+			foreach (KeyValuePair<GameObject, float> keyValuePair in toDestroy)
 			{
-				levelManager.RemoveScoreObject(keyValuePair2.Key);
+				levelManager.RemoveScoreObject(keyValuePair.Key);
 			}
 			RenderSettings.skybox = null;
 			// Waits a few frames so Destroy calls complete before assets are released.
@@ -186,32 +186,32 @@ namespace FreakTruck
 		private IEnumerator UnloadCars(LevelManager lm)
 		{
 			lm.carsToDestroy.Clear();
-			HashSet<AIVehiclePart> toDestroy = new HashSet<AIVehiclePart>(lm.spawnedCarsParts);
-			foreach (AIVehiclePart aivehiclePart in toDestroy)
+			HashSet<AIVehiclePart> toDestroyParts = new HashSet<AIVehiclePart>(lm.spawnedCarsParts);
+			foreach (AIVehiclePart aivehiclePart in toDestroyParts)
 			{
 				aivehiclePart.ResetPart();
 			}
 			foreach (KeyValuePair<IPhysical, Dictionary<int, Queue<AIVehiclePart>>> keyValuePair in lm.cachedCarsParts)
 			{
-				foreach (KeyValuePair<int, Queue<AIVehiclePart>> keyValuePair2 in keyValuePair.Value)
+				foreach (KeyValuePair<int, Queue<AIVehiclePart>> partQueuePair in keyValuePair.Value)
 				{
-					foreach (AIVehiclePart data in keyValuePair2.Value)
+					foreach (AIVehiclePart data in partQueuePair.Value)
 					{
 						UnityEngine.Object.Destroy(data.gameObject);
 					}
 				}
 			}
 			lm.cachedCarsParts.Clear();
-			HashSet<AIVehicle> toDestroy2 = new HashSet<AIVehicle>(lm.spawnedCars);
-			foreach (AIVehicle aivehicle in toDestroy2)
+			HashSet<AIVehicle> toDestroyCars = new HashSet<AIVehicle>(lm.spawnedCars);
+			foreach (AIVehicle aivehicle in toDestroyCars)
 			{
 				aivehicle.ResetVehicle();
 			}
-			foreach (KeyValuePair<AIVehicle, Queue<AIVehicle>> keyValuePair3 in lm.cachedCars)
+			foreach (KeyValuePair<AIVehicle, Queue<AIVehicle>> keyValuePair in lm.cachedCars)
 			{
-				foreach (AIVehicle data2 in keyValuePair3.Value)
+				foreach (AIVehicle data in keyValuePair.Value)
 				{
-					UnityEngine.Object.Destroy(data2.gameObject);
+					UnityEngine.Object.Destroy(data.gameObject);
 				}
 			}
 			lm.cachedCars.Clear();
