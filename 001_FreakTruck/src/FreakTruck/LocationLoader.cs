@@ -279,9 +279,9 @@ namespace FreakTruck
 		{
 			fullLoadedCount++;
 			bool isLoaded = false;
-			int loadedAsset = 1;
+			int groupNum = 1;
 			int musicCount = 1;
-			string currentPath = "FreakTruck/" + locationId + "/Musics/" + loadedAsset + "/";
+			string currentPath = "FreakTruck/" + locationId + "/Musics/" + groupNum + "/";
 			string assetPath = null;
 			AudioClip clip = null;
 			MainSceneManager.MusicGroup musicEntity = new MainSceneManager.MusicGroup
@@ -303,8 +303,8 @@ namespace FreakTruck
 							volumeOffset = 1f,
 							musics = new List<AudioClip>()
 						};
-						loadedAsset++;
-						currentPath = "FreakTruck/" + locationId + "/Musics/" + loadedAsset + "/";
+						groupNum++;
+						currentPath = "FreakTruck/" + locationId + "/Musics/" + groupNum + "/";
 						musicCount = 1;
 						isLoaded = true;
 						continue;
