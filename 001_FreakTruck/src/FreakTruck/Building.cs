@@ -51,7 +51,7 @@ namespace FreakTruck
             SelfTransform.position = new Vector3(0f, 0f, -1000f);
             // The building is detached so that a pooled instance is not moved or destroyed along
             // with its former parent.
-            SelfTransform.SetParent((Transform)null);
+            SelfTransform.SetParent(null);
 
             if (!LevelManager.Current.cachedBuilds.TryGetValue(prefab, out Queue<Building> queue))
             {
