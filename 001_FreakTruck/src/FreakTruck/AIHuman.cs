@@ -428,9 +428,9 @@ namespace FreakTruck
 							|| ShellBonus.current != null
 							|| GrowBonus.current != null
 							|| ShrinkBonus.current != null)
-							OnHealthChange(-75f, LevelManager.Current.player, BaseBonus.usedBonus, BaseSkill.usedSkill);
+							OnHealthChange(-LevelManager.defaultDamage, LevelManager.Current.player, BaseBonus.usedBonus, BaseSkill.usedSkill);
 						else
-							OnHealthChange(-75f, LevelManager.Current.player, null, null);
+							OnHealthChange(-LevelManager.defaultDamage, LevelManager.Current.player, null, null);
 					}
 					else
 					{
@@ -459,7 +459,7 @@ namespace FreakTruck
 			else
 			{
 				// Damage scales with the impulse: an impulse of 200 gives -75, and 400 gives -150.
-				float damage = -75f * force / 200f;
+				float damage = -LevelManager.defaultDamage * force / 200f;
 
 				if (firstImpact)
 				{
@@ -525,7 +525,7 @@ namespace FreakTruck
 					else
 					{
 						var force = coll.impulse.magnitude;
-						OnHealthChange(-75f * force / 400f, phys, null, null);
+						OnHealthChange(-LevelManager.defaultDamage * force / 400f, phys, null, null);
 					}
 				}
 				else if ((phys.ObjectType & PhysicalObjectType.Vehicle) > 0)

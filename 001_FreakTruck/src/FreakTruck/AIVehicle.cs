@@ -607,10 +607,10 @@ namespace FreakTruck {
 
                         if (!isFreeFly) {
                             if (ExpanderSkill.current != null || DashSkill.current != null || ShellBonus.current != null || GrowBonus.current != null) {
-                                OnHealthChange(-75.0f, otherObject, BaseBonus.usedBonus, BaseSkill.usedSkill);
+                                OnHealthChange(-LevelManager.defaultDamage, otherObject, BaseBonus.usedBonus, BaseSkill.usedSkill);
                             }
                             else {
-                                OnHealthChange(-75.0f, otherObject, null, null);
+                                OnHealthChange(-LevelManager.defaultDamage, otherObject, null, null);
                             }
                         }
                         else {
@@ -722,7 +722,7 @@ namespace FreakTruck {
             else {
                 // Non-player impact damage scales with impulse. An impulse of 200 deals 75 and one
                 // of 100 deals 37.5.
-                float heal = -75.0f * force / 200.0f;
+                float heal = -LevelManager.defaultDamage * force / 200.0f;
 
                 if (isFreeFly || isHeavy) {
                     float scores = 0;
@@ -786,7 +786,7 @@ namespace FreakTruck {
                 }
                 else {
                     float force = coll.impulse.magnitude;
-                    OnHealthChange(-75.0f * force / 400.0f, otherObject, null, null);
+                    OnHealthChange(-LevelManager.defaultDamage * force / 400.0f, otherObject, null, null);
                 }
             }
         }
