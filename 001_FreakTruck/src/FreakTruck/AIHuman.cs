@@ -537,11 +537,11 @@ namespace FreakTruck
 
 		protected void ShowSplatEffect()
 		{
-			var pr = levelManager.ShowDelayEffect(splatPrefab, SelfTransform.position);
-			pr.SetFollowObject(this, SelfTransform);
+			var delayEffect = levelManager.ShowDelayEffect(splatPrefab, SelfTransform.position);
+			delayEffect.SetFollowObject(this, SelfTransform);
 
-			pr = levelManager.ShowDelayEffect(bloodPrefab, SelfTransform.position);
-			pr.SetFollowObject(this, SelfTransform);
+			delayEffect = levelManager.ShowDelayEffect(bloodPrefab, SelfTransform.position);
+			delayEffect.SetFollowObject(this, SelfTransform);
 		}
 
 		protected virtual void ApplyCollisionForce(Vector3 point, Vector3 normal, float impactForce)
