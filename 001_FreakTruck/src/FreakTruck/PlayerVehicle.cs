@@ -1013,9 +1013,9 @@ namespace FreakTruck
                 yield return null;
             }
 
-            foreach(var em in addon.shotEffect)
+            foreach(var effect in addon.shotEffect)
             {
-                em.Play();
+                effect.Play();
             }
         }
         #endregion
