@@ -23,7 +23,7 @@ namespace FreakTruck
 
     //IReusable
     protected IEnumerator delayResetAction;
-    internal IPhysical partPrefab;
+    internal IPhysical carPrefab;
     internal int partNum;
     internal Rigidbody rigBody;
     protected LevelManager levelManager;
@@ -83,7 +83,7 @@ namespace FreakTruck
     internal void Init(int num, IPhysical pref)
     {
       partNum = num;
-      partPrefab = pref;
+      carPrefab = pref;
 
       rigBody = gameObject.AddComponent<Rigidbody>();
       rigBody.mass = 10;
@@ -166,10 +166,10 @@ namespace FreakTruck
       Queue<AIVehiclePart> queue = null;
       // The outer and inner pools are created on first use, so a prefab or part number never seen
       // before still gets a queue.
-      if (!levelManager.cachedCarsParts.TryGetValue(partPrefab, out dict))
+      if (!levelManager.cachedCarsParts.TryGetValue(carPrefab, out dict))
       {
         queue = new Queue<AIVehiclePart>();
-        levelManager.cachedCarsParts.Add(partPrefab, new Dictionary<int, Queue<AIVehiclePart>> { { partNum, queue } });
+        levelManager.cachedCarsParts.Add(carPrefab, new Dictionary<int, Queue<AIVehiclePart>> { { partNum, queue } });
       }
       else if (!dict.TryGetValue(partNum, out queue))
       {
