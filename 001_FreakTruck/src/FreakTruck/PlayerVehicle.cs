@@ -568,7 +568,7 @@ namespace FreakTruck
             // follow lane changes or tilt.
             while (effect.IsActive && effect.SpawnCount == spawnCount)
             {
-                yield return -5f;
+                yield return UpdateManager.AfterUpdate;
 
                 var pos = effect.SelfTransform.position;
                 pos.x = spawnPos.x;
