@@ -63,8 +63,8 @@ namespace Tests.FreakTruck.Level
             Assert.True(RunUntilStarted());
             Player.Run(300);
             LevelManager level = Level;
-            // A bowling combo's 3000 scores are the run's XP: from level 1 past levels 2 and 3 (1000, 2100 XP).
-            BaseCombo.CheckInternalCombo(new List<string> { "vl_h_h_h_h_h" });
+            // Fifteen bowling combos of 150 XP are the run's 2250 XP: from level 1 past levels 2 and 3 (1000, 2100 XP).
+            BaseCombo.CheckInternalCombo(Enumerable.Repeat("vl_h_h_h_h_h", 15).ToList());
 
             Hit(CarAhead(true).corpusCollider);
             Assert.True(level.isGameOver);
@@ -75,7 +75,7 @@ namespace Tests.FreakTruck.Level
             Assert.Equal((level.playerPoints / 1000f).ToString("f2") + " km", level.gameoverPointsField.generalText.text);
             Assert.Equal("3", level.levelUpField.generalText.text);
             Assert.Equal("+ 2", level.levelUpRewardField.generalText.text);
-            Assert.Equal(3000f, GameManager.PlayerXP);
+            Assert.Equal(2250f, GameManager.PlayerXP);
             Assert.Equal(2UL, GameManager.PlayerSpanners);
 
             level.levelUpCloseButton.button.Press();

@@ -92,7 +92,7 @@ namespace Tests.FreakTruck.Level
         }
 
         [Fact]
-        public void Combos_ChainsMatchInOrderEachMatchScoresAndItsScoresAreXpAndEveryTenthObjectInARowShowsOnce()
+        public void Combos_ChainsMatchInOrderEachMatchScoresAndAddsItsXpAndEveryTenthObjectInARowShowsOnce()
         {
             Assert.True(StartRun());
             LevelManager level = Level;
@@ -106,7 +106,7 @@ namespace Tests.FreakTruck.Level
             Assert.Equal(0f, BaseCombo.CheckExternalCombo(new List<string> { "h_vl" }));
             Assert.Equal(2UL, GameStatistic.Combos["TAXI!"]);
             Assert.Equal(1UL, GameStatistic.Combos["EL MATADOR!"]);
-            Assert.Equal(400f, level.playerXP);
+            Assert.Equal(450f, level.playerXP);
 
             // Zero scores count for nothing; each tenth object hit in a row shows "N in a row!" once.
             level.AddScoreObject(new GameObject("nothing"), 0);

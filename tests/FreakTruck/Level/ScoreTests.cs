@@ -11,7 +11,7 @@ namespace Tests.FreakTruck.Level
     public class ScoreTests : LevelTest
     {
         [Fact]
-        public void HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboWhoseScoresAreXp()
+        public void HitsScoreMoneyAndACarThrownThroughFiveHumansMakesABowlingComboThatAddsItsXp()
         {
             FitAddon().humanMoneyMultiply = 3;
             // Humans come every second on each side, so six are on the road at once.
@@ -35,7 +35,7 @@ namespace Tests.FreakTruck.Level
             foreach (AIHuman human in humans.Take(5)) HitHuman(human, car.corpusCollider);
 
             Assert.Equal(1UL, GameStatistic.Combos["BOWLING!"]);
-            Assert.Equal(3000f, level.playerXP);
+            Assert.Equal(150f, level.playerXP);
             Assert.True(level.comboScoresObjects.Values.Sum() >= 3000);
 
             // Once the objects are gone (3 s after a hit), their scores are the run's money.
@@ -89,7 +89,8 @@ namespace Tests.FreakTruck.Level
             HitHuman(human, car.corpusCollider);
 
             Assert.Equal(1UL, GameStatistic.Combos["TAXI!"]);
-            Assert.Equal(100f, level.playerXP);
+            Assert.Equal(150f, level.playerXP);
+
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
 

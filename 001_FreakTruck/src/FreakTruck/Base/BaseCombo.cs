@@ -342,7 +342,7 @@ namespace FreakTruck.Base
         }
 
         /// <summary>
-        /// Records the combo, shows its message, adds scores to playerXP and notifies missions; the
+        /// Records the combo, shows its message, adds its xp to playerXP and notifies missions; the
         /// returned scores let callers sum several combos.
         /// </summary>
         public float ApplyCombo()
@@ -357,8 +357,7 @@ namespace FreakTruck.Base
             message.startPosition = LevelManager.Current.comboMessagePrefab.selfRectTransform.anchoredPosition;
             message.ReuseEffect();
 
-            // The combo's scores, not its xp field, are added to playerXP.
-            LevelManager.Current.playerXP += this.scores;
+            LevelManager.Current.playerXP += this.xp;
             // Free mode updates every daily mission, otherwise only the campaign mission.
             if(LevelManager.Current.freeMode)
             { 
