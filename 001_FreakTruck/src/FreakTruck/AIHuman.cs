@@ -395,8 +395,10 @@ namespace FreakTruck
 
 			var force = impule.magnitude;
 
-			// While destroyDelay is set, the remove-behind-player check in UpdateAI is skipped.
-			destroyDelay = BeginAction(DestroyDelay(3f));
+			// While destroyDelay is set, the remove-behind-player check in UpdateAI is skipped. A
+			// later hit keeps the pending one, so the human dies 3 s after its first hit.
+			if (destroyDelay == null)
+				destroyDelay = BeginAction(DestroyDelay(3f));
 
 			if ((otherObject.ObjectType & PhysicalObjectType.Player) > 0)
 			{

@@ -91,6 +91,11 @@ namespace Tests.FreakTruck.Level
             Assert.Equal(1UL, GameStatistic.Combos["TAXI!"]);
             Assert.Equal(150f, level.playerXP);
 
+            // Struck again once the truck's 0.5 s have passed, the human dies at once, and only once: its place in the pool is not killed again.
+            Player.Run(30);
+            Hit(human.corpusCollider);
+            Player.Run(300);
+            Assert.Equal(1UL, GameStatistic.DestroyedObjects[GameTag.Human]);
             Assert.True(Exceptions().Length == 0, string.Join("\n", Exceptions()));
         }
 
