@@ -318,6 +318,8 @@ namespace Alnolix.Sockets
             lock(connectAsyncLock)
             {
                 ConsoleDebug("ConnectHandler: " + s + " / " + e.SocketError);
+                // A connect on a socket the client has since closed is neither retried nor reported.
+                if (s != socket) return;
             
                 if (e.SocketError != SocketError.Success)
                 {
@@ -443,24 +445,23 @@ namespace Alnolix.Sockets
                         onReceiveBytes(e.Buffer, e.Offset, e.BytesTransferred);
                         
                         bool mightBePending = socket.ReceiveAsync(e);
-                        // Synchronous completion recurses. A long run of immediate reads deepens
-                        // the stack while holding the lock again, which is re-entrant.
-                        if (mightBePending == false) ReceiveHandler(socket, e);
+                        // A synchronous completion is handled on a pool thread, after this lock is
+                        // released, so a long run of immediate reads does not deepen the stack.
+                        if (mightBePending == false) ThreadPool.QueueUserWorkItem(state => ReceiveHandler(s, e));
+                        return;
                     }
                     else
                     {
                         ConsoleDebug("Lost Connection !");
-                        CloseSocket(SocketErrorTypes.LostConnection);
-                        return;
                     }
                 }
                 else
                 {
                     ConsoleDebug("ERROR: ReceiveHandler ["+e.SocketError.ToString() +"]");
-                    CloseSocket(SocketErrorTypes.LostConnection);
-                    return;
                 }
             }
+            // Closed after the stream lock is released, as CloseSocket takes connectAsyncLock first.
+            CloseSocket(SocketErrorTypes.LostConnection);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Alnolix.Sockets;
 using Examples;
 using SocketServer;
@@ -128,6 +129,20 @@ namespace Tests.Sockets
         }
 
         [Fact]
+        public void ALongFastStream_IsReceivedWhole()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                // 4 MB that the server writes at once, so reads keep completing at once
+                var payload = Bytes(60000, 1);
+                server.SendRaw(Enumerable.Repeat(LoopbackServer.Frame(payload), 70).SelectMany(b => b).ToArray());
+                for (int i = 0; i < 70; i++) Assert.Equal(payload, NextPacket());
+                client.CloseSocket(SocketErrorTypes.Success);
+            }
+        }
+
+        [Fact]
         public void SendRawBytes_GoesOutWithoutAPrefix()
         {
             using (var server = new LoopbackServer(0))
@@ -155,6 +170,46 @@ namespace Tests.Sockets
                 Assert.False(client.Connected);
                 Assert.False(closes.TryTake(out _, 200));
             }
+        }
+
+        [Fact]
+        public void CloseSocket_WhileTheServerDropIsHandled_Returns()
+        {
+            using (var server = new LoopbackServer(0))
+            {
+                var client = Connect(server);
+                var lost = new ManualResetEventSlim();
+                client.DebugLog = line => { if (line.Contains("Lost Connection")) { lost.Set(); Thread.Sleep(300); } };
+                server.DropClients();
+                Assert.True(lost.Wait(Timeout));
+
+                Assert.True(Task.Run(() => client.CloseSocket(SocketErrorTypes.Success)).Wait(Timeout));
+                NextClose();
+            }
+        }
+
+        [Fact]
+        public void CloseSocket_WhileAConnectIsPending_StaysClosed()
+        {
+            // The server's queue is full, so the client's connect waits.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(0);
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using (var queued = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                queued.Connect(IPAddress.Loopback, port);
+                var client = Attach(new SocketClient(connected.Set, closes.Add, packets.Add, (bytes, offset, count) => { }));
+                client.ConnectInterval = 0;
+                client.Connect("127.0.0.1", port);
+                Assert.True(SpinWait.SpinUntil(() => log.Any(line => line.Contains("TryConnect")), Timeout));
+                Thread.Sleep(100);
+
+                client.CloseSocket(SocketErrorTypes.Success);
+                Assert.Equal(SocketErrorTypes.Success, NextClose());
+                Thread.Sleep(300);
+                Assert.Equal(1, log.Count(line => line.Contains("TryConnect")));
+            }
+            listener.Stop();
         }
 
         [Fact]
